@@ -1,0 +1,43 @@
+using System.Windows;
+using System.Windows.Controls;
+using Fennotor.Import.SpeedyCraft.Model;
+using Fennotor.Import.Data;
+
+namespace Fennotor.Import.SpeedyCraft
+{
+    /// <summary>
+    /// Interaction logic for ImportCustomerDetailsWindow.xaml
+    /// </summary>
+    public partial class ImportCustomerDetailsWindow : Window
+    {
+        public string Data { get; set; }
+
+        public ImportCustomerDetailsWindow()
+        {
+            InitializeComponent();
+        }
+      
+        /// <summary>
+        /// Runs on the Loaded event wired in the XAML, so Data must be assigned before the window
+        /// is shown. There is no try/catch, so a bad payload throws out of the event handler.
+        /// </summary>
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            CustomerModel oItem = StringsSerializationMethods.DeserializeFromString<CustomerModel>(Data);
+            this.tbMvanr.Text = oItem.MVANr;
+            this.tbKundeNr.Text = oItem.Kontonr.ToString();
+            this.tbKundenavn.Text = oItem.Name;
+            this.tbAddress1.Text = oItem.address;
+            this.tbAddress2.Text = oItem.address2;
+            this.tbPostalCode.Text = oItem.postal_code;
+            this.tbCity.Text = oItem.city;
+            this.tbPhone.Text = oItem.Phone;
+            this.tbMobil.Text = oItem.Mobile;
+            this.tbFax.Text = oItem.Fax;
+            this.tbEmail.Text = oItem.mailadr;
+            this.tbKommentar.Text = oItem.Kommentar;
+            // Only the contact's first name is shown in the Contact box.
+            this.tbContact.Text = oItem.ContactFirstname;
+        }
+    }
+}

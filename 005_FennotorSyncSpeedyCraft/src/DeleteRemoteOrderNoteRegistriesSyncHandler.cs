@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using Dapper;
+using Fennotor.Common.Utils.MSLog;
+using Fennotor.Connections.Uni.Extensions;
+using Fennotor.Sync.MiscSync;
+using SCImpExpNET;
+using Fennotor.Sync.SpeedyCraft.History;
+
+namespace Fennotor.Sync.SpeedyCraft
+{
+    // Sletter notater
+    class DeleteRemoteOrderNoteRegistriesSyncHandler : SyncHandler, IDeleteRemoteOrderNoteRegistriesSyncHandler
+    {
+        public override int Type => 50600;
+
+        public DeleteRemoteOrderNoteRegistriesSyncHandler(ISyncManager syncManager) : base(syncManager)
+        {
+            Name = "DeleteRemoteOrderNotesRegistriesSync";
+            DisplayName = "Ordrenotat - Behandling av slettet data i SpeedyCraft";
+            Description = "Ordrenotat - Behandling av slettet data i SpeedyCraft";
+        }
+
+        protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
+        {
+            SpeedyCraftSyncManager mgr = SyncManager as SpeedyCraftSyncManager;
+            // When order-note sync is turned off, the handler returns Ok and hands back the
+            // incoming LastChange unchanged, so the next run has nothing to catch up on.
+            if (!mgr.SyncConnectionInfo.SyncOrderNotes)
+            {
+                OnMessage("Handler ikke aktivert");
+                return new SyncRegisterResult
+                {
+                    Status = SyncHandlerStatus.Ok,
+                    StatusDescription = "Handler ikke aktivert",
+                    RecordResults = new List<SyncRecordResult>(),
+                    LastChange = args.LastChange
+                };
+            }
+
+            var recordResults = new List<SyncRecordResult>();
+            var lastChange = DateTime.Now;
+
+            try
+            {
+                // The stored row version acts as a high-water mark, so only notes changed after
+                // the last saved run are fetched.
+                var maxRowVersion = mgr.RowVersionService.GetRowVersion(Type);
+
+                var objClass = mgr.objSCImpExp.CreateAssignmentNoteObject();
+
+                // ShowRecord = 0 picks notes that were removed in SpeedyCraft. AssignmentNoteIDExt
+                // IS NOT NULL limits the set to notes that came from Uni.
+                var success = objClass.Open($"AssignmentNoteIDExt IS NOT NULL AND ShowRecord = 0 AND RowVersion > {maxRowVersion}", "");
+
+                if (success == false)
+                {
+                    OnMessage("FEIL: Kunne ikke koble til tblAssignmentNote tabellen i SC databasen");
+
+                    return new SyncRegisterResult
+                    {
+                        Status = SyncHandlerStatus.Error,
+                        StatusDescription = "En generell feil oppstod ved innhenting av notater fra SpeedyCraft",
+                        RecordResults = recordResults,
+                        LastChange = lastChange
+                    };
+                }
+
+                // When nothing matches, the saved row version is left unchanged.
+                if (objClass.Count == 0)
+                {
+                    return new SyncRegisterResult
+                    {
+                        Status = SyncHandlerStatus.Ok,
+                        StatusDescription = "",
+                        RecordResults = recordResults,
+                        LastChange = lastChange
+                    };
+                }
+
+                // rowVersion starts at the stored value and only ever rises, so saving it can
+                // never move the mark backwards.
+                long rowVersion = maxRowVersion;
+                var count = 0;
+                int total = objClass.Count;
+
+                OnMessage("Behandling av notater slettet i SpeedyCraft har startet");
+
+                // A do/while loop is used because the open positions on the first record, and
+                // Count has already been checked to be greater than zero.
+                do
+                {
+                    // Update progress
+                    count++;
+                    OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, count, total, DisplayName)));
+
+                    // Get the non existing id and delete notes
+                    int.TryParse(objClass.AssignmentNoteIDExt, out var assignmentNoteId);
+                    // If the ID cannot be parsed, TryParse leaves it at 0. Such a note is skipped,
+                    // and its row version does not count toward the mark.
+                    if (assignmentNoteId != 0)
+                    {
+                        string sql = @"
+DELETE c..Notes
+WHERE Id = @NoteId
+";
+                        // The Notes delete uses a fresh Uni connection opened for each note. The
+                        // history delete goes through the manager's own connection.
+                        using (var dbCon = mgr.UniConnectionInfo.OpenConnection())
+                        {
+                            try
+                            {
+                                var helpLib = new RegistryHistoryHelpLib(mgr.Connection);
+
+                                dbCon.Execute(sql, new { NoteId = assignmentNoteId });
+                                helpLib.DeleteRegistryHistoryItem($"{assignmentNoteId}", (int)SpeedycraftType.Note);
+                            }
+                            catch (Exception ex)
+                            {
+                                OnMessage($"Behandling av notat med ID {assignmentNoteId} - Feilet:\n{ex}");
+                                // When a note fails, the loop moves on to the next record without
+                                // advancing the row version or writing to the log. The do/while
+                                // condition still calls MoveNext.
+                                continue;
+                            }
+                        }
+
+                        // Set row version
+                        if (objClass.RowVersion > rowVersion)
+                        {
+                            rowVersion = objClass.RowVersion;
+                        }
+
+                        // Log
+                        var entry = new MSLogEntry {Description = "ExValue1=OrderNoteId", ExValue1 = assignmentNoteId};
+                        mgr.objMSLog.Write(MSLogType.Normal, (int) SpeedycraftType.Note, (int) MSLogOperation.Delete, "Order notes deleted in Uni", entry, false);
+
+                        OnMessage($"Behandling av notat med ID {assignmentNoteId} - OK");
+                    }
+                } while (objClass.MoveNext());
+
+                // Save row version
+                mgr.RowVersionService.SaveRowVersionForHandler(Type, rowVersion);
+
+                OnMessage("Behandling av notater slettet i SpeedyCraft er ferdig");
+            }
+            catch (Exception ex)
+            {
+                OnMessage($"En generell feil oppstod ved sletting av ordrenotater:\n{ex}");
+
+                // Unlike the Uni-to-SpeedyCraft handlers, this failure returns Error and does not
+                // disable the other handlers.
+                return new SyncRegisterResult
+                {
+                    Status = SyncHandlerStatus.Error,
+                    StatusDescription = $"En generell feil oppstod ved sletting av ordrenotater:\n{ex}",
+                    RecordResults = recordResults,
+                    LastChange = lastChange
+                };
+            }
+
+            return new SyncRegisterResult
+            {
+                Status = SyncHandlerStatus.Ok,
+                StatusDescription = "",
+                RecordResults = recordResults,
+                LastChange = lastChange
+            };
+        }
+    }
+}

@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using Fennotor.Import;
+using Fennotor.Connections.Uni;
+using Fennotor.Connections.USInterop;
+
+namespace Fennotor.Sync.LanleRex
+{
+    /// <summary>
+    /// Pulls pending time entries into the accounting system, but only while the year is not
+    /// closing; counters are filled from the importer's progress events.
+    /// </summary>
+    class ImportTransmainSyncHandler : SyncHandler, IImportTransmainSyncHandler
+    {
+
+        public override int Type
+        {
+            get { return 50343; }
+        }
+
+        public ImportTransmainSyncHandler(ISyncManager syncManager) : base(syncManager)
+        {
+            Name = "ImportTransmainSyncHandler";
+            DisplayName = "Timer - Import";
+            Description = "Timer - Import";
+        }
+
+        /// <summary>
+        /// Instance fields, so they keep the last run's values until a progress event overwrites
+        /// them; the totals printed after Import reflect only the latest event.
+        /// </summary>
+        int importRowsFailedCount = 0;
+        int importRowsSavedCount = 0;
+        int importRowsSkipped = 0;
+        protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
+        {
+
+            LanleRexSyncManager sm = this.SyncManager as LanleRexSyncManager;
+
+
+            //=================================
+            // Check if year is ending or completed
+            SystemHelpLib sb = new SystemHelpLib(this.SyncManager.Connection);
+            // Any text other than "OK" (after trimming) is the reason for stopping and becomes the
+            // status description.
+            string check = sb.CheckYearEndingAndCompleting();
+            if (check.Trim() != "OK")
+            {
+                this.OnMessage("Handler har stoppet! Grunnet: " + check);
+                List<SyncRecordResult> results_0 = new List<SyncRecordResult>();
+                return new SyncRegisterResult()
+                {
+                    Status = SyncHandlerStatus.Failed,
+                    StatusDescription = check,
+                    RecordResults = results_0,
+                    LastChange = DateTime.Now
+                };
+
+            }
+            //=================================
+
+
+            SyncHandlerStatus status = SyncHandlerStatus.Initializing;
+            string statusDescription = "Status description";
+            List<SyncRecordResult> results = new List<SyncRecordResult>();
+
+            try
+            {
+                List<string> importIds = new List<string>();
+                // Only rows with Status 0 or -1 are fetched, so rows already finished are not
+                // imported again.
+                importIds.Add("Status IN (0,-1)");
+
+                var trans = new TransImport(new USUniConnectionInfo(this.SyncManager.Connection.US));
+
+                // Subscribe before FetchData and Import so every progress event updates the
+                // counters.
+                trans.ImportProgress += ti_ImportProgress;
+                trans.Where = importIds;
+                trans.FetchData();
+
+                int i = trans.Rows.Count;
+
+                // With nothing pending, no messages are written and the result stays Initializing.
+                if(i > 0)
+                {
+
+                    this.OnMessage("Timer ikke importert: " + i.ToString());
+                    this.OnMessage("Transaksjonsimport startet.");
+
+                    bool importFailed = false;
+                    try
+                    {
+                        trans.Import();
+                    }
+                    catch (Fennotor.Import.FennotorImportException ex)
+                    {
+                        //A critical error occurred during import.
+                        this.OnMessage(ex.Message);
+                        // An import exception is reported as a message only; the handler still
+                        // returns Initializing, not Failed, and skips the counts.
+                        importFailed = true;
+                    }
+
+                    if (!importFailed)
+                    {
+                        this.OnMessage("Antall importerte timer: " + importRowsSavedCount.ToString());
+                        this.OnMessage("Antall  importerte timer er utelatt: " + importRowsSkipped.ToString());
+
+                        if (importRowsFailedCount > 0)
+                        {
+                            this.OnMessage("Antall importerte timer feilet: " + importRowsFailedCount.ToString());
+                            //Report failures.
+                            foreach (Fennotor.Import.Models.Import_TransMain row in trans.Rows)
+                            {
+                                // Status 1 and 0 are left out here; every other status is reported
+                                // per row as a failure.
+                                if (row.Status != 1 && row.Status != 0)
+                                {
+                                    this.OnMessage(string.Format("Record Import_TransMain.ID: {0} import failed: {1}", row.ID, row.Status));
+                                }
+                            }
+                        }
+                    }
+
+                    this.OnMessage("Transaksjonsimport ferdig.");
+
+                }
+
+            }
+
+            catch (Exception ex)
+            {
+                // Only exceptions outside the inner import catch mark the run Failed.
+                status = SyncHandlerStatus.Failed;
+                statusDescription = ex.Message;
+                this.OnMessage(ex.ToString());
+                sm.log.Fatal(ex.ToString());
+            }
+
+           return new SyncRegisterResult()
+            {
+                Status = status,
+                StatusDescription = statusDescription,
+                RecordResults = results,
+                LastChange = DateTime.Now
+            };
+        }
+
+        private void ti_ImportProgress(object sender, ImportProgressEventArgs e)
+        {
+            // Row counts are cast to int for SyncProgress, so totals above int range would wrap.
+            this.OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, (int)e.RowsProcessed, (int)e.RowsTotal, " importet record ")));
+            importRowsFailedCount = e.RowsFailed;
+            importRowsSavedCount = e.RowsImported;
+            importRowsSkipped = e.RowsSkipped;
+
+        }
+    }
+}

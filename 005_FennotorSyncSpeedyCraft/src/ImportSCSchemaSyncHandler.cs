@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Fennotor.Connections;
+using Fennotor.Import;
+using Fennotor.Import.Data;
+using Fennotor.Interop.UniV3.UserConnections;
+using Fennotor.Sync;
+using Fennotor.Common.Utils.Logging;
+using Fennotor.Common.Utils.MSLog;
+
+namespace Fennotor.Sync.SpeedyCraft
+{
+    /// <summary>
+    /// Fil Import SyncHandler.
+    /// </summary>
+    internal class ImportSCSchemaSyncHandler : SyncHandler, IImportSCSchemaSyncHandler
+    {
+        SpeedyCraftSyncManager objsm;
+
+        /// <summary>
+        /// Gets the type.
+        /// </summary>
+        /// <value>The type.</value>
+        public override int Type
+        {
+            get { return 50543; }
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="ImportSCSchemaSyncHandler"/> class.
+        /// </summary>
+        /// <param name="syncManager">The synchronization manager.</param>
+        public ImportSCSchemaSyncHandler(ISyncManager syncManager)
+            : base(syncManager)
+        {
+            Name = "ImportSCSchemaSyncHandler";
+            DisplayName = "Skjema - Import";
+            Description = "Skjema - Import";
+        }
+
+        /// <summary>
+        /// Perform the synchronization
+        /// </summary>
+        /// <param name="args">Input arguments</param>
+        /// <returns>Synchronize result</returns>
+        protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
+        {
+            SpeedyCraftSyncManager sm = SyncManager as SpeedyCraftSyncManager;
+
+            objsm = sm;
+            SystemHelpLib syslib = new SystemHelpLib(this.SyncManager.Connection);
+            string strCheckyearend = syslib.CheckYearEndingAndCompleting();
+
+            List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
+            if (strCheckyearend.Trim() != "OK")
+            {
+                OnMessage("Handler har stoppet! Grunnet: " + strCheckyearend);
+                return new SyncRegisterResult { Status = SyncHandlerStatus.Failed, StatusDescription = strCheckyearend, RecordResults = recordResults, LastChange = args.LastChange };
+            }
+
+            SyncHandlerStatus handlerStatus = SyncHandlerStatus.Success;
+            string resultMessage = "Status description";
+            recordResults = new List<SyncRecordResult>();
+            try
+            {
+                string TempFolder = sm.SyncConnectionInfo.TemporaryImportFileFolder;
+                // If no folder is configured, the system temp path is used, which already ends
+                // with a separator. A configured folder such as "D:\T" becomes "D:\T\".
+                TempFolder = (TempFolder ?? "") != "" ? TempFolder + "\\" : Path.GetTempPath();
+                // When the folder is missing or read-only, only a message is written. No rows are
+                // imported, the run returns Success, and LastChange moves to now.
+                if (!Directory.Exists(TempFolder))
+                {
+                    OnMessage("Temporary directory not exist. Path: " + TempFolder);
+                    MSLogDebug("Temporary directory not exist. Path: " + TempFolder);
+                }
+                else
+                {
+                    if (!HelpFunctions.HasWritePermission(TempFolder))
+                    {
+                        OnMessage("Temporary directory do not have permissions to write! Path: " + TempFolder);
+                        MSLogDebug("Temporary directory do not have permissions to write! Path: " + TempFolder);
+                    }
+                    else
+                    {
+                        OnMessage("Temporary directory has permissions to write! Path: " + TempFolder);
+                        MSLogDebug("Temporary directory has permissions to write! Path: " + TempFolder);
+                        DataImporter importer = new DataImporter();
+                        importer.Connection = sm.Connection;
+
+                        List<string> filter = new List<string>();
+                        filter.Add(string.Format("Import_SourceRef = {0}", sm.ImportSourceRef));
+                        // Only rows with this handler reference are fetched; the attachment
+                        // handler uses 5.
+                        filter.Add("Import_HandlerRef = 6");
+                        importer.AdditionalFilter = filter;
+                        importer.RowImported += new EventHandler<ImportDataRowEventArgs>(di_RowImported);
+                        importer.ImportProgress += new EventHandler<ImportProgressEventArgs>(di_ImportProgress);
+                        importer.FetchData();
+
+                        if (importer.CurrentData.Rows.Count > 0)
+                        {
+                            OnMessage("SC Skjema Import startet.");
+
+                            try
+                            {
+                                // Import exceptions are only shown as a message; the run is not
+                                // marked Failed.
+                                importer.Import();
+                            }
+                            catch (FennotorImportException err)
+                            {
+                                OnMessage(err.Message);
+                            }
+                            OnMessage("SC Skjema Import ferdig.");
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                handlerStatus = SyncHandlerStatus.Failed;
+                resultMessage = ex.Message;
+                OnMessage(ex.ToString());
+                sm.log.Fatal(ex.ToString());
+                // The debug log gets only the exception message; the full stack trace goes to
+                // log4net above.
+                MSLogDebug(ex.Message);
+            }
+
+
+            return new SyncRegisterResult { Status = handlerStatus, StatusDescription = resultMessage, RecordResults = recordResults, LastChange = DateTime.Now };
+        }
+
+        /// <summary>
+        /// Prints which row has been imported.
+        /// </summary>
+        /// <param name="sender">The sender.</param>
+        /// <param name="e">The e.</param>
+        void di_RowImported(object sender, ImportDataRowEventArgs e)
+        {
+            string status = "";
+            switch (e.Status)
+            {
+                case -1:
+                    status = "failed. Error: " + e.Error.TrimEnd();
+                    break;
+                case 1:
+                    status = "OK.";
+                    break;
+                case -4:
+                    status = "skipped.";
+                    break;
+            }
+            // objsm is dereferenced before the null check, so the check does not protect that
+            // access.
+            if (objsm.SyncConnectionInfo.EnableMSLogDebuging && objsm != null)
+            {
+                //meldinsfomasjon siden ikke alle di.FieldByName kan 
+                //brukes har jeg definert en streng som skal fules ut med veriedene av feltene
+                string EventFieldsDesc = "ExValue1=Dok.ID,ExValue2=AssignmenQualityControlID,ExValue3=Import_Data.ID,message={0}";
+
+                //lager eventMsgData(objektet for meldingene som skal skrives til loggen)
+                MSLogEntry entry = new MSLogEntry
+                {
+                    ExValue1 = HelpFunctions.StringToInt(e.InternalID ?? "0").GetValueOrDefault(),
+                    ExValue2 = HelpFunctions.StringToInt(e.ExternalID ?? "0").GetValueOrDefault(),
+                    ExValue3 = e.RowID
+                };
+
+                //tilordner strengen til EventFieldsDesc
+                EventFieldsDesc = string.Format(EventFieldsDesc, e.Description + " ID: " + e.InternalID + " import status - " + status);
+
+                //tilordner EventFieldsDesc label med veridiene til feltene som skal skrive til loggen
+                entry.Description = EventFieldsDesc;
+                objsm.objMSLog.Write(MSLogType.Information, 14, 3, "Schema import Speedycraft -> Uni", entry, false);
+            }
+            // The screen message uses the external form ID, while the debug log text uses the
+            // internal ID.
+            OnMessage(e.Description + " ID: " + e.ExternalID + " import status - " + status);
+
+        }
+
+        /// <summary>
+        /// Prints how many rows that has been imported.
+        /// </summary>
+        /// <param name="sender">The sender.</param>
+        /// <param name="e">The e.</param>
+        void di_ImportProgress(object sender, ImportProgressEventArgs e)
+        {
+            OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, e.RowsProcessed, e.RowsTotal, "importet SC Skjema rekord")));
+        }
+        /// <summary>
+        /// Writes one debug entry under the schema category. It does nothing for an empty string or
+        /// when debug logging is turned off.
+        /// </summary>
+        private void MSLogDebug(String description)
+        {
+            // A null description is not filtered out here, because only "" is compared.
+            if (description != "" && objsm.SyncConnectionInfo.EnableMSLogDebuging && objsm != null)
+            {
+                MSLogEntry entry = new MSLogEntry
+                {
+                    Description = description
+                };
+                objsm.objMSLog.Write(MSLogType.Information, 14, 3, "Schema invoke import Speedycraft -> Uni", entry, false);
+            }
+        }
+    }
+}

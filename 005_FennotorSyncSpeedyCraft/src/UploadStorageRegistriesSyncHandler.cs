@@ -1,0 +1,178 @@
+namespace Fennotor.Sync.SpeedyCraft
+{
+    using Fennotor.Interop.UniV3.UserConnections;
+    using Fennotor.Import.SpeedyCraft;
+    using Fennotor.Sync.SpeedyCraft.History;
+    using System;
+    using System.Collections.Generic;
+    using System.Data;
+
+    /// <summary>
+    /// Upload Storage
+    /// </summary>
+    internal class UploadStorageRegistriesSyncHandler : SyncHandler, IUploadStorageRegistriesSyncHandler
+    {
+        public UploadStorageRegistriesSyncHandler(ISyncManager syncManager)
+            : base(syncManager)
+        {
+            this.Name = "UploadStorageRegistriesSync";
+            this.DisplayName = "Lager - Opplasting";
+            this.Description = "Lager - Opplasting";
+        }
+
+        public override int Type
+        {
+            get { return 50130; }
+        }
+
+        /// <summary>
+        /// Sends ERP storages (c..Lager) to SpeedyCraft. It creates missing ones and updates the
+        /// name and visibility of existing ones.
+        /// </summary>
+        protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
+        {
+            SpeedyCraftSyncManager supp = this.SyncManager as SpeedyCraftSyncManager;
+            List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
+            string statusDescription = "";
+            SyncHandlerStatus status = SyncHandlerStatus.Success;
+
+            DateTime registerResultLastChange = DateTime.Now;
+            DateTime firstDate = new DateTime(1999, 1, 1, 0, 0, 0, 0);
+            DateTime lastDate = args.LastChange ?? DateTime.MinValue;
+            bool exactMatch = true;
+
+            // A null or pre-floor LastChange counts as a first run, and every storage is sent.
+            if (lastDate < firstDate)
+            {
+                exactMatch = false; // Første gang det lastes opp exportere alt som finnes
+                lastDate = firstDate;
+            }
+
+            registerResultLastChange = lastDate;
+
+            string sqlsupp;
+            sqlsupp = "";
+            sqlsupp += "set dateformat dmy; ";
+            // Only on a first run, a row with ID 0 is unioned in so that storage 0 also exists in
+            // SpeedyCraft.
+            sqlsupp += (!exactMatch) ? " select 0 as ID, 'Uspesifisert lager' as Navn union " : ""; // Første gang det lastes opp slettes koblingen manuelt
+            sqlsupp += "select ID,Navn from c..Lager ";
+
+            // Strictly later LastEdit only. An equal timestamp is not sent again.
+            if (exactMatch)
+                sqlsupp += " where (convert(datetime,LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(lastDate) + "',121)) "; //Bruk denne for å jobbe mot UniADO som er norsk eller har custom date format
+
+            // Earlier failed storage IDs are appended as an OR on ID, as a comma-separated list.
+            if (args.IncludeIDs.Count > 0)
+            {
+                string strInclIDs = "";
+                foreach (SyncFailedRecord row in args.IncludeIDs)
+                {
+                    if (strInclIDs != "")
+                        strInclIDs += ",";
+
+                    strInclIDs += row.ID.ToString();
+                }
+
+                sqlsupp += " OR ID in (" + strInclIDs + ") ";
+
+            }
+
+            try
+            {
+                DataTable dt = supp.Connection.ExecuteDataTable(sqlsupp);
+
+                if (dt != null && dt.Rows.Count > 0)
+                {
+                    OnMessage("Opplasting av Lager startet.");
+                    SCImpExpNET.CSCStorage objInsert = supp.objSCImpExp.CreateStorageObject();
+                    RegistryHistoryHelpLib objRegHistHelpUni = new RegistryHistoryHelpLib(supp.Connection);
+                    int cc = 0; int maxCount = dt.Rows.Count;
+                    foreach (DataRow row in dt.Rows)
+                    {
+                        cc++;
+                        string statusMessage = "";
+                        string storageID = row["ID"].ToString();
+                        string storageDesc = row["Navn"].ToString();
+                        SyncRecordResult RecordResult = new SyncRecordResult();
+                        RecordResult.PK = storageID;
+                        RecordResult.Status = SyncHandlerStatus.Failed;
+                        bool saveResult = objInsert.Open("StorageIDExt='" + storageID + "'", "");
+                        if (!saveResult)
+                            statusMessage = "Failed open tblstorage table!";
+                        // A new storage is added first. Description and ShowRecord are then saved
+                        // for both new and existing records, so renames are pushed too.
+                        if (saveResult && objInsert.Count == 0)
+                        {
+                            saveResult=objInsert.Add(storageID);
+                            if (!saveResult)
+                                statusMessage = "Failed add storage!";
+                        }
+                        if (saveResult)
+                        {
+                            objInsert.StorageDescription = storageDesc;
+                            objInsert.ShowRecord = true;
+                            saveResult = objInsert.Save();
+                            if (!saveResult)
+                                statusMessage = "Failed save storage!";
+                        }
+                        // Any failed step leaves the row as Failed and keeps only the last step's
+                        // message.
+                        if (!saveResult)
+                        {
+                            RecordResult.StatusDescription = "Failed!";
+                            supp.log.Error("Error syncronizing storage ID:" + storageID + " " + statusMessage);
+                            OnMessage("Error syncronizing storage ID:" + storageID + " " + statusMessage);
+                        }
+                        else
+                        {
+                            RecordResult.Status = SyncHandlerStatus.Success;
+                            OnMessage("Lager " + storageID + " lastet opp ok");
+                            // History is written only after a successful save, under the Storage
+                            // type.
+                            objRegHistHelpUni.UpdateOrInsertRegistryHistoryItem(storageID, (int)RegistryHistoryTypes.Storage, "1","", Fennotor.Sync.SpeedyCraft.History.UpdateRegistryHistoryOptions.All);
+                        }
+                        recordResults.Add(RecordResult);
+                        OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, cc, maxCount, "Lager")));
+
+                    }
+                    objInsert.Close();
+
+                    #region Save last change to register result to be able to save it to rowversion in db
+                    string dtMaxStorage = "";
+                    try
+                    {
+                        // The new cut-off is the newest LastEdit across all of c..Lager. If it is
+                        // missing or fails to load, the old cut-off is kept.
+                        dtMaxStorage = supp.Connection.GetSQL<string>("select MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..Lager");
+                    }
+                    catch (Exception ex)
+                    {
+                        dtMaxStorage = "";
+                        OnMessage("LastEditDateAndTime feilet: " + ex.Message.ToString());
+                        supp.log.Fatal("LastEditDateAndTime feilet: " + ex.Message.ToString());
+                    }
+
+                    if (dtMaxStorage != null && dtMaxStorage != "")
+                    {
+                        DateTime dtMax = HelpFunctions.DTString2DateTime2(dtMaxStorage);
+                        if (registerResultLastChange < dtMax) registerResultLastChange = dtMax;
+                    }
+                    #endregion
+
+                    OnMessage("Opplasting av Lager ferdig.");
+                }
+            }
+            catch (Exception ex)
+            {
+                status = SyncHandlerStatus.Failed;
+                statusDescription = ex.Message;
+                OnMessage(ex.ToString());
+                supp.log.Fatal(ex.ToString());
+                supp.DisableAllHandlersinThisSession = true;
+            }
+
+            return new SyncRegisterResult { Status = status, StatusDescription = statusDescription, RecordResults = recordResults, LastChange = registerResultLastChange };
+        }
+    }
+}

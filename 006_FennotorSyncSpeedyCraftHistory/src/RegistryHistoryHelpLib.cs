@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Generic;
+using Fennotor.Interop.UniV3.UserConnections;
+
+namespace Fennotor.Sync.SpeedyCraft.History
+{
+    /// <summary>
+    /// The values are bit flags, so SetDownloadedAt | SetUploadedAt (6) stamps both columns. None
+    /// (0) only stamps LastEdit.
+    /// </summary>
+    [Flags]
+    public enum UpdateRegistryHistoryOptions
+    {
+        None = 0,
+        SetDownloadedAt = 2,
+        SetUploadedAt = 4
+    }
+    
+    /// <summary>
+    /// Each method clears ErrorMessage first. After a call it holds only that call's error, or ""
+    /// if there was none.
+    /// </summary>
+    public class RegistryHistoryHelpLib
+    {
+        public IUniClientConnection Connection { get; set; }
+        public string ErrorMessage = "";
+        private const string HistoryTableName = "t..SpeedyCraftRegistryHistory";
+
+        public RegistryHistoryHelpLib(IUniClientConnection connection)
+        {
+            ErrorMessage = "";
+            Connection = connection;
+        }
+
+        /// <summary>
+        /// Update an existing registry history item or insert it, if it doesn't exist.
+        /// The insert/update is set to the current date & time.
+        /// </summary>
+        public string UpdateOrInsertRegistryHistoryItem(string inIdRef, int inRegistryHistoryTypeRef, string inStatus, string inStatusDescription, UpdateRegistryHistoryOptions options)
+        {
+            ErrorMessage = "";
+            var idref = inIdRef.Trim();
+            var typeref = inRegistryHistoryTypeRef;
+            var status = inStatus.Trim();
+            var statuDescr = inStatusDescription.Trim();
+
+            try
+            {
+                // Dictionary to hold column names and their corresponding values
+                Dictionary<string, object> columns = new Dictionary<string, object>
+                {
+                    { "LastEdit", "GETUTCDATE()" }
+                };
+
+                // Conditionally add DownloadedAt and UploadedAt based on the options provided
+                if ((options & UpdateRegistryHistoryOptions.SetDownloadedAt) == UpdateRegistryHistoryOptions.SetDownloadedAt)
+                {
+                    columns.Add("DownloadedAt", "GETUTCDATE()");
+                }
+                if ((options & UpdateRegistryHistoryOptions.SetUploadedAt) == UpdateRegistryHistoryOptions.SetUploadedAt)
+                {
+                    columns.Add("UploadedAt", "GETUTCDATE()");
+                }
+
+                // Construct the SQL statement
+                List<string> columnAssignments = new List<string>();
+                foreach (var kvp in columns)
+                {
+                    columnAssignments.Add($"{kvp.Key} = {kvp.Value}");
+                }
+
+                // The values in columns are SQL text, not parameters, so GETUTCDATE() is run by
+                // the server and every stamped column in one call gets the server's UTC time. Keys
+                // and values come from the same dictionary, so the column list and the VALUES list
+                // stay in the same order.
+                string sql = $@"
+DECLARE @ID INT;
+SET @ID = (SELECT TOP 1 ID FROM {HistoryTableName} WHERE IDRef = @1 AND TypeRef = @2);
+
+IF @ID IS NULL
+BEGIN
+    SET @ID = (SELECT ISNULL(MAX(ID), 0) + 1 FROM {HistoryTableName});
+
+    INSERT INTO {HistoryTableName} (ID, IDRef, TypeRef, Status, StatusDescription, {string.Join(",", columns.Keys)})
+    VALUES (@ID, @1, @2, @3, @4, {string.Join(",", columns.Values)});
+END
+ELSE
+BEGIN
+    UPDATE {HistoryTableName}
+    SET IDref = @1, TypeRef = @2, Status = @3, StatusDescription = @4, {string.Join(",", columnAssignments)}
+    WHERE ID = @ID;
+END
+";
+
+                // The arguments fill @1 to @4 in order: idref, typeref, status, statuDescr. A
+                // result of -1 counts as failure and gives an empty string; an exception sets
+                // ErrorMessage and also gives an empty string.
+                if (Connection.Execute(sql, idref, typeref, status, statuDescr) == -1)
+                {
+                    return string.Empty;
+                }
+                return idref;
+
+            }
+            catch (Exception e)
+            {
+                ErrorMessage = e.Message;
+            }
+            return string.Empty;
+        }
+        
+
+        /// <summary>
+        /// Returns the number of rows deleted as a string. Zero means no row matched. "-1" means an
+        /// exception, with ErrorMessage set.
+        /// </summary>
+        public string DeleteRegistryHistoryItem(string inIdRef, int inRegistryHistoryTypeRef)
+        {
+            ErrorMessage = "";
+            var idref = inIdRef.Trim().Replace("'", "''");
+            var typeref = inRegistryHistoryTypeRef;
+        
+            try
+            {
+                var sql = $"DELETE FROM {HistoryTableName} WHERE IDRef = @1 AND TypeRef = @2;";
+                var sc = Connection.Execute(sql,idref,typeref);
+                // A negative count from Execute is reported through ErrorMessage, and the count is
+                // still returned.
+                if (sc < 0)
+                {
+                    ErrorMessage = "Delete operation failed.";
+                }
+                return sc.ToString();
+            }
+            catch (Exception ex)
+            {
+                ErrorMessage = ex.Message;
+            }
+            return "-1";
+        }
+        
+        public string UpdateOrInsertRegistryHistoryItem2(string inIdRef, string inIdRef2, int inRegistryHistoryTypeRef, string inStatus, string inStatusDescription, UpdateRegistryHistoryOptions options)
+        {
+            ErrorMessage = "";
+            var idref = inIdRef.Trim();
+            var idref2 = inIdRef2.Trim();
+            var typeref = inRegistryHistoryTypeRef;
+            var status = inStatus.Trim();
+            var statuDescr = inStatusDescription.Trim();
+        
+            try
+            {
+                // Dictionary to hold column names and their corresponding values
+                Dictionary<string, object> columns = new Dictionary<string, object>
+                {
+                    { "LastEdit", "GETUTCDATE()" }
+                };
+
+                // Conditionally add DownloadedAt and UploadedAt based on the options provided
+                if ((options & UpdateRegistryHistoryOptions.SetDownloadedAt) == UpdateRegistryHistoryOptions.SetDownloadedAt)
+                {
+                    columns.Add("DownloadedAt", "GETUTCDATE()");
+                }
+                if ((options & UpdateRegistryHistoryOptions.SetUploadedAt) == UpdateRegistryHistoryOptions.SetUploadedAt)
+                {
+                    columns.Add("UploadedAt", "GETUTCDATE()");
+                }
+
+                // Construct the SQL statement
+                List<string> columnAssignments = new List<string>();
+                foreach (var kvp in columns)
+                {
+                    columnAssignments.Add($"{kvp.Key} = {kvp.Value}");
+                }
+
+                // The lookup matches only IDRef (@1) and TypeRef (@3). An existing row found this
+                // way has its IDRef2 overwritten with @2 rather than a second row being added.
+                string sql = $@"
+DECLARE @ID INT;
+SET @ID = (SELECT TOP 1 ID FROM {HistoryTableName} WHERE IDRef = @1 AND TypeRef = @3);
+
+IF @ID IS NULL
+BEGIN
+    SET @ID = (SELECT ISNULL(MAX(ID), 0) + 1 FROM {HistoryTableName})
+    INSERT INTO {HistoryTableName} (ID, IDRef, IDRef2, TypeRef, Status, StatusDescription, {string.Join(",", columns.Keys)})
+    VALUES (@ID, @1, @2, @3, @4, @5, {string.Join(",", columns.Values)});
+END
+ELSE
+BEGIN
+    UPDATE {HistoryTableName}
+    SET IDref = @1, IDRef2 = @2, TypeRef = @3, Status = @4, StatusDescription = @5, {string.Join(",", columnAssignments)}
+    WHERE ID = @ID;
+END
+";
+
+                // The arguments fill @1 to @5 in order: idref, idref2, typeref, status,
+                // statuDescr.
+                if (Connection.Execute(sql, idref, idref2, typeref, status, statuDescr) == -1)
+                {
+                    return string.Empty;
+                }
+                return idref;
+        
+            }
+            catch (Exception e)
+            {
+                ErrorMessage = e.Message;
+            }
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Deletes only rows where all three keys match, so rows for the same IdRef with a
+        /// different IdRef2 are kept. The return values are the same as for
+        /// DeleteRegistryHistoryItem.
+        /// </summary>
+        public string DeleteRegistryHistoryItem2(string inIdRef, string inIdRef2, int inRegistryHistoryTypeRef)
+        {
+            
+                ErrorMessage = string.Empty;
+                var idref = inIdRef.Trim().Replace("'", "''");
+                var idref2 = inIdRef2.Trim().Replace("'", "''");
+                var typeref = inRegistryHistoryTypeRef;
+
+                try
+                {
+                    var sql = $@"DELETE FROM {HistoryTableName} WHERE IDRef = @1 AND IDRef2 = @2 AND TypeRef = @3 ";
+
+                    var sc = Connection.Execute(sql, idref, idref2, typeref);
+
+                    if (sc < 0)
+                    {
+                        ErrorMessage = "Delete operation failed.";
+                        return sc.ToString();
+                    }
+                    return sc.ToString();
+                }
+                catch (Exception ex)
+                {
+                    ErrorMessage = ex.Message;
+                }
+                return "-1";
+            
+        }
+    }
+}
