@@ -8,6 +8,10 @@ using Fennotor.Sync.SpeedyCraft.History;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDeleteCustomerRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// SyncHandler for deleting customer SpeedyCraft histories, where customer not exsit
     /// </summary>
@@ -17,10 +21,11 @@ namespace Fennotor.Sync.SpeedyCraft
         /// <summary>
         /// Sync type constant. This value is unique for every sync handler.
         /// </summary>
+        public new const int MyType = 50060;
         public override int Type
         {
             // Handler type id; it must stay distinct from every other handler's Type value.
-            get { return 50060; }
+            get { return MyType; }
         }
         #endregion
 
@@ -65,7 +70,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 // exists in DEBITOR.
                 _sqlRegHistory += " select IDRef as CustomerID from t..SpeedycraftRegistryHistory srh ";
                 _sqlRegHistory += " left join c..DEBITOR d on d.KontoNr = srh.IDRef ";
-                _sqlRegHistory += " where d.KontoNr is null and TypeRef=" + (int)CSCRegistryHistItemType.regTypeCustomer;
+                _sqlRegHistory += " where d.KontoNr is null and TypeRef=" + (int)RegistryHistoryTypes.Customer;
                 DataTable myRegHistoryDataTable = _SyncManager.Connection.ExecuteDataTable(_sqlRegHistory);
                 // With a null or empty result the loop is skipped and the handler returns Ok with
                 // no messages.
@@ -153,7 +158,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         {
                             // An empty return value or a non-blank ErrorMessage both count as
                             // failure; the history row then stays for a retry.
-                            if (myRegistryHistoryLib.DeleteRegistryHistoryItem(_CustomerNr, (int)CSCRegistryHistItemType.regTypeCustomer) == "" || myRegistryHistoryLib.ErrorMessage.Trim() != "")
+                            if (myRegistryHistoryLib.DeleteRegistryHistoryItem(_CustomerNr, (int)RegistryHistoryTypes.Customer) == "" || myRegistryHistoryLib.ErrorMessage.Trim() != "")
                             {
                                 _deleteResultMessage = myRegistryHistoryLib.ErrorMessage;
                                 _Result = false;

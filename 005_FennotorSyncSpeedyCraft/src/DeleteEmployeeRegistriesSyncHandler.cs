@@ -8,6 +8,10 @@ using Fennotor.Sync.SpeedyCraft.History;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDeleteEmployeeRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// SyncHandler for deleting employee SpeedyCraft histories, where employee not exsit
     /// </summary>
@@ -17,10 +21,11 @@ namespace Fennotor.Sync.SpeedyCraft
         /// <summary>
         /// Sync type constant. This value is unique for every sync handler.
         /// </summary>
+        public new const int MyType = 50040;
         public override int Type
         {
             // Handler type id; it must stay distinct from every other handler's Type value.
-            get { return 50040; }
+            get { return MyType; }
         }
         #endregion
 
@@ -65,7 +70,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 // tl_Employee.
                 _sqlRegHistory += @"  select IDRef as EmployeeNumber from t..SpeedycraftRegistryHistory srh " +
                                    @" left join c..tl_Employee emp on emp.EmployeeNumber = srh.IDRef " +
-                                   @" where emp.EmployeeNumber is null and TypeRef="+(int)CSCRegistryHistItemType.regTypeEmployee;
+                                   @" where emp.EmployeeNumber is null and TypeRef="+(int)RegistryHistoryTypes.Employee;
                 DataTable myRegHistoryDataTable = _SyncManager.Connection.ExecuteDataTable(_sqlRegHistory);
                 if ((myRegHistoryDataTable != null) && (myRegHistoryDataTable.Rows.Count > 0))
                 {
@@ -175,7 +180,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         {
                             // An empty return value or a non-blank ErrorMessage both count as
                             // failure; the history row then stays for a retry.
-                            if (myRegistryHistoryLib.DeleteRegistryHistoryItem(_EmployeeExternalID, (int)CSCRegistryHistItemType.regTypeEmployee) == "" || myRegistryHistoryLib.ErrorMessage.Trim() != "")
+                            if (myRegistryHistoryLib.DeleteRegistryHistoryItem(_EmployeeExternalID, (int)RegistryHistoryTypes.Employee) == "" || myRegistryHistoryLib.ErrorMessage.Trim() != "")
                             {
                                 _deleteResultMessage = myRegistryHistoryLib.ErrorMessage;
                                 _Result = false;

@@ -8,6 +8,10 @@ using Fennotor.Sync.SpeedyCraft.History;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDeleteHourRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// SyncHandler for deleting hour SpeedyCraft histories, where hour not exsit
     /// </summary>
@@ -17,10 +21,11 @@ namespace Fennotor.Sync.SpeedyCraft
         /// <summary>
         /// Sync type constant. This value is unique for every sync handler.
         /// </summary>
+        public new const int MyType = 50260;
         public override int Type
         {
             // Handler type id; it must stay distinct from every other handler's Type value.
-            get { return 50260; }
+            get { return MyType; }
         }
         #endregion
 
@@ -103,7 +108,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 _sqlRegHistory += " select IDRef as ID from t..SpeedycraftRegistryHistory srh ";
                 // Anti-join: hour history entries whose TransMain row no longer exists.
                 _sqlRegHistory += " left join ty..TransMain tm on tm.ID = srh.IDRef ";
-                _sqlRegHistory += " where tm.ID is null and TypeRef=" + (int)CSCRegistryHistItemType.regTypeAssignmentService;
+                _sqlRegHistory += " where tm.ID is null and TypeRef=" + (int)RegistryHistoryTypes.Hour;
 
 
                 DataTable myQuery = _SyncManager.Connection.ExecuteDataTable(_sqlRegHistory);
@@ -207,7 +212,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         // has its history entry removed.
                         if (_Result == true)
                         {
-                            if (myRegistryHistoryLib.DeleteRegistryHistoryItem(dr["ID"].ToString(), (int)CSCRegistryHistItemType.regTypeAssignmentService) == "" || myRegistryHistoryLib.ErrorMessage.Trim() != "")
+                            if (myRegistryHistoryLib.DeleteRegistryHistoryItem(dr["ID"].ToString(), (int)RegistryHistoryTypes.Hour) == "" || myRegistryHistoryLib.ErrorMessage.Trim() != "")
                             {
                                 _deleteResultMessage = myRegistryHistoryLib.ErrorMessage;
                                 _Result = false;

@@ -8,6 +8,10 @@ using Fennotor.Sync.SpeedyCraft.History;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDeleteHourTypeRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// SyncHandler for deleting hour type SpeedyCraft histories, where hour type not exsit
     /// </summary>
@@ -17,10 +21,11 @@ namespace Fennotor.Sync.SpeedyCraft
         /// <summary>
         /// Sync type constant. This value is unique for every sync handler.
         /// </summary>
+        public new const int MyType = 50020;
         public override int Type
         {
             // Handler type id; it must stay distinct from every other handler's Type value.
-            get { return 50020; }
+            get { return MyType; }
         }
         #endregion
 
@@ -64,7 +69,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 // Activities.
                 _sqlRegHistory += @" select IDRef as ActivityID from t..SpeedycraftRegistryHistory srh " +
                                    @" left join t..Activities a on a.ActivityID = srh.IDRef " +
-                                   @" where a.ActivityID is null and TypeRef=" + (int)CSCRegistryHistItemType.regTypeActivity;
+                                   @" where a.ActivityID is null and TypeRef=" + (int)RegistryHistoryTypes.HourType;
                 DataTable myRegHistoryDataTable = _SyncManager.Connection.ExecuteDataTable(_sqlRegHistory);
                 if ((myRegHistoryDataTable != null) && (myRegHistoryDataTable.Rows.Count > 0))
                 {
@@ -149,7 +154,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         {
                             // An empty return value or a non-blank ErrorMessage both count as
                             // failure; the history row then stays for a retry.
-                            if (myRegistryHistoryLib.DeleteRegistryHistoryItem(myActivityExternalID, (int)CSCRegistryHistItemType.regTypeActivity) == "" || myRegistryHistoryLib.ErrorMessage.Trim() != "")
+                            if (myRegistryHistoryLib.DeleteRegistryHistoryItem(myActivityExternalID, (int)RegistryHistoryTypes.HourType) == "" || myRegistryHistoryLib.ErrorMessage.Trim() != "")
                             {
                                 _deleteResultMessage = myRegistryHistoryLib.ErrorMessage;
                                 _Result = false;

@@ -17,6 +17,10 @@ using Fennotor.Connections.Exceptions;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDeleteLocalOrderNoteRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Sync handler that finds order notes recorded in the registry history whose row no longer
     /// exists in the business system, deletes them from SpeedyCraft and then clears their history
@@ -33,9 +37,10 @@ namespace Fennotor.Sync.SpeedyCraft
             Description = "Ordrenotat - Behandling av slettet data i Uni";
         }
 
+        public new const int MyType = 50590;
         public override int Type
         {
-            get => 50590;
+            get => MyType;
         }
 
         /// <summary>
@@ -70,7 +75,7 @@ FROM t..SpeedyCraftRegistryHistory srh
 LEFT JOIN c..Notes AS n ON n.ID = srh.IDRef
 WHERE n.ID IS NULL
 AND srh.TypeRef = {0}
-",(int)SpeedyCraftHistoryTypeReference.SpeedyCraftOrderNotesDelete);
+",(int)RegistryHistoryTypes.OrderNotes);
 
             try
             {
@@ -142,7 +147,7 @@ AND srh.TypeRef = {0}
                         if (
                                 regHelper.DeleteRegistryHistoryItem(
                                     orderNoteId.ToString(),
-                                    (int)SpeedyCraftHistoryTypeReference.SpeedyCraftOrderNotesDelete) == "" ||
+                                    (int)RegistryHistoryTypes.OrderNotes) == "" ||
                                 regHelper.ErrorMessage.Trim() != ""
                             )
                         {
@@ -156,7 +161,7 @@ AND srh.TypeRef = {0}
                                 ExValue1 = orderNoteId,
                                 Description = "ExValue1=OrderNoteId"
                             };
-                            sm.objMSLog.Write(MSLogType.Delete, (int)SpeedyCraftHistoryTypeReference.SpeedyCraftOrderNotesDelete, 3, "Order notes deleted in SpeedyCraft", entry);
+                            sm.objMSLog.Write(MSLogType.Delete, (int)RegistryHistoryTypes.OrderNotes, 3, "Order notes deleted in SpeedyCraft", entry);
 
                             OnMessage($"Håndtering ID: {orderNoteId} har blitt slettet fra SpeedyCraft");
                         }

@@ -10,6 +10,10 @@ using Fennotor.Sync.MSLog;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDeleteOrderParticipantRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Sync handler that removes order participants from SpeedyCraft orders when the participant
     /// pair recorded in the registry history is no longer in the participants table.
@@ -23,9 +27,10 @@ namespace Fennotor.Sync.SpeedyCraft
             Description = "Håndtering av ikke eksisterende Ordre deltagere registre";
         }
 
+        public new const int MyType = 50220;
         public override int Type
         {
-            get { return 50220; }
+            get { return MyType; }
         }
 
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
@@ -47,7 +52,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 string sqlOrder = "select IDRef uni_ordrenr,IDRef2 EmployeeNo from t..SpeedycraftRegistryHistory srh where TypeRef=";
                 // Picks pairs with no matching participant row left, so each row returned is a
                 // participant removed at the source.
-                string sql = sqlOrder + (int)SpeedyCraftHistoryTypeReference.SpeedyCraftOrderParticipantsDelete + " and (select count(0) from t..sc_Participants where uni_ordrenr = srh.IDRef and EmployeeNo = srh.IDRef2 ) = 0 ";
+                string sql = sqlOrder + (int)RegistryHistoryTypes.OrderParticipant + " and (select count(0) from t..sc_Participants where uni_ordrenr = srh.IDRef and EmployeeNo = srh.IDRef2 ) = 0 ";
 
                 DataTable resultTable = sm.Connection.ExecuteDataTable(sql);
                 if (resultTable != null)
@@ -128,7 +133,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                             regHelper.DeleteRegistryHistoryItem2(
                                                 row["uni_ordrenr"].ToString(),
                                                 row["EmployeeNo"].ToString(),
-                                                (int)SpeedyCraftHistoryTypeReference.SpeedyCraftOrderParticipantsDelete) == "" ||
+                                                (int)RegistryHistoryTypes.OrderParticipant) == "" ||
                                             regHelper.ErrorMessage.Trim() != ""
                                         )
                                 {

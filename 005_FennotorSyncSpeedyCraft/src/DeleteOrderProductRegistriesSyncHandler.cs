@@ -10,6 +10,10 @@ using Fennotor.Common.Utils.MSLog;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDeleteOrderProductRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Sync handler that deletes order product lines from SpeedyCraft when their TrackingID is no
     /// longer in VareLnordre.
@@ -23,9 +27,10 @@ namespace Fennotor.Sync.SpeedyCraft
             Description = "Varelinje - Behandling av slettet data i Uni";
         }
 
+        public new const int MyType = 50240;
         public override int Type
         {
-            get { return 50240; }
+            get { return MyType; }
         }
 
         /// <summary>
@@ -59,7 +64,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 // TrackingID returned is a deleted line.
                 string sql = @" select IDRef as TrackingID from t..SpeedycraftRegistryHistory srh " +
                                 " left join c..VareLnordre vl on vl.TrackingID = srh.IDRef " +
-                                " where vl.TrackingID is null and TypeRef=" + (int)SpeedyCraftHistoryTypeReference.SpeedyCraftOrderProductsDelete;
+                                " where vl.TrackingID is null and TypeRef=" + (int)RegistryHistoryTypes.OrderProduct;
 
                 DataTable resultTable = sm.Connection.ExecuteDataTable(sql);
                 if (resultTable != null && (resultTable.Rows.Count > 0))
@@ -134,7 +139,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             if (
                                         regHelper.DeleteRegistryHistoryItem(
                                             TrackingID,
-                                            (int)SpeedyCraftHistoryTypeReference.SpeedyCraftOrderProductsDelete) == "" ||
+                                            (int)RegistryHistoryTypes.OrderProduct) == "" ||
                                         regHelper.ErrorMessage.Trim() != ""
                                     )
                             {
@@ -160,7 +165,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 ExValue3 = HelpFunctions.StringToDecimal(Antall),
                                 Description = "ExValue1=TrackingID,ExValue2=OrdreNr,ExValue4=Varenr,ExValue3=Antall"
                             };
-                            sm.objMSLog.Write(MSLogType.Delete, (int)SpeedyCraftHistoryTypeReference.SpeedyCraftOrderProductsDelete, 3, "Order product deleted in SpeedyCraft", entry);
+                            sm.objMSLog.Write(MSLogType.Delete, (int)RegistryHistoryTypes.OrderProduct, 3, "Order product deleted in SpeedyCraft", entry);
 
                             OnMessage("Håndtering ID: " + TrackingID + " - OK");
                         }

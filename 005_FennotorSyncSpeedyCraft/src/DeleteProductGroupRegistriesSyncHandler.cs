@@ -10,6 +10,10 @@ using Fennotor.Common.Utils.MSLog;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDeleteProductGroupRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Sync handler that deletes product groups from SpeedyCraft when their group id is no longer
     /// in VareGruppe.
@@ -23,9 +27,10 @@ namespace Fennotor.Sync.SpeedyCraft
             Description = "Varegruppe - Behandling av slettet data i Uni";
         }
 
+        public new const int MyType = 50120;
         public override int Type
         {
-            get { return 50120; }
+            get { return MyType; }
         }
 
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
@@ -42,7 +47,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 // columns with different collations makes the equality fail.
                 string sql = @" select IDRef as GruppeID from t..SpeedycraftRegistryHistory srh " +
                                 " left join c..VareGruppe vg on vg.GruppeID Collate Database_Default = srh.IDRef Collate Database_Default " +
-                                " where vg.GruppeID is null and TypeRef=" + (int)SpeedyCraftHistoryTypeReference.SpeedyCraftProductGroupsDelete;
+                                " where vg.GruppeID is null and TypeRef=" + (int)RegistryHistoryTypes.ProductGroup;
 
 
                 //https://stackoverflow.com/questions/3148115/how-to-resolve-the-equal-to-operation-cannot-be-performed-because-the-collating
@@ -119,7 +124,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             if (
                                         regHelper.DeleteRegistryHistoryItem(
                                             CategoryIDExt,
-                                            (int)SpeedyCraftHistoryTypeReference.SpeedyCraftProductGroupsDelete) == "" ||
+                                            (int)RegistryHistoryTypes.ProductGroup) == "" ||
                                         regHelper.ErrorMessage.Trim() != ""
                                     )
                             {
@@ -142,7 +147,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 ExValue1 = HelpFunctions.StringToInt(CategoryIDExt),
                                 Description = "ExValue1=GroupID"
                             };
-                            sm.objMSLog.Write(MSLogType.Delete, (int)SpeedyCraftHistoryTypeReference.SpeedyCraftProductGroupsDelete, 3, "Product group deleted in SpeedyCraft", entry);
+                            sm.objMSLog.Write(MSLogType.Delete, (int)RegistryHistoryTypes.ProductGroup, 3, "Product group deleted in SpeedyCraft", entry);
 
                             OnMessage("Håndtering ID: " + CategoryIDExt + " - OK");
                         }

@@ -10,6 +10,10 @@ using Fennotor.Common.Utils.MSLog;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDeleteProductRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Sync handler that removes products from SpeedyCraft when their product number is no longer
     /// in VARER, hiding them when they are still referenced elsewhere.
@@ -23,9 +27,10 @@ namespace Fennotor.Sync.SpeedyCraft
             Description = "Varer - Behandling av slettet data i Uni";
         }
 
+        public new const int MyType = 50160;
         public override int Type
         {
-            get { return 50160; }
+            get { return MyType; }
         }
 
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
@@ -42,7 +47,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 // between the two databases can be compared.
                 string sql = @"  select IDRef as ProductID from t..SpeedycraftRegistryHistory srh " +
                                 " left join c..VARER v on v.Varenr Collate Database_Default = srh.IDRef Collate Database_Default " +
-                                " where v.Varenr is null and TypeRef=" + (int)SpeedyCraftHistoryTypeReference.SpeedyCraftProductsDelete;
+                                " where v.Varenr is null and TypeRef=" + (int)RegistryHistoryTypes.Product;
 
                 //https://stackoverflow.com/questions/3148115/how-to-resolve-the-equal-to-operation-cannot-be-performed-because-the-collating
 
@@ -147,7 +152,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             if (
                                         regHelper.DeleteRegistryHistoryItem(
                                             ProductIDExt,
-                                            (int)SpeedyCraftHistoryTypeReference.SpeedyCraftProductsDelete) == "" ||
+                                            (int)RegistryHistoryTypes.Product) == "" ||
                                         regHelper.ErrorMessage.Trim() != ""
                                     )
                             {
@@ -170,7 +175,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 ExValue4 = ProductIDExt,
                                 Description = "ExValue4=ProductNr"
                             };
-                            sm.objMSLog.Write(MSLogType.Delete, (int)SpeedyCraftHistoryTypeReference.SpeedyCraftProductsDelete, 3, "Product deleted in SpeedyCraft", entry);
+                            sm.objMSLog.Write(MSLogType.Delete, (int)RegistryHistoryTypes.Product, 3, "Product deleted in SpeedyCraft", entry);
 
                             OnMessage("Håndtering ID: " + ProductIDExt + " - OK");
                         }

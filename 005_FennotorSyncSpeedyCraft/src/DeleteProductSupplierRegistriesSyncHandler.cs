@@ -9,9 +9,14 @@ using Fennotor.Common.Utils.MSLog;
 namespace Fennotor.Sync.SpeedyCraft
 {
     // Export fra History til Speedy
+    interface IDeleteProductSupplierRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     internal class DeleteProductSupplierRegistriesSyncHandler : SyncHandler, IDeleteProductSupplierRegistriesSyncHandler
     {
-        public override int Type => 50180;
+        public new const int MyType = 50180;
+        public override int Type => MyType;
 
         public DeleteProductSupplierRegistriesSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
@@ -39,7 +44,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 string recordsToBeDeleted = " select IDRef as ProductSupplierID " +
                     "from t..SpeedycraftRegistryHistory srh " +
                     " left join c..VareKreditor vk on vk.ID = srh.IDRef " +
-                    " where vk.ID is null and TypeRef=" + ((int)SpeedycraftType.ArticleSuppliers).ToString();
+                    " where vk.ID is null and TypeRef=" + ((int)RegistryHistoryTypes.ProductSupplier).ToString();
 
                 // A history row is selected only when its IDRef no longer matches any
                 // VareKreditor.ID, which means the product supplier was removed in Uni after it
@@ -107,7 +112,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             // An empty return value or a non-blank ErrorMessage both count as
                             // failure. The history row then stays in place and the record is
                             // picked up again on the next run.
-                            if (reglib.DeleteRegistryHistoryItem(recordID, (int)SpeedycraftType.ArticleSuppliers) == "" || reglib.ErrorMessage.Trim() != "")
+                            if (reglib.DeleteRegistryHistoryItem(recordID, (int)RegistryHistoryTypes.ProductSupplier) == "" || reglib.ErrorMessage.Trim() != "")
                             {
                                 SyncMessage = reglib.ErrorMessage;
                                 ret = false;
@@ -128,7 +133,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             entry.ExValue2 = HelpFunctions.StringToInt(ExValue2);
                             entry.ExValue4 = ExValue4;
                             entry.Description = "ExValue1=ProductSupplierID,ExValue2=SupplierID,ExValue4=ProductNr";
-                            syncManager.objMSLog.Write(MSLogType.Normal, (int)SpeedycraftType.ArticleSuppliers, (int)MSLogOperation.Delete, "Product supplier deleted in SpeedyCraft", entry, false);
+                            syncManager.objMSLog.Write(MSLogType.Normal, (int)RegistryHistoryTypes.ProductSupplier, (int)MSLogOperation.Delete, "Product supplier deleted in SpeedyCraft", entry, false);
 
                             OnMessage($"Håndtering ID: {recordID} - OK");
                         }

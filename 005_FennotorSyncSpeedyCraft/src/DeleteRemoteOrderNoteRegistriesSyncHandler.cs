@@ -10,9 +10,14 @@ using Fennotor.Sync.SpeedyCraft.History;
 namespace Fennotor.Sync.SpeedyCraft
 {
     // Sletter notater
+    interface IDeleteRemoteOrderNoteRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     class DeleteRemoteOrderNoteRegistriesSyncHandler : SyncHandler, IDeleteRemoteOrderNoteRegistriesSyncHandler
     {
-        public override int Type => 50600;
+        public new const int MyType = 50600;
+        public override int Type => MyType;
 
         public DeleteRemoteOrderNoteRegistriesSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
@@ -113,7 +118,7 @@ WHERE Id = @NoteId
                                 var helpLib = new RegistryHistoryHelpLib(mgr.Connection);
 
                                 dbCon.Execute(sql, new { NoteId = assignmentNoteId });
-                                helpLib.DeleteRegistryHistoryItem($"{assignmentNoteId}", (int)SpeedycraftType.Note);
+                                helpLib.DeleteRegistryHistoryItem($"{assignmentNoteId}", (int)RegistryHistoryTypes.OrderNotes);
                             }
                             catch (Exception ex)
                             {
@@ -133,7 +138,7 @@ WHERE Id = @NoteId
 
                         // Log
                         var entry = new MSLogEntry {Description = "ExValue1=OrderNoteId", ExValue1 = assignmentNoteId};
-                        mgr.objMSLog.Write(MSLogType.Normal, (int) SpeedycraftType.Note, (int) MSLogOperation.Delete, "Order notes deleted in Uni", entry, false);
+                        mgr.objMSLog.Write(MSLogType.Normal, (int) RegistryHistoryTypes.OrderNotes, (int) MSLogOperation.Delete, "Order notes deleted in Uni", entry, false);
 
                         OnMessage($"Behandling av notat med ID {assignmentNoteId} - OK");
                     }

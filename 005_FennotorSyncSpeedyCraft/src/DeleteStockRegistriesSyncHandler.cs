@@ -9,9 +9,14 @@ using Fennotor.Common.Utils.MSLog;
 namespace Fennotor.Sync.SpeedyCraft
 {
     // Export fra History til Speedy
+    interface IDeleteStockRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     internal class DeleteStockRegistriesSyncHandler : SyncHandler, IDeleteStockRegistriesSyncHandler
     {
-        public override int Type => 50420;
+        public new const int MyType = 50420;
+        public override int Type => MyType;
 
         public DeleteStockRegistriesSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
@@ -39,7 +44,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 string recordsToBeDeleted = " select IDRef as ID " +
                     "from t..SpeedycraftRegistryHistory " +
                     " srh  left join c..VareLager vl on vl.ID = srh.IDRef " +
-                    " where vl.ID is NULL and TypeRef=" + ((int)SpeedycraftType.Stock).ToString();
+                    " where vl.ID is NULL and TypeRef=" + ((int)RegistryHistoryTypes.Stock).ToString();
 
                 // A history row is selected only when its IDRef no longer matches any
                 // VareLager.ID, which means the stock entry was removed in Uni after it had been
@@ -107,7 +112,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             // An empty return value or a non-blank ErrorMessage both count as
                             // failure. The history row then stays and the record is retried on the
                             // next run.
-                            if (reglib.DeleteRegistryHistoryItem(recordID, (int)SpeedycraftType.Stock) == "" || reglib.ErrorMessage.Trim() != "")
+                            if (reglib.DeleteRegistryHistoryItem(recordID, (int)RegistryHistoryTypes.Stock) == "" || reglib.ErrorMessage.Trim() != "")
                             {
                                 SyncMessage = reglib.ErrorMessage;
                                 ret = false;
@@ -128,7 +133,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             entry.ExValue3 = HelpFunctions.StringToDecimal(ExValue3);
 
                             entry.Description = "ExValue1=StockID,ExValue2=StorageNr,ExValue4=ProductNr,ExValue3=Quantity";
-                            syncManager.objMSLog.Write(MSLogType.Normal, (int)SpeedycraftType.Stock, (int)MSLogOperation.Delete, "Stock deleted in SpeedyCraft", entry, false);
+                            syncManager.objMSLog.Write(MSLogType.Normal, (int)RegistryHistoryTypes.Stock, (int)MSLogOperation.Delete, "Stock deleted in SpeedyCraft", entry, false);
 
                             OnMessage($"Håndtering VareLager ID: {recordID} - OK");
                         }

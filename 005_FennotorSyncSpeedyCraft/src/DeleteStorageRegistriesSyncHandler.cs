@@ -9,9 +9,14 @@ using Fennotor.Sync.SpeedyCraft.History;
 namespace Fennotor.Sync.SpeedyCraft
 {
     // Export fra History til Speedy
+    interface IDeleteStorageRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     internal class DeleteStorageRegistriesSyncHandler : SyncHandler, IDeleteStorageRegistriesSyncHandler
     {
-        public override int Type => 50140;
+        public new const int MyType = 50140;
+        public override int Type => MyType;
         public DeleteStorageRegistriesSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
             Name = "DeleteStorageRegistriesSync";
@@ -43,7 +48,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 // Storage 0 is always left out here, so this handler never deletes it and never
                 // drops its history row.
                 recordsToBeDeleted += " and IDRef <> '0'  "; // Do not delete storage 0 through the handler, only from available storages...
-                recordsToBeDeleted = recordsToBeDeleted + " and TypeRef=" + ((int)SpeedycraftType.Storage).ToString();
+                recordsToBeDeleted = recordsToBeDeleted + " and TypeRef=" + ((int)RegistryHistoryTypes.Storage).ToString();
 
                 // A history row is selected only when its IDRef no longer matches any Lager.ID.
                 var dt = syncManager.Connection.ExecuteDataTable(recordsToBeDeleted);
@@ -109,7 +114,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             // An empty return value or a non-blank ErrorMessage both count as
                             // failure. The history row then stays and the record is retried on the
                             // next run.
-                            if (reglib.DeleteRegistryHistoryItem(recordID, (int)SpeedycraftType.Storage) == "" || reglib.ErrorMessage.Trim() != "")
+                            if (reglib.DeleteRegistryHistoryItem(recordID, (int)RegistryHistoryTypes.Storage) == "" || reglib.ErrorMessage.Trim() != "")
                             {
                                 SyncMessage = reglib.ErrorMessage;
                                 ret = false;
@@ -128,7 +133,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             // delete.
                             entry.ExValue1 = HelpFunctions.StringToInt(recordID);
                             entry.Description = "ExValue1=StorageID";
-                            syncManager.objMSLog.Write(MSLogType.Normal, (int)SpeedycraftType.Storage, (int)MSLogOperation.Delete, "Storage deleted in SpeedyCraft", entry, false);
+                            syncManager.objMSLog.Write(MSLogType.Normal, (int)RegistryHistoryTypes.Storage, (int)MSLogOperation.Delete, "Storage deleted in SpeedyCraft", entry, false);
 
                             OnMessage($"Håndtering ID: {recordID} - OK");
                         }

@@ -9,9 +9,14 @@ using Fennotor.Sync.SpeedyCraft.History;
 namespace Fennotor.Sync.SpeedyCraft
 {
     // Export fra History til Speedy
+    interface IDeleteSupplierRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     internal class DeleteSupplierRegistriesSyncHandler : SyncHandler, IDeleteSupplierRegistriesSyncHandler
     {
-        public override int Type => 50100;
+        public new const int MyType = 50100;
+        public override int Type => MyType;
         public DeleteSupplierRegistriesSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
             Name = "DeleteSupplierRegistriesSync";
@@ -37,7 +42,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 // Tester oss frem med og sjekke de som ikke finnes i leverandørtabellen, for og kjøre sletting i Speedy
                 string recordsToBeDeleted = " select IDRef as SupplierID from t..SpeedycraftRegistryHistory  srh " +
                     " left join c..KREDITOR k on k.Kontonr = srh.IDRef " +
-                    " where k.Kontonr is null and TypeRef=" + ((int)SpeedycraftType.Supplier).ToString();
+                    " where k.Kontonr is null and TypeRef=" + ((int)RegistryHistoryTypes.Supplier).ToString();
 
                 // Suppliers are matched on KREDITOR.Kontonr, not on an ID column. A history row is
                 // selected only when no account number matches its IDRef.
@@ -103,7 +108,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             // An empty return value or a non-blank ErrorMessage both count as
                             // failure. The history row then stays and the record is retried on the
                             // next run.
-                            if (reglib.DeleteRegistryHistoryItem(recordID, (int)SpeedycraftType.Supplier) == "" || reglib.ErrorMessage.Trim() != "")
+                            if (reglib.DeleteRegistryHistoryItem(recordID, (int)RegistryHistoryTypes.Supplier) == "" || reglib.ErrorMessage.Trim() != "")
                             {
                                 SyncMessage = reglib.ErrorMessage;
                                 ret = false;
@@ -122,7 +127,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             // field.
                             entry.ExValue1 = HelpFunctions.StringToInt(recordID);
                             entry.Description = "ExValue1=SupplierID";
-                            syncManager.objMSLog.Write(MSLogType.Normal, (int)SpeedycraftType.Supplier, (int)MSLogOperation.Delete, "Supplier deleted in SpeedyCraft", entry, false);
+                            syncManager.objMSLog.Write(MSLogType.Normal, (int)RegistryHistoryTypes.Supplier, (int)MSLogOperation.Delete, "Supplier deleted in SpeedyCraft", entry, false);
                             OnMessage($"Håndtering ID: {recordID} - OK");
                         }
 

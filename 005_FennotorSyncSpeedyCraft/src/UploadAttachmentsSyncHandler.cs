@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data;
 using Fennotor.Connections.USInterop;
-using Fennotor.Sync.SpeedyCraft.ViewModels;
-using Fennotor.Sync.SpeedyCraft.Transactions;
 using Fennotor.Sync.SpeedyCraft.Services;
 using Fennotor.Sync.SpeedyCraft.History;
 using SCImpExpNET;

@@ -7,17 +7,21 @@ using Fennotor.Connections.Uni.Extensions;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Sync.SpeedyCraft.History;
 using Fennotor.Sync.SpeedyCraft.Utils;
-using Fennotor.Sync.SpeedyCraft.IO;
 using SCImpExpNET;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IUploadDepartmentRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     public class UploadDepartmentRegistriesSyncHandler : SyncHandler, IUploadDepartmentRegistriesSyncHandler
     {
         /// <summary>
         /// Gets this sync handler's type.
         /// </summary>
-        public override int Type => 50610;
+        public new const int MyType = 50610;
+        public override int Type => MyType;
 
         #region Constructors
         public UploadDepartmentRegistriesSyncHandler(ISyncManager syncManager)
@@ -159,7 +163,7 @@ WHERE DimType = 2
                         // departments keep their old history stamp.
                         RegistryHistoryHelpLib helpLibHistory = new RegistryHistoryHelpLib(syncManager.Connection);
                         helpLibHistory.UpdateOrInsertRegistryHistoryItem(item.DepartmentNo.ToString(),
-                            (int)SpeedyCraftRegistryHistory.RegistryTypes.Department,
+                            (int)RegistryHistoryTypes.Department,
                             "1",
                             "",
                             UpdateRegistryHistoryOptions.SP_DepartmentEditDateTime);

@@ -6,18 +6,22 @@ using Dapper;
 using Fennotor.Connections.Uni.Extensions;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Sync.SpeedyCraft.History;
-using Fennotor.Sync.SpeedyCraft.IO;
 using Fennotor.Sync.SpeedyCraft.Utils;
 using SCImpExpNET;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IUploadDimensionRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     public class UploadDimensionRegistriesSyncHandler : SyncHandler, IUploadDimensionRegistriesSyncHandler
     {
         /// <summary>
         /// Gets this sync handler's type.
         /// </summary>
-        public override int Type => 50640;
+        public new const int MyType = 50640;
+        public override int Type => MyType;
 
         #region Constructors
         public UploadDimensionRegistriesSyncHandler(ISyncManager syncManager)
@@ -233,7 +237,7 @@ ORDER BY d.DimType
 
                             var helpLibHistory = new RegistryHistoryHelpLib(syncManager.Connection);
                             helpLibHistory.UpdateOrInsertRegistryHistoryItem($"DimType{item.DimType}",
-                                (int)SpeedyCraftRegistryHistory.RegistryTypes.Dimensjon,
+                                (int)RegistryHistoryTypes.Dimension,
                                 "1",
                                 "",
                                 UpdateRegistryHistoryOptions.SP_DimensionEditDateTime);
@@ -295,7 +299,7 @@ ORDER BY d.DimType
                         // The history row is keyed by both number and type, because numbers can
                         // repeat across dimension types.
                         helpLibHistory2.UpdateOrInsertRegistryHistoryItem2(item.DimTall.ToString(), item.DimType.ToString(),
-                            (int)SpeedyCraftRegistryHistory.RegistryTypes.Dimensjon,
+                            (int)RegistryHistoryTypes.Dimension,
                             "1",
                             "",
                             UpdateRegistryHistoryOptions.SP_DimensionEditDateTime);

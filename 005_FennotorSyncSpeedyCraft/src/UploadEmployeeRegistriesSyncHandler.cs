@@ -8,6 +8,10 @@ using Fennotor.Sync.SpeedyCraft;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IUploadEmployeeRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Uploads employees from tl_employee to the field-service system, one record per employee
     /// number, creating missing ones and updating existing ones.
@@ -25,9 +29,10 @@ namespace Fennotor.Sync.SpeedyCraft
 
         #region ISyncHandler Members
 
+        public new const int MyType = 50030;
         public override int Type
         {
-            get { return 50030; }
+            get { return MyType; }
         }
 
         /// <summary>

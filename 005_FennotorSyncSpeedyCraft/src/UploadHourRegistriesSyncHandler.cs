@@ -8,6 +8,10 @@ using Fennotor.Import.Data;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IUploadHourRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Uploads hour rows from TransMain as assignment services under their work order, moving them
     /// to another order when the order changes.
@@ -25,11 +29,12 @@ namespace Fennotor.Sync.SpeedyCraft
 
         #region ISyncHandler Members
 
+        public new const int MyType = 50250;
         public override int Type
         {
             get
             {
-                return 50250;
+                return MyType;
             }
         }
 
@@ -112,13 +117,13 @@ namespace Fennotor.Sync.SpeedyCraft
             sql += " inner join t..Activities ac on ac.ActivityID = tm.ActivitiesRef ";
             // The left join gives DownloadedAt from the hour's own history row, which is used
             // below to skip rows not changed since their last upload.
-            sql += " LEFT JOIN t..SpeedyCraftRegistryHistory AS rh ON tm.ID = rh.IDRef AND TypeRef=" + (int)Fennotor.Sync.SpeedyCraft.History.HistoryType.HourRow;
+            sql += " LEFT JOIN t..SpeedyCraftRegistryHistory AS rh ON tm.ID = rh.IDRef AND TypeRef=" + (int)RegistryHistoryTypes.Hour;
             sql += " WHERE tm.Date IS NOT NULL";
             sql += " AND tm.ActivitiesRef IS NOT NULL";
             sql += " AND tm.tl_EmployeeRef IS NOT NULL";
             // Only hours whose order already has a work-order history row are read; hours on
             // orders never uploaded are left out until the order is.
-            sql += " AND tm.OrderRef in (select IDRef from t..SpeedycraftRegistryHistory srh where srh.TypeRef=" + (int)Fennotor.Sync.SpeedyCraft.History.HistoryType.RegWorkOrder + " ) ";
+            sql += " AND tm.OrderRef in (select IDRef from t..SpeedycraftRegistryHistory srh where srh.TypeRef=" + (int)RegistryHistoryTypes.Order + " ) ";
 
             if (UseSyncDate)
                 sql +=@" and (convert(datetime,tm.LastEditDateAndTime,121)>convert(datetime,'"+HelpFunctions.DateTime2CustomStringFormat(SyncDate)+"',121)) ";

@@ -6,6 +6,10 @@ using Fennotor.Sync.SpeedyCraft;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IUploadHourTypeRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Uploads activities as services, one per ActivityID, and hides the ones flagged NotActive.
     /// </summary>
@@ -21,9 +25,10 @@ namespace Fennotor.Sync.SpeedyCraft
       
         #region SpeedyCraftSyncHandler Members
 
+        public new const int MyType = 50010;
         public override int Type
         {
-            get { return 50010; }
+            get { return MyType; }
         }
 
 
@@ -159,14 +164,16 @@ namespace Fennotor.Sync.SpeedyCraft
                             syncManager.log.Error("Error syncronizing service " + sServiceID + " " + sError);
                         }
 
-                        // Runs even when b is false, so a failed service is still marked Completed
-                        // and written to history; the failure shows only in the description, log
-                        // and message.
+                        // Only a saved service is marked Completed and written to history; a failed
+                        // one stays Failed and is retried through IncludeIDs.
+                        if (b)
+                        {
                         result.Status = SyncHandlerStatus.Completed;
                         OnMessage("Timeart " + sServiceID + " lastet opp ok");
 
                         //Write Item History
                         syncHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(sServiceID, 1, "1", "", History.UpdateRegistryHistoryOptions.AddUpdateSpeedyOrderNr);
+                        }
 
                         results.Add(result);
 

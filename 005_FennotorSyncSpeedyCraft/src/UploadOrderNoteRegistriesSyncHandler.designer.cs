@@ -20,13 +20,15 @@ using Fennotor.Connections.Uni.Utility;
 using Fennotor.Connections.USInterop;
 using Fennotor.Sync;
 using Fennotor.Sync.SpeedyCraft;
-using Fennotor.Sync.SpeedyCraft.Sales;
-using Fennotor.Sync.SpeedyCraft.Mobile;
 using Fennotor.Sync.SpeedyCraft.Utils;
 using Fennotor.Sync.SpeedyCraft.History;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IUploadOrderNoteRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     internal class UploadOrderNoteRegistriesSyncHandler : SyncHandler, IUploadOrderNoteRegistriesSyncHandler
     {
         public class OrderNoteModel
@@ -38,9 +40,10 @@ namespace Fennotor.Sync.SpeedyCraft
             public DateTimeOffset? DownloadedAt { get; set; }
         }
 
+        public new const int MyType = 50560;
         public override int Type
         {
-            get { return 50560; }
+            get { return MyType; }
         }
 
         public UploadOrderNoteRegistriesSyncHandler(ISyncManager syncManager)
@@ -93,7 +96,7 @@ namespace Fennotor.Sync.SpeedyCraft
   LEFT JOIN t..SpeedycraftRegistryHistory AS scRh ON scRh.IDRef = n.ID AND scRh.TypeRef = {0}
   WHERE {1}  
   ORDER BY n.ID;
-", (int)RegistryType.OrdreNote, string.Join(" AND ", inclDelNotes));
+", (int)RegistryHistoryTypes.OrderNotes, string.Join(" AND ", inclDelNotes));
 
             try
             {
@@ -183,7 +186,7 @@ WHERE Ordrenr = @OrderRef
 
                             assignmentNote.Close();
 
-                            loghelper.UpdateOrInsertRegistryHistoryItem(item.NoteId.ToString(), (int)RegistryType.OrdreNote, "1", "", UpdateRegistryHistoryOptions.SC2UNO_Download | UpdateRegistryHistoryOptions.SC2UNO_Update);
+                            loghelper.UpdateOrInsertRegistryHistoryItem(item.NoteId.ToString(), (int)RegistryHistoryTypes.OrderNotes, "1", "", UpdateRegistryHistoryOptions.SC2UNO_Download | UpdateRegistryHistoryOptions.SC2UNO_Update);
 
                             result = new SyncRecordResult
                             {

@@ -17,18 +17,21 @@ using Fennotor.Connections.Uni.Utility;
 using Fennotor.Connections.USInterop;
 using Fennotor.Sync;
 using Fennotor.Sync.SpeedyCraft;
-using Fennotor.Sync.SpeedyCraft.Sales;
-using Fennotor.Sync.SpeedyCraft.Mobile;
 using Fennotor.Sync.SpeedyCraft.Utils;
 using Fennotor.Sync.SpeedyCraft.History;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IUploadOrderParticipantRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     internal class UploadOrderParticipantRegistriesSyncHandler : SyncHandler, IUploadOrderParticipantRegistriesSyncHandler
     {
+        public new const int MyType = 50210;
         public override int Type
         {
-            get { return 50210; }
+            get { return MyType; }
         }
 
         public UploadOrderParticipantRegistriesSyncHandler(ISyncManager syncManager)
@@ -66,7 +69,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 string sql = @" select uni_ordrenr,EmployeeNo, abs(isnull(MainParticipant,0)) MainParticipant,abs(isnull(finished,0)) finished, ID from t..sc_Participants p where isnull(EmployeeNo,0) > 0  ";
                 if (selectTimestamp)
                 {
-                    sql += " and (convert(datetime,p.LastEdit,121)>convert(datetime,'" + Fennotor.Sync.SpeedyCraft.Utils.HelpFunctions.DateTime2CustomStringFormat(selectDateTime) + @"',121)) ";
+                    sql += " and (convert(datetime,p.LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(selectDateTime) + @"',121)) ";
                 }
 
                 if (args.IncludeIDs.Count > 0)
@@ -238,7 +241,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 res.Status = SyncHandlerStatus.Success;
                                 OnMessage("Ordre " + r["uni_ordrenr"].ToString() + " deltagere " + r["EmployeeNo"].ToString() + " lastet opp ok");
 
-                                loghelper.UpdateOrInsertRegistryHistoryItem2(r["uni_ordrenr"].ToString(), r["EmployeeNo"].ToString(), (int)RegistryType.Participant, "1", "",
+                                loghelper.UpdateOrInsertRegistryHistoryItem2(r["uni_ordrenr"].ToString(), r["EmployeeNo"].ToString(), (int)RegistryHistoryTypes.OrderParticipant, "1", "",
                                     UpdateRegistryHistoryOptions.SC2UNO_Download | UpdateRegistryHistoryOptions.SC2UNO_Update);
                             }
 

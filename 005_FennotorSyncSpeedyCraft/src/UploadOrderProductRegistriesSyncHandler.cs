@@ -8,13 +8,18 @@ using System.Data;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+	interface IUploadOrderProductRegistriesSyncHandler : ISyncHandler
+	{
+	}
+
 	internal class UploadOrderProductRegistriesSyncHandler : SyncHandler, IUploadOrderProductRegistriesSyncHandler
 	{
+		public new const int MyType = 50230;
 		public override int Type
 		{
 			get
 			{
-				return 50230;
+				return MyType;
 			}
 		}
 

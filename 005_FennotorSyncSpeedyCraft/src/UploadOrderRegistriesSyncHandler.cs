@@ -13,6 +13,10 @@ using static Fennotor.Sync.SpeedyCraft.History.RegistryHistoryHelpLib;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IUploadOrderRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Uploads orders flagged for export in sc_OrdreHead to the work-order system as assignments,
     /// one result per processed order, and reports the newest order LastEdit as the next change
@@ -20,7 +24,8 @@ namespace Fennotor.Sync.SpeedyCraft
     /// </summary>
     public class UploadOrderRegistriesSyncHandler : SyncHandler, IUploadOrderRegistriesSyncHandler
     {
-        public override int Type => 50190;
+        public new const int MyType = 50190;
+        public override int Type => MyType;
 
         public UploadOrderRegistriesSyncHandler(ISyncManager syncManager)
             : base(syncManager)
@@ -93,7 +98,7 @@ Select o.Ordrenr
 , ISNULL(o.dim9, 0) dim9
 , ISNULL(o.dim10, 0) dim10
 ,(SELECT count(0) FROM c..ORDRE inner join t..sc_OrdreHead oh on Ordrenr = oh.uniOrdreNo WHERE Ordrenr = o.dim1 and oh.ExportOrderToSC <> 0) ExistProjectAsOrder
-, (SELECT TOP 1 scrhp1.UploadedAt FROM t..SpeedyCraftRegistryHistory AS scrhp1 WHERE ISNUMERIC(scrhp1.IdRef) = 1 AND scrhp1.IdRef = o.dim1 AND scrhp1.TypeRef = {(int)SyncHandlerRegistryType.PROJECT} AND scrhp1.IdRef2 = 1 ) AS ProjectExported
+, (SELECT TOP 1 scrhp1.UploadedAt FROM t..SpeedyCraftRegistryHistory AS scrhp1 WHERE ISNUMERIC(scrhp1.IdRef) = 1 AND scrhp1.IdRef = o.dim1 AND scrhp1.TypeRef = {(int)RegistryHistoryTypes.Dimension} AND scrhp1.IdRef2 = 1 ) AS ProjectExported
 ,o.Kundenr
 ,cast(isnull((select top 1 isnull(ansatt_nr,0) from c..selger where nr = o.selgernr1),0) as integer) Manager
 ,isnull(o.status,0) Status
@@ -140,7 +145,7 @@ Select o.Ordrenr
 from c..ORDRE o
 {(syncManager.SyncConnectionInfo.ClientNotUseContractingModule ? "" : "left join c..OrderContract oc on oc.ID = o.Dim1")}
  inner join t..sc_OrdreHead oh on o.Ordrenr = oh.uniOrdreNo
- LEFT JOIN t..SpeedyCraftRegistryHistory AS rh ON o.Ordrenr = rh.IDRef AND TypeRef = {(int)SyncHandlerRegistryType.ORDER}
+ LEFT JOIN t..SpeedyCraftRegistryHistory AS rh ON o.Ordrenr = rh.IDRef AND TypeRef = {(int)RegistryHistoryTypes.Order}
  inner join c..DEBITOR d on d.KontoNr  = o.Kundenr
  left join c..c_Address addr on d.NameID  = addr.NameLink and abs(isnull(addr.delivery,0)) = case when (select count(0) from c..c_address tmpaddr where tmpaddr.NameLink = addr.NameLink and abs(isnull(tmpaddr.delivery,0)) = 1) > 0 then 1 else 0 end
  left join c..c_Name na on na.ID = d.NameID
@@ -779,7 +784,7 @@ AND DimType = 1
 
                                 // The upload time is written only on success, so failed orders
                                 // keep their older history and are fetched again.
-                                registyHelper.UpdateOrInsertRegistryHistoryItem(dataRow.Ordrenr.ToString(), (int)SyncHandlerRegistryType.ORDER, "1", "", UpdateRegistryHistoryOptions.FORCE_UPDATE_UPLOADED_AT);
+                                registyHelper.UpdateOrInsertRegistryHistoryItem(dataRow.Ordrenr.ToString(), (int)RegistryHistoryTypes.Order, "1", "", UpdateRegistryHistoryOptions.FORCE_UPDATE_UPLOADED_AT);
 
                                 int extOrdreNo = 0;
 

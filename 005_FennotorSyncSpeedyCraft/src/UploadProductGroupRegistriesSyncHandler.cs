@@ -8,17 +8,22 @@ using System.Linq;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IUploadProductGroupRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Uploads product groups changed since the last run, plus any previously failed group IDs, to
     /// the field-service application as categories.
     /// </summary>
     class UploadProductGroupRegistriesSyncHandler : SyncHandler, IUploadProductGroupRegistriesSyncHandler
     {
+        public new const int MyType = 50110;
         public override int Type
         {
             get
             {
-                return 50110;
+                return MyType;
             }
         }
 
@@ -180,7 +185,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                         // Successful uploads are recorded in the registry history
                                         // under the group upload type. Other handlers join on that
                                         // history to know what already exists remotely.
-                                        registryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(groupID, (int)SyncHandlerRegistries.UploadProductGroupRegistries, "1");
+                                        registryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(groupID, (int)RegistryHistoryTypes.ProductGroup, "1");
                                     }
                                 }
                                 recordResults.Add(syncRecordResult);

@@ -8,6 +8,10 @@ using System.Linq;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IUploadProductRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Uploads changed products, plus previously failed product IDs, to the field-service
     /// application. The product selection depends on the ExportAllProducts and
@@ -15,11 +19,12 @@ namespace Fennotor.Sync.SpeedyCraft
     /// </summary>
     class UploadProductRegistriesSyncHandler : SyncHandler, IUploadProductRegistriesSyncHandler
     {
+        public new const int MyType = 50150;
         public override int Type
         {
             get
             {
-                return 50150;
+                return MyType;
             }
         }
 
@@ -90,7 +95,7 @@ SELECT vr.varenr ProductID,vr.varenavn1 ProductName
 FROM c..Varer as vr
 LEFT JOIN t..SpeedyCraftRegistryHistory AS rh ON vr.Varenr COLLATE DATABASE_DEFAULT = rh.IDRef COLLATE DATABASE_DEFAULT AND TypeRef ={0}
 where (1=1)
-", (int)SyncHandlerRegistries.UploadProductRegistries);
+", (int)RegistryHistoryTypes.Product);
 
             if (useDateSearch)
             {
@@ -107,7 +112,7 @@ where (1=1)
                 // upload history therefore match even without the date filter. Any appended ID
                 // list joins the same OR chain.
                 sqlStatement += " and vr.Varenr in (SELECT distinct varenr FROM c..VareLnOrdre WHERE varenr <> '' union SELECT distinct vareident as varenr FROM c..varelager WHERE vareident <> '') OR vr.Varenr in ";
-                sqlStatement += "(select distinct vl.Varenr as ProductID from c..VareLnOrdre vl left join t..SpeedycraftRegistryHistory srh on vl.Varenr Collate Database_Default = srh.IDRef Collate Database_Default and TypeRef= " + (int)SyncHandlerRegistries.UploadProductRegistries + " where srh.IDRef is null and vl.Varenr <> '***') ";
+                sqlStatement += "(select distinct vl.Varenr as ProductID from c..VareLnOrdre vl left join t..SpeedycraftRegistryHistory srh on vl.Varenr Collate Database_Default = srh.IDRef Collate Database_Default and TypeRef= " + (int)RegistryHistoryTypes.Product + " where srh.IDRef is null and vl.Varenr <> '***') ";
             }
 
 
@@ -275,7 +280,7 @@ where (1=1)
                                     // The history row written here is what the supplier-link
                                     // handler joins on, so links are sent only for products
                                     // uploaded at least once.
-                                    registryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(productID, (int)SyncHandlerRegistries.UploadProductRegistries, "1");
+                                    registryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(productID, (int)RegistryHistoryTypes.Product, "1");
                                 }
 
                                 recordResults.Add(syncRecordResult);

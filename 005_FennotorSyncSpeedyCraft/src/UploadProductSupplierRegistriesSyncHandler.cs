@@ -8,6 +8,10 @@ using System.Linq;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IUploadProductSupplierRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Uploads product–supplier price links (VareKreditor) for products already recorded as
     /// uploaded. When the product or supplier is missing remotely, that record is flagged for the
@@ -15,11 +19,12 @@ namespace Fennotor.Sync.SpeedyCraft
     /// </summary>
     class UploadProductSupplierRegistriesSyncHandler : SyncHandler, IUploadProductSupplierRegistriesSyncHandler
     {
+        public new const int MyType = 50170;
         public override int Type
         {
             get
             {
-                return 50170;
+                return MyType;
             }
         }
 
@@ -66,7 +71,7 @@ namespace Fennotor.Sync.SpeedyCraft
             // The TypeRef test in WHERE turns the left join into an inner join, so only links
             // whose product has upload history are selected. Only numeric suppliers above zero are
             // kept.
-            sqlStatement += " where srh.TypeRef=" + (int)SyncHandlerRegistries.UploadProductRegistries + " and vk.Vareident is not null and vk.Kreditor is not null and (CASE WHEN isnumeric(isnull(vk.Kreditor,0))=1 THEN CASE WHEN isnull(vk.Kreditor,0) > 0 THEN 1 ELSE 0 END ELSE 0 END) = 1";
+            sqlStatement += " where srh.TypeRef=" + (int)RegistryHistoryTypes.Product + " and vk.Vareident is not null and vk.Kreditor is not null and (CASE WHEN isnumeric(isnull(vk.Kreditor,0))=1 THEN CASE WHEN isnull(vk.Kreditor,0) > 0 THEN 1 ELSE 0 END ELSE 0 END) = 1";
 
 
             if (useDateSearch)
@@ -244,7 +249,7 @@ WHERE Kontonr = @1
                             {
                                 syncRecordResult.Status = SyncHandlerStatus.Success;
                                 OnMessage("VareKreditor " + productSupplierID + " lastet opp ok. ");
-                                registryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(productSupplierID, (int)SyncHandlerRegistries.UploadProductSupplierRegistries, "1");
+                                registryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(productSupplierID, (int)RegistryHistoryTypes.ProductSupplier, "1");
                             }
 
                             recordResults.Add(syncRecordResult);

@@ -8,6 +8,10 @@ namespace Fennotor.Sync.SpeedyCraft
     using System.Data;
     using System.Text;
 
+    interface IUploadStockRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Upload Stock
     /// </summary>
@@ -21,9 +25,10 @@ namespace Fennotor.Sync.SpeedyCraft
             this.Description = "Varelager - Opplasting";
         }
 
+        public new const int MyType = 50410;
         public override int Type
         {
-            get { return 50410; }
+            get { return MyType; }
         }
 
         /// <summary>

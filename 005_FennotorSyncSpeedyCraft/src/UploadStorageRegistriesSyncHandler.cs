@@ -7,6 +7,10 @@ namespace Fennotor.Sync.SpeedyCraft
     using System.Collections.Generic;
     using System.Data;
 
+    interface IUploadStorageRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Upload Storage
     /// </summary>
@@ -20,9 +24,10 @@ namespace Fennotor.Sync.SpeedyCraft
             this.Description = "Lager - Opplasting";
         }
 
+        public new const int MyType = 50130;
         public override int Type
         {
-            get { return 50130; }
+            get { return MyType; }
         }
 
         /// <summary>

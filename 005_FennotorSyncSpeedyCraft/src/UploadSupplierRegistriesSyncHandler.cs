@@ -7,6 +7,10 @@ namespace Fennotor.Sync.SpeedyCraft
     using System.Collections.Generic;
     using System.Data;
 
+    interface IUploadSupplierRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Upload LeverandorReg
     /// </summary>
@@ -20,9 +24,10 @@ namespace Fennotor.Sync.SpeedyCraft
             this.Description = "Leverandør - Opplasting";
         }
 
+        public new const int MyType = 50090;
         public override int Type
         {
-            get { return 50090; }
+            get { return MyType; }
         }
 
         /// <summary>

@@ -12,12 +12,17 @@ using Fennotor.Connections.Uni.Extensions;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IUploadCustomerRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     class UploadCustomerRegistriesSyncHandler : SyncHandler, IUploadCustomerRegistriesSyncHandler
     {
         /// <summary>
         /// Gets this sync handler's type.
         /// </summary>
-        public override int Type => 50050;
+        public new const int MyType = 50050;
+        public override int Type => MyType;
 
         #region Constructors
 
@@ -70,7 +75,7 @@ namespace Fennotor.Sync.SpeedyCraft
             sqlString += " Left Join (Select phone as fax, namelink from c..c_Phone where phonetype = '150103' and standard = '1') as fx on maininfo.NameID = fx.namelink ";
             sqlString += " Left Join (Select mailadr, namelink from c..c_email where abs(standard) = 1) as mail on maininfo.NameID = mail.namelink ";
             sqlString += " left join (Select c..c_name.name as contactName, c..c_contacts.namelink, FK_ID from c..c_name, c..c_contacts where (standard = '1' or standard = '-1') and c..c_name.id = c..c_contacts.namelink) as contacts on maininfo.Kontonr = contacts.FK_ID ";
-            sqlString += $" left join t..SpeedyCraftRegistryHistory AS rh ON rh.IDRef = Kontonr AND rh.TypeRef = {(int)SpeedyCraftRegistryHistory.RegistryTypes.Customer}";
+            sqlString += $" left join t..SpeedyCraftRegistryHistory AS rh ON rh.IDRef = Kontonr AND rh.TypeRef = {(int)RegistryHistoryTypes.Customer}";
             sqlString += " where 1=1 ";
             if (useLastChange)
                 sqlString += " and (convert(datetime,Sist_oppdatert,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(lastChange) + "',121)) ";
@@ -192,7 +197,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
                                     //Update downloadedAt - change for row
                                     helpLibHistory.UpdateOrInsertRegistryHistoryItem(customerNo,
-                                        (int)SpeedyCraftRegistryHistory.RegistryTypes.Customer,
+                                        (int)RegistryHistoryTypes.Customer,
                                         "1",
                                         "",
                                         UpdateRegistryHistoryOptions.SP_CustomerEditDateTime);

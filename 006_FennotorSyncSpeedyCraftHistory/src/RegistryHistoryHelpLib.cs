@@ -13,7 +13,23 @@ namespace Fennotor.Sync.SpeedyCraft.History
     {
         None = 0,
         SetDownloadedAt = 2,
-        SetUploadedAt = 4
+        SetUploadedAt = 4,
+
+        // The names the sync handlers use. What each stamps follows its readers: the upload handlers
+        // skip a row whose DownloadedAt is at or after its Uni edit time (it came from SpeedyCraft),
+        // and the order upload treats a project whose Dimension row has no UploadedAt as not sent.
+        /// <summary>Order sent to SpeedyCraft.</summary>
+        FORCE_UPDATE_UPLOADED_AT = SetUploadedAt,
+        /// <summary>Dimension sent; the order upload reads its UploadedAt as "project exported".</summary>
+        SP_DimensionEditDateTime = SetUploadedAt,
+        SP_DepartmentEditDateTime = SetUploadedAt,
+        /// <summary>Customer sent: stamps DownloadedAt, as the customer upload says ("Update downloadedAt").</summary>
+        SP_CustomerEditDateTime = SetDownloadedAt,
+        All = SetDownloadedAt | SetUploadedAt,
+        SendTo_SCIsTrue = SetUploadedAt,
+        AddUpdateSpeedyOrderNr = SetUploadedAt,
+        SC2UNO_Download = SetDownloadedAt,
+        SC2UNO_Update = SetUploadedAt
     }
     
     /// <summary>
@@ -36,7 +52,7 @@ namespace Fennotor.Sync.SpeedyCraft.History
         /// Update an existing registry history item or insert it, if it doesn't exist.
         /// The insert/update is set to the current date & time.
         /// </summary>
-        public string UpdateOrInsertRegistryHistoryItem(string inIdRef, int inRegistryHistoryTypeRef, string inStatus, string inStatusDescription, UpdateRegistryHistoryOptions options)
+        public string UpdateOrInsertRegistryHistoryItem(string inIdRef, int inRegistryHistoryTypeRef, string inStatus, string inStatusDescription = "", UpdateRegistryHistoryOptions options = UpdateRegistryHistoryOptions.None)
         {
             ErrorMessage = "";
             var idref = inIdRef.Trim();
@@ -117,7 +133,7 @@ END
         public string DeleteRegistryHistoryItem(string inIdRef, int inRegistryHistoryTypeRef)
         {
             ErrorMessage = "";
-            var idref = inIdRef.Trim().Replace("'", "''");
+            var idref = inIdRef.Trim();
             var typeref = inRegistryHistoryTypeRef;
         
             try
@@ -139,7 +155,7 @@ END
             return "-1";
         }
         
-        public string UpdateOrInsertRegistryHistoryItem2(string inIdRef, string inIdRef2, int inRegistryHistoryTypeRef, string inStatus, string inStatusDescription, UpdateRegistryHistoryOptions options)
+        public string UpdateOrInsertRegistryHistoryItem2(string inIdRef, string inIdRef2, int inRegistryHistoryTypeRef, string inStatus, string inStatusDescription = "", UpdateRegistryHistoryOptions options = UpdateRegistryHistoryOptions.None)
         {
             ErrorMessage = "";
             var idref = inIdRef.Trim();
@@ -173,11 +189,11 @@ END
                     columnAssignments.Add($"{kvp.Key} = {kvp.Value}");
                 }
 
-                // The lookup matches only IDRef (@1) and TypeRef (@3). An existing row found this
-                // way has its IDRef2 overwritten with @2 rather than a second row being added.
+                // The lookup matches all three keys, IDRef (@1), IDRef2 (@2) and TypeRef (@3), as
+                // DeleteRegistryHistoryItem2 does: one row per pair.
                 string sql = $@"
 DECLARE @ID INT;
-SET @ID = (SELECT TOP 1 ID FROM {HistoryTableName} WHERE IDRef = @1 AND TypeRef = @3);
+SET @ID = (SELECT TOP 1 ID FROM {HistoryTableName} WHERE IDRef = @1 AND IDRef2 = @2 AND TypeRef = @3);
 
 IF @ID IS NULL
 BEGIN
@@ -218,8 +234,8 @@ END
         {
             
                 ErrorMessage = string.Empty;
-                var idref = inIdRef.Trim().Replace("'", "''");
-                var idref2 = inIdRef2.Trim().Replace("'", "''");
+                var idref = inIdRef.Trim();
+                var idref2 = inIdRef2.Trim();
                 var typeref = inRegistryHistoryTypeRef;
 
                 try

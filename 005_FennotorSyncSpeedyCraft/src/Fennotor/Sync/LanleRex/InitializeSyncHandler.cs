@@ -4,8 +4,12 @@ using System.Data.SqlClient;
 using Dapper;
 using System.Linq;
 
-namespace Fennotor.Sync.LanleRex
+namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IInitializeSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Runs first in a session: creates the import library, logs versions and compares a shared
     /// timestamp so a restored database stops all handlers.
@@ -13,9 +17,10 @@ namespace Fennotor.Sync.LanleRex
     class InitializeSyncHandler : SyncHandler, IInitializeSyncHandler
     {
         
+        public new const int MyType = 50;
         public override int Type
         {
-            get { return 50; }   // set to none functional type
+            get { return MyType; }   // set to none functional type
         }
 
         public InitializeSyncHandler(ISyncManager syncManager) : base(syncManager)
@@ -28,7 +33,7 @@ namespace Fennotor.Sync.LanleRex
 
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
-            LanleRexSyncManager sm = this.SyncManager as LanleRexSyncManager;
+            SpeedyCraftSyncManager sm = this.SyncManager as SpeedyCraftSyncManager;
 
 
 
@@ -81,9 +86,9 @@ namespace Fennotor.Sync.LanleRex
                 string SyncVersion = "";
                 string ImportVersion = "";
 
-                var sys = new Fennotor.Sync.LanleRex.SystemInformation();
+                var sys = new Fennotor.Sync.SpeedyCraft.SystemInformation();
                 SyncVersion = sys.LibraryVersion();
-                ImportVersion = new Fennotor.Import.LanleRex.SystemInformation().LibraryVersion();
+                ImportVersion = new Fennotor.Import.SpeedyCraft.SystemInformation().LibraryVersion();
 
                 string sVersion = "Sync ver. " + SyncVersion + " | Import ver. " + ImportVersion;
 
