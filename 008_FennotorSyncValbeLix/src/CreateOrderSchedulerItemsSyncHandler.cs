@@ -12,6 +12,10 @@ namespace Fennotor.Sync.ValbeLix
         CreateOrderSchedulerItems = 5000,
     }
 
+    public interface ICreateOrderSchedulerItemsSyncHandler : ISyncHandler
+    {
+    }
+
     // 5000
     public class CreateOrderSchedulerItemsSyncHandler : SyncHandler, ICreateOrderSchedulerItemsSyncHandler
     {

@@ -3,6 +3,10 @@ using System.Collections.Generic;
 
 namespace Fennotor.Sync.ValbeLix
 {
+    interface IInitializeSyncHandler : ISyncHandler
+    {
+    }
+
     // 50
     class InitializeSyncHandler : SyncHandler, IInitializeSyncHandler
     {
