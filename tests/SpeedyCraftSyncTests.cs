@@ -12,12 +12,20 @@ namespace Enterprise.Tests
     public class SpeedyCraftSyncTests
     {
         /// <summary>Runs InitializeSync and then the types; the args go to every type but 50.</summary>
-        internal static (List<SyncRegisterResult> Results, List<string> Messages, SpeedyCraftSyncManager Manager) Run(TestHost host, SyncRegisterArgs args, params int[] types)
+        internal static (List<SyncRegisterResult> Results, List<string> Messages, SpeedyCraftSyncManager Manager) Run(TestHost host, SyncRegisterArgs args, params int[] types) =>
+            Run(host, TestHost.Settings(), args, types);
+
+        /// <summary>The test settings with the given switches on.</summary>
+        internal static string With(params string[] switches) =>
+            TestHost.Settings().Replace("</ConnectionInfo>", string.Concat(switches.Select(s => "<" + s + ">true</" + s + ">")) + "</ConnectionInfo>");
+
+        internal static (List<SyncRegisterResult> Results, List<string> Messages, SpeedyCraftSyncManager Manager) Run(TestHost host, string settings, SyncRegisterArgs args, params int[] types)
         {
-            var manager = new SpeedyCraftSyncManager(host, host.Uni, TestHost.Settings());
+            var manager = new SpeedyCraftSyncManager(host, host.Uni, settings);
             var messages = new List<string>();
             manager.HandlerMessage += (h, m) => messages.Add(h.Type + ": " + m);
             var results = manager.Sync(new[] { 50 }.Concat(types), t => t == 50 ? null : args);
+            System.IO.File.AppendAllLines("/tmp/sc-messages.txt", messages);
             return (results, messages, manager);
         }
 
@@ -97,6 +105,160 @@ namespace Enterprise.Tests
             foreach (int type in types.Concat(new[] { 50380 }))
                 Assert.Equal(type, manager.GetSyncRegisterHandler(type).Type);
             Assert.Throws<SyncHandlerTypeNotSupportedException>(() => manager.GetSyncRegisterHandler(12345));
+        }
+
+        // ---------------------------------------------------------------- hour types (50010, 50020)
+
+        [Fact]
+        public void UploadHourTypes_adds_new_services_updates_present_ones_and_writes_history()
+        {
+            using (var host = new TestHost("<tblService><ServiceID>1</ServiceID><ServiceIDExt>10</ServiceIDExt><ServiceDescription>Gammel</ServiceDescription><ShowRecord>true</ShowRecord></tblService>"))
+            {
+                host.Uni.AddAnswer("from t..Activities where 1=1", TestHost.Rows("ActivityID:Int32, ActivityName:String, NotActive:Int32",
+                    new object[] { 10, "Montasje", 0 }, new object[] { 11, "Reise", 1 }));
+                host.Uni.AddAnswer("from t..Activities", TestHost.Rows("it:String", new object[] { "2026-12-13 10:00:00.000" }));
+                var run = Run(host, Since(Last, 11), 50010);
+
+                var result = run.Results[1];
+                Assert.Equal(SyncHandlerStatus.Completed, result.Status);
+                Assert.All(result.RecordResults, r => Assert.Equal(SyncHandlerStatus.Completed, r.Status));
+                Assert.Equal(new DateTime(2026, 12, 13, 10, 0, 0), result.LastChange);
+                var services = Rows(host, "tblService");
+                Assert.Equal(2, services.Length);
+                Assert.Equal("Montasje", services.Single(r => (string)r["ServiceIDExt"] == "10")["ServiceDescription"]);
+                Assert.Equal(false, services.Single(r => (string)r["ServiceIDExt"] == "11")["ShowRecord"]);
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("t..SpeedyCraftRegistryHistory") && s.Contains("@1=11, @2=1,"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("GetSQL") == false && s.Contains("UploadedAt"));
+            }
+        }
+
+        [Fact]
+        public void UploadHourTypes_reports_a_service_it_cannot_open_as_failed_and_keeps_it_out_of_history()
+        {
+            using (var host = new TestHost())
+            {
+                host.Uni.AddAnswer("from t..Activities where 1=1", TestHost.Rows("ActivityID:String, ActivityName:String, NotActive:Int32",
+                    new object[] { "2'4", "Feil id", 0 }, new object[] { "20", "Service", 0 }));
+                var run = Run(host, Since(Last), 50010);
+
+                var records = run.Results[1].RecordResults;
+                Assert.Equal(SyncHandlerStatus.Failed, records.Single(r => (string)r.PK == "2'4").Status);
+                Assert.Equal(SyncHandlerStatus.Completed, records.Single(r => (string)r.PK == "20").Status);
+                Assert.Contains(run.Messages, m => m.Contains("Error syncronizing service 2'4 Failed open tblService table!"));
+                Assert.DoesNotContain(host.Uni.StatementLog, s => s.Contains("@1=2'4"));
+                Assert.Single(Rows(host, "tblService"));
+            }
+        }
+
+        [Fact]
+        public void DeleteHourTypes_removes_services_gone_from_uni_and_hides_those_that_hours_use()
+        {
+            const string store =
+                "<tblService><ServiceID>1</ServiceID><ServiceIDExt>12</ServiceIDExt><ShowRecord>true</ShowRecord></tblService>"
+                + "<tblService><ServiceID>2</ServiceID><ServiceIDExt>13</ServiceIDExt><ShowRecord>true</ShowRecord></tblService>"
+                + "<tblAssignmentService><AssignmentServiceID>1</AssignmentServiceID><ServiceID>2</ServiceID></tblAssignmentService>";
+            using (var host = new TestHost(store))
+            {
+                host.Uni.AddAnswer("left join t..Activities a on a.ActivityID = srh.IDRef", TestHost.Rows("ActivityID:String", new object[] { "12" }, new object[] { "13" }, new object[] { "14" }));
+                var run = Run(host, null, 50020);
+
+                Assert.Equal(SyncHandlerStatus.Ok, run.Results[1].Status);
+                var services = Rows(host, "tblService");
+                Assert.Equal("13", services.Single()["ServiceIDExt"]);
+                Assert.Equal(false, services.Single()["ShowRecord"]);
+                Assert.Contains(run.Messages, m => m.Contains("Håndtering ID: 13 - OK"));
+                foreach (string id in new[] { "12", "13", "14" })
+                    Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=" + id + ", @2=1]"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("Timeart deleted in SpeedyCraft"));
+            }
+        }
+
+        // ---------------------------------------------------------------- departments, dimensions, employees (50610, 50640, 50030, 50040)
+
+        [Fact]
+        public void UploadDepartments_sends_dimension_2_rows_when_switched_on_and_only_then()
+        {
+            using (var host = new TestHost())
+                Assert.Equal("Handler ikke aktivert.", Run(host, Since(Last), 50610).Results[1].StatusDescription);
+            using (var host = new TestHost("<tblDepartment><DepartmentID>1</DepartmentID><DepartmentIDExt>20</DepartmentIDExt><Description>Gammel</Description></tblDepartment>"))
+            {
+                host.Uni.AddAnswer("FROM y..Dimensjon AS d WHERE DimType = 2", TestHost.Rows("DepartmentNo:Int32, Name:String, LastEdit:DateTime",
+                    new object[] { 20, "Service", new DateTime(2026, 12, 10) }, new object[] { 21, "Prosjekt", DBNull.Value }));
+
+                var run = Run(host, With("SynchronizeDepartments"), Since(Last), 50610);
+                Assert.Equal(SyncHandlerStatus.SUCCESS, run.Results[1].Status);
+                var departments = Rows(host, "tblDepartment");
+                Assert.Equal(new[] { "Service", "Prosjekt" }, departments.Select(r => (string)r["Description"]));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("t..SpeedyCraftRegistryHistory") && s.Contains("UploadedAt") && s.Contains("@1=21, @2=16,"));
+            }
+        }
+
+        [Fact]
+        public void UploadDimensions_writes_the_type_header_and_each_project_with_history_keyed_by_number_and_type()
+        {
+            using (var host = new TestHost())
+            {
+                host.Uni.AddAnswer("FROM y..Dimensjon AS d WHERE d.dimType = 1", TestHost.Rows("Id:Int32, DimType:Int32, DimTypeName:String, DimTall:Int32, Name:String, ParentDimTall:Int32, LastEdit:DateTime, Ended:Boolean",
+                    new object[] { 1, 1, "Prosjekt", 4711, "Kontorbygg", DBNull.Value, new DateTime(2026, 12, 10), false },
+                    new object[] { 2, 1, "Prosjekt", 4712, "Avsluttet", 4711, new DateTime(2026, 12, 11), true }));
+                var run = Run(host, With("SyncProjectToSCDimension"), Since(Last, 9), 50640);
+
+                Assert.Equal(SyncHandlerStatus.SUCCESS, run.Results[1].Status);
+                var dims = Rows(host, "tblDimension");
+                Assert.Equal(new[] { "DimType1", "1;4711", "1;4712" }, dims.Select(r => (string)r["DimensionIDExt"]));
+                Assert.Equal(false, dims[2]["ShowRecord"]);
+                Assert.Equal(dims[0]["DimensionID"], dims[1]["ParentDimensionID"]);
+                Assert.Contains(";Assignment;", host.Store().Tables["Setup"].Rows.Cast<DataRow>().Single(r => (string)r["Key"] == "UseDimension")["Value"].ToString());
+                // The project rows are keyed by (DimTall, DimType): the lookup now uses IDRef2 too.
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("WHERE IDRef = @1 AND IDRef2 = @2 AND TypeRef = @3") && s.Contains("@1=4712, @2=1, @3=17,") && s.Contains("UploadedAt"));
+            }
+        }
+
+        [Fact]
+        public void UploadEmployees_adds_employees_with_contact_data_and_department()
+        {
+            using (var host = new TestHost("<tblDepartment><DepartmentID>1</DepartmentID><DepartmentIDExt>20</DepartmentIDExt></tblDepartment>"))
+            {
+                host.Uni.AddAnswer("FROM c..tl_employee emp", TestHost.Rows("EmployeeNumber:Int32, EmployeeName:String, employeeDepartment:Int32, CloseStatus:Int32, IsOfficeClerk:Int32, phone:String, mobil:String, fax:String, mailadr:String, EmpStatus:Int32",
+                    new object[] { 7, "Kari Nordmann", 20, 0, 1, "22334455", "91234567", "", "kari@firma.no", 0 },
+                    new object[] { 8, "Ola Berg", 0, 0, 0, "", "", "", "", 1 },
+                    new object[] { 9, "Per Hansen", 99, 0, 0, "", "92345678", "", "", 0 }));
+                var run = Run(host, With("SynchronizeDepartments"), Since(Last), 50030);
+
+                var employees = Rows(host, "tblEmployee");
+                Assert.Equal(new[] { "7", "8" }, employees.Select(r => (string)r["EmployeeIDExt"]));
+                Assert.Equal(SyncHandlerStatus.Failed, run.Results[1].RecordResults.Single(r => (string)r.PK == "9").Status);
+                Assert.Contains(run.Messages, m => m.Contains("FEIL: Avdeling 99 feiler å bli lagt til ansatt 9 - Per Hansen"));
+                DataRow kari = employees.Single(r => (string)r["EmployeeIDExt"] == "7");
+                Assert.Equal("Kari Nordmann", kari["Lastname"]);
+                Assert.Equal("91234567", kari["Mobile"]);
+                Assert.Equal("kari@firma.no", kari["Email"]);
+                Assert.Equal(true, kari["IsOfficeClerk"]);
+                Assert.Equal(1, kari["DepartmentID"]);
+                Assert.Equal(false, employees.Single(r => (string)r["EmployeeIDExt"] == "8")["ShowRecord"]);
+                // Department 99 is not in SpeedyCraft: the dimension is touched so it is sent again.
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("UPDATE y..Dimensjon") && s.Contains("99"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("t..SpeedyCraftRegistryHistory") && s.Contains("@1=7, @2=3,"));
+            }
+        }
+
+        [Fact]
+        public void DeleteEmployees_removes_employees_gone_from_uni_and_hides_one_in_charge_of_an_order()
+        {
+            const string store =
+                "<tblEmployee><EmployeeID>1</EmployeeID><EmployeeIDExt>7</EmployeeIDExt><ShowRecord>true</ShowRecord></tblEmployee>"
+                + "<tblEmployee><EmployeeID>2</EmployeeID><EmployeeIDExt>8</EmployeeIDExt><ShowRecord>true</ShowRecord></tblEmployee>"
+                + "<tblAssignment><AssignmentID>1</AssignmentID><AssignmentIDExt>1001</AssignmentIDExt><EmployeeInChargeID>2</EmployeeInChargeID></tblAssignment>";
+            using (var host = new TestHost(store))
+            {
+                host.Uni.AddAnswer("left join c..tl_Employee emp on emp.EmployeeNumber = srh.IDRef", TestHost.Rows("EmployeeNumber:String", new object[] { "7" }, new object[] { "8" }));
+                var run = Run(host, null, 50040);
+
+                var employees = Rows(host, "tblEmployee");
+                Assert.Equal("8", employees.Single()["EmployeeIDExt"]);
+                Assert.Equal(false, employees.Single()["ShowRecord"]);
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=7, @2=3]"));
+            }
         }
     }
 }

@@ -115,10 +115,9 @@ namespace Fennotor.Sync.SpeedyCraft
             {
                 // -1 keeps the IN list valid when there are no earlier failures.
                 var upsertedRecordIds = args.IncludeIDs.Cast<object>().Select(r => ((SyncFailedRecord)r).ID).DefaultIfEmpty(-1).ToArray();
-                // No surrounding parentheses: this forms "A AND B AND date OR id IN(...)". Because
-                // AND binds tighter than OR, retried ids match without the DimType and DimTall
-                // filters.
-                extraRecordsSQL = $"AND (CONVERT(datetime, d.LastEdit, 121) > CONVERT(datetime, @LastCompleted, 121)) OR d.Id IN({string.Join(",", upsertedRecordIds)})";
+                // Parenthesised as in the department upload, so retried ids keep the DimType and
+                // DimTall filters.
+                extraRecordsSQL = $"AND ((CONVERT(datetime, d.LastEdit, 121) > CONVERT(datetime, @LastCompleted, 121)) OR d.Id IN({string.Join(",", upsertedRecordIds)}))";
             }
 
             // ORDER BY DimType groups rows of the same type together, so each type header only
