@@ -260,5 +260,117 @@ namespace Enterprise.Tests
                 Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=7, @2=3]"));
             }
         }
+
+        // ---------------------------------------------------------------- customers, suppliers, product groups, storages
+
+        private const string CustomerColumns = "CustomerID:String, CompanyLastname:String, OrganizationNumber:String, Address:String, Address2:String, PostalNumber:String, PostalPlace:String, Phone:String, Mobile:String, Fax:String, Email:String, ContactFirstname:String, Sist_oppdatert:DateTime, Kommentar:String, Ikke_Aktiv:Int32, DownloadedAt:DateTimeOffset";
+
+        [Fact]
+        public void UploadCustomers_sends_changed_customers_and_skips_one_just_downloaded_from_speedycraft()
+        {
+            using (var host = new TestHost())
+            {
+                host.Uni.AddAnswer("from c..DEBITOR, c..c_name", TestHost.Rows(CustomerColumns,
+                    new object[] { "10001", "Byggmester AS", "987654321", "Storgata 1", "", "0150", "Oslo", "22000000", "90000000", "", "post@bygg.no", "Kari", new DateTime(2026, 12, 10), "Ring først", 0, DBNull.Value },
+                    new object[] { "10002", "Rørlegger AS", "", "Vei 2", "", "5003", "Bergen", "", "", "", "", "", new DateTime(2026, 12, 11), "", 1, DBNull.Value },
+                    new object[] { "10003", "Fra SpeedyCraft AS", "", "", "", "", "", "", "", "", "", "", new DateTime(2026, 12, 9), "", 0, new DateTimeOffset(2026, 12, 9, 12, 0, 0, TimeSpan.Zero) }));
+                var run = Run(host, With("SynchronizeCustomerNotes"), Since(Last), 50050);
+
+                var customers = Rows(host, "tblCustomer");
+                Assert.Equal(new[] { "10001", "10002" }, customers.Select(r => (string)r["CustomerIDExt"]));
+                DataRow first = customers[0];
+                Assert.Equal("Byggmester AS", first["CompanyLastname"]);
+                Assert.Equal("987654321", first["OrganizationNumber"]);
+                Assert.Equal("Oslo", first["PostalPlace"]);
+                Assert.Equal("Kari", first["ContactFirstname"]);
+                Assert.Equal("Ring først", first["Notes"]);
+                Assert.Equal(false, customers[1]["ShowRecord"]);
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("t..SpeedyCraftRegistryHistory") && s.Contains("@1=10001, @2=12,"));
+                Assert.DoesNotContain(host.Uni.StatementLog, s => s.Contains("@1=10003"));
+            }
+        }
+
+        [Fact]
+        public void DeleteCustomers_removes_customers_gone_from_uni_and_hides_one_used_by_an_order()
+        {
+            const string store =
+                "<tblCustomer><CustomerID>1</CustomerID><CustomerIDExt>10001</CustomerIDExt><ShowRecord>true</ShowRecord></tblCustomer>"
+                + "<tblCustomer><CustomerID>2</CustomerID><CustomerIDExt>10002</CustomerIDExt><ShowRecord>true</ShowRecord></tblCustomer>"
+                + "<tblAssignment><AssignmentID>1</AssignmentID><AssignmentIDExt>1001</AssignmentIDExt><CustomerID>2</CustomerID></tblAssignment>";
+            using (var host = new TestHost(store))
+            {
+                host.Uni.AddAnswer("left join c..DEBITOR d on d.KontoNr = srh.IDRef", TestHost.Rows("CustomerID:String", new object[] { "10001" }, new object[] { "10002" }));
+                var run = Run(host, null, 50060);
+                var customers = Rows(host, "tblCustomer");
+                Assert.Equal("10002", customers.Single()["CustomerIDExt"]);
+                Assert.Equal(false, customers.Single()["ShowRecord"]);
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=10001, @2=12]"));
+            }
+        }
+
+        [Fact]
+        public void UploadSuppliers_and_DeleteSuppliers()
+        {
+            using (var host = new TestHost("<tblSupplier><SupplierID>1</SupplierID><SupplierIDExt>30009</SupplierIDExt><ShowRecord>true</ShowRecord></tblSupplier>"))
+            {
+                host.Uni.AddAnswer("from c..KREDITOR kr", TestHost.Rows("Kontonr:String, Name:String", new object[] { "30001", "Ahlsell" }, new object[] { "30002", "Onninen" }));
+                host.Uni.AddAnswer("left join c..KREDITOR k on k.Kontonr = srh.IDRef", TestHost.Rows("SupplierID:String", new object[] { "30009" }));
+                var run = Run(host, Since(Last), 50090, 50100);
+
+                Assert.Equal(new[] { "Ahlsell", "Onninen" }, Rows(host, "tblSupplier").Select(r => (string)r["SupplierDescription"]));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=30002, @2=2,") && s.Contains("DownloadedAt") && s.Contains("UploadedAt"));
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=30009, @2=2]"));
+            }
+        }
+
+        [Fact]
+        public void UploadProductGroups_links_parents_and_DeleteProductGroups_hides_a_group_in_use()
+        {
+            const string store =
+                "<tblCategory><CategoryID>1</CategoryID><CategoryIDExt>OLD</CategoryIDExt><ShowRecord>true</ShowRecord></tblCategory>"
+                + "<tblCategory><CategoryID>2</CategoryID><CategoryIDExt>USED</CategoryIDExt><ShowRecord>true</ShowRecord></tblCategory>"
+                + "<tblProduct><ProductID>1</ProductID><ProductIDExt>P1</ProductIDExt><CategoryID>2</CategoryID></tblProduct>";
+            using (var host = new TestHost(store))
+            {
+                host.Uni.AddAnswer("FROM c..VareGruppe where 1=1", TestHost.Rows("GruppeID:String, Beskrivelse:String, ParentGroup:String",
+                    new object[] { "EL", "Elektro", "" }, new object[] { "EL-K", "Kabel", "EL" }));
+                host.Uni.AddAnswer("left join c..VareGruppe vg", TestHost.Rows("GruppeID:String", new object[] { "OLD" }, new object[] { "USED" }));
+                var run = Run(host, Since(Last), 50110, 50120);
+
+                var groups = Rows(host, "tblCategory");
+                Assert.Equal(new[] { "USED", "EL", "EL-K" }, groups.Select(r => (string)r["CategoryIDExt"]));
+                Assert.Equal(false, groups[0]["ShowRecord"]);
+                Assert.Equal(groups[1]["CategoryID"], groups[2]["ParentCategoryID"]);
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=EL-K, @2=4,"));
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=OLD, @2=4]"));
+            }
+        }
+
+        [Fact]
+        public void UploadStorages_first_run_adds_storage_0_and_retry_ids_keep_the_query_valid()
+        {
+            using (var host = new TestHost())
+            {
+                host.Uni.AddAnswer("MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..Lager", TestHost.Rows("it:String", new object[] { "2026-12-12 08:00:00.000" }));
+                host.Uni.AddAnswer("from c..Lager", TestHost.Rows("ID:Int32, Navn:String", new object[] { 0, "Uspesifisert lager" }, new object[] { 1, "Hovedlager" }, new object[] { 2, "Bil 1" }));
+                var run = Run(host, new SyncRegisterArgs { IncludeIDs = { new SyncFailedRecord { ID = 2 } } }, 50130);
+
+                Assert.Equal(SyncHandlerStatus.Success, run.Results[1].Status);
+                Assert.Equal(new[] { "0", "1", "2" }, Rows(host, "tblStorage").Select(r => (string)r["StorageIDExt"]));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=2, @2=5,"));
+            }
+        }
+
+        [Fact]
+        public void DeleteStorages_removes_a_storage_gone_from_uni()
+        {
+            using (var host = new TestHost("<tblStorage><StorageID>1</StorageID><StorageIDExt>3</StorageIDExt><ShowRecord>true</ShowRecord></tblStorage>"))
+            {
+                host.Uni.AddAnswer("left join c..Lager l on l.ID = srh.IDRef", TestHost.Rows("ID:String", new object[] { "3" }));
+                Run(host, null, 50140);
+                Assert.Empty(Rows(host, "tblStorage"));
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=3, @2=5]"));
+            }
+        }
     }
 }

@@ -68,7 +68,8 @@ namespace Fennotor.Sync.SpeedyCraft
                 sqlsupp += " where (convert(datetime,LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(lastDate) + "',121)) "; //Bruk denne for å jobbe mot UniADO som er norsk eller har custom date format
 
             // Earlier failed storage IDs are appended as an OR on ID, as a comma-separated list.
-            if (args.IncludeIDs.Count > 0)
+            // A first run has no WHERE to append to and sends every storage anyway.
+            if (args.IncludeIDs.Count > 0 && exactMatch)
             {
                 string strInclIDs = "";
                 foreach (SyncFailedRecord row in args.IncludeIDs)
