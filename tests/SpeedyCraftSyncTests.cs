@@ -372,5 +372,116 @@ namespace Enterprise.Tests
                 Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=3, @2=5]"));
             }
         }
+
+        // ---------------------------------------------------------------- products, product suppliers, stock
+
+        private const string ProductColumns = "ProductID:String, ProductName:String, EANCode:String, Unit:String, CategoryID:String, PriceOut:String, status:Int32, StandartSupplier:String, VariousFlag:Int32, LastEdit:DateTime, DownloadedAt:DateTimeOffset";
+        private const string Registers =
+            "<tblCategory><CategoryID>1</CategoryID><CategoryIDExt>10</CategoryIDExt></tblCategory>"
+            + "<tblSupplier><SupplierID>1</SupplierID><SupplierIDExt>30001</SupplierIDExt></tblSupplier>"
+            + "<tblStorage><StorageID>1</StorageID><StorageIDExt>1</StorageIDExt></tblStorage>";
+
+        [Fact]
+        public void UploadProducts_sends_products_with_group_and_supplier_and_skips_one_downloaded_after_its_last_edit()
+        {
+            using (var host = new TestHost(Registers))
+            {
+                host.Uni.AddAnswer("FROM c..Varer as vr", TestHost.Rows(ProductColumns,
+                    new object[] { "K-100", "Kabel 3x1,5", "7041234567890", "m", "10", "25", 0, "30001", 0, new DateTime(2026, 12, 10), DBNull.Value },
+                    new object[] { "U-200", "Utgått bryter", "", "stk", "", "99", 280101, "", 0, new DateTime(2026, 12, 10), DBNull.Value },
+                    new object[] { "S-300", "Fra SpeedyCraft", "", "stk", "", "10", 0, "", 0, new DateTime(2026, 12, 10), new DateTimeOffset(2026, 12, 10, 12, 0, 0, TimeSpan.Zero) }));
+                var run = Run(host, Since(Last), 50150);
+
+                var products = Rows(host, "tblProduct");
+                Assert.Equal(new[] { "K-100", "U-200" }, products.Select(r => (string)r["ProductIDExt"]));
+                Assert.Equal("Kabel 3x1,5", products[0]["ProductName"]);
+                Assert.Equal("7041234567890", products[0]["EANCode"]);
+                Assert.Equal(25f, products[0]["PriceOut"]);
+                Assert.Equal(1, products[0]["CategoryID"]);
+                Assert.Equal(1, products[0]["DefaultSupplierID"]);
+                Assert.Equal(false, products[1]["ShowRecord"]);
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=K-100, @2=6,"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("c..VareKreditor") && s.Contains("K-100"));
+                Assert.DoesNotContain(host.Uni.StatementLog, s => s.Contains("S-300"));
+            }
+        }
+
+        [Fact]
+        public void DeleteProducts_removes_a_product_gone_from_uni_and_hides_one_with_stock()
+        {
+            const string store = "<tblProduct><ProductID>1</ProductID><ProductIDExt>A'1</ProductIDExt><ShowRecord>true</ShowRecord></tblProduct>"
+                + "<tblProduct><ProductID>2</ProductID><ProductIDExt>B-2</ProductIDExt><ShowRecord>true</ShowRecord></tblProduct>"
+                + "<tblStock><StockID>1</StockID><StockIDExt>5</StockIDExt><ProductID>2</ProductID><StorageID>1</StorageID></tblStock>";
+            using (var host = new TestHost(store))
+            {
+                host.Uni.AddAnswer("left join c..VARER v on v.Varenr", TestHost.Rows("ProductID:String", new object[] { "A'1" }, new object[] { "B-2" }));
+                Run(host, null, 50160);
+                var products = Rows(host, "tblProduct");
+                Assert.Equal("B-2", products.Single()["ProductIDExt"]);
+                Assert.Equal(false, products.Single()["ShowRecord"]);
+                // A quote in the id goes to the history delete as it was stored.
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=A'1, @2=6]"));
+            }
+        }
+
+        [Fact]
+        public void UploadProductSuppliers_links_product_and_supplier_and_touches_a_product_missing_in_speedycraft()
+        {
+            using (var host = new TestHost(Registers + "<tblProduct><ProductID>1</ProductID><ProductIDExt>K-100</ProductIDExt></tblProduct>"))
+            {
+                host.Uni.AddAnswer("from c..VareKreditor vk", TestHost.Rows("ProductSupplierID:String, ProductID:String, SupplierID:String, PriceInNet:String, PriceIn:String",
+                    new object[] { "501", "K-100", "30001", "12", "15" }, new object[] { "502", "X-999", "30001", "1", "2" }));
+                var run = Run(host, Since(Last), 50170);
+
+                var links = Rows(host, "tblProductSupplier");
+                Assert.Equal("501", links.Single()["ProductSupplierIDExt"]);
+                Assert.Equal(12f, links.Single()["PriceInNet"]);
+                Assert.Equal(15f, links.Single()["PriceIn"]);
+                Assert.Equal(SyncHandlerStatus.Failed, run.Results[1].RecordResults.Single(r => (string)r.PK == "502").Status);
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("c..VARER") && s.Contains("X-999"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=501, @2=7,"));
+            }
+        }
+
+        [Fact]
+        public void DeleteProductSuppliers_removes_a_link_gone_from_uni()
+        {
+            using (var host = new TestHost("<tblProductSupplier><ProductSupplierID>1</ProductSupplierID><ProductSupplierIDExt>503</ProductSupplierIDExt></tblProductSupplier>"))
+            {
+                host.Uni.AddAnswer("left join c..VareKreditor vk on vk.ID = srh.IDRef", TestHost.Rows("ProductSupplierID:String", new object[] { "503" }));
+                Run(host, null, 50180);
+                Assert.Empty(Rows(host, "tblProductSupplier"));
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=503, @2=7]"));
+            }
+        }
+
+        [Fact]
+        public void UploadStock_adds_stock_rows_and_touches_a_storage_missing_in_speedycraft()
+        {
+            using (var host = new TestHost(Registers + "<tblProduct><ProductID>1</ProductID><ProductIDExt>K-100</ProductIDExt></tblProduct>"))
+            {
+                host.Uni.AddAnswer("FROM (SELECT ID,Vareident,lager", TestHost.Rows("StockID:Int32, StorageID:Int32, Product:String, Quantity:Decimal, LastEdit:DateTime",
+                    new object[] { 801, 1, "K-100", 7m, new DateTime(2026, 12, 10) }, new object[] { 802, 9, "K-100", 2m, new DateTime(2026, 12, 10) }));
+                var run = Run(host, Since(Last), 50410);
+
+                var stock = Rows(host, "tblStock");
+                Assert.Equal("801", stock.Single()["StockIDExt"]);
+                Assert.Equal(7f, stock.Single()["Quantity"]);
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("c..Lager") && s.Contains("LastEdit"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=801, @2=13,"));
+            }
+        }
+
+        [Fact]
+        public void DeleteStock_removes_a_stock_row_gone_from_uni()
+        {
+            using (var host = new TestHost("<tblStock><StockID>1</StockID><StockIDExt>803</StockIDExt></tblStock>"))
+            {
+                host.Uni.AddAnswer("left join c..VareLager vl on vl.ID = srh.IDRef", TestHost.Rows("ID:String", new object[] { "803" }));
+                Run(host, null, 50420);
+                Assert.Empty(Rows(host, "tblStock"));
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=803, @2=13]"));
+            }
+        }
     }
 }
