@@ -167,7 +167,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                             cbEksporterAlleOrderlinjer.IsChecked = true;
                             // The first argument carries the order-lines flag. Here only that flag
                             // is passed.
-                            objData.SaveOrderHeadData(true);
+                            objData.SaveOrderHeadData(true, null);
                         }
                     }
                     else
@@ -180,7 +180,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                     if (SCSyncSettings.Setting.EnableSetExportOrderProductsDefaultOn)
                     {
                         cbEksporterAlleOrderlinjer.IsChecked = true;
-                        objData.SaveOrderHeadData(true);
+                        objData.SaveOrderHeadData(true, null);
                     }
                 }
             }

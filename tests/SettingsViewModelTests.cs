@@ -1,0 +1,48 @@
+using System.Collections.Generic;
+using Fennotor.Common.Utils;
+using Fennotor.Sync.ValbeLix;
+using Fennotor.Sync.ValbeLix.Settings;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    /// <summary>001's settings view model: the ConnectionInfo XML the host stores, and the fields the panel binds.</summary>
+    public class ValbeLixSettingsViewModelTests
+    {
+        [Fact]
+        public void ConnectionInfo_xml_goes_to_the_fields_and_an_edit_comes_back_in_the_xml()
+        {
+            var vm = new TransportoppdragSyncConnectionInfoViewModel { ConnectionInfo = TestHost.Settings("10.0.0.5", "Valbe") };
+
+            Assert.Equal(new[] { "10.0.0.5", "1433", "MSSQL", "Valbe" },
+                new[] { vm.SpeedyCraftDataBaseIP, vm.SpeedyCraftDataBasePort, vm.SpeedyCraftDataBaseEngine, vm.SpeedyCraftServerName });
+
+            vm.SpeedyCraftDataBasePort = "1500";
+            var back = vm.ConnectionInfo.FromXmlString<TransportoppdragSyncConnectionInfo>();
+            Assert.Equal("1500", back.SpeedyCraftDataBasePort);
+            Assert.Equal("Valbe", back.SpeedyCraftServerName);
+
+            // No XML gives an empty info object.
+            vm.ConnectionInfo = null;
+            Assert.Null(vm.SpeedyCraftServerName);
+        }
+
+        [Fact]
+        public void A_change_raises_its_own_notification_and_the_same_value_or_xml_raises_none()
+        {
+            var vm = new TransportoppdragSyncConnectionInfoViewModel { ConnectionInfo = TestHost.Settings() };
+            var raised = new List<string>();
+            vm.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+
+            vm.SpeedyCraftServerName = "Ny";
+            vm.SpeedyCraftServerName = "Ny";
+            vm.ConnectionInfo = vm.ConnectionInfo;
+            Assert.Equal(new[] { "SpeedyCraftServerName" }, raised);
+
+            raised.Clear();
+            vm.ConnectionInfo = TestHost.Settings(serverName: "Annen");
+            Assert.Contains("SpeedyCraftServerName", raised);
+            Assert.Contains("ConnectionInfo", raised);
+        }
+    }
+}
