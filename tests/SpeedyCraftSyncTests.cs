@@ -483,5 +483,91 @@ namespace Enterprise.Tests
                 Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=803, @2=13]"));
             }
         }
+
+        // ---------------------------------------------------------------- orders (50190)
+
+        private const string OrderColumns = "Ordrenr:Int32, dim1:Int32, dim2:Int32, Kundenr:Int32, Manager:Int32, Status:Int32, Beskrivelse:String, Jobbeskrive:String, Deres_Ref:String, Sted:String, Telephone1:String, OrdreDato:DateTime, StartDate:DateTime, FinishDate:DateTime, ms_avsluttet:Boolean, CustomerName:String, LastEdit:DateTime, DownloadedAt:DateTimeOffset, ProjectExported:DateTimeOffset";
+        private const string OrderRegisters =
+            "<tblCustomer><CustomerID>1</CustomerID><CustomerIDExt>10001</CustomerIDExt></tblCustomer>"
+            + "<tblCustomer><CustomerID>2</CustomerID><CustomerIDExt>10002</CustomerIDExt></tblCustomer>"
+            + "<tblEmployee><EmployeeID>1</EmployeeID><EmployeeIDExt>7</EmployeeIDExt><PocketPCID>1</PocketPCID></tblEmployee>"
+            + "<tblEmployee><EmployeeID>2</EmployeeID><EmployeeIDExt>8</EmployeeIDExt><PocketPCID>2</PocketPCID></tblEmployee>";
+
+        internal static void OrderAnswer(TestHost host) =>
+            host.Uni.AddAnswer("LEFT JOIN t..SpeedyCraftRegistryHistory AS rh ON o.Ordrenr = rh.IDRef", TestHost.Rows(OrderColumns,
+                new object[] { 1001, 0, 0, 10001, 0, 0, "Nytt sikringsskap", "Bytt skap i kjeller", "Kari", "Storgata 1", "22000000", new DateTime(2026, 12, 10), new DateTime(2026, 12, 14), new DateTime(2026, 12, 15), false, "Byggmester AS", new DateTime(2026, 12, 10), DBNull.Value, DBNull.Value },
+                new object[] { 1002, 0, 0, 10002, 0, 0, "Lekkasje", "", "", "", "", new DateTime(2026, 12, 11), DBNull.Value, DBNull.Value, false, "Rørlegger AS", new DateTime(2026, 12, 11), DBNull.Value, DBNull.Value },
+                new object[] { 1003, 0, 0, 99999, 0, 0, "Ukjent kunde", "", "", "", "", new DateTime(2026, 12, 11), DBNull.Value, DBNull.Value, false, "", new DateTime(2026, 12, 11), DBNull.Value, DBNull.Value },
+                new object[] { 1004, 0, 0, 10001, 0, 0, "Hentet fra SpeedyCraft", "", "", "", "", new DateTime(2026, 12, 9), DBNull.Value, DBNull.Value, false, "", new DateTime(2026, 12, 9), new DateTimeOffset(2026, 12, 9, 12, 0, 0, TimeSpan.Zero), DBNull.Value }));
+
+        [Fact]
+        public void UploadOrders_creates_assignments_for_the_customer_and_fails_an_order_whose_customer_is_not_in_speedycraft()
+        {
+            using (var host = new TestHost(OrderRegisters))
+            {
+                OrderAnswer(host);
+                var run = Run(host, Since(Last), 50190);
+
+                var orders = Rows(host, "tblAssignment");
+                Assert.Equal(new[] { "1001", "1002" }, orders.Select(r => (string)r["AssignmentIDExt"]));
+                Assert.Equal("Nytt sikringsskap", orders[0]["Description"]);
+                Assert.Equal("Bytt skap i kjeller", orders[0]["JobDescription"]);
+                Assert.Equal(1, orders[0]["CustomerID"]);
+                Assert.Equal(2, orders[1]["CustomerID"]);
+                var records = run.Results[1].RecordResults;
+                Assert.Equal(SyncHandlerStatus.FAILURE, records.Single(r => (string)r.PK == "1003").Status);
+                Assert.DoesNotContain(records, r => (string)r.PK == "1004");
+                Assert.Contains(run.Messages, m => m.Contains("Order 1003 ERROR: Crash on add customer 99999 to order!"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=1001, @2=8,") && s.Contains("UploadedAt"));
+                Assert.DoesNotContain(host.Uni.StatementLog, s => s.Contains("@1=1003, @2=8,"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("t..sc_OrdreHead"));
+            }
+        }
+
+        // ---------------------------------------------------------------- order participants (50210, 50220)
+
+        private const string OneOrder = "<tblAssignment><AssignmentID>1</AssignmentID><AssignmentIDExt>1001</AssignmentIDExt><ShowRecord>true</ShowRecord></tblAssignment>";
+
+        [Fact]
+        public void UploadOrderParticipants_adds_each_employee_once_with_a_history_row_per_pair()
+        {
+            using (var host = new TestHost(OrderRegisters + OneOrder))
+            {
+                host.Uni.AddAnswer("from t..sc_Participants p where", TestHost.Rows("uni_ordrenr:Int32, EmployeeNo:Int32, MainParticipant:Int32, finished:Int32, ID:Int32",
+                    new object[] { 1001, 7, 1, 0, 1 }, new object[] { 1001, 8, 0, 0, 2 }, new object[] { 1001, 9, 0, 0, 3 }, new object[] { 1009, 7, 0, 0, 4 }));
+                var run = Run(host, Since(Last), 50210);
+
+                var participants = Rows(host, "tblAssignmentParticipant");
+                Assert.Equal(new[] { 1, 2 }, participants.Select(r => (int)r["EmployeeID"]));
+                Assert.All(participants, p => Assert.Equal(1, p["AssignmentID"]));
+                Assert.Equal(1, Rows(host, "tblAssignment").Single()["EmployeeInChargeID"]);
+                var records = run.Results[1].RecordResults;
+                Assert.Equal(SyncHandlerStatus.Error, records.Single(r => (string)r.PK == "3").Status);
+                Assert.Equal(SyncHandlerStatus.Error, records.Single(r => (string)r.PK == "4").Status);
+                Assert.Contains(run.Messages, m => m.Contains("Order 1001 deltagere 9 ERROR: Employee not found in SpeedyCraft!"));
+                Assert.Contains(run.Messages, m => m.Contains("Order 1009 deltagere 7 ERROR: Order not found in SpeedyCraft!"));
+                foreach (string employee in new[] { "7", "8" })
+                    Assert.Contains(host.Uni.StatementLog, s => s.Contains("IDRef2 = @2") && s.Contains("@1=1001, @2=" + employee + ", @3=9,"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("Update t..sc_Participants set ExternalID"));
+            }
+        }
+
+        [Fact]
+        public void DeleteOrderParticipants_removes_a_participant_gone_from_uni()
+        {
+            string store = OrderRegisters + OneOrder
+                + "<tblAssignmentParticipant><AssignmentParticipantID>1</AssignmentParticipantID><AssignmentID>1</AssignmentID><EmployeeID>2</EmployeeID><ShowRecord>true</ShowRecord></tblAssignmentParticipant>";
+            using (var host = new TestHost(store))
+            {
+                host.Uni.AddAnswer("select IDRef uni_ordrenr,IDRef2 EmployeeNo from t..SpeedycraftRegistryHistory srh", TestHost.Rows("uni_ordrenr:String, EmployeeNo:String", new object[] { "1001", "8" }, new object[] { "1001", "7" }));
+                var run = Run(host, null, 50220);
+
+                // Gone from the order, or marked "Skal fjernes" (8) for the devices.
+                Assert.DoesNotContain(Rows(host, "tblAssignmentParticipant"), r => Convert.ToInt32(r["Autostatus"]) != 8);
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory WHERE IDRef = @1 AND IDRef2 = @2") && s.Contains("@1=1001, @2=8, @3=9]"));
+                // Employee 7 never was a participant: that is the wanted end state, so its row goes too.
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory WHERE IDRef = @1 AND IDRef2 = @2") && s.Contains("@1=1001, @2=7, @3=9]"));
+            }
+        }
     }
 }

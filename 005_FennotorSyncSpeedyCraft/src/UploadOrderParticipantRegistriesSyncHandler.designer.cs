@@ -113,20 +113,24 @@ namespace Fennotor.Sync.SpeedyCraft
                             res.Status = SyncHandlerStatus.Error;
 
                             bool isOk = scOrderObj.Open("AssignmentIDExt='" + r["uni_ordrenr"].ToString() + "'", "");
-                            if (!isOk)
+                            if (!isOk || scOrderObj.Count == 0)
                             {
-                                subStatus += "Crash on open order!";
+                                subStatus += isOk ? "Order not found in SpeedyCraft!" : "Crash on open order!";
+                                isOk = false;
                             }
 
-                            isOk = scEMployee.Open("EmployeeIDExt='" + r["EmployeeNo"].ToString() + "'", "");
-                            if (!isOk)
+                            bool employeeOk = scEMployee.Open("EmployeeIDExt='" + r["EmployeeNo"].ToString() + "'", "");
+                            if (!employeeOk || scEMployee.Count == 0)
                             {
-                                subStatus += "Crash on open employee!";
+                                subStatus += employeeOk ? "Employee not found in SpeedyCraft!" : "Crash on open employee!";
+                                isOk = false;
                             }
 
-                            isOk = scOrderParticipant.Open("EmployeeID = " + scEMployee.EmployeeID.ToString() + " and AssignmentID = " + scOrderObj.AssignmentID.ToString(), "");
+                            // The participant is looked up only for an order and employee found
+                            // above, so no ids of the previous row are used.
+                            if (isOk) isOk = scOrderParticipant.Open("EmployeeID = " + scEMployee.EmployeeID.ToString() + " and AssignmentID = " + scOrderObj.AssignmentID.ToString(), "");
 
-                            if (!isOk)
+                            if (!isOk && subStatus == "")
                             {
                                 subStatus += "Crash on open order participant!";
                             }
@@ -163,7 +167,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                         scOrderParticipant.ShowRecord = true;
                                     }
 
-                                    if (!scOrderParticipant.Save())
+                                    if (isOk && !scOrderParticipant.Save())
                                     {
                                         subStatus += "Failed save order participant obj!";
                                         isOk = false;

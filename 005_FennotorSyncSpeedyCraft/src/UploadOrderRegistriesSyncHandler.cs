@@ -646,13 +646,16 @@ AND DimType = 2
                                 }
                             }
 
-                            // Save runs even when an earlier step failed, so okStatus here
-                            // reflects only the save result.
-                            okStatus = tblAssignment.Save();
-
-                            if (!okStatus)
+                            // Saved only when the customer link held, so a failed order is not
+                            // reported as a success and is retried.
+                            if (okStatus)
                             {
-                                tmpLastErrorMsg += "Crash on save Assignment!";
+                                okStatus = tblAssignment.Save();
+
+                                if (!okStatus)
+                                {
+                                    tmpLastErrorMsg += "Crash on save Assignment!";
+                                }
                             }
 
                             // The project link needs the project to exist in the work-order
@@ -695,6 +698,7 @@ AND DimType = 1
                                     result.Status = SyncHandlerStatus.FAILURE;
                                     result.StatusDescription = updateLinkCloseErrorMessage;
                                     OnMessage(updateLinkCloseErrorMessage);
+                                    results.Add(result);
                                     continue;
                                 }
 
@@ -740,8 +744,8 @@ AND DimType = 1
                                             messageError = @"DimensionLinkIDExt already exists. " + tblAssignment.AssignmentIDExt + @";1";
                                             break;
                                     }
-                                    // Link failures skip the final results.Add, so such orders
-                                    // carry no record result and no history entry.
+                                    // Link failures add a failed result and no history entry, so
+                                    // the order is retried.
                                     if (!okSavingDimensionLink)
                                     {
                                         string updateLinkErrorMessage =
@@ -749,6 +753,8 @@ AND DimType = 1
                                         result.Status = SyncHandlerStatus.FAILURE;
                                         result.StatusDescription = updateLinkErrorMessage;
                                         OnMessage(updateLinkErrorMessage);
+                                        tblLink.Close();
+                                        results.Add(result);
                                         continue;
                                     }
                                 }
@@ -762,6 +768,8 @@ AND DimType = 1
                                     result.Status = SyncHandlerStatus.FAILURE;
                                     result.StatusDescription = updateLinkSavingErrorMessage;
                                     OnMessage(updateLinkSavingErrorMessage);
+                                    tblLink.Close();
+                                    results.Add(result);
                                     continue;
                                 }
 
