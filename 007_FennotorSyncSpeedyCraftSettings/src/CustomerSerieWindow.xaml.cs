@@ -73,7 +73,7 @@ namespace Fennotor.Sync.SpeedyCraft.Settings
                     }
                     else
                     {
-                        System.Windows.MessageBox.Show("No timearts found.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        System.Windows.MessageBox.Show("No customer number series found.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                         // Returning here leaves the combo bound to the empty list set above, so
                         // not even the blank entry can be picked.
                         return;
