@@ -569,5 +569,63 @@ namespace Enterprise.Tests
                 Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory WHERE IDRef = @1 AND IDRef2 = @2") && s.Contains("@1=1001, @2=7, @3=9]"));
             }
         }
+
+        // ---------------------------------------------------------------- order notes (50560, 50590, 50600)
+
+        [Fact]
+        public void UploadOrderNotes_adds_notes_to_their_order_and_touches_an_order_missing_in_speedycraft()
+        {
+            using (var host = new TestHost(OneOrder))
+            {
+                host.Uni.AddAnswer("FROM c..Notes AS n", TestHost.Rows("NoteId:Int32, OrderRef:Int32, Message:String, LastEdit:DateTime, DownloadedAt:DateTimeOffset",
+                    new object[] { 501, 1001, "Ring kunden før oppmøte", new DateTime(2026, 12, 10), DBNull.Value },
+                    new object[] { 502, 1001, "Nøkkel i postkassen", new DateTime(2026, 12, 10), DBNull.Value },
+                    new object[] { 503, 1009, "Ordre ikke sendt", new DateTime(2026, 12, 10), DBNull.Value }));
+                var off = Run(host, Since(Last), 50560);
+                Assert.Contains("50560: Handler ikke aktivert!", off.Messages);
+                Assert.Empty(Rows(host, "tblAssignmentNote"));
+            }
+            using (var host = new TestHost(OneOrder))
+            {
+                host.Uni.AddAnswer("FROM c..Notes AS n", TestHost.Rows("NoteId:Int32, OrderRef:Int32, Message:String, LastEdit:DateTime, DownloadedAt:DateTimeOffset",
+                    new object[] { 501, 1001, "Ring kunden før oppmøte", new DateTime(2026, 12, 10), DBNull.Value },
+                    new object[] { 502, 1001, "Nøkkel i postkassen", new DateTime(2026, 12, 10), DBNull.Value },
+                    new object[] { 503, 1009, "Ordre ikke sendt", new DateTime(2026, 12, 10), DBNull.Value }));
+                var run = Run(host, With("SyncOrderNotes"), Since(Last), 50560);
+
+                var notes = Rows(host, "tblAssignmentNote");
+                Assert.Equal(new[] { "501", "502" }, notes.Select(r => (string)r["AssignmentNoteIDExt"]));
+                Assert.Equal("Ring kunden før oppmøte", notes[0]["Note"]);
+                Assert.All(notes, n => Assert.Equal(1, n["AssignmentID"]));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=502, @2=15,"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("c..ORDRE") && s.Contains("1009"));
+                Assert.DoesNotContain(host.Uni.StatementLog, s => s.Contains("@1=503, @2=15,"));
+            }
+        }
+
+        [Fact]
+        public void DeleteLocalOrderNotes_removes_a_note_deleted_in_uni()
+        {
+            using (var host = new TestHost(OneOrder + "<tblAssignmentNote><AssignmentNoteID>1</AssignmentNoteID><AssignmentNoteIDExt>504</AssignmentNoteIDExt><AssignmentID>1</AssignmentID><ShowRecord>true</ShowRecord></tblAssignmentNote>"))
+            {
+                host.Uni.AddAnswer("LEFT JOIN c..Notes AS n ON n.ID = srh.IDRef", TestHost.Rows("OrderNoteId:Int32", new object[] { 504 }));
+                Run(host, With("SyncOrderNotes"), null, 50590);
+                Assert.Empty(Rows(host, "tblAssignmentNote"));
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=504, @2=15]"));
+            }
+        }
+
+        [Fact]
+        public void DeleteRemoteOrderNotes_deletes_in_uni_the_notes_hidden_in_speedycraft_and_keeps_the_row_version()
+        {
+            using (var host = new TestHost(OneOrder + "<tblAssignmentNote><AssignmentNoteID>1</AssignmentNoteID><AssignmentNoteIDExt>505</AssignmentNoteIDExt><AssignmentID>1</AssignmentID><ShowRecord>false</ShowRecord><RowVersion>42</RowVersion></tblAssignmentNote>"))
+            {
+                var run = Run(host, With("SyncOrderNotes"), null, 50600);
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("DELETE c..Notes") && s.Contains("@NoteId=505"));
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=505, @2=15]"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("SpeedyCraftRowVersion") && s.Contains("42"));
+                Assert.Contains(run.Messages, m => m.Contains("Behandling av notat med ID 505 - OK"));
+            }
+        }
     }
 }
