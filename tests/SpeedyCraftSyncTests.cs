@@ -627,5 +627,110 @@ namespace Enterprise.Tests
                 Assert.Contains(run.Messages, m => m.Contains("Behandling av notat med ID 505 - OK"));
             }
         }
+
+        // ---------------------------------------------------------------- order lines and hours (50230, 50240, 50250, 50260)
+
+        private const string OrderAndRegisters = OrderRegisters + OneOrder + Registers
+            + "<tblProduct><ProductID>1</ProductID><ProductIDExt>K-100</ProductIDExt></tblProduct>"
+            + "<tblService><ServiceID>1</ServiceID><ServiceIDExt>10</ServiceIDExt></tblService>";
+
+        [Fact]
+        public void UploadOrderLines_adds_lines_to_the_order_and_touches_a_product_missing_in_speedycraft()
+        {
+            using (var host = new TestHost(OrderAndRegisters))
+            {
+                host.Uni.AddAnswer("from c..VareLnordre vl", TestHost.Rows("TrackingID:Int32, ModProductName:String, ProductIDText:String, StorageID:String, Quantity:Int32, ModPriceOut:Int32, AssignmentIDExt:Int32, DownloadedAt:DateTimeOffset, LastEdit:DateTime",
+                    new object[] { 7001, "Kabel 3x1,5 (kunde)", "K-100", "1", 3, 25, 1001, DBNull.Value, new DateTime(2026, 12, 10) },
+                    new object[] { 7002, "Ukjent vare", "X-999", "1", 1, 10, 1001, DBNull.Value, new DateTime(2026, 12, 10) }));
+                var off = Run(host, Since(Last), 50230);
+                Assert.Contains("ikke aktivert", off.Results[1].StatusDescription);
+            }
+            using (var host = new TestHost(OrderAndRegisters))
+            {
+                host.Uni.AddAnswer("from c..VareLnordre vl", TestHost.Rows("TrackingID:Int32, ModProductName:String, ProductIDText:String, StorageID:String, Quantity:Int32, ModPriceOut:Int32, AssignmentIDExt:Int32, DownloadedAt:DateTimeOffset, LastEdit:DateTime",
+                    new object[] { 7001, "Kabel 3x1,5 (kunde)", "K-100", "1", 3, 25, 1001, DBNull.Value, new DateTime(2026, 12, 10) },
+                    new object[] { 7002, "Ukjent vare", "X-999", "1", 1, 10, 1001, DBNull.Value, new DateTime(2026, 12, 10) }));
+                var run = Run(host, With("ExportOrderProductsToSC"), Since(Last), 50230);
+
+                DataRow line = Rows(host, "tblAssignmentProduct").Single();
+                Assert.Equal("7001", line["AssignmentProductIDExt"]);
+                Assert.Equal("Kabel 3x1,5 (kunde)", line["ModProductName"]);
+                Assert.Equal(1, line["AssignmentID"]);
+                Assert.Equal(1, line["ProductID"]);
+                Assert.Equal(3f, line["Quantity"]);
+                Assert.Equal(25f, line["ModPriceOut"]);
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=7001, @2=10,"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("c..VARER") && s.Contains("X-999"));
+                Assert.NotEqual(SyncHandlerStatus.Success, run.Results[1].RecordResults.Single(r => (string)r.PK == "7002").Status);
+            }
+        }
+
+        [Fact]
+        public void DeleteOrderLines_removes_a_line_gone_from_uni()
+        {
+            using (var host = new TestHost(OrderAndRegisters + "<tblAssignmentProduct><AssignmentProductID>1</AssignmentProductID><AssignmentProductIDExt>7003</AssignmentProductIDExt><AssignmentID>1</AssignmentID><ProductID>1</ProductID></tblAssignmentProduct>"))
+            {
+                host.Uni.AddAnswer("left join c..VareLnordre vl on vl.TrackingID = srh.IDRef", TestHost.Rows("TrackingID:String", new object[] { "7003" }));
+                Run(host, With("ExportOrderProductsToSC"), null, 50240);
+                Assert.Empty(Rows(host, "tblAssignmentProduct"));
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=7003, @2=10]"));
+            }
+        }
+
+        internal static void OpenYear(TestHost host)
+        {
+            host.Uni.AddAnswer("FROM uniadmin..adm_Client", TestHost.Rows("maxyear:Int32", new object[] { host.Uni.ClientYear }));
+            host.Uni.AddAnswer("HasImportedData", TestHost.Rows("HasImportedData:Int32", new object[] { 1 }));
+        }
+
+        [Fact]
+        public void UploadHours_adds_hours_to_the_order_and_touches_an_order_missing_in_speedycraft()
+        {
+            using (var host = new TestHost(OrderAndRegisters))
+            {
+                OpenYear(host);
+                host.Uni.AddAnswer("from ty..TransMain tm", TestHost.Rows("ID:Int32, ActivitiesRef:Int32, Amount:Int32, Date:DateTime, OrderRef:Int32, Remarks:String, tl_EmployeeRef:Int32, ExternalID:String, FromTime:DateTime, ToTime:DateTime, DownloadedAt:DateTimeOffset, LastEdit:DateTime",
+                    new object[] { 9001, 10, 4, new DateTime(2026, 12, 14), 1001, "Montering", 7, "", new DateTime(2026, 12, 14, 8, 0, 0), new DateTime(2026, 12, 14, 12, 0, 0), DBNull.Value, new DateTime(2026, 12, 14) },
+                    new object[] { 9002, 10, 2, new DateTime(2026, 12, 14), 1009, "Feil ordre", 7, "", DBNull.Value, DBNull.Value, DBNull.Value, new DateTime(2026, 12, 14) }));
+                var run = Run(host, With("ExportHoursToSC"), Since(Last), 50250);
+
+                DataRow hour = Rows(host, "tblAssignmentService").Single();
+                Assert.Equal("9001", hour["AssignmentServiceIDExt"]);
+                Assert.Equal(1, hour["AssignmentID"]);
+                Assert.Equal(1, hour["ServiceID"]);
+                Assert.Equal(1, hour["EmployeeID"]);
+                Assert.Equal(4f, hour["Quantity"]);
+                Assert.Equal("08:00", hour["ServiceStartTime"]);
+                Assert.Equal("Montering", hour["ServiceComment"]);
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=9001, @2=11,"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("UPDATE c..ORDRE") && s.Contains("@1=1009"));
+                Assert.Contains(run.Messages, m => m.Contains("FEIL: Ordrenr: 1009 finnes ikke SpeedyCraft"));
+            }
+        }
+
+        [Fact]
+        public void UploadHours_stops_when_the_year_check_fails()
+        {
+            using (var host = new TestHost(OrderAndRegisters))
+            {
+                host.Uni.AddAnswer("FROM uniadmin..adm_Client", TestHost.Rows("maxyear:Int32", new object[] { host.Uni.ClientYear + 1 }));
+                var run = Run(host, With("ExportHoursToSC"), Since(Last), 50250);
+                Assert.Equal(SyncHandlerStatus.Failed, run.Results[1].Status);
+                Assert.Empty(Rows(host, "tblAssignmentService"));
+            }
+        }
+
+        [Fact]
+        public void DeleteHours_removes_an_hour_gone_from_uni()
+        {
+            using (var host = new TestHost(OrderAndRegisters + "<tblAssignmentService><AssignmentServiceID>1</AssignmentServiceID><AssignmentServiceIDExt>9003</AssignmentServiceIDExt><AssignmentID>1</AssignmentID><EmployeeID>1</EmployeeID><ServiceID>1</ServiceID><ShowRecord>true</ShowRecord></tblAssignmentService>"))
+            {
+                OpenYear(host);
+                host.Uni.AddAnswer("left join ty..TransMain tm on tm.ID = srh.IDRef", TestHost.Rows("ID:String", new object[] { "9003" }));
+                Run(host, With("ExportHoursToSC"), null, 50260);
+                Assert.Empty(Rows(host, "tblAssignmentService"));
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=9003, @2=11]"));
+            }
+        }
     }
 }
