@@ -77,6 +77,10 @@ namespace Fennotor.Sync.SpeedyCraft
                         var FilePath = row["FilePath"].ToString();
                         var OrderNr = row["OrderNr"].ToString();
                         var Description = row["Description"].ToString();
+                        // Each row starts unsent, so a row without its order does not inherit the
+                        // previous row's success (and its file is not deleted).
+                        boolInsertCustomerContactPerson = false;
+                        InsertValidateError = "Order " + OrderNr + " not found.";
                         // Matches the work order on its text ID. Single quotes are doubled so the
                         // order number stays a literal in the filter.
                         objAssignment.Open("AssignmentIDTExt = '" + OrderNr.Replace("'", "''") + "'");
@@ -94,7 +98,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             FilePath = NyDokumentenavn;
                             // The second argument is the owner type passed with each attachment.
                             // The return codes are mapped to messages below.
-                            int AddReturnValue = objAttachment.AddEx(objAssignment.AssignmentID, 1, FilePath);
+                            int AddReturnValue = objAttachment.AddEx(OrderID, 1, FilePath);
 
                             // A return value outside 0 to -4 leaves the previous row's success
                             // flag unchanged.
@@ -132,8 +136,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
                         }
 
-                        // A row with no matching work order is reported as an error carrying the
-                        // previous row's error text.
+                        // A row with no matching work order is reported as an error.
                         if (!boolInsertCustomerContactPerson)
                         {
                             OnMessage("Error syncronizing Attachment " + ItemVal + " " + InsertValidateError);
