@@ -25,12 +25,15 @@ namespace Enterprise.Tests
             var messages = new List<string>();
             manager.HandlerMessage += (h, m) => messages.Add(h.Type + ": " + m);
             var results = manager.Sync(new[] { 50 }.Concat(types), t => t == 50 ? null : args);
-            System.IO.File.AppendAllLines("/tmp/sc-messages.txt", messages);
             return (results, messages, manager);
         }
 
         internal static DataRow[] Rows(TestHost host, string table) =>
             host.Store().Tables[table]?.Rows.Cast<DataRow>().ToArray() ?? new DataRow[0];
+
+        /// <summary>The history row (IDRef, TypeRef) was deleted.</summary>
+        internal static void HistoryDeleted(TestHost host, string idRef, int typeRef) =>
+            Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory WHERE IDRef = @1 AND TypeRef = @2") && s.EndsWith("[@1=" + idRef + ", @2=" + typeRef + "]"));
 
         internal static SyncRegisterArgs Since(DateTime lastChange, params object[] retry) =>
             new SyncRegisterArgs { LastChange = lastChange, IncludeIDs = retry.Select(id => new SyncFailedRecord { ID = id }).ToList() };
@@ -168,7 +171,7 @@ namespace Enterprise.Tests
                 Assert.Equal(false, services.Single()["ShowRecord"]);
                 Assert.Contains(run.Messages, m => m.Contains("Håndtering ID: 13 - OK"));
                 foreach (string id in new[] { "12", "13", "14" })
-                    Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=" + id + ", @2=1]"));
+                    HistoryDeleted(host, id, 1);
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("Timeart deleted in SpeedyCraft"));
             }
         }
@@ -257,7 +260,7 @@ namespace Enterprise.Tests
                 var employees = Rows(host, "tblEmployee");
                 Assert.Equal("8", employees.Single()["EmployeeIDExt"]);
                 Assert.Equal(false, employees.Single()["ShowRecord"]);
-                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=7, @2=3]"));
+                HistoryDeleted(host, "7", 3);
             }
         }
 
@@ -304,7 +307,7 @@ namespace Enterprise.Tests
                 var customers = Rows(host, "tblCustomer");
                 Assert.Equal("10002", customers.Single()["CustomerIDExt"]);
                 Assert.Equal(false, customers.Single()["ShowRecord"]);
-                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=10001, @2=12]"));
+                HistoryDeleted(host, "10001", 12);
             }
         }
 
@@ -319,7 +322,7 @@ namespace Enterprise.Tests
 
                 Assert.Equal(new[] { "Ahlsell", "Onninen" }, Rows(host, "tblSupplier").Select(r => (string)r["SupplierDescription"]));
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=30002, @2=2,") && s.Contains("DownloadedAt") && s.Contains("UploadedAt"));
-                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=30009, @2=2]"));
+                HistoryDeleted(host, "30009", 2);
             }
         }
 
@@ -342,7 +345,7 @@ namespace Enterprise.Tests
                 Assert.Equal(false, groups[0]["ShowRecord"]);
                 Assert.Equal(groups[1]["CategoryID"], groups[2]["ParentCategoryID"]);
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=EL-K, @2=4,"));
-                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=OLD, @2=4]"));
+                HistoryDeleted(host, "OLD", 4);
             }
         }
 
@@ -369,7 +372,7 @@ namespace Enterprise.Tests
                 host.Uni.AddAnswer("left join c..Lager l on l.ID = srh.IDRef", TestHost.Rows("ID:String", new object[] { "3" }));
                 Run(host, null, 50140);
                 Assert.Empty(Rows(host, "tblStorage"));
-                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=3, @2=5]"));
+                HistoryDeleted(host, "3", 5);
             }
         }
 
@@ -420,7 +423,7 @@ namespace Enterprise.Tests
                 Assert.Equal("B-2", products.Single()["ProductIDExt"]);
                 Assert.Equal(false, products.Single()["ShowRecord"]);
                 // A quote in the id goes to the history delete as it was stored.
-                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=A'1, @2=6]"));
+                HistoryDeleted(host, "A'1", 6);
             }
         }
 
@@ -451,7 +454,7 @@ namespace Enterprise.Tests
                 host.Uni.AddAnswer("left join c..VareKreditor vk on vk.ID = srh.IDRef", TestHost.Rows("ProductSupplierID:String", new object[] { "503" }));
                 Run(host, null, 50180);
                 Assert.Empty(Rows(host, "tblProductSupplier"));
-                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=503, @2=7]"));
+                HistoryDeleted(host, "503", 7);
             }
         }
 
@@ -480,7 +483,7 @@ namespace Enterprise.Tests
                 host.Uni.AddAnswer("left join c..VareLager vl on vl.ID = srh.IDRef", TestHost.Rows("ID:String", new object[] { "803" }));
                 Run(host, null, 50420);
                 Assert.Empty(Rows(host, "tblStock"));
-                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=803, @2=13]"));
+                HistoryDeleted(host, "803", 13);
             }
         }
 
@@ -572,25 +575,25 @@ namespace Enterprise.Tests
 
         // ---------------------------------------------------------------- order notes (50560, 50590, 50600)
 
+        private static void NoteAnswer(TestHost host) =>
+            host.Uni.AddAnswer("FROM c..Notes AS n", TestHost.Rows("NoteId:Int32, OrderRef:Int32, Message:String, LastEdit:DateTime, DownloadedAt:DateTimeOffset",
+                new object[] { 501, 1001, "Ring kunden før oppmøte", new DateTime(2026, 12, 10), DBNull.Value },
+                new object[] { 502, 1001, "Nøkkel i postkassen", new DateTime(2026, 12, 10), DBNull.Value },
+                new object[] { 503, 1009, "Ordre ikke sendt", new DateTime(2026, 12, 10), DBNull.Value }));
+
         [Fact]
         public void UploadOrderNotes_adds_notes_to_their_order_and_touches_an_order_missing_in_speedycraft()
         {
             using (var host = new TestHost(OneOrder))
             {
-                host.Uni.AddAnswer("FROM c..Notes AS n", TestHost.Rows("NoteId:Int32, OrderRef:Int32, Message:String, LastEdit:DateTime, DownloadedAt:DateTimeOffset",
-                    new object[] { 501, 1001, "Ring kunden før oppmøte", new DateTime(2026, 12, 10), DBNull.Value },
-                    new object[] { 502, 1001, "Nøkkel i postkassen", new DateTime(2026, 12, 10), DBNull.Value },
-                    new object[] { 503, 1009, "Ordre ikke sendt", new DateTime(2026, 12, 10), DBNull.Value }));
+                NoteAnswer(host);
                 var off = Run(host, Since(Last), 50560);
                 Assert.Contains("50560: Handler ikke aktivert!", off.Messages);
                 Assert.Empty(Rows(host, "tblAssignmentNote"));
             }
             using (var host = new TestHost(OneOrder))
             {
-                host.Uni.AddAnswer("FROM c..Notes AS n", TestHost.Rows("NoteId:Int32, OrderRef:Int32, Message:String, LastEdit:DateTime, DownloadedAt:DateTimeOffset",
-                    new object[] { 501, 1001, "Ring kunden før oppmøte", new DateTime(2026, 12, 10), DBNull.Value },
-                    new object[] { 502, 1001, "Nøkkel i postkassen", new DateTime(2026, 12, 10), DBNull.Value },
-                    new object[] { 503, 1009, "Ordre ikke sendt", new DateTime(2026, 12, 10), DBNull.Value }));
+                NoteAnswer(host);
                 var run = Run(host, With("SyncOrderNotes"), Since(Last), 50560);
 
                 var notes = Rows(host, "tblAssignmentNote");
@@ -611,7 +614,7 @@ namespace Enterprise.Tests
                 host.Uni.AddAnswer("LEFT JOIN c..Notes AS n ON n.ID = srh.IDRef", TestHost.Rows("OrderNoteId:Int32", new object[] { 504 }));
                 Run(host, With("SyncOrderNotes"), null, 50590);
                 Assert.Empty(Rows(host, "tblAssignmentNote"));
-                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=504, @2=15]"));
+                HistoryDeleted(host, "504", 15);
             }
         }
 
@@ -622,7 +625,7 @@ namespace Enterprise.Tests
             {
                 var run = Run(host, With("SyncOrderNotes"), null, 50600);
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("DELETE c..Notes") && s.Contains("@NoteId=505"));
-                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=505, @2=15]"));
+                HistoryDeleted(host, "505", 15);
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("SpeedyCraftRowVersion") && s.Contains("42"));
                 Assert.Contains(run.Messages, m => m.Contains("Behandling av notat med ID 505 - OK"));
             }
@@ -634,22 +637,23 @@ namespace Enterprise.Tests
             + "<tblProduct><ProductID>1</ProductID><ProductIDExt>K-100</ProductIDExt></tblProduct>"
             + "<tblService><ServiceID>1</ServiceID><ServiceIDExt>10</ServiceIDExt></tblService>";
 
+        private static void LineAnswer(TestHost host) =>
+            host.Uni.AddAnswer("from c..VareLnordre vl", TestHost.Rows("TrackingID:Int32, ModProductName:String, ProductIDText:String, StorageID:String, Quantity:Int32, ModPriceOut:Int32, AssignmentIDExt:Int32, DownloadedAt:DateTimeOffset, LastEdit:DateTime",
+                new object[] { 7001, "Kabel 3x1,5 (kunde)", "K-100", "1", 3, 25, 1001, DBNull.Value, new DateTime(2026, 12, 10) },
+                new object[] { 7002, "Ukjent vare", "X-999", "1", 1, 10, 1001, DBNull.Value, new DateTime(2026, 12, 10) }));
+
         [Fact]
         public void UploadOrderLines_adds_lines_to_the_order_and_touches_a_product_missing_in_speedycraft()
         {
             using (var host = new TestHost(OrderAndRegisters))
             {
-                host.Uni.AddAnswer("from c..VareLnordre vl", TestHost.Rows("TrackingID:Int32, ModProductName:String, ProductIDText:String, StorageID:String, Quantity:Int32, ModPriceOut:Int32, AssignmentIDExt:Int32, DownloadedAt:DateTimeOffset, LastEdit:DateTime",
-                    new object[] { 7001, "Kabel 3x1,5 (kunde)", "K-100", "1", 3, 25, 1001, DBNull.Value, new DateTime(2026, 12, 10) },
-                    new object[] { 7002, "Ukjent vare", "X-999", "1", 1, 10, 1001, DBNull.Value, new DateTime(2026, 12, 10) }));
+                LineAnswer(host);
                 var off = Run(host, Since(Last), 50230);
                 Assert.Contains("ikke aktivert", off.Results[1].StatusDescription);
             }
             using (var host = new TestHost(OrderAndRegisters))
             {
-                host.Uni.AddAnswer("from c..VareLnordre vl", TestHost.Rows("TrackingID:Int32, ModProductName:String, ProductIDText:String, StorageID:String, Quantity:Int32, ModPriceOut:Int32, AssignmentIDExt:Int32, DownloadedAt:DateTimeOffset, LastEdit:DateTime",
-                    new object[] { 7001, "Kabel 3x1,5 (kunde)", "K-100", "1", 3, 25, 1001, DBNull.Value, new DateTime(2026, 12, 10) },
-                    new object[] { 7002, "Ukjent vare", "X-999", "1", 1, 10, 1001, DBNull.Value, new DateTime(2026, 12, 10) }));
+                LineAnswer(host);
                 var run = Run(host, With("ExportOrderProductsToSC"), Since(Last), 50230);
 
                 DataRow line = Rows(host, "tblAssignmentProduct").Single();
@@ -673,7 +677,7 @@ namespace Enterprise.Tests
                 host.Uni.AddAnswer("left join c..VareLnordre vl on vl.TrackingID = srh.IDRef", TestHost.Rows("TrackingID:String", new object[] { "7003" }));
                 Run(host, With("ExportOrderProductsToSC"), null, 50240);
                 Assert.Empty(Rows(host, "tblAssignmentProduct"));
-                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=7003, @2=10]"));
+                HistoryDeleted(host, "7003", 10);
             }
         }
 
@@ -729,7 +733,7 @@ namespace Enterprise.Tests
                 host.Uni.AddAnswer("left join ty..TransMain tm on tm.ID = srh.IDRef", TestHost.Rows("ID:String", new object[] { "9003" }));
                 Run(host, With("ExportHoursToSC"), null, 50260);
                 Assert.Empty(Rows(host, "tblAssignmentService"));
-                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: DELETE FROM t..SpeedyCraftRegistryHistory") && s.Contains("@1=9003, @2=11]"));
+                HistoryDeleted(host, "9003", 11);
             }
         }
     }
