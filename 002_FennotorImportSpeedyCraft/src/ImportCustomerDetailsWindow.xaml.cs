@@ -27,14 +27,14 @@ namespace Fennotor.Import.SpeedyCraft
             this.tbMvanr.Text = oItem.MVANr;
             this.tbKundeNr.Text = oItem.Kontonr.ToString();
             this.tbKundenavn.Text = oItem.Name;
-            this.tbAddress1.Text = oItem.address;
-            this.tbAddress2.Text = oItem.address2;
-            this.tbPostalCode.Text = oItem.postal_code;
-            this.tbCity.Text = oItem.city;
-            this.tbPhone.Text = oItem.Phone;
-            this.tbMobil.Text = oItem.Mobile;
-            this.tbFax.Text = oItem.Fax;
-            this.tbEmail.Text = oItem.mailadr;
+            this.tbAddress1.Text = oItem.AddressObject?.Address;
+            this.tbAddress2.Text = oItem.AddressObject?.Address2;
+            this.tbPostalCode.Text = oItem.AddressObject?.Postal_code;
+            this.tbCity.Text = oItem.AddressObject?.City;
+            this.tbPhone.Text = oItem.PhoneObject?.Phone;
+            this.tbMobil.Text = oItem.MobileObject?.Phone;
+            this.tbFax.Text = oItem.FaxObject?.Phone;
+            this.tbEmail.Text = oItem.Email?.mailadr;
             this.tbKommentar.Text = oItem.Kommentar;
             // Only the contact's first name is shown in the Contact box.
             this.tbContact.Text = oItem.ContactFirstname;

@@ -338,7 +338,7 @@ namespace Fennotor.Import.SpeedyCraft
 
                             if (Setting.Setting.EnableSetProjectCloseDateFromOrderCloseDateInSpeedycraft && _m.ProjectFinishDate.HasValue)
                             {
-                                _contract.Header["Finishdate"] = _m.ProjectFinishDate;
+                                _contract.Header["FinishDate"] = _m.ProjectFinishDate;
                                 isContractChanged = true;
                             }
 
@@ -744,7 +744,7 @@ SELECT TOP 1 ISNULL(ID, 0) FROM @OutputTable
                 }
 
                 // write registry history item for the imported order
-                new RegistryHistoryHelpLib(Connection).UpdateOrInsertRegistryHistoryItem(InternalID, 8, "1", "", UpdateRegistryHistoryOptions.UpdateIfNotBlank);
+                new RegistryHistoryHelpLib(Connection).UpdateOrInsertRegistryHistoryItem(InternalID, 8, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt);
 
                 dbtransaction.Commit();
 

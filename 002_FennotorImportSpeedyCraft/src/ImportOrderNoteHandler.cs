@@ -103,7 +103,7 @@ namespace Fennotor.Import.SpeedyCraft
 
                         // A note is inserted only when the incoming model carries no ID and no
                         // internal number is known yet. Otherwise it is updated by orderNote.ID,
-                        // so both must be absent for a new row.
+                        // or by the internal number when the model carries no ID.
                         if (!orderNote.ID.HasValue && string.IsNullOrWhiteSpace(InternalID))
                         {
                             // The new ID is MAX(ID) + 1, or 1 on an empty table; with 41 as the
@@ -173,6 +173,8 @@ SELECT TOP 1 ID FROM @OutputTbl
                         }
                         else
                         {
+                            orderNote.ID = orderNote.ID ?? int.Parse(InternalID);
+                            InternalID = orderNote.ID.ToString();
                             sql = @"
 UPDATE c..Notes
 SET Title = @Title
@@ -183,9 +185,9 @@ WHERE ID = @ID
                         }
 
                         var registryHistoryLib = new RegistryHistoryHelpLib(Connection);
-                        // Logs the import in the history under InternalID. On the update path this
-                        // is the InternalID set by the caller.
-                        registryHistoryLib.UpdateOrInsertRegistryHistoryItem(InternalID, 15, "1", "", UpdateRegistryHistoryOptions.DoNotShowRegisterWindow);
+                        // Logs the import in the history under InternalID, the note's ID on both
+                        // paths.
+                        registryHistoryLib.UpdateOrInsertRegistryHistoryItem(InternalID, 15, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt);
                     }
                     catch (Exception ex)
                     {

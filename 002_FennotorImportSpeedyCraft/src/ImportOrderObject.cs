@@ -8,7 +8,7 @@ using Fennotor.Sync.SpeedyCraft.History;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using static Fennotor.Import.SpeedyCraft.Model;
+using static Fennotor.Import.SpeedyCraft.WebStoreModel;
 
 namespace Fennotor.Import.SpeedyCraft
 {
@@ -50,7 +50,7 @@ namespace Fennotor.Import.SpeedyCraft
 
             try
             {
-                var _Data = StringsSerializationMethods.DeserializeFromString<Model.OrderModel>(Data);
+                var _Data = StringsSerializationMethods.DeserializeFromString<WebStoreModel.OrderModel>(Data);
                 if (_Data != null)
                 {
 
@@ -116,7 +116,7 @@ namespace Fennotor.Import.SpeedyCraft
           
 
 
-            var _Data = StringsSerializationMethods.DeserializeFromString<Model.OrderModel>(Data);
+            var _Data = StringsSerializationMethods.DeserializeFromString<WebStoreModel.OrderModel>(Data);
             if (_Data != null)
             {
 
@@ -435,7 +435,7 @@ namespace Fennotor.Import.SpeedyCraft
             ExternalID,
                 4, "1",
                 $"WebStoreOrder [ExternalID : {ExternalID}] Transaction successful created Sales Order! [Transactionno : {UniOrder.TransactionNo}",
-                    UpdateRegistryHistoryOptions.ProcessedOKReferenceReplaced);
+                    UpdateRegistryHistoryOptions.SetDownloadedAt);
 
 
             return true;
@@ -478,13 +478,15 @@ namespace Fennotor.Import.SpeedyCraft
                         case 2:
 
                             // There is no debitor with the number: {kontonr} so we call Fennotor.Import.SpeedyCraft.ImportCustomerHandler from a webstore import.
+                            var order = StringsSerializationMethods.DeserializeFromString<WebStoreModel.OrderModel>(Data);
                             ImportCustomerHandler Mhandler = new ImportCustomerHandler
                             {
                                 Connection = Connection,
                                 ImportData = null,
                                 InternalID = "1",
                                 ExternalID = kontonr.ToString(),
-                                Data = Data,
+                                Data = StringsSerializationMethods.SerializeToString(new Model.CustomerModel { Name = order.Name, MVANr = order.MVANr, MobileObject = new Model.PhoneModel { Phone = order.MobilePhone },
+                                    AddressObject = new Model.AddressModel { Address = order.Address, Address2 = order.Address2, Postal_code = order.Postal_code, City = order.City }, Email = new Model.EmailModel { mailadr = order.Email } }),
                                 Error = "",
                                 DataID = 0,
                                 Import_HandlerRef = 12,
@@ -493,9 +495,8 @@ namespace Fennotor.Import.SpeedyCraft
 
                             };
 
-                            // The order's Data is handed to the customer handler, so it is
-                            // deserialized as a CustomerModel. The nested handler opens and
-                            // commits its own transaction.
+                            // The customer handler gets the order's customer fields as a
+                            // CustomerModel. It runs inside the transaction already begun here.
                             if (Mhandler.DoImport())
                             {
                                 return int.Parse(Mhandler.InternalID);

@@ -64,5 +64,7 @@ namespace Fennotor.Import.SpeedyCraft.Model
         public bool UpdateProjectStartEndDateOnImport { get; set; }
 
         public bool DefineProjectNumberBeforeTransaction { get; set; }
+
+        public bool OnlyExistingCustomers { get; set; }
     }
 }
