@@ -736,5 +736,18 @@ namespace Enterprise.Tests
                 HistoryDeleted(host, "9003", 11);
             }
         }
+
+        [Fact]
+        public void UploadHourTypes_retries_the_numeric_failed_ids_with_the_date_filter()
+        {
+            using (var host = new TestHost())
+            {
+                // The answer matches only a statement that carries both the date filter and the retry list.
+                host.Uni.AddAnswer("'2026-12-01 00:00:00.000',121)) OR ActivityID in (11,12)", TestHost.Rows("ActivityID:Int32, ActivityName:String, NotActive:Int32", new object[] { 11, "Reise", 0 }));
+                var run = Run(host, Since(Last, 11, "x", 12), 50010);
+                Assert.Equal("11", (string)run.Results[1].RecordResults.Single().PK);
+                Assert.Equal("11", Rows(host, "tblService").Single()["ServiceIDExt"]);
+            }
+        }
     }
 }
