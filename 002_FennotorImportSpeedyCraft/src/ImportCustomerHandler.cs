@@ -423,7 +423,7 @@ namespace Fennotor.Import.SpeedyCraft
             // History is recorded with handler reference 12, the same value getCustomerInternalNr
             // gives this handler.
             RegistryHistoryHelpLib RegistryHistoryHelpLib = new RegistryHistoryHelpLib(Connection);
-            RegistryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(InternalID, 12, $"1", $"", UpdateRegistryHistoryOptions.SetDownloadedAt);
+            RegistryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(InternalID, 12, $"1", $"", UpdateRegistryHistoryOptions.ProcessedOKReferenceReplaced);
 
             return true;
         }

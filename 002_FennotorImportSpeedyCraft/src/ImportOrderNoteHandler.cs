@@ -187,7 +187,7 @@ WHERE ID = @ID
                         var registryHistoryLib = new RegistryHistoryHelpLib(Connection);
                         // Logs the import in the history under InternalID, the note's ID on both
                         // paths.
-                        registryHistoryLib.UpdateOrInsertRegistryHistoryItem(InternalID, 15, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt);
+                        registryHistoryLib.UpdateOrInsertRegistryHistoryItem(InternalID, 15, "1", "", UpdateRegistryHistoryOptions.DoNotShowRegisterWindow);
                     }
                     catch (Exception ex)
                     {

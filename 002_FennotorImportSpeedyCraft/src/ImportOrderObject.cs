@@ -435,7 +435,7 @@ namespace Fennotor.Import.SpeedyCraft
             ExternalID,
                 4, "1",
                 $"WebStoreOrder [ExternalID : {ExternalID}] Transaction successful created Sales Order! [Transactionno : {UniOrder.TransactionNo}",
-                    UpdateRegistryHistoryOptions.SetDownloadedAt);
+                    UpdateRegistryHistoryOptions.ProcessedOKReferenceReplaced);
 
 
             return true;

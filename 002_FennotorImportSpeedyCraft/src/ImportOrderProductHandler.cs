@@ -347,15 +347,15 @@ namespace Fennotor.Import.SpeedyCraft
 
                     // History is written inside the transaction. If the commit never happens,
                     // these history entries are rolled back together with the order line.
-                    registryHistory.UpdateOrInsertRegistryHistoryItem(InternalID, (int)HistoryEntityType.Orderproduct, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt);
+                    registryHistory.UpdateOrInsertRegistryHistoryItem(InternalID, (int)HistoryEntityType.Orderproduct, "1", "", UpdateRegistryHistoryOptions.OverwriteOutboundSyncStatus);
 
                     // This is safe to convert because Validate rejected a missing ordrenr before
                     // this point.
-                    registryHistory.UpdateOrInsertRegistryHistoryItem(op.ordrenr.ToString(), (int)HistoryEntityType.Order, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt);
+                    registryHistory.UpdateOrInsertRegistryHistoryItem(op.ordrenr.ToString(), (int)HistoryEntityType.Order, "1", "", UpdateRegistryHistoryOptions.OverwriteOutboundSyncStatus);
 
                     if (!string.IsNullOrWhiteSpace(op.varenr))
                     {
-                        registryHistory.UpdateOrInsertRegistryHistoryItem(op.varenr, (int)HistoryEntityType.Product, "1", "", UpdateRegistryHistoryOptions.SetDownloadedAt);
+                        registryHistory.UpdateOrInsertRegistryHistoryItem(op.varenr, (int)HistoryEntityType.Product, "1", "", UpdateRegistryHistoryOptions.OverwriteOutboundSyncStatus);
                     }
                 }
                 else

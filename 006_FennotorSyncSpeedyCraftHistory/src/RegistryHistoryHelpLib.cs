@@ -29,7 +29,17 @@ namespace Fennotor.Sync.SpeedyCraft.History
         SendTo_SCIsTrue = SetUploadedAt,
         AddUpdateSpeedyOrderNr = SetUploadedAt,
         SC2UNO_Download = SetDownloadedAt,
-        SC2UNO_Update = SetUploadedAt
+        SC2UNO_Update = SetUploadedAt,
+        /// <summary>
+        /// The import handlers' names: a record that came from SpeedyCraft stamps DownloadedAt, so the
+        /// upload handlers don't send it back; the confirmed hour download does the same for the hour
+        /// upload.
+        /// </summary>
+        UpdateIfNotBlank = SetDownloadedAt,
+        DoNotShowRegisterWindow = SetDownloadedAt,
+        ProcessedOKReferenceReplaced = SetDownloadedAt,
+        OverwriteOutboundSyncStatus = SetDownloadedAt,
+        Default = SetDownloadedAt
     }
     
     /// <summary>
