@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Sync;
 
@@ -37,6 +38,12 @@ namespace Example
             var uni = new UniStandInConnection();
             uni.LoadAnswers(Path.Combine(work, "uni-answers.xml"));
             string settings = File.ReadAllText(Path.Combine(work, "settings.xml"));
+            // The platform's handler table: which import handler takes the staged rows of each handler ref.
+            Assembly import = typeof(Fennotor.Import.SpeedyCraft.ImportOrderHandler).Assembly;
+            string[] importHandlers = { "ImportOrderHandler", "ImportOrderProductHandler", "ImportCustomerHandler", "ExportUniDocumentHandler",
+                "DownloadSCAttachmentHandler", "DownloadSCSchemaHandler", "LocalFileUploadToSCHandler", "ImportOrderNoteHandler" };
+            for (int i = 0; i < importHandlers.Length; i++)
+                Fennotor.Import.Data.DataImporter.Handlers[i + 1] = import.GetType("Fennotor.Import.SpeedyCraft." + importHandlers[i], true);
             SyncManager manager;
             switch (args[0])
             {

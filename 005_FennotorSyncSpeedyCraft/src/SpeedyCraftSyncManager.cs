@@ -78,7 +78,27 @@ namespace Fennotor.Sync.SpeedyCraft
                 };
 #if !SC_DOWNLOAD
             // The SpeedyCraft -> Uni handlers (download, import, confirm) are not in this build yet.
-            types = Array.FindAll(types, t => Array.IndexOf(new int[] { 50070, 50530, 50270, 50510, 50570, 50580, 50245, 50330, 50343, 50347, 50310, 50520, 59373, 59374, 50540, 50541, 50543, 50544, 50550 }, t) < 0);
+            types = Array.FindAll(types, t => Array.IndexOf(new int[] {
+                50070, // DownloadCustomer
+                50530, // ImportCustomer
+                50270, // DownloadOrder
+                50510, // ImportOrder
+                50570, // DownloadOrderNote
+                50580, // ImportOrderNote
+                50245, // ConfirmHourDownload2
+                50330, // DownloadHour
+                50343, // ImportTransmain
+                50347, // ConfirmHourDownload
+                50310, // DownloadOrderProduct
+                50520, // ImportOrderProduct
+                59373, // AutoDownloadSCSchema
+                59374, // AutoDownloadSCAttachment
+                50540, // ExportUniDocument
+                50541, // LocalFileUploadToSC
+                50543, // ImportSCSchema
+                50544, // ImportSCAttachment
+                50550, // ConfirmSynchronization
+            }, t) < 0);
 #endif
             return types;
         }
