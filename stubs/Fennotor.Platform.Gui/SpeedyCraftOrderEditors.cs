@@ -20,16 +20,8 @@ namespace SpeedyCraftOrderTypeGUI
 
 namespace SpeedyCraftOrderPriorityGUI
 {
-    public class MainGUI
+    /// <summary>The priority editor takes the same connection fields.</summary>
+    public class MainGUI : SpeedyCraftOrderTypeGUI.MainGUI
     {
-        public string varSpeedyCraftDataBaseIP;
-        public string varSpeedyCraftDataBasePort;
-        public string varSpeedyCraftDataBaseEngine;
-        public string varSpeedyCraftImpExpLib;
-        public string varSpeedyCraftServerName;
-
-        public void Setup()
-        {
-        }
     }
 }
