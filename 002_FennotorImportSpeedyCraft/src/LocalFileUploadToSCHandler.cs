@@ -104,11 +104,13 @@ namespace Fennotor.Import.SpeedyCraft
                             // the generic error below is set with an empty reason.
                             if (!(objAssignment.EOF))
                             {
+                                // The ID is read before the assignment is closed.
+                                var assignmentID = objAssignment.AssignmentID;
                                 objAssignment.Close();
 
                                 // Codes 0 to -4 are mapped below; any other nonzero code leaves
                                 // success false with an empty message.
-                                int errorID = objAttachment.AddEx(objAssignment.AssignmentID, 1, description, false);
+                                int errorID = objAttachment.AddEx(assignmentID, 1, description, false);
                                 if (errorID == 0)
                                 {
                                     success = true;

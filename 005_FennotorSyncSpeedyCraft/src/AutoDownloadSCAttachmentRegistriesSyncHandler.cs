@@ -13,13 +13,18 @@ using Fennotor.Interop.UniV3.UserConnections;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IAutoDownloadSCAttachmentRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Queues each attachment the field app marks as new or changed and owned by an order or a
     /// quality form, then clears its flag so it is not queued again.
     /// </summary>
     class AutoDownloadSCAttachmentRegistriesSyncHandler : SyncHandler, IAutoDownloadSCAttachmentRegistriesSyncHandler
     {
-        public override int Type { get { return 59374; } }
+        public new const int MyType = 59374;
+        public override int Type { get { return MyType; } }
 
         public AutoDownloadSCAttachmentRegistriesSyncHandler(Fennotor.Sync.ISyncManager syncManager)
             : base(syncManager)
@@ -156,7 +161,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                         }
                                     }
 
-                                    if (oAssignment.Open("AssignmentID ='" + RefNr + "'", ""))
+                                    if (oAssignment.Open("AssignmentID ='" + RefNr + "'", "") && oAssignment.Count > 0)
                                     {
                                         // An order without a numeric accounting number has not
                                         // been imported yet; the attachment keeps its flag and is
@@ -175,10 +180,11 @@ namespace Fennotor.Sync.SpeedyCraft
                                     {
                                         strQualityControlID += "Failed open order!";
                                         bRes = false;
+                                        // Without its order the attachment is not queued; it keeps its flag.
+                                        this.OnMessage("Error syncronizing order " + RefNr + " vedlegg " + oAttachment.FileName + " ERROR: " + strQualityControlID);
+                                        continue;
                                     }
 
-                                    // Still reached after a failed order open; the external number
-                                    // then comes from whatever the order object last held.
                                     string strRefnr = oAssignment.AssignmentIDExt;
                                     oAssignment.GetCustomerIDExt(ref strSupplierID);
                                     // A top-level order has no parent, so its own accounting
@@ -208,8 +214,6 @@ namespace Fennotor.Sync.SpeedyCraft
                                     data.Description = "SpeedyCraft -> Uni Attachment download (auto).";
                                     data.ExternalID = oAttachment.AttachmentID.ToString();
 
-                                    // Resetting here drops a failed order open from the final
-                                    // check; only a failed save is reported below.
                                     bRes = true;
                                     if (data.AddToImportData(item))
                                     {

@@ -12,13 +12,18 @@ using Fennotor.Import.SpeedyCraft.Model;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IAutoDownloadSCSchemaRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Queues each new or changed quality form of schema type 0 for import, one item per form, then
     /// clears its flag.
     /// </summary>
     class AutoDownloadSCSchemaRegistriesSyncHandler : SyncHandler, IAutoDownloadSCSchemaRegistriesSyncHandler
     {
-        public override int Type { get { return 59373; } }
+        public new const int MyType = 59373;
+        public override int Type { get { return MyType; } }
 
         public AutoDownloadSCSchemaRegistriesSyncHandler(Fennotor.Sync.ISyncManager syncManager)
             : base(syncManager)
@@ -110,7 +115,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                     string strSchemaDesc = "";
                                     string strErrorDesc = "";
 
-                                    if (oAssignment.Open("AssignmentID ='" + oAssignmentQualityControl.OwnerID.ToString() + "'", ""))
+                                    if (oAssignment.Open("AssignmentID ='" + oAssignmentQualityControl.OwnerID.ToString() + "'", "") && oAssignment.Count > 0)
                                     {
                                         // A non-numeric accounting number means the order is not
                                         // imported yet; the form keeps its flag and is retried
@@ -128,6 +133,9 @@ namespace Fennotor.Sync.SpeedyCraft
                                     {
                                         strErrorDesc += "Failed open order!";
                                         bRes = false;
+                                        // Without its order the form is not queued; it keeps its flag.
+                                        this.OnMessage("Error syncronizing order " + oAssignmentQualityControl.OwnerID.ToString() + " skjema ERROR: " + strErrorDesc);
+                                        continue;
                                     }
 
                                     string strRefnr = oAssignment.AssignmentIDExt;
@@ -168,8 +176,6 @@ namespace Fennotor.Sync.SpeedyCraft
                                     data.Description = "SpeedyCraft -> Uni Schema download (auto).";
                                     data.ExternalID = oAssignmentQualityControl.AssignmentQualityControlID.ToString();
 
-                                    // Resetting here means a failed order open is not reported
-                                    // below; only a failed save is.
                                     bRes = true;
                                     if (data.AddToImportData(item))
                                     {

@@ -10,13 +10,18 @@ using Fennotor.Interop.UniV3.UserConnections;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IConfirmHourDownloadSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Writes the accounting transaction reference back to each hour record not yet confirmed, so
     /// the field app knows it was imported.
     /// </summary>
     class ConfirmHourDownloadSyncHandler : SyncHandler, IConfirmHourDownloadSyncHandler
     {
-        public override int Type { get { return 50347; } }
+        public new const int MyType = 50347;
+        public override int Type { get { return MyType; } }
 
         public ConfirmHourDownloadSyncHandler(Fennotor.Sync.ISyncManager syncManager)
             : base(syncManager)

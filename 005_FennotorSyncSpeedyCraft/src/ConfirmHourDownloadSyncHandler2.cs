@@ -16,7 +16,8 @@ namespace Fennotor.Sync.SpeedyCraft
     /// </summary>
     class ConfirmHourDownloadSyncHandler2 : SyncHandler, IConfirmHourDownloadSyncHandler
     {
-        public override int Type { get { return 50245; } }
+        public new const int MyType = 50245;
+        public override int Type { get { return MyType; } }
 
         public ConfirmHourDownloadSyncHandler2(Fennotor.Sync.ISyncManager syncManager)
             : base(syncManager)

@@ -8,6 +8,10 @@ using Fennotor.Sync.SpeedyCraft.History;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IConfirmSynchronizationSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// SyncHandler for store all infotaffen info about the sync with SpeedyCraft
     /// </summary>
@@ -18,10 +22,11 @@ namespace Fennotor.Sync.SpeedyCraft
         /// <summary>
         /// Sync type constant. This value is unique for every sync handler.
         /// </summary>
+        public new const int MyType = 50550;
         public override int Type
         {
             // Handler type id; it must stay distinct from every other handler's Type value.
-            get { return 50550; }
+            get { return MyType; }
         }
         #endregion
 

@@ -2,18 +2,24 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using SCImpExpNET;
+using NSSCUniFileImport;
 
 
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDownloadAttachmentRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Handler that copies attachments of orders and quality-control records from SpeedyCraft into
     /// Uni, one temporary file per attachment.
     /// </summary>
     class DownloadAttachmentRegistriesSyncHandler : SyncHandler, IDownloadAttachmentRegistriesSyncHandler
     {
-        public override int Type => 50370;
+        public new const int MyType = 50370;
+        public override int Type => MyType;
         public DownloadAttachmentRegistriesSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
             this.Name = "DownloadAttachmentRegistriesSync";
@@ -142,7 +148,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
                                 // If no order id was resolved, exOrderIDStr stays "" and the
                                 // lookup is run with an empty id.
-                                if (oSCImpExpOrder.Open($"AssignmentID ='{exOrderIDStr}'", ""))
+                                if (oSCImpExpOrder.Open($"AssignmentID ='{exOrderIDStr}'", "") && ((CSCBase)oSCImpExpOrder).Count > 0)
                                 {
                                     // AssignmentIDExt holds the Uni order number; a non-numeric
                                     // value means the order has not been synced to Uni yet.
@@ -162,6 +168,9 @@ namespace Fennotor.Sync.SpeedyCraft
                                 {
                                     exFejlAdgang += "Failed open order!";
                                     opened = false;
+                                    // Without its order the attachment is not exported; it keeps its flag.
+                                    OnMessage("Error syncronizing order " + exOrderIDStr + " vedlegg " + oSCImpExpAttachment.FileName + " ERROR: " + exFejlAdgang);
+                                    continue;
                                 }
 
 

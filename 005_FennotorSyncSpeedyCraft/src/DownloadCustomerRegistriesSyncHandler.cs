@@ -11,13 +11,18 @@ using Fennotor.Import.Data.Model;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDownloadCustomerRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Handler that queues new or changed SpeedyCraft customers for import into Uni and then clears
     /// their change flag.
     /// </summary>
     class DownloadCustomerRegistriesSyncHandler : SyncHandler, IDownloadCustomerRegistriesSyncHandler
     {
-        public override int Type => 50070;
+        public new const int MyType = 50070;
+        public override int Type => MyType;
         public DownloadCustomerRegistriesSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
             this.Name = "DownloadCustomerRegistriesSync";

@@ -8,13 +8,18 @@ using SCImpExpNET;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDownloadHourRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Handler that copies SpeedyCraft hour registrations into Uni's import table and then clears
     /// their change flag.
     /// </summary>
     class DownloadHourRegistriesSyncHandler : SyncHandler, IDownloadHourRegistriesSyncHandler
     {
-        public override int Type => 50330;
+        public new const int MyType = 50330;
+        public override int Type => MyType;
         public DownloadHourRegistriesSyncHandler(ISyncManager syncManager) : base(syncManager)
         {
             this.Name = "DownloadHourRegistriesSync";

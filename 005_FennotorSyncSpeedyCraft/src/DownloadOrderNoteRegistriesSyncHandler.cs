@@ -7,13 +7,18 @@ using System.Collections.Generic;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDownloadOrderNoteRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     internal class DownloadOrderNoteRegistriesSyncHandler : SyncHandler, IDownloadOrderNoteRegistriesSyncHandler
     {
         /// <summary>
         /// Fixed handler type id that identifies this handler to the sync manager; the other
         /// handlers use different values.
         /// </summary>
-        public override int Type => 50570;
+        public new const int MyType = 50570;
+        public override int Type => MyType;
 
         public DownloadOrderNoteRegistriesSyncHandler(ISyncManager syncManager)
             : base(syncManager)
@@ -25,9 +30,8 @@ namespace Fennotor.Sync.SpeedyCraft
 
         /// <summary>
         /// Reads SpeedyCraft assignment notes flagged 1 or 2 in UpdateInfoExt, stages each in the
-        /// import area under the Uni order it belongs to, and then sets the flag to 0. Records are
-        /// never added to the result list, so per-record failures show up only in messages and the
-        /// log.
+        /// import area under the Uni order it belongs to, and then sets the flag to 0. A note that
+        /// throws is added to the result list as an error.
         /// </summary>
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
@@ -164,6 +168,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             var _i = new SyncRecordResult();
                             _i.Status = SyncHandlerStatus.Error;
                             _i.StatusDescription = ex.ToString();
+                            list.Add(_i);
                             OnMessage(String.Format("FEIL: Et problem oppstod ved nedlastning av ordrenotater fra SpeedyCraft.\n{0}", ex));
                         }
                     } while (_SpeedyCraftAssignmentNote.MoveNext());

@@ -7,12 +7,17 @@ using System.Data;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDownloadOrderParticipantRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     internal class DownloadOrderParticipantRegistriesSyncHandler : SyncHandler, IDownloadOrderParticipantRegistriesSyncHandler
     {
         /// <summary>
         /// Fixed handler type id for the order participant handler.
         /// </summary>
-        public override int Type => 50290;
+        public new const int MyType = 50290;
+        public override int Type => MyType;
 
         public DownloadOrderParticipantRegistriesSyncHandler(ISyncManager syncManager)
             : base(syncManager)

@@ -7,12 +7,17 @@ using System.Collections.Generic;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDownloadOrderProductRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     internal class DownloadOrderProductRegistriesSyncHandler : SyncHandler, IDownloadOrderProductRegistriesSyncHandler
     {
         /// <summary>
         /// Fixed handler type id for the order product handler.
         /// </summary>
-        public override int Type => 50310;
+        public new const int MyType = 50310;
+        public override int Type => MyType;
 
         public DownloadOrderProductRegistriesSyncHandler(ISyncManager syncManager)
             : base(syncManager)
@@ -144,7 +149,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                         {
                                             //Find 'Diverse' product from UNI
                                             strSpeedyCraftProductId = h.Connection.GetSQL<string>(" Select top 1 Varenr as it from c..VARER where varenavn1 = 'Diverse' order by varenr desc ");
-                                            if (strSpeedyCraftProductId != "")
+                                            if (!string.IsNullOrEmpty(strSpeedyCraftProductId))
                                             {
                                                 //Remove any existing data
                                                 _SpeedyCraftProduct.Clear();

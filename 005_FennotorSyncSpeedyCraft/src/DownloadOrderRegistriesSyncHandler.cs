@@ -5,7 +5,6 @@ using Fennotor.Import.Data.Interface;
 using Fennotor.Import.Data.Model;
 using Fennotor.Import.SpeedyCraft;
 using Fennotor.Import.SpeedyCraft.Model;
-using Fennotor.Sync.ProSentral.Enum;
 using Fennotor.Sync.SpeedyCraft.Enum;
 using System;
 using System.Collections.Generic;
@@ -13,15 +12,20 @@ using System.Linq;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IDownloadOrderRegistriesSyncHandler : ISyncHandler
+    {
+    }
+
     internal class DownloadOrderRegistriesSyncHandler : SyncHandler, IDownloadOrderRegistriesSyncHandler
     {
         #region Constructor
 
+        public new const int MyType = 50270;
         public override int Type
         {
             // Handler type id that registers this handler with the sync manager. It must stay
             // unique among handlers.
-            get { return 50270; }
+            get { return MyType; }
         }
 
         public DownloadOrderRegistriesSyncHandler(ISyncManager syncManager)

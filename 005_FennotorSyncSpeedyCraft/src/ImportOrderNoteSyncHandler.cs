@@ -8,6 +8,10 @@ using System.Collections.Generic;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IImportOrderNoteSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Imports staged order-note rows (handler reference 8) for this agent's source into the
     /// accounting system, unless a year-end close is running or the feature is turned off.
@@ -16,9 +20,10 @@ namespace Fennotor.Sync.SpeedyCraft
     {
         #region Public Properties
 
+        public new const int MyType = 50580;
         public override int Type
         {
-            get { return 50580; }
+            get { return MyType; }
         }
 
         #endregion

@@ -10,6 +10,10 @@ using Fennotor.Common.Utils.MSLog;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IImportOrderProductSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Imports staged order lines (handler reference 2). Before fetching, it puts rows marked -2
     /// back to 0 so they are tried again.
@@ -19,9 +23,10 @@ namespace Fennotor.Sync.SpeedyCraft
         SpeedyCraftSyncManager objsm;
         #region Public Properties
 
+        public new const int MyType = 50520;
         public override int Type
         {
-            get { return 50520; }
+            get { return MyType; }
         }
 
         #endregion

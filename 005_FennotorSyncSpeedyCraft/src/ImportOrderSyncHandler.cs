@@ -10,6 +10,10 @@ using System.Collections.Generic;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IImportOrderSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Imports staged orders (handler reference 1) for this source. New orders have no internal ID
     /// yet and are reported by their external ID instead.
@@ -19,9 +23,10 @@ namespace Fennotor.Sync.SpeedyCraft
         SpeedyCraftSyncManager objsm;
         #region Public Properties
 
+        public new const int MyType = 50510;
         public override int Type
         {
-            get { return 50510; }
+            get { return MyType; }
         }
 
         #endregion

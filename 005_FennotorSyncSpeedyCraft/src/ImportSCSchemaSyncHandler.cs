@@ -11,6 +11,10 @@ using Fennotor.Common.Utils.MSLog;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IImportSCSchemaSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Fil Import SyncHandler.
     /// </summary>
@@ -22,9 +26,10 @@ namespace Fennotor.Sync.SpeedyCraft
         /// Gets the type.
         /// </summary>
         /// <value>The type.</value>
+        public new const int MyType = 50543;
         public override int Type
         {
-            get { return 50543; }
+            get { return MyType; }
         }
 
         /// <summary>

@@ -71,36 +71,11 @@ namespace Fennotor.Sync.SpeedyCraft
         /// </summary>
         public override int[] GetSupportedSyncHandlerTypes()
         {
-            int[] types = new int[] { 50, 50010, 50020, 50640, 50610, 50030, 50040, 50050, 50060, 50070, 50530, 50090, 50100, 50110, 50120, 50130, 50140, 50150,
-                50160, 50170, 50180, 50190, 50210, 50220, 50560, 50590, 50230, 50240, 50270, 50510, 50570, 50580, 50600,
+            return new int[] { 50, 50010, 50020, 50640, 50610, 50030, 50040, 50050, 50060, 50070, 50530, 50090, 50100, 50110, 50120, 50130, 50140, 50150,
+                50160, 50170, 50180, 50190, 50210, 50220, 50560, 50590, 50230, 50240, 50270, 50290, 50510, 50570, 50580, 50600,
                 50245,
                 50250, 50260, 50330, 50343, 50347, 50310, 50520, 59373, 59374, 50410, 50420, 50540, 50541, 50543, 50544, 50550,
                 };
-#if !SC_DOWNLOAD
-            // The SpeedyCraft -> Uni handlers (download, import, confirm) are not in this build yet.
-            types = Array.FindAll(types, t => Array.IndexOf(new int[] {
-                50070, // DownloadCustomer
-                50530, // ImportCustomer
-                50270, // DownloadOrder
-                50510, // ImportOrder
-                50570, // DownloadOrderNote
-                50580, // ImportOrderNote
-                50245, // ConfirmHourDownload2
-                50330, // DownloadHour
-                50343, // ImportTransmain
-                50347, // ConfirmHourDownload
-                50310, // DownloadOrderProduct
-                50520, // ImportOrderProduct
-                59373, // AutoDownloadSCSchema
-                59374, // AutoDownloadSCAttachment
-                50540, // ExportUniDocument
-                50541, // LocalFileUploadToSC
-                50543, // ImportSCSchema
-                50544, // ImportSCAttachment
-                50550, // ConfirmSynchronization
-            }, t) < 0);
-#endif
-            return types;
         }
 
         /// <summary>
@@ -138,15 +113,11 @@ namespace Fennotor.Sync.SpeedyCraft
                 case DeleteCustomerRegistriesSyncHandler.MyType:
                     return new DeleteCustomerRegistriesSyncHandler(this);
 
-#if SC_DOWNLOAD
                 case DownloadCustomerRegistriesSyncHandler.MyType:
                     return new DownloadCustomerRegistriesSyncHandler(this);
-#endif
 
-#if SC_DOWNLOAD
                 case ImportCustomerSyncHandler.MyType:
                     return new ImportCustomerSyncHandler(this);
-#endif
                 
                 case UploadSupplierRegistriesSyncHandler.MyType:
                     return new UploadSupplierRegistriesSyncHandler(this);
@@ -198,53 +169,38 @@ namespace Fennotor.Sync.SpeedyCraft
                 case DeleteOrderProductRegistriesSyncHandler.MyType:
                     return new DeleteOrderProductRegistriesSyncHandler(this);
 
-#if SC_DOWNLOAD
                 case DownloadOrderRegistriesSyncHandler.MyType:
                     return new DownloadOrderRegistriesSyncHandler(this);
-#endif
 
-#if SC_DOWNLOAD
+                case DownloadOrderParticipantRegistriesSyncHandler.MyType:
+                    return new DownloadOrderParticipantRegistriesSyncHandler(this);
+
                 case ImportOrderSyncHandler.MyType:
                     return new ImportOrderSyncHandler(this);
-#endif
 
-#if SC_DOWNLOAD
                 case DownloadOrderNoteRegistriesSyncHandler.MyType:
                     return new DownloadOrderNoteRegistriesSyncHandler(this);
-#endif
 
-#if SC_DOWNLOAD
                 case ImportOrderNoteSyncHandler.MyType:
                     return new ImportOrderNoteSyncHandler(this);
-#endif
 
                 case DeleteRemoteOrderNoteRegistriesSyncHandler.MyType:
                     return new DeleteRemoteOrderNoteRegistriesSyncHandler(this);
 
-#if SC_DOWNLOAD
                 case DownloadOrderProductRegistriesSyncHandler.MyType:
                     return new DownloadOrderProductRegistriesSyncHandler(this);
-#endif
 
-#if SC_DOWNLOAD
                 case DownloadQualityDocumentRegistriesSyncHandler.MyType:
                     return new DownloadQualityDocumentRegistriesSyncHandler(this);
-#endif
 
-#if SC_DOWNLOAD
                 case DownloadAttachmentRegistriesSyncHandler.MyType:
                     return new DownloadAttachmentRegistriesSyncHandler(this);
-#endif
 
-#if SC_DOWNLOAD
                 case AutoDownloadSCSchemaRegistriesSyncHandler.MyType:
                     return new AutoDownloadSCSchemaRegistriesSyncHandler(this);
-#endif
 
-#if SC_DOWNLOAD
                 case AutoDownloadSCAttachmentRegistriesSyncHandler.MyType:
                     return new AutoDownloadSCAttachmentRegistriesSyncHandler(this);
-#endif
 
                 case UploadAttachmentRegistriesSyncHandler.MyType:
                     return new UploadAttachmentRegistriesSyncHandler(this);
@@ -255,30 +211,20 @@ namespace Fennotor.Sync.SpeedyCraft
                 case DeleteHourRegistriesSyncHandler.MyType:
                     return new DeleteHourRegistriesSyncHandler(this);
 
-#if SC_DOWNLOAD
                 case DownloadHourRegistriesSyncHandler.MyType:
                     return new DownloadHourRegistriesSyncHandler(this);
-#endif
 
-#if SC_DOWNLOAD
                 case ImportTransmainSyncHandler.MyType:
                     return new ImportTransmainSyncHandler(this);
-#endif
                 
-#if SC_DOWNLOAD
                 case ImportOrderProductSyncHandler.MyType:
                     return new ImportOrderProductSyncHandler(this);
-#endif
 
-#if SC_DOWNLOAD
                 case ConfirmHourDownloadSyncHandler.MyType:
                     return new ConfirmHourDownloadSyncHandler(this);
-#endif
                 
-#if SC_DOWNLOAD
                 case ConfirmHourDownloadSyncHandler2.MyType:
                     return new ConfirmHourDownloadSyncHandler2(this);
-#endif
 
                 case UploadStockRegistriesSyncHandler.MyType:
                     return new UploadStockRegistriesSyncHandler(this);
@@ -286,30 +232,20 @@ namespace Fennotor.Sync.SpeedyCraft
                 case DeleteStockRegistriesSyncHandler.MyType:
                     return new DeleteStockRegistriesSyncHandler(this);
 
-#if SC_DOWNLOAD
                 case ExportUniDocumentSyncHandler.MyType:
                     return new ExportUniDocumentSyncHandler(this);
-#endif
 
-#if SC_DOWNLOAD
                 case LocalFileUploadToSCSyncHandler.MyType:
                     return new LocalFileUploadToSCSyncHandler(this);
-#endif
 
-#if SC_DOWNLOAD
                 case ImportSCSchemaSyncHandler.MyType:
                     return new ImportSCSchemaSyncHandler(this);
-#endif
 
-#if SC_DOWNLOAD
                 case ImportSCAttachmentSyncHandler.MyType:
                     return new ImportSCAttachmentSyncHandler(this);
-#endif
 
-#if SC_DOWNLOAD
                 case ConfirmSynchronizationSyncHandler.MyType:
                     return new ConfirmSynchronizationSyncHandler(this);
-#endif
                 
                 default:
                     throw new SyncHandlerTypeNotSupportedException();

@@ -33,11 +33,15 @@ namespace Fennotor.Import
 
     /// <summary>
     /// The older importer of staged hour transactions (t..Import_TransMain): FetchData reads the rows
-    /// matching Where, Import books each one (Status 1) and reports progress.
+    /// matching Where; Import books each one as an hour transaction in ty..TransMain and writes the
+    /// new transaction's ID back (TransMainRef, Status 1), or Status -1 when the booking fails, and
+    /// reports the running counts.
     /// </summary>
     public class TransImport
     {
+        private const string Columns = "Date, Amount, OrderRef, EmployeeRef, HourActivityRef, Remark, FromTime, ToTime";
         private readonly Fennotor.Connections.Uni.IUniConnectionInfo connectionInfo;
+        private DataTable data = new DataTable();
 
         public TransImport(Fennotor.Connections.Uni.IUniConnectionInfo connectionInfo)
         {
@@ -51,36 +55,69 @@ namespace Fennotor.Import
         public void FetchData()
         {
             Rows.Clear();
+            string where = Where.Count > 0 ? string.Join(" AND ", Where) : "";
             using (var db = connectionInfo.OpenConnection())
             using (var cmd = db.CreateCommand())
             {
-                cmd.CommandText = "SELECT ID, Status FROM t..Import_TransMain" + (Where.Count > 0 ? " WHERE " + string.Join(" AND ", Where) : "");
+                cmd.CommandText = "SELECT ID, Status, " + Columns + " FROM t..Import_TransMain" + (where != "" ? " WHERE " + where : "") + " ORDER BY ID";
+                data = new DataTable();
                 using (var reader = cmd.ExecuteReader())
-                    while (reader.Read())
-                        Rows.Add(new Fennotor.Import.Models.Import_TransMain { ID = Convert.ToInt32(reader["ID"]), Status = Convert.ToInt32(reader["Status"]) });
+                    data.Load(reader);
             }
+            // The Uni stand-in evaluates no SQL, so the same filter is applied to the rows it gives.
+            foreach (DataRow r in data.Columns.Contains("Status") ? data.Select(where, "ID") : new DataRow[0])
+                Rows.Add(new Fennotor.Import.Models.Import_TransMain { ID = Convert.ToInt32(r["ID"]), Status = Convert.ToInt32(r["Status"]), Data = r });
         }
 
+        /// <summary>Throws FennotorImportException when a row's status can't be written back.</summary>
         public void Import()
         {
             using (var db = connectionInfo.OpenConnection())
             {
-                int done = 0;
+                int done = 0, imported = 0, failed = 0;
                 foreach (var row in Rows)
                 {
-                    using (var cmd = db.CreateCommand())
+                    int transMainRef = 0;
+                    try
                     {
-                        cmd.CommandText = "UPDATE t..Import_TransMain SET Status = 1 WHERE ID = @ID";
-                        var p = cmd.CreateParameter();
-                        p.ParameterName = "@ID";
-                        p.Value = row.ID;
-                        cmd.Parameters.Add(p);
-                        cmd.ExecuteNonQuery();
+                        var columns = Columns.Split(',').Select(c => c.Trim()).Where(c => row.Data.Table.Columns.Contains(c) && !(row.Data[c] is DBNull)).ToList();
+                        transMainRef = Convert.ToInt32(Run(db, "INSERT INTO ty..TransMain (" + string.Join(", ", columns) + ") VALUES (" + string.Join(", ", columns.Select(c => "@" + c))
+                            + "); SELECT CAST(SCOPE_IDENTITY() AS INT) AS ID", columns.Select(c => new KeyValuePair<string, object>("@" + c, row.Data[c])), true));
                     }
-                    row.Status = 1;
+                    catch (Exception)
+                    {
+                        transMainRef = 0;
+                    }
+                    row.Status = transMainRef > 0 ? 1 : -1;
+                    try
+                    {
+                        Run(db, "UPDATE t..Import_TransMain SET Status = @Status, TransMainRef = @TransMainRef WHERE ID = @ID",
+                            new[] { new KeyValuePair<string, object>("@Status", row.Status), new KeyValuePair<string, object>("@TransMainRef", transMainRef > 0 ? (object)transMainRef : DBNull.Value), new KeyValuePair<string, object>("@ID", row.ID) }, false);
+                    }
+                    catch (Exception e)
+                    {
+                        throw new Fennotor.Import.Data.FennotorImportException("Import_TransMain " + row.ID + ": " + e.Message);
+                    }
                     done++;
-                    ImportProgress?.Invoke(this, new Fennotor.Import.Data.ImportProgressEventArgs { RowsProcessed = done, RowsTotal = Rows.Count, RowsImported = done });
+                    if (row.Status == 1) imported++; else failed++;
+                    ImportProgress?.Invoke(this, new Fennotor.Import.Data.ImportProgressEventArgs { RowsProcessed = done, RowsTotal = Rows.Count, RowsImported = imported, RowsFailed = failed });
                 }
+            }
+        }
+
+        private static object Run(System.Data.Common.DbConnection db, string sql, IEnumerable<KeyValuePair<string, object>> parameters, bool scalar)
+        {
+            using (var cmd = db.CreateCommand())
+            {
+                cmd.CommandText = sql;
+                foreach (var p in parameters)
+                {
+                    var parameter = cmd.CreateParameter();
+                    parameter.ParameterName = p.Key;
+                    parameter.Value = p.Value ?? DBNull.Value;
+                    cmd.Parameters.Add(parameter);
+                }
+                return scalar ? cmd.ExecuteScalar() : cmd.ExecuteNonQuery();
             }
         }
     }
@@ -92,6 +129,8 @@ namespace Fennotor.Import.Models
     {
         public int ID { get; set; }
         public int Status { get; set; }
+        /// <summary>The fetched row, as the importer books it.</summary>
+        internal System.Data.DataRow Data { get; set; }
     }
 }
 
@@ -272,3 +311,4 @@ namespace Fennotor.Import.Data
 namespace Fennotor.Import.Data.Interface { internal static class ImportDataInterfaceNamespace { } }
 namespace Fennotor.Import.Data.UniV3.Products { internal static class ImportDataProductsNamespace { } }
 namespace Fennotor.Connections.Uni.Extensions { internal static class ImportUniExtensionsNamespace { } }
+namespace Fennotor.Common.Utils.Logging { internal static class ImportLoggingNamespace { } }

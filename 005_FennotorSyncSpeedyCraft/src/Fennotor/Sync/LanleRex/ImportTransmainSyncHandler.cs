@@ -4,8 +4,12 @@ using Fennotor.Import;
 using Fennotor.Connections.Uni;
 using Fennotor.Connections.USInterop;
 
-namespace Fennotor.Sync.LanleRex
+namespace Fennotor.Sync.SpeedyCraft
 {
+    interface IImportTransmainSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Pulls pending time entries into the accounting system, but only while the year is not
     /// closing; counters are filled from the importer's progress events.
@@ -13,9 +17,10 @@ namespace Fennotor.Sync.LanleRex
     class ImportTransmainSyncHandler : SyncHandler, IImportTransmainSyncHandler
     {
 
+        public new const int MyType = 50343;
         public override int Type
         {
-            get { return 50343; }
+            get { return MyType; }
         }
 
         public ImportTransmainSyncHandler(ISyncManager syncManager) : base(syncManager)
@@ -35,7 +40,7 @@ namespace Fennotor.Sync.LanleRex
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
 
-            LanleRexSyncManager sm = this.SyncManager as LanleRexSyncManager;
+            SpeedyCraftSyncManager sm = this.SyncManager as SpeedyCraftSyncManager;
 
 
             //=================================
@@ -93,7 +98,7 @@ namespace Fennotor.Sync.LanleRex
                     {
                         trans.Import();
                     }
-                    catch (Fennotor.Import.FennotorImportException ex)
+                    catch (Fennotor.Import.Data.FennotorImportException ex)
                     {
                         //A critical error occurred during import.
                         this.OnMessage(ex.Message);
@@ -147,7 +152,7 @@ namespace Fennotor.Sync.LanleRex
             };
         }
 
-        private void ti_ImportProgress(object sender, ImportProgressEventArgs e)
+        private void ti_ImportProgress(object sender, Fennotor.Import.Data.ImportProgressEventArgs e)
         {
             // Row counts are cast to int for SyncProgress, so totals above int range would wrap.
             this.OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, (int)e.RowsProcessed, (int)e.RowsTotal, " importet record ")));

@@ -2,17 +2,22 @@ using System;
 using System.Collections.Generic;
 using Fennotor.Import.Data;
 
-namespace Fennotor.Sync.LanleRex
+namespace Fennotor.Sync.SpeedyCraft
 {
+    interface ILocalFileUploadToSCSyncHandler : ISyncHandler
+    {
+    }
+
     /// <summary>
     /// Uploads locally imported rows for this source, using handler 7, unless the year is closing.
     /// </summary>
     class LocalFileUploadToSCSyncHandler : SyncHandler, ILocalFileUploadToSCSyncHandler
     {
 
+        public new const int MyType = 50541;
         public override int Type
         {
-            get { return 50541; }
+            get { return MyType; }
         }
 
         public LocalFileUploadToSCSyncHandler(ISyncManager syncManager) : base(syncManager)
@@ -26,7 +31,7 @@ namespace Fennotor.Sync.LanleRex
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
 
-            LanleRexSyncManager sm = this.SyncManager as LanleRexSyncManager;
+            SpeedyCraftSyncManager sm = this.SyncManager as SpeedyCraftSyncManager;
 
 
             //=================================
