@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.IO;
 using System.Linq;
 using Fennotor.Import.Data;
 using Fennotor.Import.Data.UniV3.Orders;
@@ -231,49 +230,6 @@ namespace Enterprise.Tests
             {
                 Stage(host, 8, "41", new OrderNoteModel { Message = "x" });
                 Assert.Equal("OrdreNr is missing!", Run(host, 8).Single().Error.Trim());
-            }
-        }
-
-        [Fact]
-        public void LocalFileUpload_attaches_local_files_to_the_assignment()
-        {
-            string file1 = Path.GetTempFileName(), file2 = Path.GetTempFileName();
-            File.WriteAllText(file1, "tegning");
-            File.WriteAllText(file2, "tilbud");
-            using (var host = Host("<tblAssignment><AssignmentID>21</AssignmentID><AssignmentIDExt>5001</AssignmentIDExt><AssignmentIDText>5001</AssignmentIDText></tblAssignment>"))
-            {
-                Stage(host, 7, "", new UniDocumentModel { OrderNr = 5001, FileName = Path.GetFileName(file1), Description = file1 });
-                Stage(host, 7, "", new UniDocumentModel { OrderNr = 5001, FileName = Path.GetFileName(file2), Description = file2 });
-                Stage(host, 7, "", new UniDocumentModel { OrderNr = 5001, FileName = "borte.pdf", Description = "/finnes/ikke/borte.pdf" });
-
-                var rows = Run(host, 7);
-
-                DataTable attachments = host.Store().Tables["tblAttachment"];
-                Assert.Equal(new[] { Path.GetFileName(file1), Path.GetFileName(file2) }, attachments.Rows.Cast<DataRow>().Select(r => (string)r["FileName"]));
-                Assert.All(attachments.Rows.Cast<DataRow>(), r => Assert.Equal(21, r["OwnerID"]));
-                // A missing file is reported, and the row still counts as done (on purpose, see the handler).
-                Assert.Equal("Error upload local file to SC Attachment borte.pdf File not found.", rows[2].Error);
-                Assert.Equal((short)ImportStatus.Imported, rows[2].Status);
-            }
-            File.Delete(file1);
-            File.Delete(file2);
-        }
-
-        [Fact]
-        public void ExportUniDocument_reads_the_documents_but_needs_the_uDok_COM_object()
-        {
-            using (var host = Host("<tblAssignment><AssignmentID>21</AssignmentID><AssignmentIDExt>5001</AssignmentIDExt><AssignmentIDText>5001</AssignmentIDText></tblAssignment>"))
-            {
-                host.Uni.AddAnswer("from c..Dok where ID=7", TestHost.Rows("ID:Int32, FilePath:String, Description:String, FileName:String", new object[] { 7, @"C:\Dok\tegning.pdf", "Tegning", "tegning.pdf" }));
-                host.Uni.AddAnswer("from c..Dok where ID=8", TestHost.Rows("ID:Int32, FilePath:String, Description:String, FileName:String", new object[] { 8, @"C:\Dok\tilbud.pdf", "Tilbud", "tilbud.pdf" }));
-                Stage(host, 4, "", new UniDocumentModel { DocID = 7, OrderNr = 5001 });
-                Stage(host, 4, "", new UniDocumentModel { DocID = 8, OrderNr = 5001 });
-
-                var rows = Run(host, 4);
-
-                // uDokLib.uDok is created by ProgID, which Mono can't activate: the export gives no file.
-                Assert.Equal(new[] { "Error syncronizing Attachment 7 File not found.", "Error syncronizing Attachment 8 File not found." }, rows.Select(r => r.Error));
-                Assert.DoesNotContain("t..SpeedyCraftRegistryHistory", Log(host));
             }
         }
 

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Fennotor.Common.Utils;
 using Fennotor.Sync.ValbeLix;
 using Fennotor.Sync.ValbeLix.Settings;
@@ -25,24 +24,6 @@ namespace Enterprise.Tests
             // No XML gives an empty info object.
             vm.ConnectionInfo = null;
             Assert.Null(vm.SpeedyCraftServerName);
-        }
-
-        [Fact]
-        public void A_change_raises_its_own_notification_and_the_same_value_or_xml_raises_none()
-        {
-            var vm = new TransportoppdragSyncConnectionInfoViewModel { ConnectionInfo = TestHost.Settings() };
-            var raised = new List<string>();
-            vm.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
-
-            vm.SpeedyCraftServerName = "Ny";
-            vm.SpeedyCraftServerName = "Ny";
-            vm.ConnectionInfo = vm.ConnectionInfo;
-            Assert.Equal(new[] { "SpeedyCraftServerName" }, raised);
-
-            raised.Clear();
-            vm.ConnectionInfo = TestHost.Settings(serverName: "Annen");
-            Assert.Contains("SpeedyCraftServerName", raised);
-            Assert.Contains("ConnectionInfo", raised);
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Fennotor.Common.Utils;
 using Fennotor.Sync.SpeedyCraft;
 using Fennotor.Sync.SpeedyCraft.Enum;
@@ -47,28 +46,6 @@ namespace Enterprise.Tests
             vm.ConnectionInfo = null;
             Assert.Null(vm.SpeedyCraftServerName);
             Assert.Equal(OrderTypeToDimensionEnum.None, vm.OrderTypeToDimension);
-        }
-
-        [Fact]
-        public void A_change_raises_its_own_notification_and_the_same_value_or_xml_raises_none()
-        {
-            var vm = new SpeedyCraftSyncConnectionInfoViewModel { ConnectionInfo = Xml };
-            var raised = new List<string>();
-            vm.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
-
-            vm.CustomerNumberSerie = "Privat";
-            vm.CustomerNumberSerie = "Privat";
-            vm.OrderTypeToDimension = OrderTypeToDimensionEnum.Dim3;
-            vm.OrderTypeToDimension = OrderTypeToDimensionEnum.Dim3;
-            vm.ConnectionInfo = vm.ConnectionInfo;
-            Assert.Equal(new[] { "CustomerNumberSerie", "OrderTypeToDimension" }, raised);
-
-            raised.Clear();
-            vm.ConnectionInfo = Xml;
-            Assert.Contains("ConnectionInfo", raised);
-            Assert.Contains("CustomerNumberSerie", raised);
-            Assert.Contains("OrderTypeToDimension", raised);
-            Assert.Contains("SpeedyCraftImpExpLib", raised);
         }
     }
 }

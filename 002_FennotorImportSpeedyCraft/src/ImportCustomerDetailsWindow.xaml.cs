@@ -36,8 +36,8 @@ namespace Fennotor.Import.SpeedyCraft
             this.tbFax.Text = oItem.FaxObject?.Phone;
             this.tbEmail.Text = oItem.Email?.mailadr;
             this.tbKommentar.Text = oItem.Kommentar;
-            // Only the contact's first name is shown in the Contact box.
-            this.tbContact.Text = oItem.ContactFirstname;
+            // Only the contact's name is shown in the Contact box.
+            this.tbContact.Text = oItem.ContactObject?.Name;
         }
     }
 }

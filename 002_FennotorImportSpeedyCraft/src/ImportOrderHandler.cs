@@ -338,7 +338,7 @@ namespace Fennotor.Import.SpeedyCraft
 
                             if (Setting.Setting.EnableSetProjectCloseDateFromOrderCloseDateInSpeedycraft && _m.ProjectFinishDate.HasValue)
                             {
-                                _contract.Header["FinishDate"] = _m.ProjectFinishDate;
+                                _contract.Header["Finishdate"] = _m.ProjectFinishDate;
                                 isContractChanged = true;
                             }
 

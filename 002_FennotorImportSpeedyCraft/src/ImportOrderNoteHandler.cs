@@ -33,6 +33,8 @@ namespace Fennotor.Import.SpeedyCraft
 
         public void ShowDetails()
         {
+            var ImportOrderNoteDetailsWindow = new ImportOrderNoteDetailsWindow { Data = Data };
+            ImportOrderNoteDetailsWindow.ShowDialog();
         }
 
         /// <summary>

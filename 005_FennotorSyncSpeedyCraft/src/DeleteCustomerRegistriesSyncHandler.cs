@@ -138,7 +138,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 // Customer still in use, hide it instead
                                 if (myHideRecord)
                                 {
-                                    myObjCustomer.ShowRecord = false; myObjCustomer.Save(); // saved, as DeleteStorage does
+                                    myObjCustomer.ShowRecord = false;
                                     // Success is read back from ShowRecord after the hide.
                                     _Result = !myObjCustomer.ShowRecord;
                                 }

@@ -136,7 +136,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 // Service still in use, hide it instead
                                 if (myHideRecord)
                                 {
-                                    myObjService.ShowRecord = false; myObjService.Save(); // saved, as DeleteStorage does
+                                    myObjService.ShowRecord = false;
                                     // Success is read back from ShowRecord after the hide.
                                     _Result = !myObjService.ShowRecord;
                                 }

@@ -111,7 +111,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 // cleared.
                                 if (useNotUsed)
                                 {
-                                    Category_SC.ShowRecord = false; Category_SC.Save(); //Flag record as unused and do not Sync!
+                                    Category_SC.ShowRecord = false; //Flag record as unused and do not Sync!
                                     OK = !Category_SC.ShowRecord;
                                 }
                             }

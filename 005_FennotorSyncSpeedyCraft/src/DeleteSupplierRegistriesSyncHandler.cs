@@ -95,7 +95,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 }
                                 // For -10 and -11, ret comes out true, so the history row is
                                 // dropped even though the supplier was not deleted.
-                                if (NotAUsable) { ClassX.ShowRecord = false; ClassX.Save(); ret = !ClassX.ShowRecord; }
+                                if (NotAUsable) { ClassX.ShowRecord = false; ret = !ClassX.ShowRecord; }
                             }
                         }
                         else

@@ -12,8 +12,6 @@ namespace Fennotor.Sync.SpeedyCraft
     /// <summary>AutoStatus of an order participant: 0 assigned ... 8 to be removed, 9 finished ("Ferdig").</summary>
     public enum Emp_AutoValue
     {
-        ASSIGNED = 0,
-        REMOVE = 8,
         DONE = 9
     }
 }

@@ -104,13 +104,13 @@ namespace Fennotor.Import.Data.UniV3.OrderContracts.Model
 
 namespace Fennotor.Import.Data.UniV3.OrderContracts
 {
-    /// <summary>A project (c..OrderContract); Header "id" picks the project, without it Save creates one.</summary>
+    /// <summary>A project (c..OrderContract); Header "id" picks the project, without it Save creates one. Field names ignore case, as in Uni.</summary>
     public class UniOrderContract
     {
         private readonly IUniClientConnection connection;
         public UniOrderContract(IUniClientConnection connection) { this.connection = connection; }
 
-        public Dictionary<string, object> Header { get; } = new Dictionary<string, object>();
+        public Dictionary<string, object> Header { get; } = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         public bool NewProjectWithSpecifiedId { get; set; }
         public int? OrderContractNumber { get; private set; }
         public string m_error { get; private set; } = "";
