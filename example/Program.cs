@@ -3,7 +3,9 @@
 // the SpeedyCraft store file), creates the real manager with the stand-in connection, runs the given
 // handler types (InitializeSync first, as the platform does; all supported types when none are
 // given), and prints each handler's messages, progress and result, the Uni statement log and the
-// SpeedyCraft store afterwards. The sample folder is copied first, so it stays as it is.
+// SpeedyCraft store afterwards. The mode "import" runs the platform's import of the staged rows in
+// t..Import_Data instead, and prints each row's result. The sample folder is copied first, so it
+// stays as it is.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -26,7 +28,7 @@ namespace Example
         {
             if (args.Length < 2)
             {
-                Console.WriteLine("Bruk: Example.exe <valbelix|speedycraft> <eksempelmappe> [handlertype ...]");
+                Console.WriteLine("Bruk: Example.exe <valbelix|speedycraft|import> <eksempelmappe> [handlertype ...]");
                 return 2;
             }
             string work = Path.Combine(Path.GetTempPath(), "enterprise-example-" + Guid.NewGuid().ToString("N"));
@@ -37,35 +39,19 @@ namespace Example
 
             var uni = new UniStandInConnection();
             uni.LoadAnswers(Path.Combine(work, "uni-answers.xml"));
-            string settings = File.ReadAllText(Path.Combine(work, "settings.xml"));
             // The platform's handler table: which import handler takes the staged rows of each handler ref.
             Assembly import = typeof(Fennotor.Import.SpeedyCraft.ImportOrderHandler).Assembly;
             string[] importHandlers = { "ImportOrderHandler", "ImportOrderProductHandler", "ImportCustomerHandler", "ExportUniDocumentHandler",
-                "DownloadSCAttachmentHandler", "DownloadSCSchemaHandler", "LocalFileUploadToSCHandler", "ImportOrderNoteHandler" };
+                "DownloadSCAttachmentHandler", "DownloadSCSchemaHandler", "LocalFileUploadToSCHandler", "ImportOrderNoteHandler", "ImportOrderObject" };
             for (int i = 0; i < importHandlers.Length; i++)
                 Fennotor.Import.Data.DataImporter.Handlers[i + 1] = import.GetType("Fennotor.Import.SpeedyCraft." + importHandlers[i], true);
-            SyncManager manager;
             switch (args[0])
             {
-                case "valbelix": manager = new Fennotor.Sync.ValbeLix.TransportoppdragSyncManager(new SettingsLease(), uni, settings); break;
-                case "speedycraft": manager = new Fennotor.Sync.SpeedyCraft.SpeedyCraftSyncManager(new SettingsLease(), uni, settings); break;
+                case "valbelix": Sync(new Fennotor.Sync.ValbeLix.TransportoppdragSyncManager(new SettingsLease(), uni, Settings(work)), args); break;
+                case "speedycraft": Sync(new Fennotor.Sync.SpeedyCraft.SpeedyCraftSyncManager(new SettingsLease(), uni, Settings(work)), args); break;
+                case "import": Import(uni); break;
                 default: Console.WriteLine("Ukjent manager: " + args[0]); return 2;
             }
-            List<int> types = args.Skip(2).Select(int.Parse).ToList();
-            if (types.Count > 0 && types[0] != 50)
-                types.Insert(0, 50);
-
-            manager.HandlerMessage += (h, m) => Console.WriteLine("[" + h.Type + " " + h.DisplayName + "] " + m);
-            manager.HandlerProgress += (h, p) => Console.WriteLine("[" + h.Type + " " + h.DisplayName + "] progress " + p.RecordIndex + "/" + p.RecordCount + " " + p.Text);
-            manager.HandlerFinished += (h, r) =>
-            {
-                Console.WriteLine("[" + h.Type + " " + h.DisplayName + "] result " + r.Status + " \"" + r.StatusDescription + "\" LastChange=" + r.LastChange?.ToString("yyyy-MM-dd HH:mm:ss.fff"));
-                foreach (SyncRecordResult rec in r.RecordResults ?? new List<SyncRecordResult>())
-                    Console.WriteLine("    record " + rec.PK + ": " + rec.Status + " " + rec.StatusDescription);
-            };
-            manager.Sync(types.Count > 0 ? types : null);
-            if (manager.DisableAllHandlersinThisSession)
-                Console.WriteLine("Resten av økten er stoppet (DisableAllHandlersinThisSession).");
 
             Console.WriteLine("--- Uni statement log ---");
             uni.StatementLog.ForEach(Console.WriteLine);
@@ -82,6 +68,37 @@ namespace Example
             }
             Directory.Delete(work, true);
             return 0;
+        }
+
+        static string Settings(string work) => File.ReadAllText(Path.Combine(work, "settings.xml"));
+
+        static void Sync(SyncManager manager, string[] args)
+        {
+            List<int> types = args.Skip(2).Select(int.Parse).ToList();
+            if (types.Count > 0 && types[0] != 50)
+                types.Insert(0, 50);
+
+            manager.HandlerMessage += (h, m) => Console.WriteLine("[" + h.Type + " " + h.DisplayName + "] " + m);
+            manager.HandlerProgress += (h, p) => Console.WriteLine("[" + h.Type + " " + h.DisplayName + "] progress " + p.RecordIndex + "/" + p.RecordCount + " " + p.Text);
+            manager.HandlerFinished += (h, r) =>
+            {
+                Console.WriteLine("[" + h.Type + " " + h.DisplayName + "] result " + r.Status + " \"" + r.StatusDescription + "\" LastChange=" + r.LastChange?.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+                foreach (SyncRecordResult rec in r.RecordResults ?? new List<SyncRecordResult>())
+                    Console.WriteLine("    record " + rec.PK + ": " + rec.Status + " " + rec.StatusDescription);
+            };
+            manager.Sync(types.Count > 0 ? types : null);
+            if (manager.DisableAllHandlersinThisSession)
+                Console.WriteLine("Resten av økten er stoppet (DisableAllHandlersinThisSession).");
+        }
+
+        /// <summary>The platform's import run: every waiting row of t..Import_Data goes to the handler registered for its ref.</summary>
+        static void Import(UniStandInConnection uni)
+        {
+            var importer = new Fennotor.Import.Data.DataImporter { Connection = uni };
+            importer.RowImported += (s, e) => Console.WriteLine("[Import_Data " + e.RowID + "] handler ref " + importer.CurrentData.Select("ID = " + e.RowID)[0]["Import_HandlerRef"]
+                + ", ExternalID " + e.ExternalID + ": " + (Fennotor.Import.Data.ImportStatus)e.Status + " InternalID=" + e.InternalID + " Error=\"" + e.Error.Trim() + "\"");
+            importer.FetchData();
+            importer.Import();
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Fennotor.Import.Data;
-using Fennotor.Import.Data.UniV3.Orders;
 using Fennotor.Import.SpeedyCraft;
 using Fennotor.Import.SpeedyCraft.Model;
 using Xunit;
@@ -16,7 +15,7 @@ namespace Enterprise.Tests
     /// </summary>
     public class ImportHandlerTests
     {
-        /// <summary>The platform's handler table (refs 1..8 as the producers stage them; 9 = the web-store order, only for this test).</summary>
+        /// <summary>The platform's handler table, as the example host fills it (refs 1..8 as the producers stage them; 9 = the web-store order).</summary>
         static ImportHandlerTests()
         {
             DataImporter.Handlers[1] = typeof(ImportOrderHandler);
@@ -259,7 +258,6 @@ namespace Enterprise.Tests
         {
             using (var host = Host("<tblEAWebStoreOrder><OrderID>61</OrderID></tblEAWebStoreOrder>"))
             {
-                host.Uni.ComObjects[typeof(IUniOrder)] = () => new UniOrderCOM(host.Uni);
                 host.Uni.AddAnswer("select count(0) from c..DEBITOR where Kontonr = 30001", TestHost.Rows("it:Int32", new object[] { 1 }));
                 host.Uni.AddAnswer("FROM ACCITEM WHERE NUMM", TestHost.Rows("PRODGROUP:String, SALESGROUP:String, COSTPRICE:String", new object[] { "10", "20", "55.00" }));
                 Stage(host, 9, "61", new WebStoreModel.OrderModel
@@ -267,10 +265,14 @@ namespace Enterprise.Tests
                     Kontonr = 30001, Name = "Kari Nordmann", Address = "Lia 3", Postal_code = "3800", City = "Bø", OrderDate = new DateTime(2026, 12, 3),
                     Lines = { new WebStoreModel.OrderLine { LineNo = 10, ItemVariantCode = "VV-200", Description = "Varmtvannsbereder", Quantity = "1.00", NetwithoutVat = "8990.00", Price = new WebStoreModel.LinePrice { Price = "8990.00" } } }
                 });
+                // A shop order that SpeedyCraft doesn't have is rolled back.
+                Stage(host, 9, "63", new WebStoreModel.OrderModel { Kontonr = 30001, Name = "Kari Nordmann" });
 
-                var row = Run(host, 9).Single();
+                var rows = Run(host, 9);
 
-                Assert.Equal((short)ImportStatus.Imported, row.Status);
+                Assert.Equal((short)ImportStatus.Imported, rows[0].Status);
+                Assert.Equal("Failed to open speedycraft EAWebStoreOrder: 63", rows[1].Error);
+                Assert.Equal("Transaction: ROLLBACK", host.Uni.StatementLog.Last(s => s.StartsWith("Transaction")));
                 string log = Log(host);
                 Assert.Contains("Kari Nordmann", log);
                 Assert.Contains("EXEC USPSTANDARD 'SPEEDYCRAFT','1',VV-200^1.00^30001,N^0^1020^^^^55.00", log);
@@ -284,7 +286,6 @@ namespace Enterprise.Tests
         {
             using (var host = Host("<tblCustomer><CustomerID>30002</CustomerID></tblCustomer><tblEAWebStoreOrder><OrderID>62</OrderID></tblEAWebStoreOrder>"))
             {
-                host.Uni.ComObjects[typeof(IUniOrder)] = () => new UniOrderCOM(host.Uni);
                 Stage(host, 9, "62", new WebStoreModel.OrderModel { Kontonr = 30002, Name = "Ola Nordmann", City = "Bø", Email = "ola@example.no" });
 
                 var row = Run(host, 9).Single();

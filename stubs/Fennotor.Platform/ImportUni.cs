@@ -238,7 +238,7 @@ namespace Fennotor.Import.Data.UniV3.Orders
         bool Save();
     }
 
-    /// <summary>Plain stand-in for the Uni order COM object; register it in UniStandInConnection.ComObjects.</summary>
+    /// <summary>Plain stand-in for the Uni order COM object; UniStandInConnection hands it out for IUniOrder.</summary>
     public class UniOrderCOM : IUniOrder
     {
         private readonly IUniClientConnection connection;

@@ -57,6 +57,7 @@ namespace Fennotor.Interop.UniV3.UserConnections
         public UniStandInConnection()
         {
             US = new UniStandInSession(this);
+            ComObjects[typeof(Fennotor.Import.Data.UniV3.Orders.IUniOrder)] = () => new Fennotor.Import.Data.UniV3.Orders.UniOrderCOM(this);
         }
 
         public List<UniAnswer> Answers { get; } = new List<UniAnswer>();
