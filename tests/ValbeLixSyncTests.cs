@@ -11,7 +11,7 @@ namespace Enterprise.Tests
     public class ValbeLixSyncTests
     {
         private const string OrderQuery = "inner join t..sc_OrdreHead oh on o.Ordrenr = oh.uniOrdreNo";
-        private const string Columns = "StartDate:DateTime, StartTime:DateTime, EndDate:DateTime, EndTime:DateTime, Contact:String, Ordrenr:Int32";
+        private const string Columns = "StartDate:DateTime, StartTime:DateTime, EndDate:DateTime, EndTime:DateTime, Contact:String, Ordrenr:Int32, LastEdit:DateTime";
         private const string Store =
             "<tblAssignment><AssignmentID>1</AssignmentID><AssignmentIDExt>1001</AssignmentIDExt></tblAssignment>"
             + "<tblAssignment><AssignmentID>2</AssignmentID><AssignmentIDExt>1002</AssignmentIDExt></tblAssignment>"
@@ -49,10 +49,11 @@ namespace Enterprise.Tests
             using (var host = new TestHost(Store))
             {
                 host.Uni.AddAnswer(OrderQuery, TestHost.Rows(Columns,
-                    new object[] { new DateTime(2026, 12, 14), new DateTime(1900, 1, 1, 7, 30, 0), new DateTime(2026, 12, 15), new DateTime(1900, 1, 1, 16, 0, 0), "Kari 9123", 1001 },
-                    new object[] { new DateTime(2026, 12, 16), new DateTime(1900, 1, 1, 8, 0, 0), DBNull.Value, DBNull.Value, "Per", 1002 },
-                    new object[] { new DateTime(2026, 12, 17), DBNull.Value, DBNull.Value, DBNull.Value, "Ola", 1003 }));
-                host.Uni.AddAnswer("MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..Ordre", TestHost.Rows("it:String", new object[] { "2026-12-13 09:15:00.123" }));
+                    new object[] { new DateTime(2026, 12, 14), new DateTime(1900, 1, 1, 7, 30, 0), new DateTime(2026, 12, 15), new DateTime(1900, 1, 1, 16, 0, 0), "Kari 9123", 1001, new DateTime(2026, 12, 12) },
+                    new object[] { new DateTime(2026, 12, 16), new DateTime(1900, 1, 1, 8, 0, 0), DBNull.Value, DBNull.Value, "Per", 1002, new DateTime(2026, 12, 13, 9, 15, 0, 123) },
+                    new object[] { new DateTime(2026, 12, 17), DBNull.Value, DBNull.Value, DBNull.Value, "Ola", 1003, DBNull.Value }));
+                // An order edited while the run works is newer than every row read.
+                host.Uni.AddAnswer("MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..Ordre", TestHost.Rows("it:String", new object[] { "2026-12-13 11:00:00.000" }));
 
                 var results = Run(host, TestHost.Settings(), null, 50, 5000);
 
@@ -85,12 +86,12 @@ namespace Enterprise.Tests
                 var watermark = new DateTime(2026, 12, 1, 10, 0, 0);
                 // Only the statement that holds both the watermark filter and the retried ids gets rows.
                 host.Uni.AddAnswer("convert(datetime,'2026-12-01 10:00:00.000',121)) OR o.Ordrenr in ('1001','9''9')",
-                    TestHost.Rows(Columns, new object[] { new DateTime(2026, 12, 14), DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, 1001 }));
+                    TestHost.Rows(Columns, new object[] { new DateTime(2026, 12, 14), DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, 1001, new DateTime(2026, 11, 20) }));
                 var args = new SyncRegisterArgs { LastChange = watermark, IncludeIDs = { new SyncFailedRecord { ID = "1001" }, new SyncFailedRecord { ID = "9'9" } } };
 
                 SyncRegisterResult retried = Run(host, TestHost.Settings(), args, 50, 5000)[1];
                 Assert.Equal("1001", retried.RecordResults.Single().PK);
-                // No newer LastEdit in c..Ordre: the watermark stays.
+                // The retried order was edited before the watermark: the watermark stays.
                 Assert.Equal(watermark, retried.LastChange);
 
                 SyncRegisterResult empty = Run(host, TestHost.Settings(), new SyncRegisterArgs { LastChange = watermark }, 50, 5000)[1];
@@ -104,7 +105,7 @@ namespace Enterprise.Tests
         {
             using (var host = new TestHost(Store.Replace("<AssignmentID>1</AssignmentID><EmployeeID>2</EmployeeID>", "<AssignmentID>1</AssignmentID><EmployeeID>5</EmployeeID>")))
             {
-                host.Uni.AddAnswer(OrderQuery, TestHost.Rows(Columns, new object[] { DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, 1001 }));
+                host.Uni.AddAnswer(OrderQuery, TestHost.Rows(Columns, new object[] { DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, 1001, DBNull.Value }));
                 var messages = new List<string>();
                 var manager = new TransportoppdragSyncManager(host, host.Uni, TestHost.Settings());
                 manager.HandlerMessage += (h, m) => messages.Add(m);

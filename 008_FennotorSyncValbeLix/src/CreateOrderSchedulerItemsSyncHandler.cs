@@ -2,6 +2,7 @@ using SCImpExpNET;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 
 namespace Fennotor.Sync.ValbeLix
 {
@@ -65,6 +66,7 @@ namespace Fennotor.Sync.ValbeLix
             sqlstring += " left join c..c_Phone p on c.Namelink = p.NameLink and p.phonetype = '150102' ";
             sqlstring += " where c.Namelink = Userdefined_7) Contact ";
             sqlstring += " ,Ordrenr ";
+            sqlstring += " ,o.LastEdit ";
             sqlstring += " FROM c..ORDRE o ";
             sqlstring += " inner join t..sc_OrdreHead oh on o.Ordrenr = oh.uniOrdreNo ";
             sqlstring += " where oh.ExportOrderToSC <> 0 ";
@@ -243,10 +245,10 @@ namespace Fennotor.Sync.ValbeLix
 
                     try
                     {
-                        // The new watermark is the newest LastEdit in the whole ORDRE table, not
-                        // only in the rows read. This query runs only when at least one row came
-                        // back.
-                        LastEditDateAndTime = syncManager.Connection.GetSQL<string>("select MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..Ordre");
+                        // The new watermark is the newest LastEdit among the rows read, so an
+                        // order edited while this run was working stays above it. This runs only
+                        // when at least one row came back.
+                        LastEditDateAndTime = dt.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newestRead ? HelpFunctions.DateTime2CustomStringFormat(newestRead) : "";
                     }
                     catch (Exception ex)
                     {
@@ -261,7 +263,7 @@ namespace Fennotor.Sync.ValbeLix
                         // The watermark never moves backwards.
                         if (newestLastEdit < newlastedit)
                         {
-                            newestLastEdit = newlastedit; // Finner nyeste LastEdit i ORDRE tabellen
+                            newestLastEdit = newlastedit; // Finner nyeste LastEdit blant ordrene som ble lest
                         }
                     }
                     OnMessage("Opplasting av ordre scheduler ferdig.");
