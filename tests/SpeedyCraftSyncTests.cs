@@ -117,15 +117,16 @@ namespace Enterprise.Tests
         {
             using (var host = new TestHost("<tblService><ServiceID>1</ServiceID><ServiceIDExt>10</ServiceIDExt><ServiceDescription>Gammel</ServiceDescription><ShowRecord>true</ShowRecord></tblService>"))
             {
-                host.Uni.AddAnswer("from t..Activities where 1=1", TestHost.Rows("ActivityID:Int32, ActivityName:String, NotActive:Int32",
-                    new object[] { 10, "Montasje", 0 }, new object[] { 11, "Reise", 1 }));
+                host.Uni.AddAnswer("from t..Activities where 1=1", TestHost.Rows("ActivityID:Int32, ActivityName:String, NotActive:Int32, LastEdit:DateTime",
+                    new object[] { 10, "Montasje", 0, new DateTime(2026, 12, 13, 9, 30, 0) }, new object[] { 11, "Reise", 1, new DateTime(2026, 11, 2) }));
+                // An activity edited while the run works: LastChange stays at the newest row read, below it.
                 host.Uni.AddAnswer("from t..Activities", TestHost.Rows("it:String", new object[] { "2026-12-13 10:00:00.000" }));
                 var run = Run(host, Since(Last, 11), 50010);
 
                 var result = run.Results[1];
                 Assert.Equal(SyncHandlerStatus.Completed, result.Status);
                 Assert.All(result.RecordResults, r => Assert.Equal(SyncHandlerStatus.Completed, r.Status));
-                Assert.Equal(new DateTime(2026, 12, 13, 10, 0, 0), result.LastChange);
+                Assert.Equal(new DateTime(2026, 12, 13, 9, 30, 0), result.LastChange);
                 var services = Rows(host, "tblService");
                 Assert.Equal(2, services.Length);
                 Assert.Equal("Montasje", services.Single(r => (string)r["ServiceIDExt"] == "10")["ServiceDescription"]);
@@ -222,11 +223,15 @@ namespace Enterprise.Tests
         {
             using (var host = new TestHost("<tblDepartment><DepartmentID>1</DepartmentID><DepartmentIDExt>20</DepartmentIDExt></tblDepartment>"))
             {
-                host.Uni.AddAnswer("FROM c..tl_employee emp", TestHost.Rows("EmployeeNumber:Int32, EmployeeName:String, employeeDepartment:Int32, CloseStatus:Int32, IsOfficeClerk:Int32, phone:String, mobil:String, fax:String, mailadr:String, EmpStatus:Int32",
-                    new object[] { 7, "Kari Nordmann", 20, 0, 1, "22334455", "91234567", "", "kari@firma.no", 0 },
-                    new object[] { 8, "Ola Berg", 0, 0, 0, "", "", "", "", 1 },
-                    new object[] { 9, "Per Hansen", 99, 0, 0, "", "92345678", "", "", 0 }));
+                host.Uni.AddAnswer("FROM c..tl_employee emp", TestHost.Rows("EmployeeNumber:Int32, EmployeeName:String, employeeDepartment:Int32, CloseStatus:Int32, IsOfficeClerk:Int32, phone:String, mobil:String, fax:String, mailadr:String, EmpStatus:Int32, LastEdit:DateTime",
+                    new object[] { 7, "Kari Nordmann", 20, 0, 1, "22334455", "91234567", "", "kari@firma.no", 0, new DateTime(2026, 12, 12, 8, 0, 0) },
+                    new object[] { 8, "Ola Berg", 0, 0, 0, "", "", "", "", 1, new DateTime(2026, 12, 2) },
+                    new object[] { 9, "Per Hansen", 99, 0, 0, "", "92345678", "", "", 0, new DateTime(2026, 12, 3) }));
+                // An employee edited while the run works is newer than every row read.
+                host.Uni.AddAnswer("from c..tl_Employee", TestHost.Rows("it:String", new object[] { "2026-12-12 09:00:00.000" }));
                 var run = Run(host, With("SynchronizeDepartments"), Since(Last), 50030);
+
+                Assert.Equal(new DateTime(2026, 12, 12, 8, 0, 0), run.Results[1].LastChange);
 
                 var employees = Rows(host, "tblEmployee");
                 Assert.Equal(new[] { "7", "8" }, employees.Select(r => (string)r["EmployeeIDExt"]));
@@ -355,10 +360,13 @@ namespace Enterprise.Tests
             using (var host = new TestHost())
             {
                 host.Uni.AddAnswer("MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..Lager", TestHost.Rows("it:String", new object[] { "2026-12-12 08:00:00.000" }));
-                host.Uni.AddAnswer("from c..Lager", TestHost.Rows("ID:Int32, Navn:String", new object[] { 0, "Uspesifisert lager" }, new object[] { 1, "Hovedlager" }, new object[] { 2, "Bil 1" }));
+                host.Uni.AddAnswer("from c..Lager", TestHost.Rows("ID:Int32, Navn:String, LastEdit:DateTime",
+                    new object[] { 0, "Uspesifisert lager", DBNull.Value }, new object[] { 1, "Hovedlager", new DateTime(2026, 12, 11) }, new object[] { 2, "Bil 1", new DateTime(2026, 12, 10) }));
                 var run = Run(host, new SyncRegisterArgs { IncludeIDs = { new SyncFailedRecord { ID = 2 } } }, 50130);
 
                 Assert.Equal(SyncHandlerStatus.Success, run.Results[1].Status);
+                // The newest storage read, not the newer table-wide maximum.
+                Assert.Equal(new DateTime(2026, 12, 11), run.Results[1].LastChange);
                 Assert.Equal(new[] { "0", "1", "2" }, Rows(host, "tblStorage").Select(r => (string)r["StorageIDExt"]));
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=2, @2=5,"));
             }
@@ -654,7 +662,11 @@ namespace Enterprise.Tests
             using (var host = new TestHost(OrderAndRegisters))
             {
                 LineAnswer(host);
+                // A line edited while the run works is newer than every row read.
+                host.Uni.AddAnswer("from c..VARELNORDRE", TestHost.Rows("it:String", new object[] { "2026-12-11 10:00:00.000" }));
                 var run = Run(host, With("ExportOrderProductsToSC"), Since(Last), 50230);
+
+                Assert.Equal(new DateTime(2026, 12, 10), run.Results[1].LastChange);
 
                 DataRow line = Rows(host, "tblAssignmentProduct").Single();
                 Assert.Equal("7001", line["AssignmentProductIDExt"]);
@@ -666,6 +678,18 @@ namespace Enterprise.Tests
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=7001, @2=10,"));
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("c..VARER") && s.Contains("X-999"));
                 Assert.NotEqual(SyncHandlerStatus.Success, run.Results[1].RecordResults.Single(r => (string)r.PK == "7002").Status);
+            }
+            using (var host = new TestHost(OrderAndRegisters))
+            {
+                // First run with a retried line that no longer passes the filters: only a statement
+                // that ORs the retry id past them gets it back.
+                host.Uni.AddAnswer("OR vl.TrackingID in (7009)", TestHost.Rows("TrackingID:Int32, ModProductName:String, ProductIDText:String, StorageID:String, Quantity:Int32, ModPriceOut:Int32, AssignmentIDExt:Int32, DownloadedAt:DateTimeOffset, LastEdit:DateTime",
+                    new object[] { 7009, "Fakturert linje", "K-100", "1", 1, 10, 1001, DBNull.Value, new DateTime(2026, 12, 10) }));
+                LineAnswer(host);
+                var first = Run(host, With("ExportOrderProductsToSC"), new SyncRegisterArgs { IncludeIDs = { new SyncFailedRecord { ID = 7009 } } }, 50230);
+
+                Assert.DoesNotContain(first.Results[1].RecordResults, r => (string)r.PK == "7009");
+                Assert.Equal("7001", Rows(host, "tblAssignmentProduct").Single()["AssignmentProductIDExt"]);
             }
         }
 
@@ -696,7 +720,11 @@ namespace Enterprise.Tests
                 host.Uni.AddAnswer("from ty..TransMain tm", TestHost.Rows("ID:Int32, ActivitiesRef:Int32, Amount:Int32, Date:DateTime, OrderRef:Int32, Remarks:String, tl_EmployeeRef:Int32, ExternalID:String, FromTime:DateTime, ToTime:DateTime, DownloadedAt:DateTimeOffset, LastEdit:DateTime",
                     new object[] { 9001, 10, 4, new DateTime(2026, 12, 14), 1001, "Montering", 7, "", new DateTime(2026, 12, 14, 8, 0, 0), new DateTime(2026, 12, 14, 12, 0, 0), DBNull.Value, new DateTime(2026, 12, 14) },
                     new object[] { 9002, 10, 2, new DateTime(2026, 12, 14), 1009, "Feil ordre", 7, "", DBNull.Value, DBNull.Value, DBNull.Value, new DateTime(2026, 12, 14) }));
+                // An hour edited while the run works is newer than every row read.
+                host.Uni.AddAnswer("from ty..TransMain", TestHost.Rows("it:String", new object[] { "2026-12-14 10:00:00.000" }));
                 var run = Run(host, With("ExportHoursToSC"), Since(Last), 50250);
+
+                Assert.Equal(new DateTime(2026, 12, 14), run.Results[1].LastChange);
 
                 DataRow hour = Rows(host, "tblAssignmentService").Single();
                 Assert.Equal("9001", hour["AssignmentServiceIDExt"]);

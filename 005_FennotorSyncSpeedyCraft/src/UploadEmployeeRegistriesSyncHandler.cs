@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using Dapper;
 using Fennotor.Connections.Uni.Extensions;
 using Fennotor.Sync;
@@ -90,6 +91,7 @@ namespace Fennotor.Sync.SpeedyCraft
             // abs is applied because the flag can be stored as -1; after it, 1 means the same as
             // -1.
             sql += @" ,abs(ISNULL(LNED.empstatus,0)) as EmpStatus ";
+            sql += @" ,emp.LastEdit ";
             sql += @" FROM c..tl_employee emp left join c..c_name cn on emp.nameid = cn.id ";
             sql += @" left join c..Selger s on s.Ansatt_nr = emp.EmployeeNumber ";
             sql += @" LEFT join y..LN_EmployeeDetails LNED on LNED.EmpNo=emp.EmployeeNumber ";
@@ -274,13 +276,12 @@ AND DimType = 2
                     //close table
                     employeeObject.Close();
 
-                    // Moves LastChange up to the newest LastEdit in the whole table, not only
-                    // among the rows read, so rows edited while this run was working can be
-                    // skipped by the next date filter.
+                    // Moves LastChange up to the newest LastEdit among the rows read, so a row
+                    // edited while this run was working stays above it for the next date filter.
                     string sMaxLastEdit = "";
                     try
                     {
-                        sMaxLastEdit = syncManager.Connection.GetSQL<string>("select MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..tl_Employee");
+                        sMaxLastEdit = tb.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newestRead ? HelpFunctions.DateTime2CustomStringFormat(newestRead) : "";
                     }
                     catch (Exception e)
                     {

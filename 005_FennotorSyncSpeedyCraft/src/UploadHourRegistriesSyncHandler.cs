@@ -416,10 +416,10 @@ WHERE Ordrenr = @1
                     string sMaxLastEdit = "";
                     try
                     {
-                        // Moves LastChange up to the newest LastEditDateAndTime in the whole
-                        // table, including rows left out by the order and null filters or skipped
-                        // as already uploaded.
-                        sMaxLastEdit = syncManager.Connection.GetSQL<string>("select MAX(CONVERT(VARCHAR(23),LastEditDateAndTime,121)) from ty..TransMain");
+                        // Moves LastChange up to the newest LastEditDateAndTime among the rows read,
+                        // including rows skipped as already uploaded; rows left out by the order
+                        // and null filters, or edited while this run was working, are not counted.
+                        sMaxLastEdit = tb.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newestRead ? HelpFunctions.DateTime2CustomStringFormat(newestRead) : "";
                     }
                     catch (Exception e)
                     {

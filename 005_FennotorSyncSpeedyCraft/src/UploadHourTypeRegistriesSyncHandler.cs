@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using Fennotor.Sync;
 using Fennotor.Sync.SpeedyCraft;
 
@@ -70,7 +71,7 @@ namespace Fennotor.Sync.SpeedyCraft
             sql += "set dateformat dmy; ";
             // abs turns a stored -1 flag into 1, so the "1" test below catches both forms; null
             // counts as active.
-            sql += "select ActivityID,ActivityName,ABS(ISNULL(NotActive,0)) NotActive from t..Activities where 1=1 ";
+            sql += "select ActivityID,ActivityName,ABS(ISNULL(NotActive,0)) NotActive,LastEdit from t..Activities where 1=1 ";
             if (UseSyncDate)
                 sql +=@" and (convert(datetime,LastEdit,121)>convert(datetime,'"+HelpFunctions.DateTime2CustomStringFormat(SyncDate)+"',121)) ";
 
@@ -196,9 +197,9 @@ namespace Fennotor.Sync.SpeedyCraft
                     string sMaxLastEdit = "";
                     try
                     {
-                        // Moves LastChange up to the newest LastEdit in Activities so the next run
-                        // only reads later edits.
-                        sMaxLastEdit = syncManager.Connection.GetSQL<string>("select MAX(CONVERT(VARCHAR(23),LastEdit,121)) from t..Activities");
+                        // Moves LastChange up to the newest LastEdit among the rows read, so the
+                        // next run reads later edits, also those made while this run was working.
+                        sMaxLastEdit = tb.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newestRead ? HelpFunctions.DateTime2CustomStringFormat(newestRead) : "";
                     }
                     catch (Exception e)
                     {

@@ -5,6 +5,7 @@ using SCImpExpNET;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
@@ -98,7 +99,7 @@ namespace Fennotor.Sync.SpeedyCraft
 			{
 				sqlKmd = sqlKmd + " and " + ((args.IncludeIDs.Count > 0) ? "(" : "") + " (convert(datetime,vl.LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(dateTime3) + "',121)) ";
 			}
-			if (args.IncludeIDs.Count > 0)
+			if (args.IncludeIDs.Count > 0 && flag)
 			{
 				string text2 = "";
 				foreach (SyncFailedRecord includeID in args.IncludeIDs)
@@ -111,7 +112,8 @@ namespace Fennotor.Sync.SpeedyCraft
 				}
 				// Previously failed TrackingIDs are OR-ed in so they are retried even if
 				// unchanged; the closing parenthesis pairs with the one opened in the LastEdit
-				// clause only when that clause was added.
+				// clause, so they keep the other filters. A first run has no LastEdit clause
+				// and sends every line that passes the filters anyway.
 				sqlKmd = sqlKmd + " OR vl.TrackingID in (" + text2 + ") " + (flag ? ")" : "") + " ";
 			}
 			try
@@ -273,10 +275,10 @@ namespace Fennotor.Sync.SpeedyCraft
 					string text11 = "";
 					try
 					{
-						// The watermark is the newest LastEdit in the whole table, not only the
-						// rows processed, so it only ever moves forward; a failed read keeps the
-						// previous value.
-						text11 = speedyCraftSyncManager.Connection.GetSQL<string>("select MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..VARELNORDRE");
+						// The watermark is the newest LastEdit among the rows read, so a line
+						// edited while this run was working stays above it; it only ever moves
+						// forward, and a failed read keeps the previous value.
+						text11 = dataTable.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newestRead ? HelpFunctions.DateTime2CustomStringFormat(newestRead) : "";
 					}
 					catch (Exception ex2)
 					{

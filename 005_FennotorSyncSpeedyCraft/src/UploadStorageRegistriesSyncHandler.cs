@@ -6,6 +6,7 @@ namespace Fennotor.Sync.SpeedyCraft
     using System;
     using System.Collections.Generic;
     using System.Data;
+    using System.Linq;
 
     interface IUploadStorageRegistriesSyncHandler : ISyncHandler
     {
@@ -60,8 +61,8 @@ namespace Fennotor.Sync.SpeedyCraft
             sqlsupp += "set dateformat dmy; ";
             // Only on a first run, a row with ID 0 is unioned in so that storage 0 also exists in
             // SpeedyCraft.
-            sqlsupp += (!exactMatch) ? " select 0 as ID, 'Uspesifisert lager' as Navn union " : ""; // Første gang det lastes opp slettes koblingen manuelt
-            sqlsupp += "select ID,Navn from c..Lager ";
+            sqlsupp += (!exactMatch) ? " select 0 as ID, 'Uspesifisert lager' as Navn, NULL as LastEdit union " : ""; // Første gang det lastes opp slettes koblingen manuelt
+            sqlsupp += "select ID,Navn,LastEdit from c..Lager ";
 
             // Strictly later LastEdit only. An equal timestamp is not sent again.
             if (exactMatch)
@@ -148,9 +149,9 @@ namespace Fennotor.Sync.SpeedyCraft
                     string dtMaxStorage = "";
                     try
                     {
-                        // The new cut-off is the newest LastEdit across all of c..Lager. If it is
+                        // The new cut-off is the newest LastEdit among the storages read. If it is
                         // missing or fails to load, the old cut-off is kept.
-                        dtMaxStorage = supp.Connection.GetSQL<string>("select MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..Lager");
+                        dtMaxStorage = dt.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newestRead ? HelpFunctions.DateTime2CustomStringFormat(newestRead) : "";
                     }
                     catch (Exception ex)
                     {
