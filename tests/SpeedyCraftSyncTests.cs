@@ -321,9 +321,13 @@ namespace Enterprise.Tests
         {
             using (var host = new TestHost("<tblSupplier><SupplierID>1</SupplierID><SupplierIDExt>30009</SupplierIDExt><ShowRecord>true</ShowRecord></tblSupplier>"))
             {
-                host.Uni.AddAnswer("from c..KREDITOR kr", TestHost.Rows("Kontonr:String, Name:String", new object[] { "30001", "Ahlsell" }, new object[] { "30002", "Onninen" }));
+                host.Uni.AddAnswer("from c..KREDITOR kr", TestHost.Rows("Kontonr:String, Name:String, sist_oppdatert:DateTime", new object[] { "30001", "Ahlsell", new DateTime(2026, 12, 9) }, new object[] { "30002", "Onninen", new DateTime(2026, 12, 10) }));
                 host.Uni.AddAnswer("left join c..KREDITOR k on k.Kontonr = srh.IDRef", TestHost.Rows("SupplierID:String", new object[] { "30009" }));
+                // A supplier edited while the run works: LastChange stays at the newest row read, below it.
+                host.Uni.AddAnswer("from c..KREDITOR", TestHost.Rows("it:String", new object[] { "2026-12-11 10:00:00.000" }));
                 var run = Run(host, Since(Last), 50090, 50100);
+
+                Assert.Equal(new DateTime(2026, 12, 10), run.Results[1].LastChange);
 
                 Assert.Equal(new[] { "Ahlsell", "Onninen" }, Rows(host, "tblSupplier").Select(r => (string)r["SupplierDescription"]));
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=30002, @2=2,") && s.Contains("DownloadedAt") && s.Contains("UploadedAt"));

@@ -6,6 +6,7 @@ namespace Fennotor.Sync.SpeedyCraft
     using System;
     using System.Collections.Generic;
     using System.Data;
+    using System.Linq;
 
     interface IUploadSupplierRegistriesSyncHandler : ISyncHandler
     {
@@ -59,7 +60,7 @@ namespace Fennotor.Sync.SpeedyCraft
             string sqlsupp;
             sqlsupp = "";
             sqlsupp += " set dateformat dmy; ";
-            sqlsupp += " select kr.Kontonr, ISNULL(cn.Name,'') Name from c..KREDITOR kr ";
+            sqlsupp += " select kr.Kontonr, ISNULL(cn.Name,'') Name, kr.sist_oppdatert from c..KREDITOR kr ";
             // DISTINCT gives one row per supplier however many products it has. Kreditor values
             // that are not numeric are skipped.
             sqlsupp += " inner join (select distinct Kreditor from c..VareKreditor where isnumeric(Kreditor) > 0) vk on kr.Kontonr = vk.Kreditor  ";
@@ -156,9 +157,9 @@ namespace Fennotor.Sync.SpeedyCraft
                     string dtMaxSupplier = "";
                     try
                     {
-                        // The maximum covers every row in KREDITOR, including suppliers never
-                        // selected by the query above.
-                        dtMaxSupplier = supp.Connection.GetSQL<string>("select MAX(CONVERT(VARCHAR(23),sist_oppdatert,121)) from c..KREDITOR");
+                        // The maximum covers only the suppliers read above, so one edited while
+                        // this run was working stays above it.
+                        dtMaxSupplier = dt.AsEnumerable().Max(r => r.Field<DateTime?>("sist_oppdatert")) is DateTime newestRead ? HelpFunctions.DateTime2CustomStringFormat(newestRead) : "";
                     }
                     catch (Exception ex)
                     {
