@@ -254,7 +254,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                     MessageBox.Show("Error on open order table!");
                 }
             }
-            catch (EvaluateException ep)
+            catch (Exception ep)
             {
                 MessageBox.Show(ep.Message.ToString());
             }

@@ -648,7 +648,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                         }
                     }
                 }
-                catch (EvaluateException ex2)
+                catch (Exception ex2)
                 {
                     MessageBox.Show(ex2.Message.ToString());
                 }

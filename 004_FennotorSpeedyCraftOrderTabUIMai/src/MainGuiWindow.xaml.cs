@@ -825,7 +825,7 @@ SELECT
                     }
                 }
             }
-            catch (EvaluateException ev_e)
+            catch (Exception ev_e)
             {
                 _ = MessageBox.Show(ev_e.Message.ToString());
             }
@@ -941,7 +941,7 @@ SELECT
                     }
                 }
             }
-            catch (EvaluateException ev_e)
+            catch (Exception ev_e)
             {
                 _ = MessageBox.Show(ev_e.Message);
             }
@@ -1079,7 +1079,7 @@ SELECT
                     oAttachment.Close();
                 }
             }
-            catch (EvaluateException ev_e)
+            catch (Exception ev_e)
             {
                 _ = MessageBox.Show(ev_e.Message.ToString());
             }
@@ -1134,7 +1134,7 @@ SELECT
                     oAQC.Close();
                 }
             }
-            catch (EvaluateException ev_e)
+            catch (Exception ev_e)
             {
                 _ = MessageBox.Show(ev_e.Message.ToString());
             }
@@ -1397,7 +1397,7 @@ SELECT
                     }
                     #endregion
                 }
-                catch (EvaluateException ev_e)
+                catch (Exception ev_e)
                 {
                     _ = MessageBox.Show(ev_e.Message.ToString());
                 }
