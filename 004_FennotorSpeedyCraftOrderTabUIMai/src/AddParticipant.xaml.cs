@@ -232,7 +232,8 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                                     {
                                         case -1:
                                             MessageBox.Show("Legg til Deltaker feilet. Ansatt har ingen mobil enhet!", "Advarsel");
-                                            break;
+                                            // The changes must not be saved after -1.
+                                            return;
 
                                         case -2:
                                             MessageBox.Show("Legg til Deltaker feilet. Ansatt ikke funnet!", "Advarsel");
@@ -259,8 +260,8 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                             }
                         }
 
-                        // Save runs even when ParticipantAdd failed or nothing was selected, so
-                        // the assignment is written back in either case.
+                        // Save runs even when ParticipantAdd failed with another code than -1 or
+                        // nothing was selected, so the assignment is written back in those cases.
                         if (csa.Save() == false)
                         {
                             MessageBox.Show("Crash on save Assignment!");

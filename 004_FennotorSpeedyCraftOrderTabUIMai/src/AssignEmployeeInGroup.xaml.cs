@@ -116,36 +116,40 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
             //Any data
             if (ListToSave != null && ListToSave.Count > 0)
             {
-                SaveDataToSC();
-                ActionStatus = 1;
-                Close();
+                // The dialog reports success and closes only when the assignment was saved;
+                // otherwise it stays open with the error shown.
+                if (SaveDataToSC())
+                {
+                    ActionStatus = 1;
+                    Close();
+                }
             }
         }
 
         /// <summary>
-        /// Save data to SC order table
+        /// Save data to SC order table; true when the assignment was saved
         /// </summary>
-        private void SaveDataToSC()
+        private bool SaveDataToSC()
         {
             SCMainSettings mainSettings = new SCMainSettings(Connection);
             if (mainSettings.Setting == null)
             {
                 MessageBox.Show(mainSettings.Error);
-                return;
+                return false;
             }
 
 
             if (mainSettings.Setting == null)
             {
                 MessageBox.Show(mainSettings.Error);
-                return;
+                return false;
             }
             SCImpExpLibBuilder fac = new SCImpExpLibBuilder();
             CSCImpExpNET impExpObj = fac.CreateSCImpExpObject(mainSettings.Setting.SpeedyCraftDataBaseIP, mainSettings.Setting.SpeedyCraftDataBasePort, mainSettings.Setting.SpeedyCraftDataBaseEngine, mainSettings.Setting.SpeedyCraftServerName);
             if (impExpObj == null)
             {
                 MessageBox.Show(fac.ERROR);
-                return;
+                return false;
             }
 
             try
@@ -191,7 +195,9 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                                 {
                                     case -1:
                                         MessageBox.Show("Legg til Deltaker feilet. Ansatt har ingen mobil enhet!", "Advarsel");
-                                        break;
+                                        // The changes must not be saved after -1.
+                                        cse.Close();
+                                        return false;
 
                                     case -2:
                                         MessageBox.Show("Legg til Deltaker feilet. Ansatt ikke funnet!", "Advarsel");
@@ -242,6 +248,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                                     MessageBox.Show(string.Format("Error saving OrdreHead table data: {0}", helpClass.Error));
                                 }
                             }
+                            return true;
                         }
                     }
                     else
@@ -258,6 +265,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
             {
                 MessageBox.Show(ep.Message.ToString());
             }
+            return false;
         }
 
         /// <summary>

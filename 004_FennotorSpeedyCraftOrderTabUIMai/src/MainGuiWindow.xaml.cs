@@ -808,7 +808,12 @@ SELECT
                             }
                             if (p.Autostatus == 0)
                             {
-                                oAssignment.ParticipantAdd(p.EmployeeID);
+                                // -1 is an exception while assigning; the changes must not be saved.
+                                if (oAssignment.ParticipantAdd(p.EmployeeID) == -1)
+                                {
+                                    _ = MessageBox.Show("Legg til Deltaker feilet. Ansatt har ingen mobil enhet!", "Advarsel");
+                                    return;
+                                }
                             }
                         }
 
