@@ -127,7 +127,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                     // The running count is appended to the timestamp so that files queued in the
                     // same loop still get distinct external IDs. For example, two files queued
                     // within one millisecond end in "…1" and "…2".
-                    importDataItem.ExternalID = string.Format("{0}{1}",System.DateTime.Now.ToString("yyyyMMddhhmmssfff"), count.ToString());
+                    importDataItem.ExternalID = string.Format("{0}{1}",System.DateTime.Now.ToString("yyyyMMddHHmmssfff"), count.ToString());
 
                     bool ret = importDataItem.AddToImportData(recUniDocumentModel);
 
@@ -478,12 +478,12 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
         private void PrepareOpenDocumentToView()
         {
 
-            // SelectedIndex is used as an index into the source list. This assumes the grid shows
-            // the items in source order.
+            // The selected item is looked up in the source list, so a sorted grid still opens the
+            // row the user chose.
             if (datagridUniDocuments.SelectedIndex > -1)
             {
                 List<UniDocumentItem> itemsCollection = this.datagridUniDocuments.ItemsSource as List<UniDocumentItem>;
-                int currentIndex = this.datagridUniDocuments.SelectedIndex;
+                int currentIndex = itemsCollection.IndexOf(this.datagridUniDocuments.SelectedItem as UniDocumentItem);
                 string type = itemsCollection[currentIndex].Type;
                 int docId = itemsCollection[currentIndex].ID;
                 string docFileName = "";
@@ -562,7 +562,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                 return;
 
             Process myProcess = new Process();
-            myProcess.StartInfo = new ProcessStartInfo(filePath);
+            myProcess.StartInfo = new ProcessStartInfo(filePath) { UseShellExecute = true };
             myProcess.Start();
 
             try

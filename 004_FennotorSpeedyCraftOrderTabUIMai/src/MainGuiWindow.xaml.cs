@@ -864,9 +864,11 @@ SELECT
             {
                 CheckBox chk = (CheckBox)sender;
 
-                // The participant comes from the grid's current selection, not from the row of the
-                // sender. A null selection throws and is swallowed by the empty catch.
-                AssignmentParticipantItem selectedParticipant = datagridDeltakere.SelectedItem as AssignmentParticipantItem;
+                // The participant is the row of the clicked box: the nearest parent whose
+                // DataContext is a participant (the box itself holds only the cell value).
+                DependencyObject row = chk;
+                while (row != null && !((row as FrameworkElement)?.DataContext is AssignmentParticipantItem)) row = System.Windows.Media.VisualTreeHelper.GetParent(row);
+                AssignmentParticipantItem selectedParticipant = (row as FrameworkElement)?.DataContext as AssignmentParticipantItem;
                 // The checkbox is bound one-way, so the click only changes its local state. The
                 // reload then redraws it from SpeedyCraft.
                 bool state = chk.IsChecked.Value;
@@ -1013,12 +1015,12 @@ SELECT
 
         private void OrderDocumentOpen_Click(object sender, RoutedEventArgs e)
         {
-            // SelectedIndex is used as an index into the source list. This only lines up while the
-            // grid shows that list in its own order.
+            // The selected item is looked up in the source list, so a sorted grid still opens the
+            // row the user chose.
             if (datagridDocuments.SelectedIndex > -1)
             {
                 List<DocumentItem> attList = datagridDocuments.ItemsSource as List<DocumentItem>;
-                int selectedRow = datagridDocuments.SelectedIndex;
+                int selectedRow = attList.IndexOf(datagridDocuments.SelectedItem as DocumentItem);
                 string attDocType = attList[selectedRow].DocType.Trim();
                 int attID = attList[selectedRow].DocumentID;
 
@@ -1182,7 +1184,7 @@ SELECT
             if (datagridDocuments.SelectedIndex > -1)
             {
                 List<DocumentItem> attList = datagridDocuments.ItemsSource as List<DocumentItem>;
-                int selectedRow = datagridDocuments.SelectedIndex;
+                int selectedRow = attList.IndexOf(datagridDocuments.SelectedItem as DocumentItem);
                 string attDocType = attList[selectedRow].DocType.Trim();
                 int attID = attList[selectedRow].DocumentID;
 
@@ -1432,10 +1434,8 @@ SELECT
                 string path = System.Environment.CurrentDirectory + "\\Fennotor\\speedycraft\\Speedycraft Integration Manual.pdf";
                 Process pdfPr = new Process();
                 pdfPr.StartInfo.FileName = path;
+                pdfPr.StartInfo.UseShellExecute = true;
                 pdfPr.Start();
-                // WaitForExit holds the UI thread until the started process ends, so the window
-                // does not respond meanwhile.
-                pdfPr.WaitForExit();
             }
             catch (Exception ex)
             {
