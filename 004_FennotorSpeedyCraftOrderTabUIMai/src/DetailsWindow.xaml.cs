@@ -647,6 +647,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                             MessageBox.Show("Ordren er ikke synkronisert til SpeedyCraft");
                         }
                     }
+                    cSCAssignment.Close();
                 }
                 catch (Exception ex2)
                 {

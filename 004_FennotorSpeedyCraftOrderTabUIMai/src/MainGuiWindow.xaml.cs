@@ -497,6 +497,7 @@ SELECT
                                     datagridDeltakere.ItemsSource = AssignmentParticipantList;
                                 }
                             }
+                            oAssignmentParticipant.Close();
 
                             //Setter opp DocumentsTable
                             DocumentList = new List<DocumentItem>();
@@ -541,6 +542,7 @@ SELECT
                                     }
                                 }
                             }
+                            oSchema.Close();
 
                             CSCGeneric oAttachment = SCImpExp.CreateGenericObject();
                             string SQLAttachment = "";
@@ -592,6 +594,7 @@ SELECT
                                     }
                                 }
                             }
+                            oAttachment.Close();
 
                             // Forms and attachments share one list. DocType tells them apart when
                             // a document is opened or queued.
