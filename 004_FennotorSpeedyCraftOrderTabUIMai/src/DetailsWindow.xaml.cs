@@ -647,8 +647,9 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                             MessageBox.Show("Ordren er ikke synkronisert til SpeedyCraft");
                         }
                     }
+                    cSCAssignment.Close();
                 }
-                catch (EvaluateException ex2)
+                catch (Exception ex2)
                 {
                     MessageBox.Show(ex2.Message.ToString());
                 }

@@ -497,6 +497,7 @@ SELECT
                                     datagridDeltakere.ItemsSource = AssignmentParticipantList;
                                 }
                             }
+                            oAssignmentParticipant.Close();
 
                             //Setter opp DocumentsTable
                             DocumentList = new List<DocumentItem>();
@@ -541,6 +542,7 @@ SELECT
                                     }
                                 }
                             }
+                            oSchema.Close();
 
                             CSCGeneric oAttachment = SCImpExp.CreateGenericObject();
                             string SQLAttachment = "";
@@ -592,6 +594,7 @@ SELECT
                                     }
                                 }
                             }
+                            oAttachment.Close();
 
                             // Forms and attachments share one list. DocType tells them apart when
                             // a document is opened or queued.
@@ -808,7 +811,12 @@ SELECT
                             }
                             if (p.Autostatus == 0)
                             {
-                                oAssignment.ParticipantAdd(p.EmployeeID);
+                                // -1 is an exception while assigning; the changes must not be saved.
+                                if (oAssignment.ParticipantAdd(p.EmployeeID) == -1)
+                                {
+                                    _ = MessageBox.Show("Legg til Deltaker feilet. Ansatt har ingen mobil enhet!", "Advarsel");
+                                    return;
+                                }
                             }
                         }
 
@@ -825,7 +833,7 @@ SELECT
                     }
                 }
             }
-            catch (EvaluateException ev_e)
+            catch (Exception ev_e)
             {
                 _ = MessageBox.Show(ev_e.Message.ToString());
             }
@@ -859,9 +867,11 @@ SELECT
             {
                 CheckBox chk = (CheckBox)sender;
 
-                // The participant comes from the grid's current selection, not from the row of the
-                // sender. A null selection throws and is swallowed by the empty catch.
-                AssignmentParticipantItem selectedParticipant = datagridDeltakere.SelectedItem as AssignmentParticipantItem;
+                // The participant is the row of the clicked box: the nearest parent whose
+                // DataContext is a participant (the box itself holds only the cell value).
+                DependencyObject row = chk;
+                while (row != null && !((row as FrameworkElement)?.DataContext is AssignmentParticipantItem)) row = System.Windows.Media.VisualTreeHelper.GetParent(row);
+                AssignmentParticipantItem selectedParticipant = (row as FrameworkElement)?.DataContext as AssignmentParticipantItem;
                 // The checkbox is bound one-way, so the click only changes its local state. The
                 // reload then redraws it from SpeedyCraft.
                 bool state = chk.IsChecked.Value;
@@ -941,7 +951,7 @@ SELECT
                     }
                 }
             }
-            catch (EvaluateException ev_e)
+            catch (Exception ev_e)
             {
                 _ = MessageBox.Show(ev_e.Message);
             }
@@ -1008,12 +1018,12 @@ SELECT
 
         private void OrderDocumentOpen_Click(object sender, RoutedEventArgs e)
         {
-            // SelectedIndex is used as an index into the source list. This only lines up while the
-            // grid shows that list in its own order.
+            // The selected item is looked up in the source list, so a sorted grid still opens the
+            // row the user chose.
             if (datagridDocuments.SelectedIndex > -1)
             {
                 List<DocumentItem> attList = datagridDocuments.ItemsSource as List<DocumentItem>;
-                int selectedRow = datagridDocuments.SelectedIndex;
+                int selectedRow = attList.IndexOf(datagridDocuments.SelectedItem as DocumentItem);
                 string attDocType = attList[selectedRow].DocType.Trim();
                 int attID = attList[selectedRow].DocumentID;
 
@@ -1079,7 +1089,7 @@ SELECT
                     oAttachment.Close();
                 }
             }
-            catch (EvaluateException ev_e)
+            catch (Exception ev_e)
             {
                 _ = MessageBox.Show(ev_e.Message.ToString());
             }
@@ -1134,7 +1144,7 @@ SELECT
                     oAQC.Close();
                 }
             }
-            catch (EvaluateException ev_e)
+            catch (Exception ev_e)
             {
                 _ = MessageBox.Show(ev_e.Message.ToString());
             }
@@ -1177,7 +1187,7 @@ SELECT
             if (datagridDocuments.SelectedIndex > -1)
             {
                 List<DocumentItem> attList = datagridDocuments.ItemsSource as List<DocumentItem>;
-                int selectedRow = datagridDocuments.SelectedIndex;
+                int selectedRow = attList.IndexOf(datagridDocuments.SelectedItem as DocumentItem);
                 string attDocType = attList[selectedRow].DocType.Trim();
                 int attID = attList[selectedRow].DocumentID;
 
@@ -1397,7 +1407,7 @@ SELECT
                     }
                     #endregion
                 }
-                catch (EvaluateException ev_e)
+                catch (Exception ev_e)
                 {
                     _ = MessageBox.Show(ev_e.Message.ToString());
                 }
@@ -1427,10 +1437,8 @@ SELECT
                 string path = System.Environment.CurrentDirectory + "\\Fennotor\\speedycraft\\Speedycraft Integration Manual.pdf";
                 Process pdfPr = new Process();
                 pdfPr.StartInfo.FileName = path;
+                pdfPr.StartInfo.UseShellExecute = true;
                 pdfPr.Start();
-                // WaitForExit holds the UI thread until the started process ends, so the window
-                // does not respond meanwhile.
-                pdfPr.WaitForExit();
             }
             catch (Exception ex)
             {
