@@ -335,8 +335,11 @@ namespace Enterprise.Tests
                 + "<tblProduct><ProductID>1</ProductID><ProductIDExt>P1</ProductIDExt><CategoryID>2</CategoryID></tblProduct>";
             using (var host = new TestHost(store))
             {
-                host.Uni.AddAnswer("FROM c..VareGruppe where 1=1", TestHost.Rows("GruppeID:String, Beskrivelse:String, ParentGroup:String",
-                    new object[] { "EL", "Elektro", "" }, new object[] { "EL-K", "Kabel", "EL" }));
+                // A group edited during the run has a LastEdit past the rows read; VVS-R's parent is not in SpeedyCraft.
+                host.Uni.AddAnswer("MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..VareGruppe", TestHost.Rows("it:String", new object[] { "2026-12-12 08:00:00.000" }));
+                host.Uni.AddAnswer("FROM c..VareGruppe where 1=1", TestHost.Rows("GruppeID:String, Beskrivelse:String, ParentGroup:String, LastEdit:DateTime",
+                    new object[] { "EL", "Elektro", "", new DateTime(2026, 12, 10) }, new object[] { "EL-K", "Kabel", "EL", new DateTime(2026, 12, 11) },
+                    new object[] { "VVS-R", "Rør", "VVS", new DateTime(2026, 12, 10) }));
                 host.Uni.AddAnswer("left join c..VareGruppe vg", TestHost.Rows("GruppeID:String", new object[] { "OLD" }, new object[] { "USED" }));
                 var run = Run(host, Since(Last), 50110, 50120);
 
@@ -345,7 +348,25 @@ namespace Enterprise.Tests
                 Assert.Equal(false, groups[0]["ShowRecord"]);
                 Assert.Equal(groups[1]["CategoryID"], groups[2]["ParentCategoryID"]);
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=EL-K, @2=4,"));
+                Assert.Equal(SyncHandlerStatus.Failed, run.Results[1].RecordResults.Single(r => (string)r.PK == "VVS-R").Status);
+                Assert.DoesNotContain(host.Uni.StatementLog, s => s.Contains("@1=VVS-R,"));
+                Assert.Equal(new DateTime(2026, 12, 11), run.Results[1].LastChange);
                 HistoryDeleted(host, "OLD", 4);
+            }
+        }
+
+        [Fact]
+        public void UploadProductGroups_an_exception_while_uploading_fails_the_run_and_stops_the_session()
+        {
+            using (var host = new TestHost())
+            {
+                host.Uni.AddAnswer("FROM c..VareGruppe where 1=1", TestHost.Rows("GruppeID:String, Beskrivelse:String, ParentGroup:String", new object[] { "EL", "Elektro", "" }));
+                var manager = new SpeedyCraftSyncManager(host, host.Uni, TestHost.Settings());
+                manager.HandlerProgress += (h, p) => { if (h.Type == 50110) throw new InvalidOperationException("Lost connection"); };
+                var results = manager.Sync(new[] { 50, 50110, 50120 }, t => t == 50 ? null : Since(Last));
+
+                Assert.Equal(SyncHandlerStatus.Failed, results[1].Status);
+                Assert.Equal(2, results.Count);
             }
         }
 

@@ -36,8 +36,8 @@ namespace Fennotor.Sync.SpeedyCraft
         }
 
         /// <summary>
-        /// Each row is reported as its own SyncRecordResult. A failure outside the per-row loop
-        /// marks the whole run Failed and disables the remaining handlers for this session.
+        /// Each row is reported as its own SyncRecordResult. An exception, in or outside the per-row
+        /// loop, marks the whole run Failed and disables the remaining handlers for this session.
         /// </summary>
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
@@ -61,13 +61,13 @@ namespace Fennotor.Sync.SpeedyCraft
             }
 
             // The returned LastChange starts at the date searched from. It only moves forward if
-            // the source table reports a later LastEdit, so an empty result keeps the previous
+            // the rows read report a later LastEdit, so an empty result keeps the previous
             // watermark.
             retLastchange = date_from;
 
             string sqlStatement = "";
             sqlStatement += "set dateformat dmy; ";
-            sqlStatement += "SELECT GruppeID, Beskrivelse, ParentGroup FROM c..VareGruppe where 1=1 ";
+            sqlStatement += "SELECT GruppeID, Beskrivelse, ParentGroup, LastEdit FROM c..VareGruppe where 1=1 ";
             if (useDateSearch)
             {
                 // The cutoff is inlined as text, so DateTime2CustomStringFormat must produce a
@@ -142,9 +142,9 @@ namespace Fennotor.Sync.SpeedyCraft
                                     {
                                         objCategory.CategoryName = description;
 
-                                        // A group that names itself as parent is uploaded as a
-                                        // top-level category with parent "0".
-                                        if (groupID == parentGroup)
+                                        // A group that names itself or no group as parent is
+                                        // uploaded as a top-level category with parent "0".
+                                        if (groupID == parentGroup || parentGroup == "")
                                         {
                                             returnValue = objCategory.SetParentCategoryIDExt("0");
                                         }
@@ -153,13 +153,19 @@ namespace Fennotor.Sync.SpeedyCraft
                                             returnValue = objCategory.SetParentCategoryIDExt(parentGroup);
                                         }
 
-                                        // The result of SetParentCategoryIDExt is overwritten
-                                        // here, so only the Save result decides whether the row
-                                        // counts as a success.
-                                        returnValue = objCategory.Save();
+                                        // A parent that can't be set (e.g. not yet uploaded)
+                                        // fails the row without saving, so it is retried.
                                         if (!returnValue)
                                         {
-                                            errormessage = "Failed save category!";
+                                            errormessage = "Failed set parent category!";
+                                        }
+                                        else
+                                        {
+                                            returnValue = objCategory.Save();
+                                            if (!returnValue)
+                                            {
+                                                errormessage = "Failed save category!";
+                                            }
                                         }
                                     }
                                     else
@@ -196,10 +202,11 @@ namespace Fennotor.Sync.SpeedyCraft
                             String lastdatetime = "";
                             try
                             {
-                                // The new watermark is the newest LastEdit in the whole table, not
-                                // only in the rows sent. A failure here leaves the watermark at
-                                // the search start, so the same rows are sent again next run.
-                                lastdatetime = ((IInstanceConnection)speedyCraftManager.Connection).GetSQL<string>("select MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..VareGruppe");
+                                // The new watermark is the newest LastEdit among the rows read
+                                // above, so a group edited during the run is selected again. A
+                                // failure here leaves the watermark at the search start, so the
+                                // same rows are sent again next run.
+                                lastdatetime = dtExport.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newest ? HelpFunctions.DateTime2CustomStringFormat(newest) : "";
                             }
                             catch (Exception ex)
                             {
@@ -222,6 +229,9 @@ namespace Fennotor.Sync.SpeedyCraft
                         catch (Exception ex)
                         {
                             OnMessage("Fatal: " + ex);
+                            status = SyncHandlerStatus.Failed;
+                            statusDescription = ex.Message;
+                            speedyCraftManager.DisableAllHandlersinThisSession = true;
                         }
                         this.OnMessage("Opplasting av Vare Gruppe ferdig.");
                     }
