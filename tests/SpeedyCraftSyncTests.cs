@@ -413,7 +413,9 @@ namespace Enterprise.Tests
                 host.Uni.AddAnswer("FROM c..Varer as vr", TestHost.Rows(ProductColumns,
                     new object[] { "K-100", "Kabel 3x1,5", "7041234567890", "m", "10", "25", 0, "30001", 0, new DateTime(2026, 12, 10), DBNull.Value },
                     new object[] { "U-200", "Utgått bryter", "", "stk", "", "99", 280101, "", 0, new DateTime(2026, 12, 10), DBNull.Value },
-                    new object[] { "S-300", "Fra SpeedyCraft", "", "stk", "", "10", 0, "", 0, new DateTime(2026, 12, 10), new DateTimeOffset(2026, 12, 10, 12, 0, 0, TimeSpan.Zero) }));
+                    new object[] { "S-300", "Fra SpeedyCraft", "", "stk", "", "10", 0, "", 0, new DateTime(2026, 12, 11), new DateTimeOffset(2026, 12, 11, 12, 0, 0, TimeSpan.Zero) }));
+                // A product edited during the run has a LastEdit past the rows read.
+                host.Uni.AddAnswer("MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..Varer", TestHost.Rows("it:String", new object[] { "2026-12-12 08:00:00.000" }));
                 var run = Run(host, Since(Last), 50150);
 
                 var products = Rows(host, "tblProduct");
@@ -427,6 +429,7 @@ namespace Enterprise.Tests
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=K-100, @2=6,"));
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("c..VareKreditor") && s.Contains("K-100"));
                 Assert.DoesNotContain(host.Uni.StatementLog, s => s.Contains("S-300"));
+                Assert.Equal(new DateTime(2026, 12, 11), run.Results[1].LastChange);
             }
         }
 
@@ -453,8 +456,9 @@ namespace Enterprise.Tests
         {
             using (var host = new TestHost(Registers + "<tblProduct><ProductID>1</ProductID><ProductIDExt>K-100</ProductIDExt></tblProduct>"))
             {
-                host.Uni.AddAnswer("from c..VareKreditor vk", TestHost.Rows("ProductSupplierID:String, ProductID:String, SupplierID:String, PriceInNet:String, PriceIn:String",
-                    new object[] { "501", "K-100", "30001", "12", "15" }, new object[] { "502", "X-999", "30001", "1", "2" }));
+                host.Uni.AddAnswer("MAX(CONVERT(VARCHAR(23),oppdatert_dato,121)) from c..VareKreditor", TestHost.Rows("it:String", new object[] { "2026-12-12 08:00:00.000" }));
+                host.Uni.AddAnswer("from c..VareKreditor vk", TestHost.Rows("ProductSupplierID:String, ProductID:String, SupplierID:String, PriceInNet:String, PriceIn:String, oppdatert_dato:DateTime",
+                    new object[] { "501", "K-100", "30001", "12", "15", new DateTime(2026, 12, 10) }, new object[] { "502", "X-999", "30001", "1", "2", new DateTime(2026, 12, 11) }));
                 var run = Run(host, Since(Last), 50170);
 
                 var links = Rows(host, "tblProductSupplier");
@@ -464,6 +468,8 @@ namespace Enterprise.Tests
                 Assert.Equal(SyncHandlerStatus.Failed, run.Results[1].RecordResults.Single(r => (string)r.PK == "502").Status);
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("c..VARER") && s.Contains("X-999"));
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=501, @2=7,"));
+                // A link edited during the run is past the rows read and stays above the watermark.
+                Assert.Equal(new DateTime(2026, 12, 11), run.Results[1].LastChange);
             }
         }
 
@@ -484,15 +490,19 @@ namespace Enterprise.Tests
         {
             using (var host = new TestHost(Registers + "<tblProduct><ProductID>1</ProductID><ProductIDExt>K-100</ProductIDExt></tblProduct>"))
             {
-                host.Uni.AddAnswer("FROM (SELECT ID,Vareident,lager", TestHost.Rows("StockID:Int32, StorageID:Int32, Product:String, Quantity:Decimal, LastEdit:DateTime",
-                    new object[] { 801, 1, "K-100", 7m, new DateTime(2026, 12, 10) }, new object[] { 802, 9, "K-100", 2m, new DateTime(2026, 12, 10) }));
-                var run = Run(host, Since(Last), 50410);
+                // The answer matches only a statement whose retry list keeps the product check; a
+                // row edited during the run has a LastEdit past the rows read.
+                host.Uni.AddAnswer("MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..VareLager", TestHost.Rows("it:String", new object[] { "2026-12-12 08:00:00.000" }));
+                host.Uni.AddAnswer("'2026-12-01 00:00:00.000',121)) OR VL.ID in (802) )", TestHost.Rows("StockID:Int32, StorageID:Int32, Product:String, Quantity:Decimal, LastEdit:DateTime",
+                    new object[] { 801, 1, "K-100", 7m, new DateTime(2026, 12, 10) }, new object[] { 802, 9, "K-100", 2m, new DateTime(2026, 12, 11) }));
+                var run = Run(host, Since(Last, 802), 50410);
 
                 var stock = Rows(host, "tblStock");
                 Assert.Equal("801", stock.Single()["StockIDExt"]);
                 Assert.Equal(7f, stock.Single()["Quantity"]);
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("c..Lager") && s.Contains("LastEdit"));
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=801, @2=13,"));
+                Assert.Equal(new DateTime(2026, 12, 11), run.Results[1].LastChange);
             }
         }
 
@@ -557,8 +567,10 @@ namespace Enterprise.Tests
         {
             using (var host = new TestHost(OrderRegisters + OneOrder))
             {
-                host.Uni.AddAnswer("from t..sc_Participants p where", TestHost.Rows("uni_ordrenr:Int32, EmployeeNo:Int32, MainParticipant:Int32, finished:Int32, ID:Int32",
-                    new object[] { 1001, 7, 1, 0, 1 }, new object[] { 1001, 8, 0, 0, 2 }, new object[] { 1001, 9, 0, 0, 3 }, new object[] { 1009, 7, 0, 0, 4 }));
+                host.Uni.AddAnswer("MAX(CONVERT(VARCHAR(23),LastEdit,121)) from t..sc_Participants", TestHost.Rows("it:String", new object[] { "2026-12-12 08:00:00.000" }));
+                host.Uni.AddAnswer("from t..sc_Participants p where", TestHost.Rows("uni_ordrenr:Int32, EmployeeNo:Int32, MainParticipant:Int32, finished:Int32, ID:Int32, LastEdit:DateTime",
+                    new object[] { 1001, 7, 1, 0, 1, new DateTime(2026, 12, 10) }, new object[] { 1001, 8, 0, 0, 2, new DateTime(2026, 12, 11) },
+                    new object[] { 1001, 9, 0, 0, 3, new DateTime(2026, 12, 10) }, new object[] { 1009, 7, 0, 0, 4, new DateTime(2026, 12, 10) }));
                 var run = Run(host, Since(Last), 50210);
 
                 var participants = Rows(host, "tblAssignmentParticipant");
@@ -570,6 +582,8 @@ namespace Enterprise.Tests
                 Assert.Equal(SyncHandlerStatus.Error, records.Single(r => (string)r.PK == "4").Status);
                 Assert.Contains(run.Messages, m => m.Contains("Order 1001 deltagere 9 ERROR: Employee not found in SpeedyCraft!"));
                 Assert.Contains(run.Messages, m => m.Contains("Order 1009 deltagere 7 ERROR: Order not found in SpeedyCraft!"));
+                // A participant edited during the run is past the rows read and stays above the watermark.
+                Assert.Equal(new DateTime(2026, 12, 11), run.Results[1].LastChange);
                 foreach (string employee in new[] { "7", "8" })
                     Assert.Contains(host.Uni.StatementLog, s => s.Contains("IDRef2 = @2") && s.Contains("@1=1001, @2=" + employee + ", @3=9,"));
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("Update t..sc_Participants set ExternalID"));

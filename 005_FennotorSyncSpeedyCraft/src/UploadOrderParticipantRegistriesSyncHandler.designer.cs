@@ -66,7 +66,7 @@ namespace Fennotor.Sync.SpeedyCraft
             {
 
                 string include_record_ids = "";
-                string sql = @" select uni_ordrenr,EmployeeNo, abs(isnull(MainParticipant,0)) MainParticipant,abs(isnull(finished,0)) finished, ID from t..sc_Participants p where isnull(EmployeeNo,0) > 0  ";
+                string sql = @" select uni_ordrenr,EmployeeNo, abs(isnull(MainParticipant,0)) MainParticipant,abs(isnull(finished,0)) finished, ID, LastEdit from t..sc_Participants p where isnull(EmployeeNo,0) > 0  ";
                 if (selectTimestamp)
                 {
                     sql += " and (convert(datetime,p.LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(selectDateTime) + @"',121)) ";
@@ -262,7 +262,9 @@ namespace Fennotor.Sync.SpeedyCraft
                         string dt = "";
                         try
                         {
-                            dt = sm.Connection.GetSQL<string>("select MAX(CONVERT(VARCHAR(23),LastEdit,121)) from t..sc_Participants");
+                            // The newest LastEdit among the rows read above, so a participant
+                            // edited during the run is selected again.
+                            dt = userData.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newest ? HelpFunctions.DateTime2CustomStringFormat(newest) : "";
                         }
                         catch (Exception ex)
                         {

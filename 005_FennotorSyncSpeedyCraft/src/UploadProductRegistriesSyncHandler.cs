@@ -291,10 +291,11 @@ where (1=1)
                         String lastdatetime = "";
                         try
                         {
-                            // The watermark becomes the newest LastEdit in all of Varer, including
-                            // rows skipped above. A failed query keeps the search start, so the
-                            // same rows are sent again.
-                            lastdatetime = ((IInstanceConnection)speedyCraftManager.Connection).GetSQL<string>("select MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..Varer");
+                            // The watermark becomes the newest LastEdit among the rows read above,
+                            // including rows skipped, so a product edited during the run is
+                            // selected again. A failure keeps the search start, so the same rows
+                            // are sent again.
+                            lastdatetime = dtExport.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newest ? HelpFunctions.DateTime2CustomStringFormat(newest) : "";
                         }
                         catch (Exception ex)
                         {

@@ -66,7 +66,7 @@ namespace Fennotor.Sync.SpeedyCraft
             // so it matches the supplier ID used remotely. Non-numeric values pass through
             // unchanged.
             sqlStatement += " case when isnumeric(isnull(vk.Kreditor,0))=1 then cast(cast(vk.Kreditor as integer) as varchar) else vk.Kreditor end as SupplierID, ";
-            sqlStatement += " isnull(vk.Innpris,0.0) as PriceInNet, isnull(vk.listepris,0.0) as PriceIn from c..VareKreditor vk ";
+            sqlStatement += " isnull(vk.Innpris,0.0) as PriceInNet, isnull(vk.listepris,0.0) as PriceIn, vk.oppdatert_dato from c..VareKreditor vk ";
             sqlStatement += " left join t..SpeedycraftRegistryHistory srh on srh.IDRef Collate Database_Default = vk.Vareident Collate Database_Default ";
             // The TypeRef test in WHERE turns the left join into an inner join, so only links
             // whose product has upload history are selected. Only numeric suppliers above zero are
@@ -261,10 +261,11 @@ WHERE Kontonr = @1
                         String lastdatetime = "";
                         try
                         {
-                            // The watermark is the newest oppdatert_dato in all of VareKreditor. A
+                            // The watermark is the newest oppdatert_dato among the links read
+                            // above, so a link edited during the run is selected again. A
                             // failure keeps the search start, so the same links are sent again
                             // next run.
-                            lastdatetime = ((IInstanceConnection)speedyCraftManager.Connection).GetSQL<string>("select MAX(CONVERT(VARCHAR(23),oppdatert_dato,121)) from c..VareKreditor");
+                            lastdatetime = dtExport.AsEnumerable().Max(r => r.Field<DateTime?>("oppdatert_dato")) is DateTime newest ? HelpFunctions.DateTime2CustomStringFormat(newest) : "";
                         }
                         catch (Exception ex)
                         {

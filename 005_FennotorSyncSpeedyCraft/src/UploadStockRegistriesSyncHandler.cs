@@ -6,6 +6,7 @@ namespace Fennotor.Sync.SpeedyCraft
     using System;
     using System.Collections.Generic;
     using System.Data;
+    using System.Linq;
     using System.Text;
 
     interface IUploadStockRegistriesSyncHandler : ISyncHandler
@@ -80,11 +81,13 @@ namespace Fennotor.Sync.SpeedyCraft
             // Strictly greater than, so a row whose LastEdit equals the stored cut-off is not sent
             // again.
             if (exactMatch)
-                sqlsupp += " and (convert(datetime,VL.LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(lastDate) + "',121)) "; //Bruk denne for å jobbe mot UniADO som er norsk eller har custom date format
+                sqlsupp += " and ((convert(datetime,VL.LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(lastDate) + "',121)) "; //Bruk denne for å jobbe mot UniADO som er norsk eller har custom date format
 
-            // Earlier failed record IDs are appended as an OR on the stock ID. For example, IDs
-            // 12, 15 and 40 become "OR VL.ID in (12,15,40)".
-            if (args.IncludeIDs.Count > 0)
+            // Earlier failed record IDs are appended as an OR on the stock ID inside the
+            // parentheses of the date filter, so they keep the product check. For example, IDs
+            // 12, 15 and 40 become "OR VL.ID in (12,15,40)". A first run has no date filter and
+            // sends every such row anyway.
+            if (args.IncludeIDs.Count > 0 && exactMatch)
             {
                 string strInclIDs = "";
                 foreach (SyncFailedRecord row in args.IncludeIDs)
@@ -97,6 +100,8 @@ namespace Fennotor.Sync.SpeedyCraft
 
                 sqlsupp += " OR VL.ID in (" + strInclIDs + ") ";
             }
+            if (exactMatch)
+                sqlsupp += ") ";
 
             try
             {
@@ -362,10 +367,10 @@ namespace Fennotor.Sync.SpeedyCraft
                     string dtMaxStock = "";
                     try
                     {
-                        // The new cut-off is the newest LastEdit in the whole table, not just in
-                        // the uploaded rows. It is read as a 23-character style-121 string,
-                        // "yyyy-mm-dd hh:mi:ss.mmm".
-                        dtMaxStock = supp.Connection.GetSQL<string>("select MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..VareLager");
+                        // The new cut-off is the newest LastEdit among the rows read above, so a
+                        // row edited during the run is selected again. It is taken as a
+                        // 23-character style-121 string, "yyyy-mm-dd hh:mi:ss.mmm".
+                        dtMaxStock = dt.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newest ? HelpFunctions.DateTime2CustomStringFormat(newest) : "";
                     }
                     catch (Exception ex)
                     {
