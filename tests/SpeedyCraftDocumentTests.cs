@@ -216,11 +216,15 @@ namespace Enterprise.Tests
             {
                 OpenYear(host);
                 host.Uni.AddAnswer("from c..Dok where ID=7", TestHost.Rows("ID:Int32, FilePath:String, Description:String, FileName:String", new object[] { 7, @"C:\Dok\tilbud.pdf", "Tilbud", "tilbud.pdf" }));
-                Staged(host, (4, "7", new UniDocumentModel { DocID = 7, OrderNr = 5001, FileName = "tilbud.pdf", Description = "Tilbud" }));
+                host.Uni.AddAnswer("from c..Dok where ID=8", TestHost.Rows("ID:Int32, FilePath:String, Description:String, FileName:String", new object[] { 8, @"C:\Dok\bilde.jpg", "Bilde", "bilde.jpg" }));
+                Staged(host, (4, "7", new UniDocumentModel { DocID = 7, OrderNr = 5001, FileName = "tilbud.pdf", Description = "Tilbud" }),
+                    (4, "8", new UniDocumentModel { DocID = 8, OrderNr = 5999, FileName = "bilde.jpg", Description = "Bilde" }));
                 var run = Run(host, null, 50540);
-                // uDokLib.uDok is created by ProgID, which Mono can't activate: no file reaches SpeedyCraft.
-                Assert.Contains("50540: test ID: 7 export status - OK.", run.Messages);
-                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: UPDATE t..Import_Data") && s.EndsWith("[@1=1, @2=NULL, @3=Error syncronizing Attachment 7 File not found., @4=1]"));
+                // uDokLib.uDok is created by ProgID, which Mono can't activate: no file reaches SpeedyCraft,
+                // and the row fails so it is tried again; so does the one whose order SpeedyCraft lacks.
+                Assert.Contains("50540: test ID: 7 export status - failed. Error: Error syncronizing Attachment 7 File not found.", run.Messages);
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: UPDATE t..Import_Data") && s.EndsWith("[@1=-1, @2=NULL, @3=Error syncronizing Attachment 7 File not found., @4=1]"));
+                Assert.Contains(host.Uni.StatementLog, s => s.StartsWith("Execute: UPDATE t..Import_Data") && s.EndsWith("[@1=-1, @2=NULL, @3=Error syncronizing Attachment 8 , @4=2]"));
                 Assert.Null(host.Store().Tables["tblAttachment"]);
             }
         }

@@ -83,14 +83,14 @@ namespace Fennotor.Import.SpeedyCraft
                     Error = "";
                     bool bRes;
                     string strLogFeil="";
+                    #region init objects
+                    SCImpExpNET.CSCAttachment oCSCAttachment = speedycraft.CreateAttachmentObject();
+                    SCImpExpNET.CSCAssignmentQualityControl oCSCAssignmentQualityControl = speedycraft.CreateAssignmentQualityControlObject();
+                    SCImpExpNET.CSCQualityControl mCSCQualityControl = speedycraft.CreateQualityControlObject();
+                    SCImpExpNET.CSCAssignment oCSCAssignment = speedycraft.CreateAssignmentObject();
+                    #endregion
                     try
                     {
-                        #region init objects
-                        SCImpExpNET.CSCAttachment oCSCAttachment = speedycraft.CreateAttachmentObject();
-                        SCImpExpNET.CSCAssignmentQualityControl oCSCAssignmentQualityControl = speedycraft.CreateAssignmentQualityControlObject();
-                        SCImpExpNET.CSCQualityControl mCSCQualityControl = speedycraft.CreateQualityControlObject();
-                        SCImpExpNET.CSCAssignment oCSCAssignment = speedycraft.CreateAssignmentObject();
-                        #endregion
                         /// Settings
                         string strTempPath = oSettings.Setting.TemporaryImportFileFolder ?? "";
                         bool bLinkImportedFileToCustomer = oSettings.Setting.LinkImportedFileToCustomer;
@@ -191,11 +191,12 @@ namespace Fennotor.Import.SpeedyCraft
                                             }
                                             else
                                             {
-                                                // A failed open does not set the skip flag, so the
-                                                // import still goes on, using whatever the
-                                                // assignment object holds.
+                                                // Without its order the attachment is skipped and
+                                                // reported; it keeps its flag for a later run.
                                                 strLogFeil += "Failed open order!"; 
                                                 bRes = false;
+                                                bSkipAttachment = true;
+                                                Error = "Error syncronizing order " + strOrdreNr + " vedlegg " + oCSCAttachment.FileName + " ERROR: " + strLogFeil;
                                             };
 
                                             if (!bSkipAttachment)
@@ -276,11 +277,6 @@ namespace Fennotor.Import.SpeedyCraft
                             }
                         }
 
-                        // release memmory
-                        oCSCAssignmentQualityControl.Close();
-                        mCSCQualityControl.Close();
-                        oCSCAssignment.Close();
-
                         // Any non-empty Error fails the result, including the message for an order
                         // that has not been synced yet.
                         if (Error.Trim() != "")
@@ -293,6 +289,14 @@ namespace Fennotor.Import.SpeedyCraft
                     {
                         Error = ex.ToString();
                         return false;
+                    }
+                    finally
+                    {
+                        // release memmory, also when an exception ends the import
+                        oCSCAttachment.Close();
+                        oCSCAssignmentQualityControl.Close();
+                        mCSCQualityControl.Close();
+                        oCSCAssignment.Close();
                     }
                 }                
             }

@@ -90,12 +90,12 @@ namespace Fennotor.Import.SpeedyCraft
 
                     bool Found = false;
                     string BetweenErrors = "";
+                    var oAssignmentQualityControl = SCImpExp.CreateAssignmentQualityControlObject();
+                    var oQualityControl = SCImpExp.CreateQualityControlObject();
+                    var oBFU = SCImpExp.CreateAssignmentObject();
                     try
                     {
 
-                        var oAssignmentQualityControl = SCImpExp.CreateAssignmentQualityControlObject();
-                        var oQualityControl = SCImpExp.CreateQualityControlObject();
-                        var oBFU = SCImpExp.CreateAssignmentObject();
                         var TempLocation = settings.Setting.TemporaryImportFileFolder;
                         var LinkToCustomer = settings.Setting.LinkImportedFileToCustomer;
                         // An empty or null folder setting falls back to the system temp path. A
@@ -158,11 +158,12 @@ namespace Fennotor.Import.SpeedyCraft
                                     }
                                     else 
                                     {
-                                        // If the assignment cannot be opened, OrderSynchronized
-                                        // stays true. Processing continues with whatever values
-                                        // oBFU holds.
+                                        // Without its order the form is skipped and reported; it
+                                        // keeps its flag for a later run.
                                         BetweenErrors += "Failed open order!";
                                         Found = false;
+                                        OrderSynchronized = false;
+                                        Error = "Error syncronizing order " + oAssignmentQualityControl.OwnerID + " skjema ERROR: " + BetweenErrors;
                                     }
 
                                     if (OrderSynchronized)
@@ -294,9 +295,8 @@ namespace Fennotor.Import.SpeedyCraft
                                         File.Delete(Filename);
                                         if (!Found)
                                         {
-                                            // Error is set only for a failure in this step.
-                                            // Earlier failures collected in BetweenErrors but not
-                                            // copied to Error still let the method return true.
+                                            // A failure in the export, the import or the save
+                                            // ends here with the collected BetweenErrors.
                                             Error = "Error syncronizing order " + OrdreNr + " skjema " + QualityControlName + " ERROR: " + BetweenErrors;
                                         }
                                     }
@@ -307,19 +307,21 @@ namespace Fennotor.Import.SpeedyCraft
 
 
 
-                        oAssignmentQualityControl.Close();
-                        oQualityControl.Close();
-                        oBFU.Close();
-
                         // A non-empty Error at this point is treated as failure, including the
-                        // "not synchronized" skip message. Note that the early return at 115 skips
-                        // the Close calls.
+                        // "not synchronized" skip message.
                         if (Error.Trim() != "") return false;
                     }
                     catch (Exception ex)
                     {
                         Error = ex.ToString();
                         return false;
+                    }
+                    finally
+                    {
+                        // Closed on every way out, the early returns and exceptions included.
+                        oAssignmentQualityControl.Close();
+                        oQualityControl.Close();
+                        oBFU.Close();
                     }
                 }
                 return true;

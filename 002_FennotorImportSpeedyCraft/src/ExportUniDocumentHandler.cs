@@ -184,6 +184,9 @@ namespace Fennotor.Import.SpeedyCraft
 
                                 }
                                 oFile.Close();
+
+                                // A row that was not attached fails the import, so it is retried.
+                                if (Error.Trim() != "") return false;
                             }
                             catch (Exception ex)
                             {
