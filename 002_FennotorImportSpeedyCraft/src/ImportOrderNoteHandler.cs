@@ -60,7 +60,7 @@ namespace Fennotor.Import.SpeedyCraft
                 else
                 {
                     isValid = false;
-                    Error = "Could not load XML to object!";
+                    errors.AppendLine("Could not load XML to object!");
                 }
             }
             catch (Exception ex)

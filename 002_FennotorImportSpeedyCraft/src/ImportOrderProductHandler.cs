@@ -384,10 +384,10 @@ namespace Fennotor.Import.SpeedyCraft
         private bool CheckTrackingIdNumberSerie(CSCImpExpNET objSCImpExp)
         {
             var objGeneric = objSCImpExp.CreateGenericObject();
-            // Takes the highest AssignmentProductIDExt that parses as a number, so values that
-            // aren't numbers never break the cast. With no numeric values, or an empty table, the
-            // result is 0.
-            var isopen = objGeneric.Open("SELECT ISNULL((SELECT MAX(cast(isnull(AssignmentProductIDExt,0) as integer)) FROM tblAssignmentProduct WHERE ISNUMERIC(AssignmentProductIDExt) = 1),0) as MAXID ");
+            // Takes the highest AssignmentProductIDExt that holds digits only, so values that
+            // aren't whole numbers (ISNUMERIC would let "1.5" or "$12" through) never break the
+            // cast. With no such values, or an empty table, the result is 0.
+            var isopen = objGeneric.Open("SELECT ISNULL((SELECT MAX(cast(isnull(AssignmentProductIDExt,0) as integer)) FROM tblAssignmentProduct WHERE AssignmentProductIDExt NOT LIKE '%[^0-9]%'),0) as MAXID ");
 
             if (!isopen)
             {
@@ -448,8 +448,9 @@ namespace Fennotor.Import.SpeedyCraft
                         objSCImpExpLib.Release(true, "Ordre_Tracking");
 
                         // Guards against a series that does not advance. The loop stops with an
-                        // error after 51 draws, even when the gap was 50 or less.
-                        if (releaseCount > 50)
+                        // error when 51 draws (enough for the largest accepted gap, 50) have not
+                        // passed the external maximum.
+                        if (releaseCount > 50 && maxAssignmentProductIDExt >= trackID)
                         {
                             Error = "CheckTrackingIdNumberSerie Failed release Ordre_Tracking more than 50 times. Exiting loop!";
                             return false;
