@@ -99,6 +99,19 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void ImportCustomer_that_cannot_be_linked_in_speedycraft_leaves_no_customer_in_uni()
+        {
+            using (var host = Host(""))
+            {
+                Stage(host, 3, "11", new CustomerModel { Name = "Fjellbygg AS", AddressObject = new AddressModel { Address = "Storgata 1" } });
+                var row = Run(host, 3).Single();
+                Assert.Equal("Failed to open speedycraft customer: 11", row.Error);
+                // The header and details are rolled back, so a retry does not make a second customer.
+                Assert.Equal(new[] { "Transaction: BEGIN TRANSACTION", "Transaction: ROLLBACK" }, host.Uni.StatementLog.Where(s => s.StartsWith("Transaction")));
+            }
+        }
+
+        [Fact]
         public void ImportOrder_creates_project_and_order_and_links_the_assignment()
         {
             using (var host = Host("<tblAssignment><AssignmentID>21</AssignmentID><AssignmentIDExt></AssignmentIDExt></tblAssignment>"
@@ -120,6 +133,19 @@ namespace Enterprise.Tests
                 Assert.Contains("INSERT INTO t..Reporting_SC_Order", log);
                 DataTable assignments = host.Store().Tables["tblAssignment"];
                 Assert.Equal(new[] { rows[0].InternalID, rows[1].InternalID }, assignments.Rows.Cast<DataRow>().Select(r => (string)r["AssignmentIDExt"]));
+            }
+        }
+
+        [Fact]
+        public void ImportOrder_keeps_the_status_the_order_brings()
+        {
+            using (var host = Host("<tblAssignment><AssignmentID>21</AssignmentID></tblAssignment>"))
+            {
+                host.Uni.AddAnswer("select count(0) from c..DEBITOR where Kontonr = 20001", TestHost.Rows("it:Int32", new object[] { 1 }));
+                Stage(host, 1, "21", new OrderModel { kundenr = 20001, kommentarer = "Klar til fakturering", status = 12, SkipProjectOnOrderImport = true });
+                var row = Run(host, 1).Single();
+                Assert.Equal((short)ImportStatus.Imported, row.Status);
+                Assert.Contains("US.db.Execute: update c..ORDRE set Status=12 where Ordrenr=" + row.InternalID, host.Uni.StatementLog);
             }
         }
 
@@ -275,9 +301,27 @@ namespace Enterprise.Tests
                 Assert.Equal("Transaction: ROLLBACK", host.Uni.StatementLog.Last(s => s.StartsWith("Transaction")));
                 string log = Log(host);
                 Assert.Contains("Kari Nordmann", log);
-                Assert.Contains("EXEC USPSTANDARD 'SPEEDYCRAFT','1',VV-200^1.00^30001,N^0^1020^^^^55.00", log);
+                // Product group 10 and sales group 20 are separate fields.
+                Assert.Contains("EXEC USPSTANDARD 'SPEEDYCRAFT','1',VV-200^1.00^30001,N^0^10^20^^^^^55.00", log);
                 Assert.Contains("VV-200", log);
                 Assert.NotEqual("", (string)host.Store().Tables["tblEAWebStoreOrder"].Rows[0]["Spostr"]);
+            }
+        }
+
+        [Fact]
+        public void ImportOrderObject_rolls_back_an_order_with_a_line_it_cannot_save()
+        {
+            using (var host = Host("<tblEAWebStoreOrder><OrderID>61</OrderID></tblEAWebStoreOrder><tblEAWebStoreOrder><OrderID>62</OrderID></tblEAWebStoreOrder>"))
+            {
+                host.Uni.AddAnswer("select count(0) from c..DEBITOR where Kontonr = 30001", TestHost.Rows("it:Int32", new object[] { 1 }));
+                // An item that ACCITEM doesn't have, and an empty line (no text, no item).
+                Stage(host, 9, "61", new WebStoreModel.OrderModel { Kontonr = 30001, Name = "Kari Nordmann", Lines = { new WebStoreModel.OrderLine { LineNo = 10, ItemVariantCode = "UKJENT", Quantity = "1.00", NetwithoutVat = "100.00" } } });
+                Stage(host, 9, "62", new WebStoreModel.OrderModel { Kontonr = 30001, Name = "Kari Nordmann", Lines = { new WebStoreModel.OrderLine { LineNo = 20, Quantity = "0" } } });
+
+                var rows = Run(host, 9);
+
+                Assert.All(rows, r => Assert.Equal((short)ImportStatus.Failed, r.Status));
+                Assert.Equal(new[] { "BEGIN TRANSACTION", "ROLLBACK", "BEGIN TRANSACTION", "ROLLBACK" }, host.Uni.StatementLog.Where(s => s.StartsWith("Transaction")).Select(s => s.Substring(13)));
             }
         }
 
@@ -295,6 +339,19 @@ namespace Enterprise.Tests
                 Assert.Contains("Ola Nordmann", Log(host));
                 Assert.Contains("ola@example.no", Log(host));
                 Assert.Equal((short)ImportStatus.Imported, row.Status);
+            }
+        }
+
+        [Fact]
+        public void ImportOrderObject_with_only_existing_customers_fails_for_an_unknown_account()
+        {
+            using (var host = Host("<tblEAWebStoreOrder><OrderID>62</OrderID></tblEAWebStoreOrder>", Settings("<OnlyExistingCustomers>true</OnlyExistingCustomers>")))
+            {
+                Stage(host, 9, "62", new WebStoreModel.OrderModel { Kontonr = 30002, Name = "Ola Nordmann" });
+                var row = Run(host, 9).Single();
+                Assert.Equal((short)ImportStatus.Failed, row.Status);
+                Assert.Equal("Could not create/update customer in Uni!", row.Error);
+                Assert.DoesNotContain("c..ORDRE", Log(host));
             }
         }
     }

@@ -64,7 +64,7 @@ namespace Fennotor.Import.SpeedyCraft
                 else
                 {
                     OK = false;
-                    Error = "Could not load XML to object!";
+                    SB.AppendLine("Could not load XML to object!");
                 }
             }
             catch(Exception ex)
@@ -85,9 +85,9 @@ namespace Fennotor.Import.SpeedyCraft
             InvideveriLinesWindow.ShowDialog();
         }
         /// <summary>
-        /// Order of work: validate, save the customer header inside a transaction, commit, then
-        /// save address, phones, mail and contact, and finally write the account number back to the
-        /// shop customer. Returns false with Error set on any failure.
+        /// Order of work: validate, save the customer header inside a transaction, then save
+        /// address, phones, mail and contact, write the account number back to the shop customer,
+        /// and commit. Returns false with Error set on any failure, and nothing is kept in Uni.
         /// </summary>
         public bool DoImport()
         {
@@ -122,8 +122,8 @@ namespace Fennotor.Import.SpeedyCraft
 
 
 
-                    // The transaction covers only the header save; it is committed below before
-                    // the detail records are written.
+                    // The transaction covers the header and detail saves; it is committed only
+                    // after the account number is written back to the shop.
                     TransActionConnection.beginTransaction();
                     var UniCustomer = new Data.UniV3.Customers.UniCustomer(Connection);
 
@@ -178,11 +178,7 @@ namespace Fennotor.Import.SpeedyCraft
                         return false;
                     }
 
-  
-                    // Committed before the details, so the customer header stays saved even if
-                    // address, phone, mail or contact saves fail. The later rollback calls
-                    // therefore happen after this commit.
-                    TransActionConnection.commitTransaction();
+
                     try
                     {
 
@@ -340,7 +336,8 @@ namespace Fennotor.Import.SpeedyCraft
                     catch (Data.UniV3.Customers.UniCustomerException Ex)
                     {
                         Error = Ex.Message;
-
+                        TransActionConnection.rollbackTransaction();
+                        return false;
                     }
 
 
@@ -402,7 +399,9 @@ namespace Fennotor.Import.SpeedyCraft
                         return false;
                     }
 
-
+                    // Committed last, so a failed detail save or write-back leaves no customer
+                    // behind in Uni for a retry to duplicate.
+                    TransActionConnection.commitTransaction();
                 }
                 else
                 {

@@ -503,8 +503,8 @@ namespace Fennotor.Import.SpeedyCraft
 
                         InternalID = _o.OrderNumber.ToString();
 
-                        // restore the status the order had before it was saved
-                        if (!Connection.US.db.Execute(string.Format("update c..ORDRE set Status={1} where Ordrenr={0}", this.InternalID, orderStatus)))
+                        // set the status the model brings, else restore the one the order had before it was saved
+                        if (!Connection.US.db.Execute(string.Format("update c..ORDRE set Status={1} where Ordrenr={0}", this.InternalID, _m.status ?? orderStatus)))
                         {
                             Error = "Failed save in c..ORDRE Status: " + Connection.US.db.m_error;
 

@@ -116,282 +116,297 @@ namespace Fennotor.Import.SpeedyCraft
           
 
 
-            var _Data = StringsSerializationMethods.DeserializeFromString<WebStoreModel.OrderModel>(Data);
-            if (_Data != null)
+            // An exception on any line (a quantity that does not parse, an item missing from
+            // ACCITEM, a failed export call) rolls back the transaction begun below.
+            try
             {
-
-                TransActionConnection.beginTransaction();
-
-                // Opdateret 21-09-2020: Tilføjet ny parameter. Kunden vil ikke ha oprettet debitor.
-                // Hvis ingen kontonr eller nul sættes i getCustomerInternalNr til false.
-                
-                bool createcustomer = true;
-                
-                // A null or zero Kontonr turns off customer creation, so getCustomerInternalNr
-                // returns null for an unknown account and the order is not created.
-                if(_Data.Kontonr == null)
+                var _Data = StringsSerializationMethods.DeserializeFromString<WebStoreModel.OrderModel>(Data);
+                if (_Data != null)
                 {
-                    createcustomer = false;
-                }
-                else
-                {
-                    if(_Data.Kontonr.Value == 0)
-                    {  
+
+                    TransActionConnection.beginTransaction();
+
+                    // Opdateret 21-09-2020: Tilføjet ny parameter. Kunden vil ikke ha oprettet debitor.
+                    // Hvis ingen kontonr eller nul sættes i getCustomerInternalNr til false.
+                
+                    bool createcustomer = true;
+                
+                    // A null or zero Kontonr turns off customer creation, so getCustomerInternalNr
+                    // returns null for an unknown account and the order is not created.
+                    if(_Data.Kontonr == null)
+                    {
                         createcustomer = false;
                     }
-                }
+                    else
+                    {
+                        if(_Data.Kontonr.Value == 0)
+                        {  
+                            createcustomer = false;
+                        }
+                    }
                 
-                var CustomerIntNr = getCustomerInternalNr(_Data.Kontonr ?? 0, createcustomer);
+                    var CustomerIntNr = getCustomerInternalNr(_Data.Kontonr ?? 0, createcustomer);
 
-                if (CustomerIntNr.HasValue)
-                {
-                    // The header is filled and saved only for a new order; a reused order keeps
-                    // its header and only its lines are rebuilt.
-                    if(UniOrder.TransactionNo == null)
+                    if (CustomerIntNr.HasValue)
                     {
-                        UniOrder.accountno = CustomerIntNr.Value;
+                        // The header is filled and saved only for a new order; a reused order keeps
+                        // its header and only its lines are rebuilt.
+                        if(UniOrder.TransactionNo == null)
+                        {
+                            UniOrder.accountno = CustomerIntNr.Value;
 
-                        UniOrder.debitor_reference = ExternalID;
+                            UniOrder.debitor_reference = ExternalID;
 
 
-                        UniOrder.company_name = HelpMethods.TruncateString(_Data.Name ?? "", 50);
-                        UniOrder.address = _Data.Address;
-                        UniOrder.address2 = _Data.Address2;
-                        UniOrder.postal_code = _Data.Postal_code;
-                        UniOrder.city = _Data.City;
-                        UniOrder.delivery_address = _Data.Address;
-                        UniOrder.delivery_address2 = _Data.Address2;
-                        UniOrder.delivery_postal_code = _Data.Postal_code;
-                        UniOrder.delivery_name = HelpMethods.TruncateString(_Data.Name ?? "", 50);
-                        UniOrder.delivery_city = _Data.City;
-                        UniOrder.phone = _Data.MobilePhone; // ændres til mobilnr.
-                        UniOrder.email = _Data.Email;
-                        UniOrder.corderdate = _Data.OrderDate.HasValue ? _Data.OrderDate.Value : DateTime.Now;
-                        UniOrder.cexportdate = _Data.OrderDate.HasValue ? _Data.OrderDate.Value : DateTime.Now;
-                        UniOrder.ShippingDate = _Data.ShippingDate.HasValue ? _Data.ShippingDate.Value : DateTime.Now;
-                        UniOrder.SalesMan = UniOrder.ProvideSalesmanRef("IMP");
-                        UniOrder.UpdateDetRest = true;
-                        UniOrder.UsePriceInclVAT = true;
-                        UniOrder.Invoice = true;
-                        UniOrder.goods_marking = _Data.MVANr;
-                        UniOrder.Memo = _Data.Memo;
-                        UniOrder.Save();
+                            UniOrder.company_name = HelpMethods.TruncateString(_Data.Name ?? "", 50);
+                            UniOrder.address = _Data.Address;
+                            UniOrder.address2 = _Data.Address2;
+                            UniOrder.postal_code = _Data.Postal_code;
+                            UniOrder.city = _Data.City;
+                            UniOrder.delivery_address = _Data.Address;
+                            UniOrder.delivery_address2 = _Data.Address2;
+                            UniOrder.delivery_postal_code = _Data.Postal_code;
+                            UniOrder.delivery_name = HelpMethods.TruncateString(_Data.Name ?? "", 50);
+                            UniOrder.delivery_city = _Data.City;
+                            UniOrder.phone = _Data.MobilePhone; // ændres til mobilnr.
+                            UniOrder.email = _Data.Email;
+                            UniOrder.corderdate = _Data.OrderDate.HasValue ? _Data.OrderDate.Value : DateTime.Now;
+                            UniOrder.cexportdate = _Data.OrderDate.HasValue ? _Data.OrderDate.Value : DateTime.Now;
+                            UniOrder.ShippingDate = _Data.ShippingDate.HasValue ? _Data.ShippingDate.Value : DateTime.Now;
+                            UniOrder.SalesMan = UniOrder.ProvideSalesmanRef("IMP");
+                            UniOrder.UpdateDetRest = true;
+                            UniOrder.UsePriceInclVAT = true;
+                            UniOrder.Invoice = true;
+                            UniOrder.goods_marking = _Data.MVANr;
+                            UniOrder.Memo = _Data.Memo;
+                            UniOrder.Save();
 
-                        // Recorded right after the first save so that a later run finds this order
-                        // through IsInserted.
-                        RegistryHistoryOrders.InsertOrUpdateInserted(ExternalID, UniOrder.TransactionNo);
+                            // Recorded right after the first save so that a later run finds this order
+                            // through IsInserted.
+                            RegistryHistoryOrders.InsertOrUpdateInserted(ExternalID, UniOrder.TransactionNo);
                     
-                    }
-
-                    // First pass deletes the existing orderline for every item line with a nonzero
-                    // quantity before it is rebuilt. Line number 10000 is skipped in this pass and
-                    // in the pricing pass, and gets the pricing program only in the last pass.
-                    foreach (var OrderItem in _Data.Lines)  // Slet pakkelinjerne
-                    {
-
-                        UniOrderLine UniOrderLine = new UniOrderLine(Connection, UniOrder.TransactionNo);
-
-
-                        
-                        if (OrderItem.LineNo != 10000)
-                        {
-                            if (!string.IsNullOrWhiteSpace(OrderItem.ItemVariantCode) && decimal.Parse(OrderItem.Quantity ?? "0.00") != 0.00m)
-                            {
-                                Connection.UpdateSQL("Exec spDeleteOrderline @Transactionno=@p1,@Serial=@p2", UniOrder.TransactionNo, OrderItem.BelvodorUniOrderLine);
-                            }
                         }
 
-                    }
-
-                    foreach (var OrderItem in _Data.Lines)  // Lav din egen prisberegning
-                    {
-                        UniOrderLine UniOrderLine = new UniOrderLine(Connection, UniOrder.TransactionNo);
-
-                        
-                        if (OrderItem.LineNo != 10000)
-                        {
-                            // decimal.Parse throws on a null or malformed quantity; the exception
-                            // is not caught inside DoImport.
-                            if(decimal.Parse(OrderItem.Quantity) > 0)
-                            {
-
-                                if (!string.IsNullOrWhiteSpace(OrderItem.ItemVariantCode))
-                                {
-                                    // Kald brugerdefineret procedure
-                                    // Find varenr fra Speedycraft  som skal senere bruges til varegrupperabat.
-
-                                    var Vareinfo = Connection.GetSQL("SELECT PRODGROUP,SALESGROUP,COSTPRICE FROM ACCITEM WHERE NUMM = @p1", OrderItem.ItemVariantCode);
-                                    var Udgåetvareinfo = Connection.GetSQL("SELECT StandardVarenr,NyeVarenumre FROM WA_UdgaedeVarenr WHERE UdgaedeVarenumre = @p1", OrderItem.ItemVariantCode);
-
-                                    string VareNr = OrderItem.ItemVariantCode + "^";
-                                    // Rows[0] assumes the item exists in ACCITEM; an unknown item
-                                    // code throws here.
-                                    string ItemGroup = Vareinfo.Rows[0].ItemArray[0].ToString();
-                                    string SalesGroup = Vareinfo.Rows[0].ItemArray[1].ToString();
-                                    string Kostpris = Vareinfo.Rows[0].ItemArray[2].ToString();
-                                    string Antal = OrderItem.Quantity + "^";
-                                    string Salgspriserundetop = "N^";
-                                    string Salspris = "0^";
-                                    string NyeVarenummer = "^";
-
-
-                                    // A discontinued item is priced under its standard item
-                                    // number, and the new item numbers are passed on.
-                                    if (Udgåetvareinfo.Rows.Count > 0)
-                                    {
-                                        VareNr = Udgåetvareinfo.Rows[0].ItemArray[0].ToString() + "^";
-                                        NyeVarenummer = Udgåetvareinfo.Rows[0].ItemArray[1].ToString() + "^";
-                                    }
-
-
-                                    // Parameters are joined with '^' separators. For example, item
-                                    // A1 with quantity 2 and account 500 gives "USPSTANDARD
-                                    // 'SPEEDYCRAFT','1',A1^2^500,N^0^..." followed by the groups,
-                                    // new numbers, three empty fields and the cost price.
-                                    var SqlPrisberegning = "USPSTANDARD 'SPEEDYCRAFT','1'," + VareNr + Antal + CustomerIntNr + "," + Salgspriserundetop + Salspris + ItemGroup + SalesGroup + NyeVarenummer + "^^^" + Kostpris;
-
-                                    ((IDictionary<string, object>)UniOrderLine.Header)["Transactionno"] = UniOrder.TransactionNo;
-                                    ((IDictionary<string, object>)UniOrderLine.Header)["ItemNo"] = OrderItem.ItemVariantCode;
-                                    ((IDictionary<string, object>)UniOrderLine.Header)["Quantity"] = OrderItem.Quantity;
-                                    ((IDictionary<string, object>)UniOrderLine.Header)["Description"] = HelpMethods.TruncateString(OrderItem.Description, 64);
-                                    // A net price up to 0.01 turns off the pricing program, so the
-                                    // line keeps its zero price.
-                                    if (decimal.Parse(OrderItem.NetwithoutVat) <= 0.01m)
-                                    {
-                                        ((IDictionary<string, object>)UniOrderLine.Header)["use_pricing_program"] = false; // Overfører ikke usprisprogram da der er 0.00 i pris.
-                                    }
-
-                                    UniOrderLine.CustomPricingUSPS = SqlPrisberegning;
-
-                                    UniOrderLine.Save();
-                                }
-                                else
-                                {  // Kommentar linje
-
-                                    ((IDictionary<string, object>)UniOrderLine.Header)["Transactionno"] = UniOrder.TransactionNo;
-                                    ((IDictionary<string, object>)UniOrderLine.Header)["Description"] = $"SpeedyCraft [{OrderItem.Description}]";
-
-
-                                    UniOrderLine.Save();
-                                }
-                            }
-                        
-                        }
-
-                    }
-
-
-                    // i is incremented each line but not used on any line.
-                    int i = 0010;
-                    // Third pass saves every line, including 10000, and each one uses its shop
-                    // price. A failure on one line is stored in Error and the loop continues.
-                    foreach (var OrderItem in _Data.Lines) // Gemmer ordre linje (oversigt)
-                    {
-                        try
+                        // First pass deletes the existing orderline for every item line with a nonzero
+                        // quantity before it is rebuilt. Line number 10000 is skipped in this pass and
+                        // in the pricing pass, and gets the pricing program only in the last pass.
+                        foreach (var OrderItem in _Data.Lines)  // Slet pakkelinjerne
                         {
 
                             UniOrderLine UniOrderLine = new UniOrderLine(Connection, UniOrder.TransactionNo);
 
+
+                        
+                            if (OrderItem.LineNo != 10000)
+                            {
+                                if (!string.IsNullOrWhiteSpace(OrderItem.ItemVariantCode) && decimal.Parse(OrderItem.Quantity ?? "0.00") != 0.00m)
+                                {
+                                    Connection.UpdateSQL("Exec spDeleteOrderline @Transactionno=@p1,@Serial=@p2", UniOrder.TransactionNo, OrderItem.BelvodorUniOrderLine);
+                                }
+                            }
+
+                        }
+
+                        foreach (var OrderItem in _Data.Lines)  // Lav din egen prisberegning
+                        {
+                            UniOrderLine UniOrderLine = new UniOrderLine(Connection, UniOrder.TransactionNo);
+
+                        
+                            if (OrderItem.LineNo != 10000)
+                            {
+                                // decimal.Parse throws on a null or malformed quantity; the catch
+                                // below rolls the order back.
+                                if(decimal.Parse(OrderItem.Quantity) > 0)
+                                {
+
+                                    if (!string.IsNullOrWhiteSpace(OrderItem.ItemVariantCode))
+                                    {
+                                        // Kald brugerdefineret procedure
+                                        // Find varenr fra Speedycraft  som skal senere bruges til varegrupperabat.
+
+                                        var Vareinfo = Connection.GetSQL("SELECT PRODGROUP,SALESGROUP,COSTPRICE FROM ACCITEM WHERE NUMM = @p1", OrderItem.ItemVariantCode);
+                                        var Udgåetvareinfo = Connection.GetSQL("SELECT StandardVarenr,NyeVarenumre FROM WA_UdgaedeVarenr WHERE UdgaedeVarenumre = @p1", OrderItem.ItemVariantCode);
+
+                                        string VareNr = OrderItem.ItemVariantCode + "^";
+                                        // Rows[0] assumes the item exists in ACCITEM; an unknown item
+                                        // code throws here and the order is rolled back.
+                                        string ItemGroup = Vareinfo.Rows[0].ItemArray[0].ToString();
+                                        string SalesGroup = Vareinfo.Rows[0].ItemArray[1].ToString();
+                                        string Kostpris = Vareinfo.Rows[0].ItemArray[2].ToString();
+                                        string Antal = OrderItem.Quantity + "^";
+                                        string Salgspriserundetop = "N^";
+                                        string Salspris = "0^";
+                                        string NyeVarenummer = "^";
+
+
+                                        // A discontinued item is priced under its standard item
+                                        // number, and the new item numbers are passed on.
+                                        if (Udgåetvareinfo.Rows.Count > 0)
+                                        {
+                                            VareNr = Udgåetvareinfo.Rows[0].ItemArray[0].ToString() + "^";
+                                            NyeVarenummer = Udgåetvareinfo.Rows[0].ItemArray[1].ToString() + "^";
+                                        }
+
+
+                                        // Parameters are joined with '^' separators. For example, item
+                                        // A1 with quantity 2 and account 500 gives "USPSTANDARD
+                                        // 'SPEEDYCRAFT','1',A1^2^500,N^0^..." followed by the groups,
+                                        // new numbers, three empty fields and the cost price.
+                                        var SqlPrisberegning = "USPSTANDARD 'SPEEDYCRAFT','1'," + VareNr + Antal + CustomerIntNr + "," + Salgspriserundetop + Salspris + ItemGroup + "^" + SalesGroup + "^" + NyeVarenummer + "^^^" + Kostpris;
+
+                                        ((IDictionary<string, object>)UniOrderLine.Header)["Transactionno"] = UniOrder.TransactionNo;
+                                        ((IDictionary<string, object>)UniOrderLine.Header)["ItemNo"] = OrderItem.ItemVariantCode;
+                                        ((IDictionary<string, object>)UniOrderLine.Header)["Quantity"] = OrderItem.Quantity;
+                                        ((IDictionary<string, object>)UniOrderLine.Header)["Description"] = HelpMethods.TruncateString(OrderItem.Description, 64);
+                                        // A net price up to 0.01 turns off the pricing program, so the
+                                        // line keeps its zero price.
+                                        if (decimal.Parse(OrderItem.NetwithoutVat) <= 0.01m)
+                                        {
+                                            ((IDictionary<string, object>)UniOrderLine.Header)["use_pricing_program"] = false; // Overfører ikke usprisprogram da der er 0.00 i pris.
+                                        }
+
+                                        UniOrderLine.CustomPricingUSPS = SqlPrisberegning;
+
+                                        UniOrderLine.Save();
+                                    }
+                                    else
+                                    {  // Kommentar linje
+
+                                        ((IDictionary<string, object>)UniOrderLine.Header)["Transactionno"] = UniOrder.TransactionNo;
+                                        ((IDictionary<string, object>)UniOrderLine.Header)["Description"] = $"SpeedyCraft [{OrderItem.Description}]";
+
+
+                                        UniOrderLine.Save();
+                                    }
+                                }
+                        
+                            }
+
+                        }
+
+
+                        // i is incremented each line but not used on any line.
+                        int i = 0010;
+                        // Third pass saves every line, including 10000, and each one uses its shop
+                        // price. A failure on one line rolls the whole order back.
+                        foreach (var OrderItem in _Data.Lines) // Gemmer ordre linje (oversigt)
+                        {
+                            try
+                            {
+
+                                UniOrderLine UniOrderLine = new UniOrderLine(Connection, UniOrder.TransactionNo);
+
                             
 
-                            if (OrderItem.LineNo == 10000)
+                                if (OrderItem.LineNo == 10000)
+                                {
+                                    ((IDictionary<string, object>)UniOrderLine.Header)["use_pricing_program"] = true;
+                                }
+                                else
+                                {
+                                    ((IDictionary<string, object>)UniOrderLine.Header)["use_pricing_program"] = false;
+                                }
+                                ((IDictionary<string, object>)UniOrderLine.Header)["Transactionno"] = UniOrder.TransactionNo;
+                                ((IDictionary<string, object>)UniOrderLine.Header)["Description"] = HelpMethods.TruncateString(OrderItem.Description ?? OrderItem.ItemVariantCode, 64);
+                                ((IDictionary<string, object>)UniOrderLine.Header)["ItemNo"] = OrderItem.ItemVariantCode;
+                                ((IDictionary<string, object>)UniOrderLine.Header)["Quantity"] = OrderItem.Quantity;
+                                ((IDictionary<string, object>)UniOrderLine.Header)["price"] = OrderItem.Price?.Price ?? " "; //Hvis der sendes sættes -1 ind, times med antal giver negativt beløb
+                                // A discount is set only when the percent parses and is nonzero.
+                                if (OrderItem.Discount != null)
+                                {
+                                    var dis = 0.0m;
+                                    if (decimal.TryParse(OrderItem.Discount.Percent, out dis))
+                                    {
+                                        if (dis != 0.00m)
+                                        {
+                                            ((IDictionary<string, object>)UniOrderLine.Header)["discount1"] = dis;
+                                        }
+                                    }
+                                }
+                                UniOrderLine.Save();
+                            }
+                            catch (Exception ex)
                             {
-                                ((IDictionary<string, object>)UniOrderLine.Header)["use_pricing_program"] = true;
+                                Error = ex.Message;
+                                TransActionConnection.rollbackTransaction();
+                                return false;
+                            }
+                            i = i + 10;
+                        }
+
+                        SpeedyCraftWebStoreLib.WebStoreLines WebStoreLines = new SpeedyCraftWebStoreLib.WebStoreLines();
+                        var xmlstring = WebStoreLines.getEAWebStoreLines(UniOrder.TransactionNo, Connection.ConnectionString, DateTime.Now);
+                        var SCImpExpLibBuilder = new NSSCImpExpLibBuilder.SCImpExpLibBuilder();
+                        var SCImpExpObject = SCImpExpLibBuilder.CreateSCImpExpObject(SyncSettings.Setting.SpeedyCraftDataBaseIP, SyncSettings.Setting.SpeedyCraftDataBasePort, SyncSettings.Setting.SpeedyCraftDataBaseEngine, SyncSettings.Setting.SpeedyCraftServerName);
+
+                        if (SCImpExpObject is null)
+                        {
+                            Error = SCImpExpLibBuilder.ERROR;
+                            TransActionConnection.rollbackTransaction();
+                            return false;
+                        }
+
+
+
+                        // The rebuilt order lines are exported back to the shop as XML and must import
+                        // there before the shop order is linked.
+                        if (!SCImpExpObject.ImportXMLString(xmlstring))
+                        {
+                            Error = "Failed to add orderlines from webstoreorder: Transactionno: " + UniOrder.TransactionNo;
+                            TransActionConnection.rollbackTransaction();
+                            return false;
+                        }
+
+
+                        if (!SCImpExpObject.DoImport())
+                        {
+                            Error = "Failed to import order lines in speedycraft: Transactionno: " + UniOrder.TransactionNo;
+                            TransActionConnection.rollbackTransaction();
+                            return false;
+                        }
+
+
+
+
+                        var EWSOrder = SCImpExpObject.CreateEAWebStooreOrderObject();
+
+                        if (EWSOrder.Open("OrderID=" + ExternalID, ""))
+                        {
+                            if (EWSOrder.Count > 0)
+                            {
+                                if (EWSOrder.MoveFirst())
+                                {
+
+
+
+                                    // Links the shop order to the sales order number; the transaction
+                                    // is committed only after this succeeds.
+                                    if (!EWSOrder.SetSpostr(UniOrder.TransactionNo))
+                                    {
+                                        Error = "Failed set spostr: Transactionno: " + UniOrder.TransactionNo + " on WebstoreorderID: " + ExternalID;
+                                        TransActionConnection.rollbackTransaction();
+                                        return false;
+                                    }
+
+
+
+                                    if (!EWSOrder.Save())
+                                    {
+                                        Error = "Failed save EAWebStoreOrder in speedycraft: Transactionno: " + UniOrder.TransactionNo;
+                                        TransActionConnection.rollbackTransaction();
+                                        return false;
+                                    }
+                                }
+
+
                             }
                             else
                             {
-                                ((IDictionary<string, object>)UniOrderLine.Header)["use_pricing_program"] = false;
+
+                                Error = "Failed to open speedycraft EAWebStoreOrder: " + ExternalID;
+                                TransActionConnection.rollbackTransaction();
+                                return false;
                             }
-                            ((IDictionary<string, object>)UniOrderLine.Header)["Transactionno"] = UniOrder.TransactionNo;
-                            ((IDictionary<string, object>)UniOrderLine.Header)["Description"] = HelpMethods.TruncateString(OrderItem.Description ?? OrderItem.ItemVariantCode, 64);
-                            ((IDictionary<string, object>)UniOrderLine.Header)["ItemNo"] = OrderItem.ItemVariantCode;
-                            ((IDictionary<string, object>)UniOrderLine.Header)["Quantity"] = OrderItem.Quantity;
-                            ((IDictionary<string, object>)UniOrderLine.Header)["price"] = OrderItem.Price?.Price ?? " "; //Hvis der sendes sættes -1 ind, times med antal giver negativt beløb
-                            // A discount is set only when the percent parses and is nonzero.
-                            if (OrderItem.Discount != null)
-                            {
-                                var dis = 0.0m;
-                                if (decimal.TryParse(OrderItem.Discount.Percent, out dis))
-                                {
-                                    if (dis != 0.00m)
-                                    {
-                                        ((IDictionary<string, object>)UniOrderLine.Header)["discount1"] = dis;
-                                    }
-                                }
-                            }
-                            UniOrderLine.Save();
-                        }
-                        catch (Exception ex)
-                        {
-                            Error = ex.Message;
-                        }
-                        i = i + 10;
-                    }
-
-                    SpeedyCraftWebStoreLib.WebStoreLines WebStoreLines = new SpeedyCraftWebStoreLib.WebStoreLines();
-                    var xmlstring = WebStoreLines.getEAWebStoreLines(UniOrder.TransactionNo, Connection.ConnectionString, DateTime.Now);
-                    var SCImpExpLibBuilder = new NSSCImpExpLibBuilder.SCImpExpLibBuilder();
-                    var SCImpExpObject = SCImpExpLibBuilder.CreateSCImpExpObject(SyncSettings.Setting.SpeedyCraftDataBaseIP, SyncSettings.Setting.SpeedyCraftDataBasePort, SyncSettings.Setting.SpeedyCraftDataBaseEngine, SyncSettings.Setting.SpeedyCraftServerName);
-
-                    if (SCImpExpObject is null)
-                    {
-                        Error = SCImpExpLibBuilder.ERROR;
-                        TransActionConnection.rollbackTransaction();
-                        return false;
-                    }
-
-
-
-                    // The rebuilt order lines are exported back to the shop as XML and must import
-                    // there before the shop order is linked.
-                    if (!SCImpExpObject.ImportXMLString(xmlstring))
-                    {
-                        Error = "Failed to add orderlines from webstoreorder: Transactionno: " + UniOrder.TransactionNo;
-                        TransActionConnection.rollbackTransaction();
-                        return false;
-                    }
-
-
-                    if (!SCImpExpObject.DoImport())
-                    {
-                        Error = "Failed to import order lines in speedycraft: Transactionno: " + UniOrder.TransactionNo;
-                        TransActionConnection.rollbackTransaction();
-                        return false;
-                    }
-
-
-
-
-                    var EWSOrder = SCImpExpObject.CreateEAWebStooreOrderObject();
-
-                    if (EWSOrder.Open("OrderID=" + ExternalID, ""))
-                    {
-                        if (EWSOrder.Count > 0)
-                        {
-                            if (EWSOrder.MoveFirst())
-                            {
-
-
-
-                                // Links the shop order to the sales order number; the transaction
-                                // is committed only after this succeeds.
-                                if (!EWSOrder.SetSpostr(UniOrder.TransactionNo))
-                                {
-                                    Error = "Failed set spostr: Transactionno: " + UniOrder.TransactionNo + " on WebstoreorderID: " + ExternalID;
-                                    TransActionConnection.rollbackTransaction();
-                                    return false;
-                                }
-
-
-
-                                if (!EWSOrder.Save())
-                                {
-                                    Error = "Failed save EAWebStoreOrder in speedycraft: Transactionno: " + UniOrder.TransactionNo;
-                                    TransActionConnection.rollbackTransaction();
-                                    return false;
-                                }
-                            }
-
 
                         }
                         else
@@ -402,30 +417,28 @@ namespace Fennotor.Import.SpeedyCraft
                             return false;
                         }
 
+                        TransActionConnection.commitTransaction();
                     }
                     else
                     {
-
-                        Error = "Failed to open speedycraft EAWebStoreOrder: " + ExternalID;
+                        Error = "Could not create/update customer in Uni!";
                         TransActionConnection.rollbackTransaction();
                         return false;
                     }
 
-                    TransActionConnection.commitTransaction();
+
+
                 }
                 else
                 {
-                    Error = "Could not create/update customer in Uni!";
+                    Error = "Failed load XML to OrderModel: Import_Data.ID " + DataID.ToString();
                     TransActionConnection.rollbackTransaction();
                     return false;
                 }
-
-
-
             }
-            else
+            catch (Exception ex)
             {
-                Error = "Failed load XML to OrderModel: Import_Data.ID " + DataID.ToString();
+                Error = ex.Message;
                 TransActionConnection.rollbackTransaction();
                 return false;
             }
@@ -446,8 +459,8 @@ namespace Fennotor.Import.SpeedyCraft
         #region Helpers
         /// <summary>
         /// Returns kontonr when the account exists. For an unknown account it returns null when
-        /// creation is off; otherwise OnlyExistingCustomers picks between keeping kontonr as it is
-        /// and importing a new customer through ImportCustomerHandler.
+        /// creation is off; otherwise OnlyExistingCustomers picks between returning null (the
+        /// import fails) and importing a new customer through ImportCustomerHandler.
         /// </summary>
         int? getCustomerInternalNr(int kontonr, bool createcustomer)
         {
@@ -468,12 +481,14 @@ namespace Fennotor.Import.SpeedyCraft
                 {
 
                     SpeedycraftSyncSettings SyncSettings = new SpeedycraftSyncSettings(Connection);
-                    // Only the values 1 and 2 are produced; 1 falls to the default branch and
-                    // returns kontonr unchanged.
+                    // Only the values 1 and 2 are produced; 1 fails the import, so no order is
+                    // created for an account Uni does not have.
                     int action = SyncSettings.Setting.OnlyExistingCustomers ? 1 : 2;
 
                     switch (action)
                     {
+                        case 1:
+                            return null;
 
                         case 2:
 
