@@ -497,7 +497,6 @@ SELECT
                                     datagridDeltakere.ItemsSource = AssignmentParticipantList;
                                 }
                             }
-                            oAssignmentParticipant.Close();
 
                             //Setter opp DocumentsTable
                             DocumentList = new List<DocumentItem>();
@@ -542,7 +541,6 @@ SELECT
                                     }
                                 }
                             }
-                            oSchema.Close();
 
                             CSCGeneric oAttachment = SCImpExp.CreateGenericObject();
                             string SQLAttachment = "";
@@ -594,7 +592,6 @@ SELECT
                                     }
                                 }
                             }
-                            oAttachment.Close();
 
                             // Forms and attachments share one list. DocType tells them apart when
                             // a document is opened or queued.

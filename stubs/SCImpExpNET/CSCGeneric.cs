@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace SCImpExpNET
 {
-    /// <summary>Open(sql) → Count, MoveFirst/MoveNext, GetField(column), Close() over the rows of a stored answer.</summary>
+    /// <summary>Open(sql) → Count, MoveFirst/MoveNext, GetField(column) over the rows of a stored answer.</summary>
     public class CSCGeneric
     {
         private readonly SCStore store;
@@ -33,9 +33,6 @@ namespace SCImpExpNET
         }
 
         private static string Squeeze(string s) => Regex.Replace(s ?? "", @"\s+", "").ToLowerInvariant();
-
-        /// <summary>Ends the result; the stand-in holds nothing open, so it only drops the rows.</summary>
-        public void Close() { rows = new DataRow[0]; position = 0; }
 
         public bool MoveFirst()
         {
