@@ -631,6 +631,22 @@ namespace Enterprise.Tests
             }
         }
 
+        [Fact]
+        public void DeleteRemoteOrderNotes_keeps_the_row_version_below_a_note_whose_delete_failed()
+        {
+            const string note = "<tblAssignmentNote><AssignmentNoteID>{0}</AssignmentNoteID><AssignmentNoteIDExt>{1}</AssignmentNoteIDExt><AssignmentID>1</AssignmentID><ShowRecord>false</ShowRecord><RowVersion>{2}</RowVersion></tblAssignmentNote>";
+            using (var host = new TestHost(OneOrder + string.Format(note, 1, 505, 42) + string.Format(note, 2, 506, 43)))
+            {
+                // The first note's delete fails once; the second note, with the higher row version, succeeds.
+                var failing = host.Uni.AddAnswer("DELETE c..Notes", null, "Tidsavbrudd");
+                var manager = new SpeedyCraftSyncManager(host, host.Uni, With("SyncOrderNotes"));
+                manager.HandlerMessage += (h, m) => { if (m.Contains("505 - Feilet")) host.Uni.Answers.Remove(failing); };
+                manager.Sync(new[] { 50, 50600 }, t => null);
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("@NoteId=506"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("SpeedyCraftRowVersion") && s.EndsWith("@VersionNumber=41]"));
+            }
+        }
+
         // ---------------------------------------------------------------- order lines and hours (50230, 50240, 50250, 50260)
 
         private const string OrderAndRegisters = OrderRegisters + OneOrder + Registers

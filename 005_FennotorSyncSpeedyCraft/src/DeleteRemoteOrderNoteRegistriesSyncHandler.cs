@@ -84,8 +84,10 @@ namespace Fennotor.Sync.SpeedyCraft
                 }
 
                 // rowVersion starts at the stored value and only ever rises, so saving it can
-                // never move the mark backwards.
+                // never move the mark backwards. A failed note holds the mark below its own row
+                // version, so the next run fetches it again.
                 long rowVersion = maxRowVersion;
+                long failedRowVersion = long.MaxValue;
                 var count = 0;
                 int total = objClass.Count;
 
@@ -124,8 +126,10 @@ WHERE Id = @NoteId
                             {
                                 OnMessage($"Behandling av notat med ID {assignmentNoteId} - Feilet:\n{ex}");
                                 // When a note fails, the loop moves on to the next record without
-                                // advancing the row version or writing to the log. The do/while
-                                // condition still calls MoveNext.
+                                // advancing the row version or writing to the log, and the saved
+                                // mark stays below this note. The do/while condition still calls
+                                // MoveNext.
+                                failedRowVersion = Math.Min(failedRowVersion, objClass.RowVersion - 1);
                                 continue;
                             }
                         }
@@ -145,7 +149,7 @@ WHERE Id = @NoteId
                 } while (objClass.MoveNext());
 
                 // Save row version
-                mgr.RowVersionService.SaveRowVersionForHandler(Type, rowVersion);
+                mgr.RowVersionService.SaveRowVersionForHandler(Type, Math.Min(rowVersion, failedRowVersion));
 
                 OnMessage("Behandling av notater slettet i SpeedyCraft er ferdig");
             }
