@@ -93,9 +93,9 @@ namespace Fennotor.Sync.SpeedyCraft
                                     case 0: ret = true; break;
                                     default: SyncMessage = "Failed remove. Unhandled exception!"; ret = false; break; // Other error
                                 }
-                                // For -10 and -11, ret comes out true, so the history row is
-                                // dropped even though the supplier was not deleted.
-                                if (NotAUsable) { ClassX.ShowRecord = false; ret = !ClassX.ShowRecord; }
+                                // For -10 and -11 the supplier is hidden and saved instead; the
+                                // history row is dropped only when that save succeeds.
+                                if (NotAUsable) { ClassX.ShowRecord = false; ret = ClassX.Save() && !ClassX.ShowRecord; }
                             }
                         }
                         else
