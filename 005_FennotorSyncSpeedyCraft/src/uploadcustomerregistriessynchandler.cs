@@ -69,7 +69,7 @@ namespace Fennotor.Sync.SpeedyCraft
             sqlString += " from ( ";
             sqlString += " select * from ( ";
             sqlString += " select Kontonr, Name, MVANr, NameID, Sist_oppdatert,Kommentar,Ikke_Aktiv from c..DEBITOR, c..c_name where NameID = c..c_name.ID) as mainInfo ";
-            sqlString += " Left Join (select Address, Address2, postal_code, city, namelink from c..c_address where abs(isnull(delivery,0)) = case when (select count(0) from c..c_address tmpaddr where tmpaddr.NameLink = NameLink and abs(isnull(tmpaddr.delivery,0)) = 1) > 0 then 1 else 0 end) as adr on NameID = adr.namelink) as maininfo ";
+            sqlString += " Left Join (select Address, Address2, postal_code, city, namelink from c..c_address addr where abs(isnull(delivery,0)) = case when (select count(0) from c..c_address tmpaddr where tmpaddr.NameLink = addr.NameLink and abs(isnull(tmpaddr.delivery,0)) = 1) > 0 then 1 else 0 end) as adr on NameID = adr.namelink) as maininfo ";
             sqlString += " Left Join (Select phone as phone, namelink from c..c_Phone where phonetype = '150101' and standard = '1') as ph on maininfo.NameID = ph.namelink ";
             sqlString += " Left Join (Select phone as mobil, namelink from c..c_Phone where phonetype = '150102' and standard = '1') as mb on maininfo.NameID = mb.namelink ";
             sqlString += " Left Join (Select phone as fax, namelink from c..c_Phone where phonetype = '150103' and standard = '1') as fx on maininfo.NameID = fx.namelink ";
