@@ -277,7 +277,10 @@ namespace Enterprise.Tests
                     new object[] { "10001", "Byggmester AS", "987654321", "Storgata 1", "", "0150", "Oslo", "22000000", "90000000", "", "post@bygg.no", "Kari", new DateTime(2026, 12, 10), "Ring først", 0, DBNull.Value },
                     new object[] { "10002", "Rørlegger AS", "", "Vei 2", "", "5003", "Bergen", "", "", "", "", "", new DateTime(2026, 12, 11), "", 1, DBNull.Value },
                     new object[] { "10003", "Fra SpeedyCraft AS", "", "", "", "", "", "", "", "", "", "", new DateTime(2026, 12, 9), "", 0, new DateTimeOffset(2026, 12, 9, 12, 0, 0, TimeSpan.Zero) }));
+                // A customer edited while the run goes on: the change mark stays at the newest customer read.
+                host.Uni.AddAnswer("Sist_oppdatert,121)) from c..DEBITOR", TestHost.Rows("it:String", new object[] { "2026-12-20 08:00:00.000" }));
                 var run = Run(host, With("SynchronizeCustomerNotes"), Since(Last), 50050);
+                Assert.Equal(new DateTime(2026, 12, 11), run.Results[1].LastChange);
 
                 var customers = Rows(host, "tblCustomer");
                 Assert.Equal(new[] { "10001", "10002" }, customers.Select(r => (string)r["CustomerIDExt"]));
@@ -509,7 +512,10 @@ namespace Enterprise.Tests
             using (var host = new TestHost(OrderRegisters))
             {
                 OrderAnswer(host);
+                // An order edited while the run goes on: the change mark stays at the newest order read.
+                host.Uni.AddAnswer("LastEdit,121)) from c..ORDRE", TestHost.Rows("it:String", new object[] { "2026-12-20 08:00:00.000" }));
                 var run = Run(host, Since(Last), 50190);
+                Assert.Equal(new DateTime(2026, 12, 11), run.Results[1].LastChange);
 
                 var orders = Rows(host, "tblAssignment");
                 Assert.Equal(new[] { "1001", "1002" }, orders.Select(r => (string)r["AssignmentIDExt"]));

@@ -834,10 +834,10 @@ AND DimType = 1
 
                     try
                     {
-                        // The next change mark is the newest LastEdit over all orders, not only
-                        // exported ones, and it never moves back before the mark used for this
-                        // run.
-                        newestEdited = syncManager.Connection.GetSQL<string>("select MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..ORDRE");
+                        // The next change mark is the newest LastEdit among the orders this run
+                        // read, so an order edited meanwhile is read again; it never moves back
+                        // before the mark used for this run.
+                        newestEdited = HelpFunctions.DateTime2CustomStringFormat(ordreRows.Max(x => x.LastEdit) ?? lastUpdatedDate);
                     }
                     catch (Exception ex)
                     {

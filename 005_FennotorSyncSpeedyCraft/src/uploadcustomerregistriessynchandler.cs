@@ -212,12 +212,12 @@ namespace Fennotor.Sync.SpeedyCraft
 
                         objSCCustomer.Close();
 
-                        //Get last edit time for registry
+                        //Get last edit time of the customers read in this run
                         string newDate = "";
                         try
                         {
-                            newDate = syncManager.Connection.GetSQL<string>(
-                                "select MAX(CONVERT(VARCHAR(23),Sist_oppdatert,121)) from c..DEBITOR");
+                            newDate = HelpFunctions.DateTime2CustomStringFormat(
+                                customers.Rows.Cast<DataRow>().Max(r => r.Field<DateTime?>("Sist_oppdatert")) ?? maxLastChange);
                         }
                         catch (Exception ex)
                         {
