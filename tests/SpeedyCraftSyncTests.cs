@@ -282,7 +282,10 @@ namespace Enterprise.Tests
                     new object[] { "10001", "Byggmester AS", "987654321", "Storgata 1", "", "0150", "Oslo", "22000000", "90000000", "", "post@bygg.no", "Kari", new DateTime(2026, 12, 10), "Ring først", 0, DBNull.Value },
                     new object[] { "10002", "Rørlegger AS", "", "Vei 2", "", "5003", "Bergen", "", "", "", "", "", new DateTime(2026, 12, 11), "", 1, DBNull.Value },
                     new object[] { "10003", "Fra SpeedyCraft AS", "", "", "", "", "", "", "", "", "", "", new DateTime(2026, 12, 9), "", 0, new DateTimeOffset(2026, 12, 9, 12, 0, 0, TimeSpan.Zero) }));
+                // A customer edited while the run goes on: the change mark stays at the newest customer read.
+                host.Uni.AddAnswer("Sist_oppdatert,121)) from c..DEBITOR", TestHost.Rows("it:String", new object[] { "2026-12-20 08:00:00.000" }));
                 var run = Run(host, With("SynchronizeCustomerNotes"), Since(Last), 50050);
+                Assert.Equal(new DateTime(2026, 12, 11), run.Results[1].LastChange);
 
                 var customers = Rows(host, "tblCustomer");
                 Assert.Equal(new[] { "10001", "10002" }, customers.Select(r => (string)r["CustomerIDExt"]));
@@ -552,7 +555,10 @@ namespace Enterprise.Tests
             using (var host = new TestHost(OrderRegisters))
             {
                 OrderAnswer(host);
+                // An order edited while the run goes on: the change mark stays at the newest order read.
+                host.Uni.AddAnswer("LastEdit,121)) from c..ORDRE", TestHost.Rows("it:String", new object[] { "2026-12-20 08:00:00.000" }));
                 var run = Run(host, Since(Last), 50190);
+                Assert.Equal(new DateTime(2026, 12, 11), run.Results[1].LastChange);
 
                 var orders = Rows(host, "tblAssignment");
                 Assert.Equal(new[] { "1001", "1002" }, orders.Select(r => (string)r["AssignmentIDExt"]));
@@ -675,6 +681,22 @@ namespace Enterprise.Tests
                 HistoryDeleted(host, "505", 15);
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("SpeedyCraftRowVersion") && s.Contains("42"));
                 Assert.Contains(run.Messages, m => m.Contains("Behandling av notat med ID 505 - OK"));
+            }
+        }
+
+        [Fact]
+        public void DeleteRemoteOrderNotes_keeps_the_row_version_below_a_note_whose_delete_failed()
+        {
+            const string note = "<tblAssignmentNote><AssignmentNoteID>{0}</AssignmentNoteID><AssignmentNoteIDExt>{1}</AssignmentNoteIDExt><AssignmentID>1</AssignmentID><ShowRecord>false</ShowRecord><RowVersion>{2}</RowVersion></tblAssignmentNote>";
+            using (var host = new TestHost(OneOrder + string.Format(note, 1, 505, 42) + string.Format(note, 2, 506, 43)))
+            {
+                // The first note's delete fails once; the second note, with the higher row version, succeeds.
+                var failing = host.Uni.AddAnswer("DELETE c..Notes", null, "Tidsavbrudd");
+                var manager = new SpeedyCraftSyncManager(host, host.Uni, With("SyncOrderNotes"));
+                manager.HandlerMessage += (h, m) => { if (m.Contains("505 - Feilet")) host.Uni.Answers.Remove(failing); };
+                manager.Sync(new[] { 50, 50600 }, t => null);
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("@NoteId=506"));
+                Assert.Contains(host.Uni.StatementLog, s => s.Contains("SpeedyCraftRowVersion") && s.EndsWith("@VersionNumber=41]"));
             }
         }
 
