@@ -39,12 +39,13 @@ namespace Fennotor.Sync.SpeedyCraft
             // "1" is the reference lookup and "2" the status lookup; it stays at the last set
             // value for the rest of the record.
             string strPosition = "0";
+            CSCAssignmentService oAssignService = null;
 
             try
             {
                 this.OnMessage("Bekrefte time nedlasting startet.");
 
-                CSCAssignmentService oAssignService = mgr.objSCImpExp.CreateAssignmentServiceObject();
+                oAssignService = mgr.objSCImpExp.CreateAssignmentServiceObject();
                 RegistryHistoryHelpLib itemHistory = new RegistryHistoryHelpLib(mgr.Connection);
 
                 // Same selection: visible hours with flag 0 and an external id that is blank or
@@ -57,8 +58,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     mgr.log.Error("Error on open tblAssignmentService table!");
                 }
 
-                // Repeats the open check, so a failed open skips the loop and still closes and
-                // logs done.
+                // Repeats the open check, so a failed open skips the loop and still logs done.
                 if (bRes && oAssignService.Count > 0)
                 {
                     Int32 iProgress = 0;
@@ -152,8 +152,6 @@ namespace Fennotor.Sync.SpeedyCraft
                     }
                 }
 
-                oAssignService.Close();
-
                 this.OnMessage("Bekrefte time nedlasting ferdig.");
             }
             catch (Exception ex)
@@ -164,6 +162,11 @@ namespace Fennotor.Sync.SpeedyCraft
                 this.OnMessage(ex.ToString() + "position: " + strPosition);
                 mgr.log.Fatal(ex.ToString());
                 mgr.DisableAllHandlersinThisSession = true;
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (oAssignService != null) oAssignService.Close();
             }
 
             return new SyncRegisterResult()

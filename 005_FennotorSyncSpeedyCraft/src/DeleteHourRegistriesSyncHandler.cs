@@ -77,6 +77,7 @@ namespace Fennotor.Sync.SpeedyCraft
             SyncHandlerStatus syncStatus = SyncHandlerStatus.Ok;
             //Get Start Time
             DateTime _logLastChange = System.DateTime.Now;
+            CSCAssignmentService myObjAssService = null;
 
 
             SystemHelpLib mySysHelpLib = new SystemHelpLib(this.SyncManager.Connection);
@@ -118,7 +119,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     //Write to Log if cellback exists
                     OnMessage("Håndtering av ikke eksisterende timer registre startet.");
 
-                    CSCAssignmentService myObjAssService = _SyncManager.objSCImpExp.CreateAssignmentServiceObject();
+                    myObjAssService = _SyncManager.objSCImpExp.CreateAssignmentServiceObject();
                     RegistryHistoryHelpLib myRegistryHistoryLib = new RegistryHistoryHelpLib(_SyncManager.Connection);
 
                     Boolean _Result = false;
@@ -238,7 +239,6 @@ namespace Fennotor.Sync.SpeedyCraft
                         myObjAssService.Clear();
 
                     }
-                    myObjAssService.Close();
 
                     OnMessage("Håndtering av ikke eksisterende timer ferdig.");
 
@@ -256,7 +256,8 @@ namespace Fennotor.Sync.SpeedyCraft
             }
             finally
             {
-
+                // Closed after the loop or after an exception alike.
+                if (myObjAssService != null) myObjAssService.Close();
             }
 
             //Return result

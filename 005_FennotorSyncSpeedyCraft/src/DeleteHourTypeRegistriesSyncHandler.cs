@@ -60,6 +60,7 @@ namespace Fennotor.Sync.SpeedyCraft
             SyncHandlerStatus syncStatus = SyncHandlerStatus.Ok;
             //Get Start Time
             DateTime _logLastChange = System.DateTime.Now;
+            CSCService myObjService = null;
 
             try
             {
@@ -78,7 +79,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     OnMessage("Håndtering av ikke eksisterende Timeart registre startet.");
 
 
-                    CSCService myObjService = _SyncManager.objSCImpExp.CreateServiceObject();
+                    myObjService = _SyncManager.objSCImpExp.CreateServiceObject();
                     RegistryHistoryHelpLib myRegistryHistoryLib = new RegistryHistoryHelpLib(_SyncManager.Connection);
 
                     Boolean _Result = false;
@@ -186,8 +187,6 @@ namespace Fennotor.Sync.SpeedyCraft
 
                     }
 
-                    myObjService.Close();
-
                     OnMessage("Håndtering av ikke eksisterende Timeart ferdig.");
 
                 }
@@ -204,7 +203,8 @@ namespace Fennotor.Sync.SpeedyCraft
             }
             finally
             {
-
+                // Closed after the loop or after an exception alike.
+                if (myObjService != null) myObjService.Close();
             }
 
             //Return result

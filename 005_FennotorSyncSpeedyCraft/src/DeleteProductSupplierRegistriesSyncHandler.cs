@@ -35,6 +35,7 @@ namespace Fennotor.Sync.SpeedyCraft
             string statusDescription = "";
             SyncHandlerStatus status = SyncHandlerStatus.Ok;
             DateTime lastChange = DateTime.Now;
+            CSCProductSupplier ClassX = null;
 
             // Vi lagrer aldri noe og trenger derfor ikke LastChange.		
             try
@@ -54,8 +55,8 @@ namespace Fennotor.Sync.SpeedyCraft
                 {
                     OnMessage("Håndtering av ikke eksisterende VareKreditor registre startet.");
                     // One SpeedyCraft object is reused for every row and is reopened with a new
-                    // filter on each pass, so it is closed once after the loop.
-                    CSCProductSupplier ClassX = syncManager.objSCImpExp.CreateProductSupplierObject();
+                    // filter on each pass, so it is closed once, in the finally below.
+                    ClassX = syncManager.objSCImpExp.CreateProductSupplierObject();
 
                     RegistryHistoryHelpLib reglib = new RegistryHistoryHelpLib(syncManager.Connection);
 
@@ -142,9 +143,6 @@ namespace Fennotor.Sync.SpeedyCraft
                         OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, cnt, maxcnt, "VareKreditor")));
                     }
 
-                    // Close is reached only when every row has been handled. If an exception is
-                    // thrown first, the catch block is entered without closing.
-                    ClassX.Close();
                     OnMessage("Håndtering av ikke eksisterende VareKreditor ferdig.");
                 }
 
@@ -160,6 +158,11 @@ namespace Fennotor.Sync.SpeedyCraft
                 // Any unexpected exception stops every other handler for the rest of this session,
                 // and the status is reported as Failed.
                 syncManager.DisableAllHandlersinThisSession = true;
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (ClassX != null) ClassX.Close();
             }
 
             return new SyncRegisterResult

@@ -37,6 +37,7 @@ namespace Fennotor.Sync.SpeedyCraft
             string resultMessages = "";
             SyncHandlerStatus result = SyncHandlerStatus.Success;
             System.DateTime lastChange = DateTime.Now;
+            CSCCustomer oSCImpExpCustomer = null;
             // When this import is switched off the previous LastChange is returned, so the sync
             // window does not move forward.
             if (!sm.SyncConnectionInfo.EnableImportNewOrUpdateCustomerFromSCToUni)
@@ -52,7 +53,7 @@ namespace Fennotor.Sync.SpeedyCraft
             }
             try
             {
-                CSCCustomer oSCImpExpCustomer = sm.objSCImpExp.CreateCustomerObject();
+                oSCImpExpCustomer = sm.objSCImpExp.CreateCustomerObject();
 
                 // UpdateInfoExt 1 and 2 mark customers that are new or changed since the last
                 // sync.
@@ -229,7 +230,6 @@ namespace Fennotor.Sync.SpeedyCraft
                     }
                     OnMessage("Nedlasting kunde registre ferdig.");
                 }
-                ((CSCBase)oSCImpExpCustomer).Close();
             }
             catch (System.Exception ex)
             {
@@ -238,6 +238,11 @@ namespace Fennotor.Sync.SpeedyCraft
                 OnMessage(ex.ToString());
                 sm.log.Fatal(ex.ToString());
                 sm.DisableAllHandlersinThisSession = true;
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (oSCImpExpCustomer != null) ((CSCBase)oSCImpExpCustomer).Close();
             }
             #endregion
 

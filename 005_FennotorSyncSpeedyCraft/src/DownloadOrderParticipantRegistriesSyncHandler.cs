@@ -46,6 +46,8 @@ namespace Fennotor.Sync.SpeedyCraft
 
             /* from when changes should be counted */
             DateTime value = DateTime.Now;
+            CSCAssignmentParticipant _SpeedyCraftAssignmentParticipant = null;
+            CSCAssignment _SpeedyCraftAssignment = null;
 
             try
             {
@@ -55,14 +57,14 @@ namespace Fennotor.Sync.SpeedyCraft
                 //mark exported order table
 
                 /* Get objects */
-                CSCAssignmentParticipant _SpeedyCraftAssignmentParticipant = (CSCAssignmentParticipant)h.objSCImpExp.CreateAssignmentParticipantObject();
-                CSCAssignment _SpeedyCraftAssignment = (CSCAssignment)h.objSCImpExp.CreateAssignmentObject();
+                _SpeedyCraftAssignmentParticipant = (CSCAssignmentParticipant)h.objSCImpExp.CreateAssignmentParticipantObject();
+                _SpeedyCraftAssignment = (CSCAssignment)h.objSCImpExp.CreateAssignmentObject();
 
                 /* Open Registry*/
                 bFlag = _SpeedyCraftAssignmentParticipant.Open("UpdateInfoExt='1' or UpdateInfoExt='2'", "");
 
-                // A failed Open is only logged. Status stays Ok, and the Close calls below still
-                // run.
+                // A failed Open is only logged. Status stays Ok, and the Close calls in the finally
+                // below still run.
                 if (!bFlag)
                 {
                     this.OnMessage("Error on open order participant table!");
@@ -229,9 +231,6 @@ namespace Fennotor.Sync.SpeedyCraft
                     }
                 }
 
-                _SpeedyCraftAssignmentParticipant.Close();
-                _SpeedyCraftAssignment.Close();
-
                 OnMessage("Nedlasting ordre deltagere registre ferdig.");
                 h.log.Debug("Nedlasting ordre deltagere registre ferdig.");
             }
@@ -246,6 +245,12 @@ namespace Fennotor.Sync.SpeedyCraft
                 // Any unhandled exception here disables every other handler for the rest of this
                 // session, not just this one.
                 h.DisableAllHandlersinThisSession = true;
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (_SpeedyCraftAssignmentParticipant != null) _SpeedyCraftAssignmentParticipant.Close();
+                if (_SpeedyCraftAssignment != null) _SpeedyCraftAssignment.Close();
             }
 
             return new SyncRegisterResult()

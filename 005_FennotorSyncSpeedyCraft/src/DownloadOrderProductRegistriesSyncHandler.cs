@@ -46,15 +46,18 @@ namespace Fennotor.Sync.SpeedyCraft
 
             /* from when changes should be counted */
             DateTime value = DateTime.Now;
+            CSCAssignmentProduct _SpeedyCraftAssignmentProduct = null;
+            CSCProduct _SpeedyCraftProduct = null;
+            CSCOrderItem _SpeedyCraftOrderItem = null;
 
 
             try
             {
 
                 /* Get objects */
-                CSCAssignmentProduct _SpeedyCraftAssignmentProduct = (CSCAssignmentProduct)h.objSCImpExp.CreateAssignmentProductObject();
-                CSCProduct _SpeedyCraftProduct = (CSCProduct)h.objSCImpExp.CreateProductObject();
-                CSCOrderItem _SpeedyCraftOrderItem = (CSCOrderItem)h.objSCImpExp.CreateOrderItemObject();
+                _SpeedyCraftAssignmentProduct = (CSCAssignmentProduct)h.objSCImpExp.CreateAssignmentProductObject();
+                _SpeedyCraftProduct = (CSCProduct)h.objSCImpExp.CreateProductObject();
+                _SpeedyCraftOrderItem = (CSCOrderItem)h.objSCImpExp.CreateOrderItemObject();
 
                 /* Open registry */
                 bool addProductsFromPurchaseOrders = h.SyncConnectionInfo.ImportPurchaseOrderProducts;
@@ -357,10 +360,6 @@ namespace Fennotor.Sync.SpeedyCraft
                     OnMessage("Nedlasting Vare Ln Ordre registre ferdig.");
                     h.log.Debug("Nedlasting Vare Ln Ordre registre ferdig.");
                 }
-
-                _SpeedyCraftAssignmentProduct.Close();
-                _SpeedyCraftProduct.Close();
-                _SpeedyCraftOrderItem.Close();
             }
             catch (System.Exception ex)
             {
@@ -373,6 +372,13 @@ namespace Fennotor.Sync.SpeedyCraft
                 // Any unhandled exception here disables every other handler for the rest of this
                 // session.
                 h.DisableAllHandlersinThisSession = true;
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (_SpeedyCraftAssignmentProduct != null) _SpeedyCraftAssignmentProduct.Close();
+                if (_SpeedyCraftProduct != null) _SpeedyCraftProduct.Close();
+                if (_SpeedyCraftOrderItem != null) _SpeedyCraftOrderItem.Close();
             }
 
             return new SyncRegisterResult()

@@ -54,7 +54,7 @@ namespace Fennotor.Sync.SpeedyCraft
             string syncHandlerDescription = "";
             DateTime lastChange = DateTime.Now;
 
-            SCImpExpNET.CSCAssignment assignment;
+            SCImpExpNET.CSCAssignment assignment = null;
 
             try
             {
@@ -515,10 +515,6 @@ WHERE EXISTS (SELECT *
                         sm.log.Debug("Nedlasting ordre registre ferdig.");
                     }
                 }
-
-                // Reached only when no exception is thrown. After an exception the cursor is not
-                // closed here.
-                assignment.Close();
             }
             catch (Exception ex)
             {
@@ -529,6 +525,11 @@ WHERE EXISTS (SELECT *
                 // Any exception stops the rest of this session's handlers, not just this one.
                 // Orders already saved keep their cleared flag.
                 sm.DisableAllHandlersinThisSession = true;
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (assignment != null) assignment.Close();
             }
 
             return new SyncRegisterResult()
