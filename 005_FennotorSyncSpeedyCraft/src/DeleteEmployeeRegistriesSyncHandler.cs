@@ -60,6 +60,7 @@ namespace Fennotor.Sync.SpeedyCraft
             SyncHandlerStatus syncStatus = SyncHandlerStatus.Ok;
             //Get Start Time
             DateTime _logLastChange = System.DateTime.Now;
+            CSCEmployee myObjEmp = null;
 
 
             try
@@ -78,7 +79,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     //Write to Log if cellback exists
                     OnMessage("Håndtering av ikke eksisterende Ansatt registre startet.");
 
-                    CSCEmployee myObjEmp = _SyncManager.objSCImpExp.CreateEmployeeObject();
+                    myObjEmp = _SyncManager.objSCImpExp.CreateEmployeeObject();
                     RegistryHistoryHelpLib myRegistryHistoryLib = new RegistryHistoryHelpLib(_SyncManager.Connection);
                     
                     Boolean _Result = false;
@@ -111,8 +112,8 @@ namespace Fennotor.Sync.SpeedyCraft
                             if (!_Result)
                                 _deleteResultMessage = "Failed close employee!";
 
-                            // The result of the switch below replaces the save result, so a failed
-                            // save alone does not stop the history entry from being removed.
+                            // When the delete goes through (0, -1) the switch below replaces the
+                            // save result, so a failed save alone does not keep the history entry.
                             Int32 myDelResult = myObjEmp.Delete();
                             Boolean myHideRecord = false;
 
@@ -170,8 +171,8 @@ namespace Fennotor.Sync.SpeedyCraft
                             if (myHideRecord)
                             {
                                 myObjEmp.ShowRecord = false;
-                                // Success is read back from ShowRecord after the hide.
-                                _Result = !myObjEmp.ShowRecord;
+                                // Success needs the save above and ShowRecord read back after the hide.
+                                _Result = _Result && !myObjEmp.ShowRecord;
                             }
 
                         }
@@ -212,8 +213,6 @@ namespace Fennotor.Sync.SpeedyCraft
 
                     }
 
-                    myObjEmp.Close();
-
                     OnMessage("Håndtering av ikke eksisterende Ansatt ferdig.");
 
                 }
@@ -230,7 +229,8 @@ namespace Fennotor.Sync.SpeedyCraft
             }
             finally
             {
-
+                // Closed after the loop or after an exception alike.
+                if (myObjEmp != null) myObjEmp.Close();
             }
 
             //Return result

@@ -42,6 +42,7 @@ namespace Fennotor.Sync.SpeedyCraft
             string statusDescription = "";
             SyncHandlerStatus resultStatus = SyncHandlerStatus.OK;
             DateTime syncStart = DateTime.Now;
+            SCImpExpNET.CSCAssignment o_SC = null;
 
 
             try
@@ -62,9 +63,9 @@ namespace Fennotor.Sync.SpeedyCraft
 
                         OnMessage("Håndtering av ikke eksisterende Ordre deltagere registre startet.");
                         sm.log.Debug("Håndtering av ikke eksisterende Ordre deltagere registre startet.");
-                        // One assignment object is reused for every row and closed once after the
-                        // loop.
-                        SCImpExpNET.CSCAssignment o_SC = sm.objSCImpExp.CreateAssignmentObject();
+                        // One assignment object is reused for every row and closed once, in the
+                        // finally below.
+                        o_SC = sm.objSCImpExp.CreateAssignmentObject();
 
                         //Opprett klasse for oppdatering av history tabellen
                         var regHelper = new RegistryHistoryHelpLib(sm.Connection);
@@ -149,15 +150,15 @@ namespace Fennotor.Sync.SpeedyCraft
                             OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, progressCounter, progressMax, "Ordre deltagere")));
                         }
 
-                        o_SC.Close();
-
                         OnMessage("Håndtering av ikke eksisterende Ordre deltagere ferdig.");
                         sm.log.Debug("Håndtering av ikke eksisterende Ordre deltagere ferdig.");
                     }
                 } else
                 {
+                    resultStatus = SyncHandlerStatus.Error;
+                    statusDescription = "Error on execute sql!";
                     OnMessage("Error on execute sql!");
-                    sm.log.Debug("Error on execute sql!");
+                    sm.log.Error("Error on execute sql!");
                 }
             }
             catch (Exception ex)
@@ -171,6 +172,11 @@ namespace Fennotor.Sync.SpeedyCraft
                 //---Kill
                 sm.DisableAllHandlersinThisSession = true;
                 //---Kill
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (o_SC != null) o_SC.Close();
             }
 
             return new SyncRegisterResult
