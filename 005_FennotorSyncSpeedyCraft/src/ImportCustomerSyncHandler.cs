@@ -82,6 +82,8 @@ namespace Fennotor.Sync.SpeedyCraft
                     }
                     catch (FennotorImportException err)
                     {
+                        handlerStatus = SyncHandlerStatus.Failed;
+                        resultMessage = err.Message;
                         OnMessage(err.Message);
                     }
                     OnMessage("Kunde import ferdig.");

@@ -89,13 +89,14 @@ namespace Fennotor.Sync.SpeedyCraft
 
                     try
                     {
-                        // An import exception is only reported as a message and the run still ends
-                        // as Success; any other exception falls through to the outer catch.
+                        // An import exception is reported as a message and ends the run as
+                        // Failed; any other exception falls through to the outer catch.
                         importer.Import();
                     }
                     catch (FennotorImportException err)
                     {
                         OnMessage(err.Message);
+                        return new SyncRegisterResult { Status = SyncHandlerStatus.Failed, StatusDescription = "FEIL: Et problem har oppstått ved importering av ordrenotater.\n" + err.Message, RecordResults = recordResults, LastChange = args.LastChange };
                     }
                     OnMessage("Ordrenotat import ferdig.");
                 }

@@ -98,6 +98,8 @@ namespace Fennotor.Sync.SpeedyCraft
                     }
                     catch (FennotorImportException err)
                     {
+                        handlerStatus = SyncHandlerStatus.Failed;
+                        resultMessage = err.Message;
                         OnMessage(err.Message);
                     }
                     OnMessage("Vare Ln Ordre import ferdig.");

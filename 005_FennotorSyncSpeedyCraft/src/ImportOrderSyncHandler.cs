@@ -59,8 +59,8 @@ namespace Fennotor.Sync.SpeedyCraft
                 OnMessage("Handler har stoppet! Grunnet: " + strCheckyearend);
                 return new SyncRegisterResult { Status = SyncHandlerStatus.Failed, StatusDescription = strCheckyearend, RecordResults = recordResults, LastChange = args.LastChange };
             }
-            // Starts as Success with a placeholder text. Only the outer catch changes it, and then
-            // LastChange still advances.
+            // Starts as Success with a placeholder text. Only a failed import or the outer catch
+            // changes it, and then LastChange still advances.
             SyncHandlerStatus handlerStatus = SyncHandlerStatus.Success;
             string resultMessage = "Status description";
             recordResults = new List<SyncRecordResult>();
@@ -89,6 +89,8 @@ namespace Fennotor.Sync.SpeedyCraft
                     }
                     catch (FennotorImportException err)
                     {
+                        handlerStatus = SyncHandlerStatus.Failed;
+                        resultMessage = err.Message;
                         OnMessage(err.Message);
                     }
                     OnMessage("Ordre import ferdig.");

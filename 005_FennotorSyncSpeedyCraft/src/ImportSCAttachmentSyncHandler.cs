@@ -110,12 +110,14 @@ namespace Fennotor.Sync.SpeedyCraft
 
                             try
                             {
-                                // Import exceptions are shown as a message and do not change the
-                                // result to Failed.
+                                // An import exception is shown as a message and turns the result
+                                // to Failed.
                                 importer.Import();
                             }
                             catch (FennotorImportException err)
                             {
+                                handlerStatus = SyncHandlerStatus.Failed;
+                                resultMessage = err.Message;
                                 OnMessage(err.Message);
                             }
                             OnMessage("SC Vedlegg Import ferdig.");

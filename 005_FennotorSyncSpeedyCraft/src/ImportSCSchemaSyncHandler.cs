@@ -110,12 +110,14 @@ namespace Fennotor.Sync.SpeedyCraft
 
                             try
                             {
-                                // Import exceptions are only shown as a message; the run is not
-                                // marked Failed.
+                                // An import exception is shown as a message and marks the run
+                                // Failed.
                                 importer.Import();
                             }
                             catch (FennotorImportException err)
                             {
+                                handlerStatus = SyncHandlerStatus.Failed;
+                                resultMessage = err.Message;
                                 OnMessage(err.Message);
                             }
                             OnMessage("SC Skjema Import ferdig.");
