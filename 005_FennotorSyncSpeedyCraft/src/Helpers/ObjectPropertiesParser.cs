@@ -42,10 +42,10 @@ namespace Fennotor.Sync.SpeedyCraft.Helpers
 
         private static bool IsSafeTypeForLog(PropertyInfo obj)
         {
-            // Types must match exactly. Nullable types such as DateTime? are left out, so
-            // OrdreDato on UniOrderModel would not be listed. A specific enum type is also left
-            // out; only System.Enum itself matches.
-            return new[] { typeof(Enum), typeof(string), typeof(char), typeof(Guid), typeof(bool), typeof(byte), typeof(short), typeof(int), typeof(long), typeof(float), typeof(double), typeof(decimal), typeof(sbyte), typeof(ushort), typeof(uint), typeof(ulong), typeof(DateTime), typeof(DateTimeOffset), typeof(TimeSpan) }.Any(oo => oo == obj.PropertyType);
+            // Types must match exactly, except that every enum type matches through System.Enum.
+            // Nullable types such as DateTime? are left out, so OrdreDato on UniOrderModel would
+            // not be listed.
+            return new[] { typeof(Enum), typeof(string), typeof(char), typeof(Guid), typeof(bool), typeof(byte), typeof(short), typeof(int), typeof(long), typeof(float), typeof(double), typeof(decimal), typeof(sbyte), typeof(ushort), typeof(uint), typeof(ulong), typeof(DateTime), typeof(DateTimeOffset), typeof(TimeSpan) }.Any(oo => oo.IsAssignableFrom(obj.PropertyType));
         }
 
     }

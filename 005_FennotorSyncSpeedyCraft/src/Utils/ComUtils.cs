@@ -15,9 +15,9 @@ namespace Fennotor.Sync.SpeedyCraft.Utils
             /*progids : "UNINET8.TrkOrd" "UNIADO.ORDA" "UNINET8.DRVNYBIL" "UNINET8.ONLINE"*/
             Type myType = Type.GetTypeFromProgID(progId);
 
-            // An unregistered progId makes GetTypeFromProgID return null. CreateInstance then
-            // throws instead of this method returning false.
-            var tmpObj = Activator.CreateInstance(myType);
+            // An unregistered progId makes GetTypeFromProgID return null; the method then
+            // returns false.
+            var tmpObj = myType == null ? null : Activator.CreateInstance(myType);
 
             if (tmpObj is null)
             {
