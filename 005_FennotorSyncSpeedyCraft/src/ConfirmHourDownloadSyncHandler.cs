@@ -39,11 +39,12 @@ namespace Fennotor.Sync.SpeedyCraft
             SyncHandlerStatus status = SyncHandlerStatus.Finished;
             var dtLast = DateTime.Now;
 
+            CSCAssignmentService oAssignService = null;
             try
             {
                 this.OnMessage("Bekrefte time nedlasting startet.");
 
-                CSCAssignmentService oAssignService = mgr.objSCImpExp.CreateAssignmentServiceObject();
+                oAssignService = mgr.objSCImpExp.CreateAssignmentServiceObject();
                 RegistryHistoryHelpLib itemHistory = new RegistryHistoryHelpLib(mgr.Connection);
 
                 // Picks visible hours with flag 0 whose external id is blank or still starts with
@@ -155,8 +156,6 @@ namespace Fennotor.Sync.SpeedyCraft
                     }
                 }
 
-                // Not reached when an exception is thrown, so the object stays open in that case.
-                oAssignService.Close();
 
                 this.OnMessage("Bekrefte time nedlasting ferdig.");
             }
@@ -167,6 +166,11 @@ namespace Fennotor.Sync.SpeedyCraft
                 this.OnMessage(ex.ToString());
                 mgr.log.Fatal(ex.ToString());
                 mgr.DisableAllHandlersinThisSession = true;
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (oAssignService != null) oAssignService.Close();
             }
 
             return new SyncRegisterResult()

@@ -62,6 +62,7 @@ namespace Fennotor.Sync.SpeedyCraft
             DateTime _logLastChange = System.DateTime.Now;
 
 
+            CSCCustomer myObjCustomer = null;
             try
             {
 
@@ -80,7 +81,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     //Write to Log if cellback exists
                     OnMessage("Håndtering av ikke eksisterende Kunde registre startet.");
 
-                    CSCCustomer myObjCustomer = _SyncManager.objSCImpExp.CreateCustomerObject();
+                    myObjCustomer = _SyncManager.objSCImpExp.CreateCustomerObject();
                     RegistryHistoryHelpLib myRegistryHistoryLib = new RegistryHistoryHelpLib(_SyncManager.Connection);
                     Int32 myMax = 0;
                     Int32 myCount = myRegHistoryDataTable.Rows.Count;
@@ -190,7 +191,6 @@ namespace Fennotor.Sync.SpeedyCraft
                         this.OnProgress(new SyncProgressEventArgs(new SyncProgress((int)0, (int)0, myMax, myCount, "Kunde")));
 
                     }
-                    myObjCustomer.Close();
 
                     OnMessage("Håndtering av ikke eksisterende Kunde ferdig.");
                 }
@@ -207,7 +207,8 @@ namespace Fennotor.Sync.SpeedyCraft
             }
             finally
             {
-
+                // Closed after the loop or after an exception alike.
+                if (myObjCustomer != null) myObjCustomer.Close();
             }
 
             //Return result

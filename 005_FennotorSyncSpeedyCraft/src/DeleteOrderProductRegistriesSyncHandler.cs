@@ -58,6 +58,7 @@ namespace Fennotor.Sync.SpeedyCraft
             SyncHandlerStatus resultStatus = SyncHandlerStatus.OK;
             DateTime syncStart = DateTime.Now;
 
+            SCImpExpNET.CSCAssignmentProduct AssignmentProduct_SC = null;
             try
             {
                 // The left join keeps only history rows whose order line is gone, so each
@@ -70,7 +71,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 if (resultTable != null && (resultTable.Rows.Count > 0))
                 {
                     OnMessage("Håndtering av ikke eksisterende Vare Ln Ordre registre startet.");
-                    SCImpExpNET.CSCAssignmentProduct AssignmentProduct_SC = sm.objSCImpExp.CreateAssignmentProductObject();
+                    AssignmentProduct_SC = sm.objSCImpExp.CreateAssignmentProductObject();
 
 
                     //Opprett klasse for oppdatering av history tabellen
@@ -173,7 +174,6 @@ namespace Fennotor.Sync.SpeedyCraft
                         OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, progressCounter, progressMax, "Vare Ln Ordre")));
                     }
 
-                    AssignmentProduct_SC.Close();
 
                     OnMessage("Håndtering av ikke eksisterende Vare Ln Ordre ferdig.");
                 }
@@ -188,6 +188,11 @@ namespace Fennotor.Sync.SpeedyCraft
                 //---Kill
                 sm.DisableAllHandlersinThisSession = true;
                 //---Kill
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (AssignmentProduct_SC != null) AssignmentProduct_SC.Close();
             }
 
             return new SyncRegisterResult

@@ -41,6 +41,7 @@ namespace Fennotor.Sync.SpeedyCraft
             SyncHandlerStatus resultStatus = SyncHandlerStatus.OK;
             DateTime syncStart = DateTime.Now;
 
+            SCImpExpNET.CSCCategory Category_SC = null;
             try
             {
                 // Both columns are forced to the database default collation, since comparing two
@@ -56,7 +57,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 if (resultTable != null && (resultTable.Rows.Count > 0))
                 {
                     OnMessage("Håndtering av ikke eksisterende Vare Gruppe registre startet.");
-                    SCImpExpNET.CSCCategory Category_SC = sm.objSCImpExp.CreateCategoryObject();
+                    Category_SC = sm.objSCImpExp.CreateCategoryObject();
 
 
                     //Opprett klasse for oppdatering av history tabellen
@@ -157,7 +158,6 @@ namespace Fennotor.Sync.SpeedyCraft
 
 
 
-                    Category_SC.Close();
 
                     OnMessage("Håndtering av ikke eksisterende Vare Gruppe ferdig.");
                 }
@@ -172,6 +172,11 @@ namespace Fennotor.Sync.SpeedyCraft
                 //---Kill
                 sm.DisableAllHandlersinThisSession = true;
                 //---Kill
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (Category_SC != null) Category_SC.Close();
             }
 
             return new SyncRegisterResult

@@ -41,6 +41,7 @@ namespace Fennotor.Sync.SpeedyCraft
             SyncHandlerStatus resultStatus = SyncHandlerStatus.OK;
             DateTime syncStart = DateTime.Now;
 
+            SCImpExpNET.CSCProduct Product_SC = null;
             try
             {
                 // Collations are forced to the database default on both sides so the text join
@@ -55,7 +56,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 if (resultTable != null && (resultTable.Rows.Count > 0))
                 {
                     OnMessage("Håndtering av ikke eksisterende Varer registre startet.");
-                    SCImpExpNET.CSCProduct Product_SC = sm.objSCImpExp.CreateProductObject();
+                    Product_SC = sm.objSCImpExp.CreateProductObject();
  
 
 
@@ -183,7 +184,6 @@ namespace Fennotor.Sync.SpeedyCraft
                         OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, progressCounter, progressMax, "Varer")));
                     }
 
-                    Product_SC.Close();
 
                     OnMessage("Håndtering av ikke eksisterende Varer ferdig.");
                 }
@@ -198,6 +198,11 @@ namespace Fennotor.Sync.SpeedyCraft
                 //---Kill
                 sm.DisableAllHandlersinThisSession = true;
                 //---Kill
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (Product_SC != null) Product_SC.Close();
             }
 
             return new SyncRegisterResult

@@ -37,6 +37,7 @@ namespace Fennotor.Sync.SpeedyCraft
             DateTime lastChange = DateTime.Now;
 
             // Vi lagrer aldri noe og trenger derfor ikke LastChange.		
+            CSCStock ClassX = null;
             try
             {
                 // Vvelg ut alle registrene som er slettet opp mot Speedy fra tabellen vi skal slette
@@ -54,8 +55,8 @@ namespace Fennotor.Sync.SpeedyCraft
                 {
                     OnMessage("Håndtering av ikke eksisterende VareLager registre startet.");
                     // One SpeedyCraft object is reused for every row and reopened on each pass,
-                    // then closed once after the loop.
-                    CSCStock ClassX = syncManager.objSCImpExp.CreateStockObject();
+                    // then closed once, in the finally below.
+                    ClassX = syncManager.objSCImpExp.CreateStockObject();
 
                     RegistryHistoryHelpLib reglib = new RegistryHistoryHelpLib(syncManager.Connection);
 
@@ -142,7 +143,6 @@ namespace Fennotor.Sync.SpeedyCraft
                         OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, cnt, maxcnt, "VareLager")));
                     }
 
-                    ClassX.Close();
                     OnMessage($"Håndtering av ikke eksisterende VareLager ferdig.");
                 }
             }
@@ -155,6 +155,11 @@ namespace Fennotor.Sync.SpeedyCraft
 
                 // Any unexpected exception stops every other handler for the rest of this session.
                 syncManager.DisableAllHandlersinThisSession = true;
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (ClassX != null) ClassX.Close();
             }
 
             return new SyncRegisterResult

@@ -37,6 +37,7 @@ namespace Fennotor.Sync.SpeedyCraft
             DateTime lastChange = DateTime.Now;
 
             // Vi lagrer aldri noe og trenger derfor ikke LastChange.		
+            CSCStorage ClassX = null;
             try
             {
                 // Vvelg ut alle registrene som er slettet opp mot Speedy fra tabellen vi skal slette
@@ -56,8 +57,8 @@ namespace Fennotor.Sync.SpeedyCraft
                 {
                     OnMessage("Håndtering av ikke eksisterende Lager registre startet.");
                     // One SpeedyCraft object is reused for every row and reopened on each pass,
-                    // then closed once after the loop.
-                    CSCStorage ClassX = syncManager.objSCImpExp.CreateStorageObject();
+                    // then closed once, in the finally below.
+                    ClassX = syncManager.objSCImpExp.CreateStorageObject();
 
                     RegistryHistoryHelpLib reglib = new RegistryHistoryHelpLib(syncManager.Connection);
 
@@ -142,7 +143,6 @@ namespace Fennotor.Sync.SpeedyCraft
                         OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, cnt, maxcnt, "Lager")));
                     }
 
-                    ClassX.Close();
                     OnMessage($"Håndtering av ikke eksisterende Lager ferdig.");
                 }
 
@@ -157,6 +157,11 @@ namespace Fennotor.Sync.SpeedyCraft
 
                 // Any unexpected exception stops every other handler for the rest of this session.
                 syncManager.DisableAllHandlersinThisSession = true;
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (ClassX != null) ClassX.Close();
             }
 
             return new SyncRegisterResult

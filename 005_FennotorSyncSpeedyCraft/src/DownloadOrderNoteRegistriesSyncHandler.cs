@@ -52,9 +52,10 @@ namespace Fennotor.Sync.SpeedyCraft
                 };
             }
 
+            CSCAssignmentNote _SpeedyCraftAssignmentNote = null;
             try
             {
-                CSCAssignmentNote _SpeedyCraftAssignmentNote = (CSCAssignmentNote)h.objSCImpExp.CreateAssignmentNoteObject();
+                _SpeedyCraftAssignmentNote = (CSCAssignmentNote)h.objSCImpExp.CreateAssignmentNoteObject();
                 // Only rows flagged 1 or 2 are read. Resetting the flag to 0 below is what keeps a
                 // row from being read again on the next run.
                 if (!_SpeedyCraftAssignmentNote.Open("UpdateInfoExt='1' or UpdateInfoExt='2'", ""))
@@ -174,7 +175,6 @@ namespace Fennotor.Sync.SpeedyCraft
                     } while (_SpeedyCraftAssignmentNote.MoveNext());
                 }
 
-                _SpeedyCraftAssignmentNote.Close();
             }
             catch (Exception ex)
             {
@@ -186,6 +186,11 @@ namespace Fennotor.Sync.SpeedyCraft
                     RecordResults = list,
                     LastChange = args.LastChange
                 };
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (_SpeedyCraftAssignmentNote != null) _SpeedyCraftAssignmentNote.Close();
             }
 
             // A completed run returns the current time as LastChange; the failure paths above

@@ -40,11 +40,14 @@ namespace Fennotor.Sync.SpeedyCraft
             SyncHandlerStatus result = SyncHandlerStatus.Success;
             System.DateTime lastChange = DateTime.Now;
 
+            CSCAssignmentQualityControl oSCImpExpQC = null;
+            CSCQualityControl oSCImpExpQControl = null;
+            CSCAssignment oSCImpExpOrder = null;
             try
             {
-                CSCAssignmentQualityControl oSCImpExpQC = sm.objSCImpExp.CreateAssignmentQualityControlObject();
-                CSCQualityControl oSCImpExpQControl = sm.objSCImpExp.CreateQualityControlObject();
-                CSCAssignment oSCImpExpOrder = sm.objSCImpExp.CreateAssignmentObject();
+                oSCImpExpQC = sm.objSCImpExp.CreateAssignmentQualityControlObject();
+                oSCImpExpQControl = sm.objSCImpExp.CreateQualityControlObject();
+                oSCImpExpOrder = sm.objSCImpExp.CreateAssignmentObject();
 
                 string TempFileLocation = sm.SyncConnectionInfo.TemporaryImportFileFolder;
                 TempFileLocation = (TempFileLocation ?? "") != "" ? TempFileLocation + "\\" : Path.GetTempPath();
@@ -203,9 +206,6 @@ namespace Fennotor.Sync.SpeedyCraft
                     }
                 }
 
-                ((CSCBase)oSCImpExpQC).Close();
-                ((CSCBase)oSCImpExpQControl).Close();
-                ((CSCBase)oSCImpExpOrder).Close();
 
             }
             catch (System.Exception ex)
@@ -215,6 +215,13 @@ namespace Fennotor.Sync.SpeedyCraft
                 OnMessage(ex.ToString());
                 sm.log.Fatal(ex.ToString());
                 sm.DisableAllHandlersinThisSession = true;
+            }
+            finally
+            {
+                // Closed after the loop or after an exception alike.
+                if (oSCImpExpQC != null) ((CSCBase)oSCImpExpQC).Close();
+                if (oSCImpExpQControl != null) ((CSCBase)oSCImpExpQControl).Close();
+                if (oSCImpExpOrder != null) ((CSCBase)oSCImpExpOrder).Close();
             }
 
 
