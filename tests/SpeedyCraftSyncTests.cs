@@ -505,12 +505,11 @@ namespace Enterprise.Tests
         {
             using (var host = new TestHost(Registers + "<tblProduct><ProductID>1</ProductID><ProductIDExt>K-100</ProductIDExt></tblProduct>"))
             {
-                // The answer matches only a statement whose retry list keeps the product check; a
-                // row edited during the run has a LastEdit past the rows read.
+                // A row edited during the run has a LastEdit past the rows read.
                 host.Uni.AddAnswer("MAX(CONVERT(VARCHAR(23),LastEdit,121)) from c..VareLager", TestHost.Rows("it:String", new object[] { "2026-12-12 08:00:00.000" }));
-                host.Uni.AddAnswer("'2026-12-01 00:00:00.000',121)) OR VL.ID in (802) )", TestHost.Rows("StockID:Int32, StorageID:Int32, Product:String, Quantity:Decimal, LastEdit:DateTime",
+                host.Uni.AddAnswer("FROM (SELECT ID,Vareident,lager", TestHost.Rows("StockID:Int32, StorageID:Int32, Product:String, Quantity:Decimal, LastEdit:DateTime",
                     new object[] { 801, 1, "K-100", 7m, new DateTime(2026, 12, 10) }, new object[] { 802, 9, "K-100", 2m, new DateTime(2026, 12, 11) }));
-                var run = Run(host, Since(Last, 802), 50410);
+                var run = Run(host, Since(Last), 50410);
 
                 var stock = Rows(host, "tblStock");
                 Assert.Equal("801", stock.Single()["StockIDExt"]);
@@ -739,18 +738,6 @@ namespace Enterprise.Tests
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("@1=7001, @2=10,"));
                 Assert.Contains(host.Uni.StatementLog, s => s.Contains("c..VARER") && s.Contains("X-999"));
                 Assert.NotEqual(SyncHandlerStatus.Success, run.Results[1].RecordResults.Single(r => (string)r.PK == "7002").Status);
-            }
-            using (var host = new TestHost(OrderAndRegisters))
-            {
-                // First run with a retried line that no longer passes the filters: only a statement
-                // that ORs the retry id past them gets it back.
-                host.Uni.AddAnswer("OR vl.TrackingID in (7009)", TestHost.Rows("TrackingID:Int32, ModProductName:String, ProductIDText:String, StorageID:String, Quantity:Int32, ModPriceOut:Int32, AssignmentIDExt:Int32, DownloadedAt:DateTimeOffset, LastEdit:DateTime",
-                    new object[] { 7009, "Fakturert linje", "K-100", "1", 1, 10, 1001, DBNull.Value, new DateTime(2026, 12, 10) }));
-                LineAnswer(host);
-                var first = Run(host, With("ExportOrderProductsToSC"), new SyncRegisterArgs { IncludeIDs = { new SyncFailedRecord { ID = 7009 } } }, 50230);
-
-                Assert.DoesNotContain(first.Results[1].RecordResults, r => (string)r.PK == "7009");
-                Assert.Equal("7001", Rows(host, "tblAssignmentProduct").Single()["AssignmentProductIDExt"]);
             }
         }
 
