@@ -28,6 +28,9 @@ namespace Enterprise.Tests
         private const string Orders = "<tblAssignment><AssignmentID>1</AssignmentID><AssignmentIDExt>5001</AssignmentIDExt><AssignmentIDText>5001</AssignmentIDText></tblAssignment>"
             + "<tblAssignment><AssignmentID>2</AssignmentID><AssignmentIDExt>SC2</AssignmentIDExt></tblAssignment>";
 
+        // An order whose accounting number is numeric but no Uni (int) order number.
+        private const string BigOrder = "<tblAssignment><AssignmentID>3</AssignmentID><AssignmentIDExt>3000000000</AssignmentIDExt></tblAssignment>";
+
         private static string Hour(int id, int order, int flag, string ext = "") =>
             "<tblAssignmentService><AssignmentServiceID>" + id + "</AssignmentServiceID><AssignmentServiceIDExt>" + ext + "</AssignmentServiceIDExt><AssignmentID>" + order
             + "</AssignmentID><ServiceDate>2026-12-10T00:00:00</ServiceDate><Quantity>7.5</Quantity><ServiceComment>Montering</ServiceComment><ShowRecord>true</ShowRecord><UpdateInfoExt>" + flag + "</UpdateInfoExt></tblAssignmentService>";
@@ -128,8 +131,8 @@ namespace Enterprise.Tests
         [Fact]
         public void AutoDownloadSchema_queues_forms_of_synced_orders_and_keeps_the_others()
         {
-            using (var host = new TestHost(Orders + "<tblQualityControl><QualityControlID>1</QualityControlID><QualityControlDescription>Sjekkliste</QualityControlDescription></tblQualityControl>"
-                + Form(31, 1) + Form(32, 1) + Form(33, 2) + Form(34, 99)))
+            using (var host = new TestHost(Orders + BigOrder + "<tblQualityControl><QualityControlID>1</QualityControlID><QualityControlDescription>Sjekkliste</QualityControlDescription></tblQualityControl>"
+                + Form(30, 3) + Form(31, 1) + Form(32, 1) + Form(33, 2) + Form(34, 99)))
             {
                 var run = Run(host, With("AutomaticDownloadSpeedyCraftSchema"), null, 59373);
 
@@ -137,7 +140,9 @@ namespace Enterprise.Tests
                 Assert.Equal(2, staged.Count);
                 Assert.All(staged, s => Assert.Contains("@3=6, @4=SpeedyCraft -> Uni Schema download (auto).", s));
                 Assert.Contains("<DocID>32</DocID>\n  <OrderNr>5001</OrderNr>\n  <FileName>Ordre 5001</FileName>", staged[1].Replace("\r", ""));
-                Assert.Equal(new[] { 0, 0, 1, 1 }, new[] { 31, 32, 33, 34 }.Select(id => Flag(host, "tblAssignmentQualityControl", "AssignmentQualityControlID", id)));
+                Assert.Equal(new[] { 1, 0, 0, 1, 1 }, new[] { 30, 31, 32, 33, 34 }.Select(id => Flag(host, "tblAssignmentQualityControl", "AssignmentQualityControlID", id)));
+                // An order number beyond int range is skipped like one not yet synchronized; the run goes on.
+                Assert.Contains("59373: Ordre 3 er ikke synkroniser ennå. Nedlasting Vare Ln Ordre: 30 for import hoppet", run.Messages);
                 // A form whose order is gone is reported and not queued under the previous form's order.
                 Assert.Contains("59373: Error syncronizing order 99 skjema ERROR: Failed open order!", run.Messages);
             }
@@ -146,14 +151,15 @@ namespace Enterprise.Tests
         [Fact]
         public void AutoDownloadAttachment_queues_attachments_and_keeps_one_whose_order_is_gone()
         {
-            using (var host = new TestHost(Orders + Attachment(41, 1) + Attachment(44, 99) + Attachment(45, 1)))
+            using (var host = new TestHost(Orders + BigOrder + Attachment(41, 1) + Attachment(43, 3) + Attachment(44, 99) + Attachment(45, 1)))
             {
                 var run = Run(host, With("AutomaticDownloadSpeedyCraftAttachment"), null, 59374);
 
                 var staged = host.Uni.StatementLog.Where(s => s.StartsWith("Execute: INSERT INTO t..Import_Data")).ToList();
                 Assert.Equal(new[] { "@5=41", "@5=45" }, staged.Select(s => s.Contains("@5=41,") ? "@5=41" : s.Contains("@5=45,") ? "@5=45" : s));
                 Assert.All(staged, s => Assert.Contains("<OrderNr>5001</OrderNr>", s));
-                Assert.Equal(new[] { 0, 1, 0 }, new[] { 41, 44, 45 }.Select(id => Flag(host, "tblAttachment", "AttachmentID", id)));
+                Assert.Equal(new[] { 0, 1, 1, 0 }, new[] { 41, 43, 44, 45 }.Select(id => Flag(host, "tblAttachment", "AttachmentID", id)));
+                Assert.Contains("59374: Ordre 3 er ikke synkroniser ennå. Nedlasting vedlegg: 43 for import hoppet", run.Messages);
                 Assert.Contains("59374: Error syncronizing order 99 vedlegg bilde44.jpg ERROR: Failed open order!", run.Messages);
             }
         }

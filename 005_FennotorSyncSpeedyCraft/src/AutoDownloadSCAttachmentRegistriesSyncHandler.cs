@@ -72,12 +72,15 @@ namespace Fennotor.Sync.SpeedyCraft
                 };
             }
 
+            CSCAssignmentQualityControl oAssignmentQualityControl = null;
+            CSCQualityControl oQualityControl = null;
+            CSCAssignment oAssignment = null;
             try
             {
                 CSCAttachment oAttachment = mgr.objSCImpExp.CreateAttachmentObject();
-                CSCAssignmentQualityControl oAssignmentQualityControl = mgr.objSCImpExp.CreateAssignmentQualityControlObject();
-                CSCQualityControl oQualityControl = mgr.objSCImpExp.CreateQualityControlObject();
-                CSCAssignment oAssignment = mgr.objSCImpExp.CreateAssignmentObject();
+                oAssignmentQualityControl = mgr.objSCImpExp.CreateAssignmentQualityControlObject();
+                oQualityControl = mgr.objSCImpExp.CreateQualityControlObject();
+                oAssignment = mgr.objSCImpExp.CreateAssignmentObject();
 
                 // An empty or missing folder falls back to the system temp path, which already
                 // ends in a separator; a configured folder gets a backslash added.
@@ -107,7 +110,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         {
                             this.OnMessage("Nedlasting vedlegg startet.");
 
-                            long lTemp;
+                            int iTemp;
                             Int32 iProgress = 0;
                             Int32 iMax = oAttachment.Count;
 
@@ -163,10 +166,10 @@ namespace Fennotor.Sync.SpeedyCraft
 
                                     if (oAssignment.Open("AssignmentID ='" + RefNr + "'", "") && oAssignment.Count > 0)
                                     {
-                                        // An order without a numeric accounting number has not
-                                        // been imported yet; the attachment keeps its flag and is
-                                        // tried again on a later run.
-                                        if (!long.TryParse(oAssignment.AssignmentIDExt, out lTemp))
+                                        // An order without an int accounting number (the Uni order
+                                        // number) has not been imported yet; the attachment keeps its
+                                        // flag and is tried again on a later run.
+                                        if (!int.TryParse(oAssignment.AssignmentIDExt, out iTemp))
                                         {
                                             this.OnMessage("Ordre " + RefNr + " er ikke synkroniser ennå. Nedlasting vedlegg: " + oAttachment.AttachmentID.ToString() + " for import hoppet");
                                             mgr.log.Debug("Ordre " + RefNr + " er ikke synkroniser ennå. Nedlasting vedlegg: " + oAttachment.AttachmentID.ToString() + " for import hoppet");
@@ -206,10 +209,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                     item.DocID = oAttachment.AttachmentID;
                                     item.Description = strDescription;
                                     item.FileName = strFilename;
-                                    // int.Parse throws when the accounting number is empty or
-                                    // beyond int range, even though the check above allows any
-                                    // long; the throw ends the run and disables all handlers for
-                                    // the session.
+                                    // The check above let only int order numbers through.
                                     item.OrderNr = int.Parse(strRefnr);
                                     data.Description = "SpeedyCraft -> Uni Attachment download (auto).";
                                     data.ExternalID = oAttachment.AttachmentID.ToString();
@@ -246,10 +246,6 @@ namespace Fennotor.Sync.SpeedyCraft
                         }
                     }
                 }
-
-                oAssignmentQualityControl.Close();
-                oQualityControl.Close();
-                oAssignment.Close();
             }
             catch (Exception ex)
             {
@@ -259,6 +255,13 @@ namespace Fennotor.Sync.SpeedyCraft
                 mgr.log.Fatal(ex.ToString());
                 // Any exception stops every other handler in this session, not just this one.
                 mgr.DisableAllHandlersinThisSession = true;
+            }
+            finally
+            {
+                // Closed on every path, also after an exception in the loop.
+                oAssignmentQualityControl?.Close();
+                oQualityControl?.Close();
+                oAssignment?.Close();
             }
 
             return new SyncRegisterResult()

@@ -70,11 +70,14 @@ namespace Fennotor.Sync.SpeedyCraft
                 };
             }
 
+            CSCAssignmentQualityControl oAssignmentQualityControl = null;
+            CSCQualityControl oQualityControl = null;
+            CSCAssignment oAssignment = null;
             try
             {
-                CSCAssignmentQualityControl oAssignmentQualityControl = mgr.objSCImpExp.CreateAssignmentQualityControlObject();
-                CSCQualityControl oQualityControl = mgr.objSCImpExp.CreateQualityControlObject();
-                CSCAssignment oAssignment = mgr.objSCImpExp.CreateAssignmentObject();
+                oAssignmentQualityControl = mgr.objSCImpExp.CreateAssignmentQualityControlObject();
+                oQualityControl = mgr.objSCImpExp.CreateQualityControlObject();
+                oAssignment = mgr.objSCImpExp.CreateAssignmentObject();
 
                 String tempFolder = mgr.SyncConnectionInfo.TemporaryImportFileFolder;
                 // A configured folder gets a backslash added; an empty one falls back to the
@@ -101,7 +104,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         {
                             this.OnMessage("Nedlasting skjema startet.");
 
-                            long lTemp;
+                            int iTemp;
                             Int32 iProgress = 0;
                             Int32 iMax = oAssignmentQualityControl.Count;
 
@@ -117,10 +120,10 @@ namespace Fennotor.Sync.SpeedyCraft
 
                                     if (oAssignment.Open("AssignmentID ='" + oAssignmentQualityControl.OwnerID.ToString() + "'", "") && oAssignment.Count > 0)
                                     {
-                                        // A non-numeric accounting number means the order is not
-                                        // imported yet; the form keeps its flag and is retried
-                                        // later.
-                                        if (!long.TryParse(oAssignment.AssignmentIDExt, out lTemp))
+                                        // An accounting number that is not an int order number means
+                                        // the order is not imported yet; the form keeps its flag and
+                                        // is retried later.
+                                        if (!int.TryParse(oAssignment.AssignmentIDExt, out iTemp))
                                         {
                                             this.OnMessage("Ordre " + oAssignmentQualityControl.OwnerID.ToString() + " er ikke synkroniser ennå. Nedlasting Vare Ln Ordre: " + oAssignmentQualityControl.AssignmentQualityControlID.ToString() + " for import hoppet");
                                             mgr.log.Debug("Ordre " + oAssignmentQualityControl.OwnerID.ToString() + " er ikke synkroniser ennå. Nedlasting Vare Ln Ordre: " + oAssignmentQualityControl.AssignmentQualityControlID.ToString() + " for import hoppet");
@@ -170,8 +173,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                     item.DocID = oAssignmentQualityControl.AssignmentQualityControlID;
                                     item.Description = strDescription;
                                     item.FileName = strOrderDesc.ToString();
-                                    // Throws when the accounting number is empty or out of int
-                                    // range, which ends the run and disables all handlers.
+                                    // The check above let only int order numbers through.
                                     item.OrderNr = int.Parse(strRefnr);
                                     data.Description = "SpeedyCraft -> Uni Schema download (auto).";
                                     data.ExternalID = oAssignmentQualityControl.AssignmentQualityControlID.ToString();
@@ -205,10 +207,6 @@ namespace Fennotor.Sync.SpeedyCraft
                         }
                     }
                 }
-
-                oAssignmentQualityControl.Close();
-                oQualityControl.Close();
-                oAssignment.Close();
             }
             catch (Exception ex)
             {
@@ -218,6 +216,13 @@ namespace Fennotor.Sync.SpeedyCraft
                 mgr.log.Fatal(ex.ToString());
                 // One failure disables every handler for the rest of the session.
                 mgr.DisableAllHandlersinThisSession = true;
+            }
+            finally
+            {
+                // Closed on every path, also after an exception in the loop.
+                oAssignmentQualityControl?.Close();
+                oQualityControl?.Close();
+                oAssignment?.Close();
             }
 
             return new SyncRegisterResult()
