@@ -104,6 +104,16 @@ namespace Enterprise.Tests
                 Assert.Equal(SyncHandlerStatus.Failed, run.Results[1].Status);
                 Assert.StartsWith("50343: Handler har stoppet! Grunnet: Item deaktivert", run.Messages.Last());
             }
+            using (var host = new TestHost())
+            {
+                // The import stops when a row's status can't be written back: the run is reported failed.
+                OpenYear(host);
+                host.Uni.AddAnswer("SELECT ID, Status, Date", TestHost.Rows("ID:Int32, Status:Int32, Date:DateTime, Amount:Decimal", new object[] { 901, 0, new DateTime(2026, 12, 10), 7.5m }));
+                host.Uni.AddAnswer("UPDATE t..Import_TransMain SET Status", null, "Tidsavbrudd");
+                var run = Run(host, null, 50343);
+                Assert.Equal(SyncHandlerStatus.Failed, run.Results[1].Status);
+                Assert.Equal("Import_TransMain 901: Tidsavbrudd", run.Results[1].StatusDescription);
+            }
         }
 
         [Theory]

@@ -65,8 +65,8 @@ namespace Fennotor.Sync.SpeedyCraft
             //=================================
 
 
-            SyncHandlerStatus status = SyncHandlerStatus.Initializing;
-            string statusDescription = "Status description";
+            SyncHandlerStatus status = SyncHandlerStatus.Success;
+            string statusDescription = "";
             List<SyncRecordResult> results = new List<SyncRecordResult>();
 
             try
@@ -86,7 +86,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
                 int i = trans.Rows.Count;
 
-                // With nothing pending, no messages are written and the result stays Initializing.
+                // With nothing pending, no messages are written and the result stays Success.
                 if(i > 0)
                 {
 
@@ -102,8 +102,9 @@ namespace Fennotor.Sync.SpeedyCraft
                     {
                         //A critical error occurred during import.
                         this.OnMessage(ex.Message);
-                        // An import exception is reported as a message only; the handler still
-                        // returns Initializing, not Failed, and skips the counts.
+                        // The run is reported Failed and the counts are skipped.
+                        status = SyncHandlerStatus.Failed;
+                        statusDescription = ex.Message;
                         importFailed = true;
                     }
 
@@ -136,7 +137,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
             catch (Exception ex)
             {
-                // Only exceptions outside the inner import catch mark the run Failed.
+                // Exceptions outside the inner import catch also mark the run Failed.
                 status = SyncHandlerStatus.Failed;
                 statusDescription = ex.Message;
                 this.OnMessage(ex.ToString());
