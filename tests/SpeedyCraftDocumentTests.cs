@@ -75,6 +75,14 @@ namespace Enterprise.Tests
                 Assert.Equal("Transaction: ROLLBACK", host.Uni.StatementLog.Last());
                 Assert.Contains(run.Messages, m => m.StartsWith("50330: Timer 11 nedlastet for import feilet. Error: "));
             }
+            using (var host = new TestHost(Orders + Hour(11, 1, 2)
+                + "<GenericAnswer><GenericAnswerID>1</GenericAnswerID><Fragment>as MAXID</Fragment><ResultTable>MaxId</ResultTable></GenericAnswer><MaxId><MAXID>950</MAXID></MaxId>"))
+            {
+                // SpeedyCraft already holds hour id 950 while Uni's TransMain is at 900: Uni's id is raised to 950.
+                host.Uni.AddAnswer("SELECT MAX(ID) FROM ty..TransMain", TestHost.Rows("it:Int32", new object[] { 900 }));
+                Run(host, null, 50330);
+                Assert.Contains("Execute: INSERT INTO ty..TransMain (ID) VALUES (950)", host.Uni.StatementLog);
+            }
         }
 
         [Fact]

@@ -294,9 +294,9 @@ namespace Fennotor.Sync.SpeedyCraft
 
                 if (maxAssignmentServiceIdSC > maxTransMainIdUni)
                 {
-                    // Inserts one row with id current max + 1, e.g. 500 to 501, even if the
-                    // SpeedyCraft maximum is higher.
-                    ok = sm.Connection.Execute($"INSERT INTO ty..TransMain (ID) VALUES ({maxTransMainIdUni + 1})") > 0;
+                    // Inserts one row with the SpeedyCraft maximum as id, e.g. 500 to 950, so the
+                    // Uni id is no longer below it.
+                    ok = sm.Connection.Execute($"INSERT INTO ty..TransMain (ID) VALUES ({maxAssignmentServiceIdSC})") > 0;
                     if (!ok)
                     {
                         OnMessage("Biggest ty..TransMain.ID " + maxTransMainIdUni.ToString() + " is smaller than biggest AssignmentServiceIDExt " + maxAssignmentServiceIdSC.ToString() + ". Download of hours will be skipped.");
