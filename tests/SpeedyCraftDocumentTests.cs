@@ -38,8 +38,9 @@ namespace Enterprise.Tests
         private static string Form(int id, int order) =>
             "<tblAssignmentQualityControl><AssignmentQualityControlID>" + id + "</AssignmentQualityControlID><OwnerID>" + order + "</OwnerID><QualityControlID>1</QualityControlID><SchemaType>0</SchemaType><UpdateInfoExt>1</UpdateInfoExt></tblAssignmentQualityControl>";
 
-        private static string Attachment(int id, int order) =>
-            "<tblAttachment><AttachmentID>" + id + "</AttachmentID><AssignmentID>" + order + "</AssignmentID><OwnerID>" + order + "</OwnerID><OwnerType>1</OwnerType><FileName>bilde" + id
+        /// <summary>An attachment of the order, or with a form id, of that quality form (OwnerType 3).</summary>
+        private static string Attachment(int id, int order, int form = 0) =>
+            "<tblAttachment><AttachmentID>" + id + "</AttachmentID><AssignmentID>" + order + "</AssignmentID><OwnerID>" + (form > 0 ? form : order) + "</OwnerID><OwnerType>" + (form > 0 ? 3 : 1) + "</OwnerType><FileName>bilde" + id
             + ".jpg</FileName><FileData>YmlsZGU=</FileData><IsOnServer>true</IsOnServer><UpdateInfoExt>1</UpdateInfoExt></tblAttachment>";
 
         private static int Flag(TestHost host, string table, string idColumn, int id) =>
@@ -169,16 +170,18 @@ namespace Enterprise.Tests
         [Fact]
         public void AutoDownloadAttachment_queues_attachments_and_keeps_one_whose_order_is_gone()
         {
-            using (var host = new TestHost(Orders + BigOrder + Attachment(41, 1) + Attachment(43, 3) + Attachment(44, 99) + Attachment(45, 1)))
+            using (var host = new TestHost(Orders + BigOrder + Form(31, 1) + Attachment(41, 1) + Attachment(42, 1, 31) + Attachment(43, 3) + Attachment(44, 99) + Attachment(45, 1) + Attachment(46, 1, 77)))
             {
                 var run = Run(host, With("AutomaticDownloadSpeedyCraftAttachment"), null, 59374);
 
                 var staged = host.Uni.StatementLog.Where(s => s.StartsWith("Execute: INSERT INTO t..Import_Data")).ToList();
-                Assert.Equal(new[] { "@5=41", "@5=45" }, staged.Select(s => s.Contains("@5=41,") ? "@5=41" : s.Contains("@5=45,") ? "@5=45" : s));
+                Assert.Equal(new[] { "@5=41", "@5=42", "@5=45" }, staged.Select(s => s.Contains("@5=41,") ? "@5=41" : s.Contains("@5=42,") ? "@5=42" : s.Contains("@5=45,") ? "@5=45" : s));
                 Assert.All(staged, s => Assert.Contains("<OrderNr>5001</OrderNr>", s));
-                Assert.Equal(new[] { 0, 1, 1, 0 }, new[] { 41, 43, 44, 45 }.Select(id => Flag(host, "tblAttachment", "AttachmentID", id)));
+                Assert.Equal(new[] { 0, 0, 1, 1, 0, 1 }, new[] { 41, 42, 43, 44, 45, 46 }.Select(id => Flag(host, "tblAttachment", "AttachmentID", id)));
                 Assert.Contains("59374: Ordre 3 er ikke synkroniser ennå. Nedlasting vedlegg: 43 for import hoppet", run.Messages);
                 Assert.Contains("59374: Error syncronizing order 99 vedlegg bilde44.jpg ERROR: Failed open order!", run.Messages);
+                // An attachment of a form that is gone is not queued under the previous form's order.
+                Assert.Contains("59374: Error syncronizing order  vedlegg bilde46.jpg ERROR:  Open AssignmentQualityControl failed! Failed open order!", run.Messages);
             }
         }
 
@@ -205,15 +208,17 @@ namespace Enterprise.Tests
         [Fact]
         public void DownloadAttachment_files_attachments_in_uni_and_skips_those_without_order()
         {
-            using (var host = new TestHost(Orders + Attachment(41, 1) + Attachment(43, 2) + Attachment(44, 99) + Attachment(45, 1)))
+            using (var host = new TestHost(Orders + Form(31, 1) + Attachment(41, 1) + Attachment(42, 1, 31) + Attachment(43, 2) + Attachment(44, 99) + Attachment(45, 1) + Attachment(46, 1, 77)))
             {
                 var run = Run(host, null, 50370);
 
                 var docs = host.Uni.StatementLog.Where(s => s.StartsWith("Execute: INSERT INTO c..Dok")).ToList();
-                Assert.Equal(2, docs.Count);
+                Assert.Equal(3, docs.Count);
                 Assert.Contains("[@1=bilde41.jpg, @2= , @3=" + Path.GetTempPath() + "bilde41.jpg, @4=System.Byte[], @5=5001, @6=5001, @7=]", docs[0]);
-                Assert.Equal(new[] { 0, 1, 1, 0 }, new[] { 41, 43, 44, 45 }.Select(id => Flag(host, "tblAttachment", "AttachmentID", id)));
+                Assert.Equal(new[] { 0, 0, 1, 1, 0, 1 }, new[] { 41, 42, 43, 44, 45, 46 }.Select(id => Flag(host, "tblAttachment", "AttachmentID", id)));
                 Assert.Contains("50370: Error syncronizing order 99 vedlegg bilde44.jpg ERROR: Failed open order!", run.Messages);
+                // An attachment of a form that is gone is not filed under the previous form's order.
+                Assert.Contains("50370: Error syncronizing order  vedlegg bilde46.jpg ERROR:  Open AssignmentQualityControl failed! Failed open order!", run.Messages);
                 Assert.False(File.Exists(Path.GetTempPath() + "bilde41.jpg"));
             }
         }

@@ -139,11 +139,11 @@ namespace Fennotor.Sync.SpeedyCraft
                                     // the order id is read from that row's OwnerID.
                                     if (oAttachment.OwnerType == 3) // quality schema
                                     {
-                                        bRes = oAssignmentQualityControl.Open("AssignmentQualityControlID = " + oAttachment.OwnerID.ToString(), "");
+                                        bRes = oAssignmentQualityControl.Open("AssignmentQualityControlID = " + oAttachment.OwnerID.ToString(), "") && oAssignmentQualityControl.Count > 0;
                                         if (!bRes) 
                                         { 
-                                            // On failure RefNr stays empty, so the order open
-                                            // below matches no order and the error text builds up.
+                                            // Without the form row RefNr stays empty, so the order
+                                            // open below matches no order and the error text builds up.
                                             strQualityControlID += " Open AssignmentQualityControl failed! "; 
                                         }
                                         if (bRes) 
@@ -185,6 +185,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                         bRes = false;
                                         // Without its order the attachment is not queued; it keeps its flag.
                                         this.OnMessage("Error syncronizing order " + RefNr + " vedlegg " + oAttachment.FileName + " ERROR: " + strQualityControlID);
+                                        mgr.log.Error("Error syncronizing order " + RefNr + " vedlegg " + oAttachment.FileName + " ERROR: " + strQualityControlID);
                                         continue;
                                     }
 

@@ -138,6 +138,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                         bRes = false;
                                         // Without its order the form is not queued; it keeps its flag.
                                         this.OnMessage("Error syncronizing order " + oAssignmentQualityControl.OwnerID.ToString() + " skjema ERROR: " + strErrorDesc);
+                                        mgr.log.Error("Error syncronizing order " + oAssignmentQualityControl.OwnerID.ToString() + " skjema ERROR: " + strErrorDesc);
                                         continue;
                                     }
 

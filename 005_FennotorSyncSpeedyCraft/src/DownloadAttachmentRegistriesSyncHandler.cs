@@ -115,7 +115,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 // id.
                                 if (oSCImpExpAttachment.OwnerType == 3)
                                 {
-                                    opened = oSCImpExpAttachmentQC.Open($"AssignmentQualityControlID = {oSCImpExpAttachment.OwnerID.ToString()}", "");
+                                    opened = oSCImpExpAttachmentQC.Open($"AssignmentQualityControlID = {oSCImpExpAttachment.OwnerID.ToString()}", "") && ((CSCBase)oSCImpExpAttachmentQC).Count > 0;
                                     if (!opened)
                                     {
                                         exFejlAdgang += " Open AssignmentQualityControl failed! ";
@@ -170,6 +170,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                     opened = false;
                                     // Without its order the attachment is not exported; it keeps its flag.
                                     OnMessage("Error syncronizing order " + exOrderIDStr + " vedlegg " + oSCImpExpAttachment.FileName + " ERROR: " + exFejlAdgang);
+                                    sm.log.Error($"Error syncronizing order " + exOrderIDStr + " vedlegg " + oSCImpExpAttachment.FileName + " ERROR: " + exFejlAdgang);
                                     continue;
                                 }
 
