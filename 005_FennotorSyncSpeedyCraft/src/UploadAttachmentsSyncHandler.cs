@@ -100,8 +100,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             // The return codes are mapped to messages below.
                             int AddReturnValue = objAttachment.AddEx(OrderID, 1, FilePath);
 
-                            // A return value outside 0 to -4 leaves the previous row's success
-                            // flag unchanged.
+                            // A return value outside 0 to -4 leaves the row unsent, as it started.
                             if (AddReturnValue == 0)
                             {
                                 boolInsertCustomerContactPerson = true;
