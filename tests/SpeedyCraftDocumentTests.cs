@@ -28,6 +28,9 @@ namespace Enterprise.Tests
         private const string Orders = "<tblAssignment><AssignmentID>1</AssignmentID><AssignmentIDExt>5001</AssignmentIDExt><AssignmentIDText>5001</AssignmentIDText></tblAssignment>"
             + "<tblAssignment><AssignmentID>2</AssignmentID><AssignmentIDExt>SC2</AssignmentIDExt></tblAssignment>";
 
+        // An order whose accounting number is numeric but no Uni (int) order number.
+        private const string BigOrder = "<tblAssignment><AssignmentID>3</AssignmentID><AssignmentIDExt>3000000000</AssignmentIDExt></tblAssignment>";
+
         private static string Hour(int id, int order, int flag, string ext = "") =>
             "<tblAssignmentService><AssignmentServiceID>" + id + "</AssignmentServiceID><AssignmentServiceIDExt>" + ext + "</AssignmentServiceIDExt><AssignmentID>" + order
             + "</AssignmentID><ServiceDate>2026-12-10T00:00:00</ServiceDate><Quantity>7.5</Quantity><ServiceComment>Montering</ServiceComment><ShowRecord>true</ShowRecord><UpdateInfoExt>" + flag + "</UpdateInfoExt></tblAssignmentService>";
@@ -35,8 +38,9 @@ namespace Enterprise.Tests
         private static string Form(int id, int order) =>
             "<tblAssignmentQualityControl><AssignmentQualityControlID>" + id + "</AssignmentQualityControlID><OwnerID>" + order + "</OwnerID><QualityControlID>1</QualityControlID><SchemaType>0</SchemaType><UpdateInfoExt>1</UpdateInfoExt></tblAssignmentQualityControl>";
 
-        private static string Attachment(int id, int order) =>
-            "<tblAttachment><AttachmentID>" + id + "</AttachmentID><AssignmentID>" + order + "</AssignmentID><OwnerID>" + order + "</OwnerID><OwnerType>1</OwnerType><FileName>bilde" + id
+        /// <summary>An attachment of the order, or with a form id, of that quality form (OwnerType 3).</summary>
+        private static string Attachment(int id, int order, int form = 0) =>
+            "<tblAttachment><AttachmentID>" + id + "</AttachmentID><AssignmentID>" + order + "</AssignmentID><OwnerID>" + (form > 0 ? form : order) + "</OwnerID><OwnerType>" + (form > 0 ? 3 : 1) + "</OwnerType><FileName>bilde" + id
             + ".jpg</FileName><FileData>YmlsZGU=</FileData><IsOnServer>true</IsOnServer><UpdateInfoExt>1</UpdateInfoExt></tblAttachment>";
 
         private static int Flag(TestHost host, string table, string idColumn, int id) =>
@@ -72,6 +76,14 @@ namespace Enterprise.Tests
                 Assert.Equal("Transaction: ROLLBACK", host.Uni.StatementLog.Last());
                 Assert.Contains(run.Messages, m => m.StartsWith("50330: Timer 11 nedlastet for import feilet. Error: "));
             }
+            using (var host = new TestHost(Orders + Hour(11, 1, 2)
+                + "<GenericAnswer><GenericAnswerID>1</GenericAnswerID><Fragment>as MAXID</Fragment><ResultTable>MaxId</ResultTable></GenericAnswer><MaxId><MAXID>950</MAXID></MaxId>"))
+            {
+                // SpeedyCraft already holds hour id 950 while Uni's TransMain is at 900: Uni's id is raised to 950.
+                host.Uni.AddAnswer("SELECT MAX(ID) FROM ty..TransMain", TestHost.Rows("it:Int32", new object[] { 900 }));
+                Run(host, null, 50330);
+                Assert.Contains("Execute: INSERT INTO ty..TransMain (ID) VALUES (950)", host.Uni.StatementLog);
+            }
         }
 
         [Fact]
@@ -101,6 +113,16 @@ namespace Enterprise.Tests
                 Assert.Equal(SyncHandlerStatus.Failed, run.Results[1].Status);
                 Assert.StartsWith("50343: Handler har stoppet! Grunnet: Item deaktivert", run.Messages.Last());
             }
+            using (var host = new TestHost())
+            {
+                // The import stops when a row's status can't be written back: the run is reported failed.
+                OpenYear(host);
+                host.Uni.AddAnswer("SELECT ID, Status, Date", TestHost.Rows("ID:Int32, Status:Int32, Date:DateTime, Amount:Decimal", new object[] { 901, 0, new DateTime(2026, 12, 10), 7.5m }));
+                host.Uni.AddAnswer("UPDATE t..Import_TransMain SET Status", null, "Tidsavbrudd");
+                var run = Run(host, null, 50343);
+                Assert.Equal(SyncHandlerStatus.Failed, run.Results[1].Status);
+                Assert.Equal("Import_TransMain 901: Tidsavbrudd", run.Results[1].StatusDescription);
+            }
         }
 
         [Theory]
@@ -128,8 +150,8 @@ namespace Enterprise.Tests
         [Fact]
         public void AutoDownloadSchema_queues_forms_of_synced_orders_and_keeps_the_others()
         {
-            using (var host = new TestHost(Orders + "<tblQualityControl><QualityControlID>1</QualityControlID><QualityControlDescription>Sjekkliste</QualityControlDescription></tblQualityControl>"
-                + Form(31, 1) + Form(32, 1) + Form(33, 2) + Form(34, 99)))
+            using (var host = new TestHost(Orders + BigOrder + "<tblQualityControl><QualityControlID>1</QualityControlID><QualityControlDescription>Sjekkliste</QualityControlDescription></tblQualityControl>"
+                + Form(30, 3) + Form(31, 1) + Form(32, 1) + Form(33, 2) + Form(34, 99)))
             {
                 var run = Run(host, With("AutomaticDownloadSpeedyCraftSchema"), null, 59373);
 
@@ -137,7 +159,9 @@ namespace Enterprise.Tests
                 Assert.Equal(2, staged.Count);
                 Assert.All(staged, s => Assert.Contains("@3=6, @4=SpeedyCraft -> Uni Schema download (auto).", s));
                 Assert.Contains("<DocID>32</DocID>\n  <OrderNr>5001</OrderNr>\n  <FileName>Ordre 5001</FileName>", staged[1].Replace("\r", ""));
-                Assert.Equal(new[] { 0, 0, 1, 1 }, new[] { 31, 32, 33, 34 }.Select(id => Flag(host, "tblAssignmentQualityControl", "AssignmentQualityControlID", id)));
+                Assert.Equal(new[] { 1, 0, 0, 1, 1 }, new[] { 30, 31, 32, 33, 34 }.Select(id => Flag(host, "tblAssignmentQualityControl", "AssignmentQualityControlID", id)));
+                // An order number beyond int range is skipped like one not yet synchronized; the run goes on.
+                Assert.Contains("59373: Ordre 3 er ikke synkroniser ennå. Nedlasting Vare Ln Ordre: 30 for import hoppet", run.Messages);
                 // A form whose order is gone is reported and not queued under the previous form's order.
                 Assert.Contains("59373: Error syncronizing order 99 skjema ERROR: Failed open order!", run.Messages);
             }
@@ -146,15 +170,18 @@ namespace Enterprise.Tests
         [Fact]
         public void AutoDownloadAttachment_queues_attachments_and_keeps_one_whose_order_is_gone()
         {
-            using (var host = new TestHost(Orders + Attachment(41, 1) + Attachment(44, 99) + Attachment(45, 1)))
+            using (var host = new TestHost(Orders + BigOrder + Form(31, 1) + Attachment(41, 1) + Attachment(42, 1, 31) + Attachment(43, 3) + Attachment(44, 99) + Attachment(45, 1) + Attachment(46, 1, 77)))
             {
                 var run = Run(host, With("AutomaticDownloadSpeedyCraftAttachment"), null, 59374);
 
                 var staged = host.Uni.StatementLog.Where(s => s.StartsWith("Execute: INSERT INTO t..Import_Data")).ToList();
-                Assert.Equal(new[] { "@5=41", "@5=45" }, staged.Select(s => s.Contains("@5=41,") ? "@5=41" : s.Contains("@5=45,") ? "@5=45" : s));
+                Assert.Equal(new[] { "@5=41", "@5=42", "@5=45" }, staged.Select(s => s.Contains("@5=41,") ? "@5=41" : s.Contains("@5=42,") ? "@5=42" : s.Contains("@5=45,") ? "@5=45" : s));
                 Assert.All(staged, s => Assert.Contains("<OrderNr>5001</OrderNr>", s));
-                Assert.Equal(new[] { 0, 1, 0 }, new[] { 41, 44, 45 }.Select(id => Flag(host, "tblAttachment", "AttachmentID", id)));
+                Assert.Equal(new[] { 0, 0, 1, 1, 0, 1 }, new[] { 41, 42, 43, 44, 45, 46 }.Select(id => Flag(host, "tblAttachment", "AttachmentID", id)));
+                Assert.Contains("59374: Ordre 3 er ikke synkroniser ennå. Nedlasting vedlegg: 43 for import hoppet", run.Messages);
                 Assert.Contains("59374: Error syncronizing order 99 vedlegg bilde44.jpg ERROR: Failed open order!", run.Messages);
+                // An attachment of a form that is gone is not queued under the previous form's order.
+                Assert.Contains("59374: Error syncronizing order  vedlegg bilde46.jpg ERROR:  Open AssignmentQualityControl failed! Failed open order!", run.Messages);
             }
         }
 
@@ -181,15 +208,17 @@ namespace Enterprise.Tests
         [Fact]
         public void DownloadAttachment_files_attachments_in_uni_and_skips_those_without_order()
         {
-            using (var host = new TestHost(Orders + Attachment(41, 1) + Attachment(43, 2) + Attachment(44, 99) + Attachment(45, 1)))
+            using (var host = new TestHost(Orders + Form(31, 1) + Attachment(41, 1) + Attachment(42, 1, 31) + Attachment(43, 2) + Attachment(44, 99) + Attachment(45, 1) + Attachment(46, 1, 77)))
             {
                 var run = Run(host, null, 50370);
 
                 var docs = host.Uni.StatementLog.Where(s => s.StartsWith("Execute: INSERT INTO c..Dok")).ToList();
-                Assert.Equal(2, docs.Count);
+                Assert.Equal(3, docs.Count);
                 Assert.Contains("[@1=bilde41.jpg, @2= , @3=" + Path.GetTempPath() + "bilde41.jpg, @4=System.Byte[], @5=5001, @6=5001, @7=]", docs[0]);
-                Assert.Equal(new[] { 0, 1, 1, 0 }, new[] { 41, 43, 44, 45 }.Select(id => Flag(host, "tblAttachment", "AttachmentID", id)));
+                Assert.Equal(new[] { 0, 0, 1, 1, 0, 1 }, new[] { 41, 42, 43, 44, 45, 46 }.Select(id => Flag(host, "tblAttachment", "AttachmentID", id)));
                 Assert.Contains("50370: Error syncronizing order 99 vedlegg bilde44.jpg ERROR: Failed open order!", run.Messages);
+                // An attachment of a form that is gone is not filed under the previous form's order.
+                Assert.Contains("50370: Error syncronizing order  vedlegg bilde46.jpg ERROR:  Open AssignmentQualityControl failed! Failed open order!", run.Messages);
                 Assert.False(File.Exists(Path.GetTempPath() + "bilde41.jpg"));
             }
         }
