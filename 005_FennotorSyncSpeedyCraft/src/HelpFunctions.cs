@@ -9,6 +9,7 @@ namespace Fennotor.Sync.SpeedyCraft
     public static class HelpFunctions
     {
         public static string DateTime2CustomStringFormat(DateTime dt) => Fennotor.Sync.ValbeLix.HelpFunctions.DateTime2CustomStringFormat(dt);
+        public static string NewestDateString(System.Data.DataTable table, string column) => Fennotor.Sync.ValbeLix.HelpFunctions.NewestDateString(table, column);
         public static DateTime DTString2DateTime(string inDTString) => Fennotor.Sync.ValbeLix.HelpFunctions.DTString2DateTime(inDTString);
         public static DateTime DTString2DateTime2(string inDTString) => Fennotor.Sync.ValbeLix.HelpFunctions.DTString2DateTime2(inDTString);
         public static int? StringToInt(string inValue) => Fennotor.Sync.ValbeLix.HelpFunctions.StringToInt(inValue);

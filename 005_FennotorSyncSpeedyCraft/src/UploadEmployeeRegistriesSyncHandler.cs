@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Linq;
 using Dapper;
 using Fennotor.Connections.Uni.Extensions;
 using Fennotor.Sync;
@@ -281,7 +280,7 @@ AND DimType = 2
                     string sMaxLastEdit = "";
                     try
                     {
-                        sMaxLastEdit = tb.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newestRead ? HelpFunctions.DateTime2CustomStringFormat(newestRead) : "";
+                        sMaxLastEdit = HelpFunctions.NewestDateString(tb, "LastEdit");
                     }
                     catch (Exception e)
                     {

@@ -419,7 +419,7 @@ WHERE Ordrenr = @1
                         // Moves LastChange up to the newest LastEditDateAndTime among the rows read,
                         // including rows skipped as already uploaded; rows left out by the order
                         // and null filters, or edited while this run was working, are not counted.
-                        sMaxLastEdit = tb.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newestRead ? HelpFunctions.DateTime2CustomStringFormat(newestRead) : "";
+                        sMaxLastEdit = HelpFunctions.NewestDateString(tb, "LastEdit");
                     }
                     catch (Exception e)
                     {

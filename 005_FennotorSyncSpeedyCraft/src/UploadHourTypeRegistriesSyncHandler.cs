@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Linq;
 using Fennotor.Sync;
 using Fennotor.Sync.SpeedyCraft;
 
@@ -199,7 +198,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     {
                         // Moves LastChange up to the newest LastEdit among the rows read, so the
                         // next run reads later edits, also those made while this run was working.
-                        sMaxLastEdit = tb.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newestRead ? HelpFunctions.DateTime2CustomStringFormat(newestRead) : "";
+                        sMaxLastEdit = HelpFunctions.NewestDateString(tb, "LastEdit");
                     }
                     catch (Exception e)
                     {

@@ -264,7 +264,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         {
                             // The newest LastEdit among the rows read above, so a participant
                             // edited during the run is selected again.
-                            dt = userData.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newest ? HelpFunctions.DateTime2CustomStringFormat(newest) : "";
+                            dt = HelpFunctions.NewestDateString(userData, "LastEdit");
                         }
                         catch (Exception ex)
                         {

@@ -5,7 +5,6 @@ using SCImpExpNET;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Linq;
 
 namespace Fennotor.Sync.SpeedyCraft
 {
@@ -278,7 +277,7 @@ namespace Fennotor.Sync.SpeedyCraft
 						// The watermark is the newest LastEdit among the rows read, so a line
 						// edited while this run was working stays above it; it only ever moves
 						// forward, and a failed read keeps the previous value.
-						text11 = dataTable.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newestRead ? HelpFunctions.DateTime2CustomStringFormat(newestRead) : "";
+						text11 = HelpFunctions.NewestDateString(dataTable, "LastEdit");
 					}
 					catch (Exception ex2)
 					{

@@ -206,7 +206,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 // above, so a group edited during the run is selected again. A
                                 // failure here leaves the watermark at the search start, so the
                                 // same rows are sent again next run.
-                                lastdatetime = dtExport.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newest ? HelpFunctions.DateTime2CustomStringFormat(newest) : "";
+                                lastdatetime = HelpFunctions.NewestDateString(dtExport, "LastEdit");
                             }
                             catch (Exception ex)
                             {

@@ -295,7 +295,7 @@ where (1=1)
                             // including rows skipped, so a product edited during the run is
                             // selected again. A failure keeps the search start, so the same rows
                             // are sent again.
-                            lastdatetime = dtExport.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newest ? HelpFunctions.DateTime2CustomStringFormat(newest) : "";
+                            lastdatetime = HelpFunctions.NewestDateString(dtExport, "LastEdit");
                         }
                         catch (Exception ex)
                         {

@@ -265,7 +265,7 @@ WHERE Kontonr = @1
                             // above, so a link edited during the run is selected again. A
                             // failure keeps the search start, so the same links are sent again
                             // next run.
-                            lastdatetime = dtExport.AsEnumerable().Max(r => r.Field<DateTime?>("oppdatert_dato")) is DateTime newest ? HelpFunctions.DateTime2CustomStringFormat(newest) : "";
+                            lastdatetime = HelpFunctions.NewestDateString(dtExport, "oppdatert_dato");
                         }
                         catch (Exception ex)
                         {

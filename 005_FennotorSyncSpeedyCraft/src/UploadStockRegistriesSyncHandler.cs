@@ -6,7 +6,6 @@ namespace Fennotor.Sync.SpeedyCraft
     using System;
     using System.Collections.Generic;
     using System.Data;
-    using System.Linq;
     using System.Text;
 
     interface IUploadStockRegistriesSyncHandler : ISyncHandler
@@ -370,7 +369,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         // The new cut-off is the newest LastEdit among the rows read above, so a
                         // row edited during the run is selected again. It is taken as a
                         // 23-character style-121 string, "yyyy-mm-dd hh:mi:ss.mmm".
-                        dtMaxStock = dt.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newest ? HelpFunctions.DateTime2CustomStringFormat(newest) : "";
+                        dtMaxStock = HelpFunctions.NewestDateString(dt, "LastEdit");
                     }
                     catch (Exception ex)
                     {

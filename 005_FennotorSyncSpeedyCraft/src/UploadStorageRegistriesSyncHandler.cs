@@ -6,7 +6,6 @@ namespace Fennotor.Sync.SpeedyCraft
     using System;
     using System.Collections.Generic;
     using System.Data;
-    using System.Linq;
 
     interface IUploadStorageRegistriesSyncHandler : ISyncHandler
     {
@@ -151,7 +150,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     {
                         // The new cut-off is the newest LastEdit among the storages read. If it is
                         // missing or fails to load, the old cut-off is kept.
-                        dtMaxStorage = dt.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newestRead ? HelpFunctions.DateTime2CustomStringFormat(newestRead) : "";
+                        dtMaxStorage = HelpFunctions.NewestDateString(dt, "LastEdit");
                     }
                     catch (Exception ex)
                     {

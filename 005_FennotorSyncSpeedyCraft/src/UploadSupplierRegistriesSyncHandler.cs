@@ -6,7 +6,6 @@ namespace Fennotor.Sync.SpeedyCraft
     using System;
     using System.Collections.Generic;
     using System.Data;
-    using System.Linq;
 
     interface IUploadSupplierRegistriesSyncHandler : ISyncHandler
     {
@@ -159,7 +158,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     {
                         // The maximum covers only the suppliers read above, so one edited while
                         // this run was working stays above it.
-                        dtMaxSupplier = dt.AsEnumerable().Max(r => r.Field<DateTime?>("sist_oppdatert")) is DateTime newestRead ? HelpFunctions.DateTime2CustomStringFormat(newestRead) : "";
+                        dtMaxSupplier = HelpFunctions.NewestDateString(dt, "sist_oppdatert");
                     }
                     catch (Exception ex)
                     {

@@ -216,8 +216,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         string newDate = "";
                         try
                         {
-                            newDate = HelpFunctions.DateTime2CustomStringFormat(
-                                customers.Rows.Cast<DataRow>().Max(r => r.Field<DateTime?>("Sist_oppdatert")) ?? maxLastChange);
+                            newDate = HelpFunctions.NewestDateString(customers, "Sist_oppdatert");
                         }
                         catch (Exception ex)
                         {

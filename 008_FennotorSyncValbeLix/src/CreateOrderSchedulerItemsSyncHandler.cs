@@ -2,7 +2,6 @@ using SCImpExpNET;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Linq;
 
 namespace Fennotor.Sync.ValbeLix
 {
@@ -248,7 +247,7 @@ namespace Fennotor.Sync.ValbeLix
                         // The new watermark is the newest LastEdit among the rows read, so an
                         // order edited while this run was working stays above it. This runs only
                         // when at least one row came back.
-                        LastEditDateAndTime = dt.AsEnumerable().Max(r => r.Field<DateTime?>("LastEdit")) is DateTime newestRead ? HelpFunctions.DateTime2CustomStringFormat(newestRead) : "";
+                        LastEditDateAndTime = HelpFunctions.NewestDateString(dt, "LastEdit");
                     }
                     catch (Exception ex)
                     {

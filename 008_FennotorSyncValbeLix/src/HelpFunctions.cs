@@ -1,4 +1,6 @@
 using System;
+using System.Data;
+using System.Linq;
 
 namespace Fennotor.Sync.ValbeLix
 {
@@ -26,6 +28,15 @@ namespace Fennotor.Sync.ValbeLix
             System.Globalization.DateTimeFormatInfo dtfi = new System.Globalization.DateTimeFormatInfo();
             dtfi.MonthDayPattern = "yyyy-MM-dd HH:mm:ss.fff";
             return dt.ToString("m", dtfi);
+        }
+
+        /// <summary>
+        /// The newest value of a date column among the rows read, as style 121 text; "" when no
+        /// row has one. The watermarks take it, so a row edited after the read stays above them.
+        /// </summary>
+        public static string NewestDateString(DataTable table, string column)
+        {
+            return table.AsEnumerable().Max(r => r.Field<DateTime?>(column)) is DateTime newest ? DateTime2CustomStringFormat(newest) : "";
         }
 
         /// <summary>
