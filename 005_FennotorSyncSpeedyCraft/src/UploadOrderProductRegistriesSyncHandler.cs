@@ -113,7 +113,7 @@ namespace Fennotor.Sync.SpeedyCraft
 				// unchanged; the closing parenthesis pairs with the one opened in the LastEdit
 				// clause, so they keep the other filters. A first run has no LastEdit clause
 				// and sends every line that passes the filters anyway.
-				sqlKmd = sqlKmd + " OR vl.TrackingID in (" + text2 + ") " + (flag ? ")" : "") + " ";
+				sqlKmd = sqlKmd + " OR vl.TrackingID in (" + text2 + ") ) ";
 			}
 			try
 			{
