@@ -54,13 +54,13 @@ namespace Fennotor.Sync.ValbeLix.Settings
 
             try
             {
-                NSSCImpExpLibBuilder.SCImpExpLibBuilder scLibBulder;
-                scLibBulder = new NSSCImpExpLibBuilder.SCImpExpLibBuilder();
+                NSSCImpExpLibBuilder.SCImpExpLibBuilder scLibBuilder;
+                scLibBuilder = new NSSCImpExpLibBuilder.SCImpExpLibBuilder();
                 // A null result means the connection failed. The builder's ERROR text is then
                 // shown as the reason.
-                if (scLibBulder.CreateSCImpExpObject(IP, port, DataBaseEngine, servername) == null)
+                if (scLibBuilder.CreateSCImpExpObject(IP, port, DataBaseEngine, servername) == null)
                 {
-                    MessageBox.Show(scLibBulder.ERROR, "", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(scLibBuilder.ERROR, "", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 else
                 {
@@ -68,11 +68,11 @@ namespace Fennotor.Sync.ValbeLix.Settings
                 }
             }
 
-            catch (Exception eR)
+            catch (Exception ex)
             {
                 // Exceptions thrown while building the object are shown to the user instead of
                 // escaping the click handler.
-                MessageBox.Show("Fatal error: " + eR.Message.ToString(), "", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Fatal error: " + ex.Message.ToString(), "", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
         }
