@@ -22,12 +22,12 @@ namespace Fennotor.SpeedyCraftOrderTab.Data.Main
         }
         public DataTable GetOrderHeadData()
         {
-            string sQl = "";
+            string sql = "";
             DataTable dataTable = null;
             ErrorMessage = "";
             // Stored true is -1, so abs(isnull(..., 0)) reads it back as 1 and an unset column as
             // 0. Each ValidSet column is 1 only while its flag is still null.
-            sQl = "select abs(isnull(ExportOrderlinesToSC,0)) ExportOrderlinesToSC, "
+            sql = "select abs(isnull(ExportOrderlinesToSC,0)) ExportOrderlinesToSC, "
                 + " case when ExportOrderlinesToSC is null then cast(1 as bit) else cast(0 as bit) end ValidSetExportOrderlinesDefaultOn,"
                 + " abs(isnull(ExportOrderToSC,0)) ExportOrderToSC,"
                 + " case when ExportOrderToSC is null then cast(1 as bit) else cast(0 as bit) end ValidSetExportOrderToSCOn "
@@ -35,7 +35,7 @@ namespace Fennotor.SpeedyCraftOrderTab.Data.Main
 
             try
             {
-                dataTable = Connection.ExecuteDataTable(sQl);
+                dataTable = Connection.ExecuteDataTable(sql);
             }
             catch (Exception ex)
             {
