@@ -68,7 +68,7 @@ namespace Fennotor.Sync.SpeedyCraft.History
             var idref = inIdRef.Trim();
             var typeref = inRegistryHistoryTypeRef;
             var status = inStatus.Trim();
-            var statuDescr = inStatusDescription.Trim();
+            var statusDescr = inStatusDescription.Trim();
 
             try
             {
@@ -118,10 +118,10 @@ BEGIN
 END
 ";
 
-                // The arguments fill @1 to @4 in order: idref, typeref, status, statuDescr. A
+                // The arguments fill @1 to @4 in order: idref, typeref, status, statusDescr. A
                 // result of -1 counts as failure and gives an empty string; an exception sets
                 // ErrorMessage and also gives an empty string.
-                if (Connection.Execute(sql, idref, typeref, status, statuDescr) == -1)
+                if (Connection.Execute(sql, idref, typeref, status, statusDescr) == -1)
                 {
                     return string.Empty;
                 }
@@ -172,7 +172,7 @@ END
             var idref2 = inIdRef2.Trim();
             var typeref = inRegistryHistoryTypeRef;
             var status = inStatus.Trim();
-            var statuDescr = inStatusDescription.Trim();
+            var statusDescr = inStatusDescription.Trim();
         
             try
             {
@@ -220,8 +220,8 @@ END
 ";
 
                 // The arguments fill @1 to @5 in order: idref, idref2, typeref, status,
-                // statuDescr.
-                if (Connection.Execute(sql, idref, idref2, typeref, status, statuDescr) == -1)
+                // statusDescr.
+                if (Connection.Execute(sql, idref, idref2, typeref, status, statusDescr) == -1)
                 {
                     return string.Empty;
                 }
