@@ -66,7 +66,6 @@ namespace Fennotor.Sync.SpeedyCraft.History
         {
             ErrorMessage = "";
             var idref = inIdRef.Trim();
-            var typeref = inRegistryHistoryTypeRef;
             var status = inStatus.Trim();
             var statusDescr = inStatusDescription.Trim();
 
@@ -118,10 +117,10 @@ BEGIN
 END
 ";
 
-                // The arguments fill @1 to @4 in order: idref, typeref, status, statusDescr. A
-                // result of -1 counts as failure and gives an empty string; an exception sets
-                // ErrorMessage and also gives an empty string.
-                if (Connection.Execute(sql, idref, typeref, status, statusDescr) == -1)
+                // The arguments fill @1 to @4 in order: idref, inRegistryHistoryTypeRef, status,
+                // statusDescr. A result of -1 counts as failure and gives an empty string; an
+                // exception sets ErrorMessage and also gives an empty string.
+                if (Connection.Execute(sql, idref, inRegistryHistoryTypeRef, status, statusDescr) == -1)
                 {
                     return string.Empty;
                 }
@@ -144,12 +143,11 @@ END
         {
             ErrorMessage = "";
             var idref = inIdRef.Trim();
-            var typeref = inRegistryHistoryTypeRef;
         
             try
             {
                 var sql = $"DELETE FROM {HistoryTableName} WHERE IDRef = @1 AND TypeRef = @2;";
-                var sc = Connection.Execute(sql,idref,typeref);
+                var sc = Connection.Execute(sql,idref,inRegistryHistoryTypeRef);
                 // A negative count from Execute is reported through ErrorMessage, and the count is
                 // still returned.
                 if (sc < 0)
@@ -170,7 +168,6 @@ END
             ErrorMessage = "";
             var idref = inIdRef.Trim();
             var idref2 = inIdRef2.Trim();
-            var typeref = inRegistryHistoryTypeRef;
             var status = inStatus.Trim();
             var statusDescr = inStatusDescription.Trim();
         
@@ -219,9 +216,9 @@ BEGIN
 END
 ";
 
-                // The arguments fill @1 to @5 in order: idref, idref2, typeref, status,
-                // statusDescr.
-                if (Connection.Execute(sql, idref, idref2, typeref, status, statusDescr) == -1)
+                // The arguments fill @1 to @5 in order: idref, idref2, inRegistryHistoryTypeRef,
+                // status, statusDescr.
+                if (Connection.Execute(sql, idref, idref2, inRegistryHistoryTypeRef, status, statusDescr) == -1)
                 {
                     return string.Empty;
                 }
@@ -246,13 +243,12 @@ END
                 ErrorMessage = string.Empty;
                 var idref = inIdRef.Trim();
                 var idref2 = inIdRef2.Trim();
-                var typeref = inRegistryHistoryTypeRef;
 
                 try
                 {
                     var sql = $@"DELETE FROM {HistoryTableName} WHERE IDRef = @1 AND IDRef2 = @2 AND TypeRef = @3 ";
 
-                    var sc = Connection.Execute(sql, idref, idref2, typeref);
+                    var sc = Connection.Execute(sql, idref, idref2, inRegistryHistoryTypeRef);
 
                     if (sc < 0)
                     {
