@@ -46,14 +46,13 @@ namespace Fennotor.Sync.ValbeLix
         /// </summary>
         public static DateTime DTString2DateTime(String inDTString)
         {
-            string instr = inDTString;
             DTString2DateTime_ParsingError = false;
-            string year = instr.Substring(0, 4);
-            string month = instr.Substring(5, 2);
-            string day = instr.Substring(8, 2);
-            string hour = instr.Substring(11, 2);
-            string minute = instr.Substring(14, 2);
-            string second = instr.Substring(17, 2);
+            string year = inDTString.Substring(0, 4);
+            string month = inDTString.Substring(5, 2);
+            string day = inDTString.Substring(8, 2);
+            string hour = inDTString.Substring(11, 2);
+            string minute = inDTString.Substring(14, 2);
+            string second = inDTString.Substring(17, 2);
             int intDay = 0;
             int intMonth = 0;
             int intYear = 0;
@@ -113,15 +112,14 @@ namespace Fennotor.Sync.ValbeLix
         /// </summary>
         public static DateTime DTString2DateTime2(String inDTString)
         {
-            string instr = inDTString;
             DTString2DateTime2_ParsingError = false;
-            string year = instr.Substring(0, 4);
-            string month = instr.Substring(5, 2);
-            string day = instr.Substring(8, 2);
-            string hour = instr.Substring(11, 2);
-            string minute = instr.Substring(14, 2);
-            string second = instr.Substring(17, 2);
-            string millisecond = instr.Substring(20, 3);
+            string year = inDTString.Substring(0, 4);
+            string month = inDTString.Substring(5, 2);
+            string day = inDTString.Substring(8, 2);
+            string hour = inDTString.Substring(11, 2);
+            string minute = inDTString.Substring(14, 2);
+            string second = inDTString.Substring(17, 2);
+            string millisecond = inDTString.Substring(20, 3);
             int intDay = 0;
             int intMonth = 0;
             int intYear = 0;
