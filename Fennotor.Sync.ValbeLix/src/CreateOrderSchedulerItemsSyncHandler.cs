@@ -104,7 +104,7 @@ namespace Fennotor.Sync.ValbeLix
                     OnMessage("Opplasting av ordre scheduler startet.");
                     // One assignment object and one schedule object are reused across all rows;
                     // each Open call reloads them for the current order.
-                    CSCAssignment objAssignement = syncManager.objSCImpExp.CreateAssignmentObject();
+                    CSCAssignment objAssignment = syncManager.objSCImpExp.CreateAssignmentObject();
                     CSCSchedule objSchedule = syncManager.objSCImpExp.CreateScheduleObject();
                     String error = "";
                     int recordcount = 0;
@@ -119,13 +119,13 @@ namespace Fennotor.Sync.ValbeLix
                         // Starts as Failure so that any early exit from the row leaves it failed.
                         recordResult.Status = SyncHandlerStatus.Failure;
 
-                        bool opened = objAssignement.Open("AssignmentIDExt='" + skrevetOrdrenr + "'", "");
+                        bool opened = objAssignment.Open("AssignmentIDExt='" + skrevetOrdrenr + "'", "");
                         if (!opened) { error = "Failed open tblAssignment table!"; }
 
                         // An assignment that opened but matched no job is skipped silently: no
                         // record result and no progress event. A failed Open still gets a failed
                         // result, since the inner block is skipped.
-                        if (!opened || objAssignement.Count != 0)
+                        if (!opened || objAssignment.Count != 0)
                         {
                             if (opened)
                             {
@@ -145,11 +145,11 @@ namespace Fennotor.Sync.ValbeLix
                                 // 07:30 give 2024-03-05 07:30.
                                 ordreStartDate = ordreStartDate.Value.Date + ordreStartTime.Value.TimeOfDay;
                                 ordreEndDate = ordreEndDate.Value.Date + ordreEndTime.Value.TimeOfDay;
-                                objAssignement.FromDate = ordreStartDate.Value;
-                                objAssignement.ToDate = ordreEndDate.Value;
-                                objAssignement.OurReferenceCode = row.Field<string>("Contact");
+                                objAssignment.FromDate = ordreStartDate.Value;
+                                objAssignment.ToDate = ordreEndDate.Value;
+                                objAssignment.OurReferenceCode = row.Field<string>("Contact");
 
-                                opened = objAssignement.Save();
+                                opened = objAssignment.Save();
                                 if (!opened) { error = "Failed save order!"; }
                                 if (!opened)
                                 {
@@ -172,7 +172,7 @@ namespace Fennotor.Sync.ValbeLix
                                     recordResult.Status = SyncHandlerStatus.Success;
 
 
-                                    if (objAssignement.ParticipantGetFirst(ref ExtCode))
+                                    if (objAssignment.ParticipantGetFirst(ref ExtCode))
                                     {
                                         do
                                         {
@@ -229,7 +229,7 @@ namespace Fennotor.Sync.ValbeLix
                                                 OnMessage("Created/updated scheduler for Order " + skrevetOrdrenr + " Employee " + ExtCode + " ok");
                                             }
 
-                                        } while (objAssignement.ParticipantGetNext(ref ExtCode));
+                                        } while (objAssignment.ParticipantGetNext(ref ExtCode));
                                     }
 
 
@@ -239,7 +239,7 @@ namespace Fennotor.Sync.ValbeLix
                             OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, recordcount, antallrecords, "Ordre scheduler")));
                         }
                     }
-                    objAssignement.Close();
+                    objAssignment.Close();
                     String LastEditDateAndTime = "";
 
                     try

@@ -67,8 +67,8 @@ namespace Fennotor.Sync.ValbeLix
 
             if (this.objSCImpExp == null)
             {
-                SCImpExpLibBuilder copyLib = new SCImpExpLibBuilder();
-                objSCImpExp = copyLib.CreateSCImpExpObject(
+                SCImpExpLibBuilder libBuilder = new SCImpExpLibBuilder();
+                objSCImpExp = libBuilder.CreateSCImpExpObject(
                     SyncConnectionInfo.SpeedyCraftDataBaseIP,
                     SyncConnectionInfo.SpeedyCraftDataBasePort,
                     SyncConnectionInfo.SpeedyCraftDataBaseEngine,
@@ -76,7 +76,7 @@ namespace Fennotor.Sync.ValbeLix
                     );
                 if (objSCImpExp == null)
                 {
-                    m_error = copyLib.ERROR;
+                    m_error = libBuilder.ERROR;
                     return false;
                 }
             }
