@@ -83,13 +83,13 @@ namespace Fennotor.Sync.SpeedyCraft
 
                     myObjCustomer = _SyncManager.objSCImpExp.CreateCustomerObject();
                     RegistryHistoryHelpLib myRegistryHistoryLib = new RegistryHistoryHelpLib(_SyncManager.Connection);
-                    Int32 myMax = 0;
+                    Int32 myRecordIndex = 0;
                     Int32 myCount = myRegHistoryDataTable.Rows.Count;
 
                     Boolean _Result = false;
                     foreach (DataRow dr in myRegHistoryDataTable.Rows)
                     {
-                        myMax++;
+                        myRecordIndex++;
 
                         String _deleteResultMessage = "";
                         String _CustomerNr = dr["CustomerID"].ToString();
@@ -187,8 +187,8 @@ namespace Fennotor.Sync.SpeedyCraft
                             OnMessage("Håndtering ID: " + _CustomerNr + " - OK");
                         }
 
-                        // Progress reports the 1-based position (myMax) out of the row count.
-                        this.OnProgress(new SyncProgressEventArgs(new SyncProgress((int)0, (int)0, myMax, myCount, "Kunde")));
+                        // Progress reports the 1-based position (myRecordIndex) out of the row count.
+                        this.OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, myRecordIndex, myCount, "Kunde")));
 
                     }
 

@@ -86,11 +86,11 @@ namespace Fennotor.Sync.SpeedyCraft
                     // Declared outside the loop and reset at the start of each row, so a message
                     // never carries over to the next employee.
                     String _deleteResultMessage = "";
-                    Int32 myMax = 0;
+                    Int32 myRecordIndex = 0;
                     Int32 myCount = myRegHistoryDataTable.Rows.Count;
                     foreach (DataRow dr in myRegHistoryDataTable.Rows)
                     {
-                        myMax++;
+                        myRecordIndex++;
 
                         _deleteResultMessage = "";
                         String _EmployeeExternalID = dr["EmployeeNumber"].ToString();
@@ -209,7 +209,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         }
 
                         // Progress reports the 1-based position out of the row count.
-                        this.OnProgress(new SyncProgressEventArgs(new SyncProgress((int)0, (int)0, myMax, myCount, "Ansatt")));
+                        this.OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, myRecordIndex, myCount, "Ansatt")));
 
                     }
 

@@ -128,11 +128,11 @@ namespace Fennotor.Sync.SpeedyCraft
                     String myAssignmentIDExt = "";
                     String myServiceIDExt = "";
                     String myServiceDateString = "";
-                    Int32 myMax = 0;
+                    Int32 myRecordIndex = 0;
                     Int32 myCount = myQuery.Rows.Count;
                     foreach (DataRow dr in myQuery.Rows)
                     {
-                        myMax++;
+                        myRecordIndex++;
 
                         _deleteResultMessage = "";
                         // Per-row fields are reset so values from the previous hour never leak
@@ -233,7 +233,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             OnMessage("Håndtering ID: " + myAssignmentHoursID + " - OK");
                         }
 
-                        this.OnProgress(new SyncProgressEventArgs(new SyncProgress((int)0, (int)0, myMax, myCount, "Håndtering timer")));
+                        this.OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, myRecordIndex, myCount, "Håndtering timer")));
                         // Clear runs after each row so the object does not carry one row's record
                         // into the next Open.
                         myObjAssService.Clear();

@@ -85,11 +85,11 @@ namespace Fennotor.Sync.SpeedyCraft
                     Boolean _Result = false;
                     String _deleteResultMessage = "";
 
-                    Int32 myMax = 0;
+                    Int32 myRecordIndex = 0;
                     Int32 myCount = myRegHistoryDataTable.Rows.Count;
                     foreach (DataRow dr in myRegHistoryDataTable.Rows)
                     {
-                        myMax++;
+                        myRecordIndex++;
 
                         _deleteResultMessage = "";
                         String myActivityExternalID = dr["ActivityID"].ToString();
@@ -183,7 +183,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         }
 
                         // Progress reports the 1-based position out of the row count.
-                        this.OnProgress(new SyncProgressEventArgs(new SyncProgress((int)0, (int)0, myMax, myCount, "Timeart")));
+                        this.OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, myRecordIndex, myCount, "Timeart")));
 
                     }
 
