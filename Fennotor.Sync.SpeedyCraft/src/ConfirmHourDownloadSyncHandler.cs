@@ -146,7 +146,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                     this.OnMessage("Time nedlasting ID:" + UniHourRegID.ToString() + " bekreftet opp ok");
                                     // For an ignored hour refid is 0, so the history entry is
                                     // written with key "0".
-                                    itemHistory.UpdateOrInsertRegistryHistoryItem(refid.ToString(), 11, "1", "", UpdateRegistryHistoryOptions.Default);
+                                    itemHistory.UpdateOrInsertRegistryHistoryItem(refid.ToString(), (int)RegistryHistoryTypes.Hour, "1", "", UpdateRegistryHistoryOptions.Default);
                                 }
 
                                 OnProgress(new SyncProgressEventArgs(new Fennotor.Sync.SyncProgress(0, 0, iProgress, iMax, "Bekrefte Timer")));

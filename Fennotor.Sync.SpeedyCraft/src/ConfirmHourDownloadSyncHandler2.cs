@@ -143,7 +143,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             {
                                 this.OnMessage("Time nedlasting ID:" + UniHourRegID.ToString() + " bekreftet opp ok");
                                 // Ignored hours have intRefid 0, so their history key is "0".
-                                itemHistory.UpdateOrInsertRegistryHistoryItem(intRefid.ToString(), 11, "1", "", UpdateRegistryHistoryOptions.Default);
+                                itemHistory.UpdateOrInsertRegistryHistoryItem(intRefid.ToString(), (int)RegistryHistoryTypes.Hour, "1", "", UpdateRegistryHistoryOptions.Default);
                             }
 
                             OnProgress(new SyncProgressEventArgs(new Fennotor.Sync.SyncProgress(0, 0, iProgress, iMax, "Bekrefte Timer")));

@@ -181,7 +181,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             // holds whatever that conversion gives.
                             log.ExValue1 = HelpFunctions.StringToInt(_CustomerNr);
                             log.Description = "ExValue1=CustomerNr";
-                            _SyncManager.objMSLog.Write(MSLogType.Info, 12, (int)MSActionTypeEnum.Insert, "Customer deleted in SpeedyCraft", log, false);
+                            _SyncManager.objMSLog.Write(MSLogType.Info, (int)RegistryHistoryTypes.Customer, (int)MSActionTypeEnum.Insert, "Customer deleted in SpeedyCraft", log, false);
 
                             //Log to log file
                             OnMessage("Håndtering ID: " + _CustomerNr + " - OK");

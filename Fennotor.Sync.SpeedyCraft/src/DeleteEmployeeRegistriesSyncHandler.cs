@@ -202,7 +202,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             // Non-numeric employee numbers go through StringToInt.
                             log.ExValue1 = HelpFunctions.StringToInt(_EmployeeExternalID);
                             log.Description = "ExValue1=EmployeeNr";
-                            _SyncManager.objMSLog.Write(MSLogType.Info, 3, (int)MSActionTypeEnum.Insert, "Employee deleted in SpeedyCraft", log, false);
+                            _SyncManager.objMSLog.Write(MSLogType.Info, (int)RegistryHistoryTypes.Employee, (int)MSActionTypeEnum.Insert, "Employee deleted in SpeedyCraft", log, false);
 
                             //Log to log file
                             OnMessage("Håndtering ID: " + _EmployeeExternalID + " - OK");

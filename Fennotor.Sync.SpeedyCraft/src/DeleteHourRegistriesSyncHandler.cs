@@ -205,7 +205,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             // The comment text goes straight into the Description, so commas in it
                             // blur the key=value layout.
                             log.Description = "ExValue1=EmployeeNr,ExValue2=OrderNr,ExValue3=Amount,ExValue4=TransMainID:ActivityID=" + myServiceIDExt + ",Date=" + myServiceDateString + ",Comment=" + myComment + ",Error=" + _deleteResultMessage;
-                            _SyncManager.objMSLog.Write(MSLogType.Info, 11, (int)MSActionTypeEnum.Insert, "Hour deleted in SpeedyCraft", log, false);
+                            _SyncManager.objMSLog.Write(MSLogType.Info, (int)RegistryHistoryTypes.Hour, (int)MSActionTypeEnum.Insert, "Hour deleted in SpeedyCraft", log, false);
 
                         }
 

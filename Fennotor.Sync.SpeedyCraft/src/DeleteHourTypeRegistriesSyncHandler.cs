@@ -176,7 +176,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             // Non-numeric activity IDs go through StringToInt.
                             log.ExValue1 = HelpFunctions.StringToInt(myActivityExternalID);
                             log.Description = "ExValue1=ActivityID";
-                            _SyncManager.objMSLog.Write(MSLogType.Info, 1, (int)MSActionTypeEnum.Insert, "Timeart deleted in SpeedyCraft", log, false);
+                            _SyncManager.objMSLog.Write(MSLogType.Info, (int)RegistryHistoryTypes.HourType, (int)MSActionTypeEnum.Insert, "Timeart deleted in SpeedyCraft", log, false);
 
                             //Log to log file
                             OnMessage("Håndtering ID: " + myActivityExternalID + " - OK");
