@@ -35,7 +35,7 @@ namespace Fennotor.Sync.SpeedyCraft
             string statusDescription = "";
             SyncHandlerStatus status = SyncHandlerStatus.Ok;
             DateTime lastChange = DateTime.Now;
-            CSCProductSupplier ClassX = null;
+            CSCProductSupplier scProductSupplier = null;
 
             // Vi lagrer aldri noe og trenger derfor ikke LastChange.		
             try
@@ -56,7 +56,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     OnMessage("Håndtering av ikke eksisterende VareKreditor registre startet.");
                     // One SpeedyCraft object is reused for every row and is reopened with a new
                     // filter on each pass, so it is closed once, in the finally below.
-                    ClassX = syncManager.objSCImpExp.CreateProductSupplierObject();
+                    scProductSupplier = syncManager.objSCImpExp.CreateProductSupplierObject();
 
                     RegistryHistoryHelpLib reglib = new RegistryHistoryHelpLib(syncManager.Connection);
 
@@ -77,7 +77,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         String ExValue2 = ""; //Supplier Number
                         // Single quotes are doubled because the ID is placed inside a quoted
                         // filter string. An ID such as 12'3 becomes 12''3.
-                        bool ret = ClassX.Open("ProductSupplierIDExt='" + recordID.Replace("'", "''") + "'", "");
+                        bool ret = scProductSupplier.Open("ProductSupplierIDExt='" + recordID.Replace("'", "''") + "'", "");
                         if (ret != true)
                         {
                             SyncMessage = "Failed open tblProductSupplier table!";
@@ -85,19 +85,19 @@ namespace Fennotor.Sync.SpeedyCraft
 
                         // If the open succeeds but matches nothing, ret stays true. The record is
                         // then already gone from SpeedyCraft and only the history row is removed.
-                        if (ret == true && ClassX.Count > 0)
+                        if (ret == true && scProductSupplier.Count > 0)
                         {
                             // The product and supplier numbers are read before Delete, because the
                             // log entry needs them and they cannot be read once the record is
                             // gone.
-                            ClassX.GetProductIDExt(ref ExValue4);
-                            ClassX.GetSupplierIDExt(ref ExValue2);
+                            scProductSupplier.GetProductIDExt(ref ExValue4);
+                            scProductSupplier.GetSupplierIDExt(ref ExValue2);
 
                             // A result of -1 means the record is still on a device and SpeedyCraft
                             // removes it there first. It counts as a success, so the history row
                             // is dropped. 0 is a success, while -9 and any other value are
                             // failures.
-                            int deleteResult = ClassX.Delete();
+                            int deleteResult = scProductSupplier.Delete();
                             if (deleteResult == -9) { SyncMessage = "Failed remove. Unknown error occurred."; ret = false; }
                             else if (deleteResult == -1)
                             {
@@ -162,7 +162,7 @@ namespace Fennotor.Sync.SpeedyCraft
             finally
             {
                 // Closed after the loop or after an exception alike.
-                if (ClassX != null) ClassX.Close();
+                if (scProductSupplier != null) scProductSupplier.Close();
             }
 
             return new SyncRegisterResult

@@ -37,7 +37,7 @@ namespace Fennotor.Sync.SpeedyCraft
             DateTime lastChange = DateTime.Now;
 
             // Vi lagrer aldri noe og trenger derfor ikke LastChange.		
-            CSCStock ClassX = null;
+            CSCStock scStock = null;
             try
             {
                 // Vvelg ut alle registrene som er slettet opp mot Speedy fra tabellen vi skal slette
@@ -56,7 +56,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     OnMessage("Håndtering av ikke eksisterende VareLager registre startet.");
                     // One SpeedyCraft object is reused for every row and reopened on each pass,
                     // then closed once, in the finally below.
-                    ClassX = syncManager.objSCImpExp.CreateStockObject();
+                    scStock = syncManager.objSCImpExp.CreateStockObject();
 
                     RegistryHistoryHelpLib reglib = new RegistryHistoryHelpLib(syncManager.Connection);
 
@@ -76,7 +76,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         string recordID = dr["ID"].ToString();
                         // Single quotes are doubled because the ID is placed inside a quoted
                         // filter string.
-                        bool ret = ClassX.Open("StockIDExt='" + recordID.Replace("'", "''") + "'", "");
+                        bool ret = scStock.Open("StockIDExt='" + recordID.Replace("'", "''") + "'", "");
                         if (ret != true)
                         {
                             SyncMessage = "Failed open tblStock table!";
@@ -84,20 +84,20 @@ namespace Fennotor.Sync.SpeedyCraft
 
                         // If the open succeeds but matches nothing, ret stays true and only the
                         // history row is removed.
-                        if (ret == true && ClassX.Count > 0)
+                        if (ret == true && scStock.Count > 0)
                         {
                             // Storage, product and quantity are captured before Delete, because
                             // the log entry needs them once the record is gone.
-                            ClassX.GetProductIDExt(ref ExValue4);
-                            ClassX.GetStorageIDExt(ref ExValue2);
+                            scStock.GetProductIDExt(ref ExValue4);
+                            scStock.GetStorageIDExt(ref ExValue2);
                             // Quantity is turned into text here and parsed back with
                             // StringToDecimal for ExValue3, so the log entry depends on that round
                             // trip.
-                            ExValue3 = ClassX.Quantity.ToString();
+                            ExValue3 = scStock.Quantity.ToString();
 
                             // A result of -1 means the record is still on a device and counts as a
                             // success. 0 is a success, while -9 and any other value are failures.
-                            int deleteResult = ClassX.Delete();
+                            int deleteResult = scStock.Delete();
                             if (deleteResult == -9) { SyncMessage = "Failed remove. Unknown error occurred."; ret = false; }
                             else if (deleteResult == -1)
                             {
@@ -159,7 +159,7 @@ namespace Fennotor.Sync.SpeedyCraft
             finally
             {
                 // Closed after the loop or after an exception alike.
-                if (ClassX != null) ClassX.Close();
+                if (scStock != null) scStock.Close();
             }
 
             return new SyncRegisterResult

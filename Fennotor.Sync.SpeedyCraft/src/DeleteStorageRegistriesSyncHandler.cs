@@ -37,7 +37,7 @@ namespace Fennotor.Sync.SpeedyCraft
             DateTime lastChange = DateTime.Now;
 
             // Vi lagrer aldri noe og trenger derfor ikke LastChange.		
-            CSCStorage ClassX = null;
+            CSCStorage scStorage = null;
             try
             {
                 // Vvelg ut alle registrene som er slettet opp mot Speedy fra tabellen vi skal slette
@@ -58,7 +58,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     OnMessage("Håndtering av ikke eksisterende Lager registre startet.");
                     // One SpeedyCraft object is reused for every row and reopened on each pass,
                     // then closed once, in the finally below.
-                    ClassX = syncManager.objSCImpExp.CreateStorageObject();
+                    scStorage = syncManager.objSCImpExp.CreateStorageObject();
 
                     RegistryHistoryHelpLib reglib = new RegistryHistoryHelpLib(syncManager.Connection);
 
@@ -73,7 +73,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         string recordID = dr["ID"].ToString();
                         // Single quotes are doubled because the ID is placed inside a quoted
                         // filter string.
-                        bool ret = ClassX.Open("StorageIDExt='" + recordID.Replace("'", "''") + "'", "");
+                        bool ret = scStorage.Open("StorageIDExt='" + recordID.Replace("'", "''") + "'", "");
 
                         if (ret != true)
                         {
@@ -82,15 +82,15 @@ namespace Fennotor.Sync.SpeedyCraft
 
                         // If the open succeeds but matches nothing, ret stays true and only the
                         // history row is removed.
-                        if (ret == true && ClassX.Count > 0)
+                        if (ret == true && scStorage.Count > 0)
                         {
                             // This action will not be registred in change log, set to invisible and save first
-                            ClassX.ShowRecord = false;
+                            scStorage.ShowRecord = false;
                             // The record is hidden and saved before Delete is called, so it is
                             // already out of view if the delete is refused.
-                            ClassX.Save();
+                            scStorage.Save();
 
-                            int deleteResult = ClassX.Delete();
+                            int deleteResult = scStorage.Delete();
                             bool NotAUsable = false;
                             // A result of -10 means the storage is used in a StorageTransfer. It
                             // leaves ret unchanged, and the NotAUsable branch below decides the
@@ -107,7 +107,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             // For -10, ret comes out true, so the history row is dropped even
                             // though the storage was not deleted. SyncMessage still holds the -10
                             // text, but it is not shown because ret is true.
-                            if (NotAUsable) { ClassX.ShowRecord = false; ret = !ClassX.ShowRecord; }
+                            if (NotAUsable) { scStorage.ShowRecord = false; ret = !scStorage.ShowRecord; }
                         }
 
                         if (ret == true)
@@ -161,7 +161,7 @@ namespace Fennotor.Sync.SpeedyCraft
             finally
             {
                 // Closed after the loop or after an exception alike.
-                if (ClassX != null) ClassX.Close();
+                if (scStorage != null) scStorage.Close();
             }
 
             return new SyncRegisterResult

@@ -52,7 +52,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     OnMessage("Håndtering av ikke eksisterende Leverandør registre startet.");
                     // One SpeedyCraft object is reused for every row and reopened on each pass,
                     // then closed once after the loop.
-                    CSCSupplier ClassX = syncManager.objSCImpExp.CreateSupplierObject();
+                    CSCSupplier scSupplier = syncManager.objSCImpExp.CreateSupplierObject();
 
                     RegistryHistoryHelpLib reglib = new RegistryHistoryHelpLib(syncManager.Connection);
 
@@ -66,15 +66,15 @@ namespace Fennotor.Sync.SpeedyCraft
                         string recordID = dr["SupplierID"].ToString();
                         // Single quotes are doubled because the ID is placed inside a quoted
                         // filter string.
-                        bool ret = ClassX.Open("SupplierIDExt='" + recordID.Replace("'", "''") + "'", "");
+                        bool ret = scSupplier.Open("SupplierIDExt='" + recordID.Replace("'", "''") + "'", "");
 
                         if (ret == true)
                         {
                             // If the open succeeds but matches nothing, ret stays true and only
                             // the history row is removed.
-                            if (ClassX.Count > 0)
+                            if (scSupplier.Count > 0)
                             {
-                                int deleteResult = ClassX.Delete();
+                                int deleteResult = scSupplier.Delete();
                                 bool NotAUsable = false;
                                 // -10 means the supplier is used in an AssignmentProduct and -11
                                 // means it is used in an Order. Both are resolved by the
@@ -95,7 +95,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 }
                                 // For -10 and -11 the supplier is hidden and saved instead; the
                                 // history row is dropped only when that save succeeds.
-                                if (NotAUsable) { ClassX.ShowRecord = false; ret = ClassX.Save() && !ClassX.ShowRecord; }
+                                if (NotAUsable) { scSupplier.ShowRecord = false; ret = scSupplier.Save() && !scSupplier.ShowRecord; }
                             }
                         }
                         else
@@ -134,7 +134,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         // Oppdaterer progress
                         OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, cnt, maxcnt, "Leverandør")));
                     }
-                    ClassX.Close();
+                    scSupplier.Close();
                     OnMessage("Håndtering av ikke eksisterende Leverandør ferdig.");
                 }
             }
