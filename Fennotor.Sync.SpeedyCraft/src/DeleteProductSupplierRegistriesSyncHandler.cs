@@ -73,8 +73,8 @@ namespace Fennotor.Sync.SpeedyCraft
 
                         string recordID = dr["ProductSupplierID"].ToString();
 
-                        String ExValue4 = ""; //Product Number
-                        String ExValue2 = ""; //Supplier Number
+                        String productNr = ""; //Product Number
+                        String supplierNr = ""; //Supplier Number
                         // Single quotes are doubled because the ID is placed inside a quoted
                         // filter string. An ID such as 12'3 becomes 12''3.
                         bool ret = scProductSupplier.Open("ProductSupplierIDExt='" + recordID.Replace("'", "''") + "'", "");
@@ -90,8 +90,8 @@ namespace Fennotor.Sync.SpeedyCraft
                             // The product and supplier numbers are read before Delete, because the
                             // log entry needs them and they cannot be read once the record is
                             // gone.
-                            scProductSupplier.GetProductIDExt(ref ExValue4);
-                            scProductSupplier.GetSupplierIDExt(ref ExValue2);
+                            scProductSupplier.GetProductIDExt(ref productNr);
+                            scProductSupplier.GetSupplierIDExt(ref supplierNr);
 
                             // A result of -1 means the record is still on a device and SpeedyCraft
                             // removes it there first. It counts as a success, so the history row
@@ -131,8 +131,8 @@ namespace Fennotor.Sync.SpeedyCraft
                             // the log entry. ExValue4 keeps the product number as text.
                             MSLogEntry entry = new MSLogEntry();
                             entry.ExValue1 = HelpFunctions.StringToInt(recordID);
-                            entry.ExValue2 = HelpFunctions.StringToInt(ExValue2);
-                            entry.ExValue4 = ExValue4;
+                            entry.ExValue2 = HelpFunctions.StringToInt(supplierNr);
+                            entry.ExValue4 = productNr;
                             entry.Description = "ExValue1=ProductSupplierID,ExValue2=SupplierID,ExValue4=ProductNr";
                             syncManager.objMSLog.Write(MSLogType.Normal, (int)RegistryHistoryTypes.ProductSupplier, (int)MSLogOperation.Delete, "Product supplier deleted in SpeedyCraft", entry, false);
 

@@ -69,9 +69,9 @@ namespace Fennotor.Sync.SpeedyCraft
                         // Utfører handling
                         string SyncMessage = "";
 
-                        string ExValue2 = ""; // Store
-                        string ExValue4 = ""; // product
-                        string ExValue3 = ""; // Quantity
+                        string storageNr = ""; // Store
+                        string productNr = ""; // product
+                        string quantity = ""; // Quantity
 
                         string recordID = dr["ID"].ToString();
                         // Single quotes are doubled because the ID is placed inside a quoted
@@ -88,12 +88,12 @@ namespace Fennotor.Sync.SpeedyCraft
                         {
                             // Storage, product and quantity are captured before Delete, because
                             // the log entry needs them once the record is gone.
-                            scStock.GetProductIDExt(ref ExValue4);
-                            scStock.GetStorageIDExt(ref ExValue2);
+                            scStock.GetProductIDExt(ref productNr);
+                            scStock.GetStorageIDExt(ref storageNr);
                             // Quantity is turned into text here and parsed back with
                             // StringToDecimal for ExValue3, so the log entry depends on that round
                             // trip.
-                            ExValue3 = scStock.Quantity.ToString();
+                            quantity = scStock.Quantity.ToString();
 
                             // A result of -1 means the record is still on a device and counts as a
                             // success. 0 is a success, while -9 and any other value are failures.
@@ -129,9 +129,9 @@ namespace Fennotor.Sync.SpeedyCraft
                         {
                             MSLogEntry entry = new MSLogEntry();
                             entry.ExValue1 = HelpFunctions.StringToInt(recordID);
-                            entry.ExValue2 = HelpFunctions.StringToInt(ExValue2);
-                            entry.ExValue4 = ExValue4;
-                            entry.ExValue3 = HelpFunctions.StringToDecimal(ExValue3);
+                            entry.ExValue2 = HelpFunctions.StringToInt(storageNr);
+                            entry.ExValue4 = productNr;
+                            entry.ExValue3 = HelpFunctions.StringToDecimal(quantity);
 
                             entry.Description = "ExValue1=StockID,ExValue2=StorageNr,ExValue4=ProductNr,ExValue3=Quantity";
                             syncManager.objMSLog.Write(MSLogType.Normal, (int)RegistryHistoryTypes.Stock, (int)MSLogOperation.Delete, "Stock deleted in SpeedyCraft", entry, false);
