@@ -112,8 +112,8 @@ namespace Fennotor.Sync.SpeedyCraft
                 _sqlRegHistory += " where tm.ID is null and TypeRef=" + (int)RegistryHistoryTypes.Hour;
 
 
-                DataTable myQuery = _SyncManager.Connection.ExecuteDataTable(_sqlRegHistory);
-                if ((myQuery != null) && (myQuery.Rows.Count > 0))
+                DataTable myRegHistoryDataTable = _SyncManager.Connection.ExecuteDataTable(_sqlRegHistory);
+                if ((myRegHistoryDataTable != null) && (myRegHistoryDataTable.Rows.Count > 0))
                 {
 
                     //Write to Log if cellback exists
@@ -129,8 +129,8 @@ namespace Fennotor.Sync.SpeedyCraft
                     String myServiceIDExt = "";
                     String myServiceDateString = "";
                     Int32 myRecordIndex = 0;
-                    Int32 myCount = myQuery.Rows.Count;
-                    foreach (DataRow dr in myQuery.Rows)
+                    Int32 myCount = myRegHistoryDataTable.Rows.Count;
+                    foreach (DataRow dr in myRegHistoryDataTable.Rows)
                     {
                         myRecordIndex++;
 

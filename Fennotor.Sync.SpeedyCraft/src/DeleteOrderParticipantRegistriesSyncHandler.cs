@@ -42,7 +42,7 @@ namespace Fennotor.Sync.SpeedyCraft
             string statusDescription = "";
             SyncHandlerStatus resultStatus = SyncHandlerStatus.OK;
             DateTime syncStart = DateTime.Now;
-            SCImpExpNET.CSCAssignment o_SC = null;
+            SCImpExpNET.CSCAssignment Assignment_SC = null;
 
 
             try
@@ -65,7 +65,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         sm.log.Debug("Håndtering av ikke eksisterende Ordre deltagere registre startet.");
                         // One assignment object is reused for every row and closed once, in the
                         // finally below.
-                        o_SC = sm.objSCImpExp.CreateAssignmentObject();
+                        Assignment_SC = sm.objSCImpExp.CreateAssignmentObject();
 
                         //Opprett klasse for oppdatering av history tabellen
                         var regHelper = new RegistryHistoryHelpLib(sm.Connection);
@@ -79,12 +79,12 @@ namespace Fennotor.Sync.SpeedyCraft
                             ErrStr = "";
                             // Single quotes are doubled so an order number containing a quote
                             // cannot break the filter.
-                            OK = o_SC.Open("AssignmentIDExt='" + row["uni_ordrenr"].ToString().Replace("'", "''") + "'", "");
+                            OK = Assignment_SC.Open("AssignmentIDExt='" + row["uni_ordrenr"].ToString().Replace("'", "''") + "'", "");
                             if (!OK)
                                 ErrStr += "Crash on open order!";
                             if (OK)
                             {
-                                int errCode = o_SC.ParticipantRemove(row["EmployeeNo"].ToString());
+                                int errCode = Assignment_SC.ParticipantRemove(row["EmployeeNo"].ToString());
                                 switch (errCode)
                                 {
                                     // 1 means the employee was not on the order, which is already
@@ -176,7 +176,7 @@ namespace Fennotor.Sync.SpeedyCraft
             finally
             {
                 // Closed after the loop or after an exception alike.
-                if (o_SC != null) o_SC.Close();
+                if (Assignment_SC != null) Assignment_SC.Close();
             }
 
             return new SyncRegisterResult

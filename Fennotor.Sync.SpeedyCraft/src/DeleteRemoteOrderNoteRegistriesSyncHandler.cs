@@ -52,11 +52,11 @@ namespace Fennotor.Sync.SpeedyCraft
                 // the last saved run are fetched.
                 var maxRowVersion = mgr.RowVersionService.GetRowVersion(Type);
 
-                var objClass = mgr.objSCImpExp.CreateAssignmentNoteObject();
+                var scNote = mgr.objSCImpExp.CreateAssignmentNoteObject();
 
                 // ShowRecord = 0 picks notes that were removed in SpeedyCraft. AssignmentNoteIDExt
                 // IS NOT NULL limits the set to notes that came from Uni.
-                var success = objClass.Open($"AssignmentNoteIDExt IS NOT NULL AND ShowRecord = 0 AND RowVersion > {maxRowVersion}", "");
+                var success = scNote.Open($"AssignmentNoteIDExt IS NOT NULL AND ShowRecord = 0 AND RowVersion > {maxRowVersion}", "");
 
                 if (success == false)
                 {
@@ -72,7 +72,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 }
 
                 // When nothing matches, the saved row version is left unchanged.
-                if (objClass.Count == 0)
+                if (scNote.Count == 0)
                 {
                     return new SyncRegisterResult
                     {
@@ -89,7 +89,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 long rowVersion = maxRowVersion;
                 long failedRowVersion = long.MaxValue;
                 var count = 0;
-                int total = objClass.Count;
+                int total = scNote.Count;
 
                 OnMessage("Behandling av notater slettet i SpeedyCraft har startet");
 
@@ -102,7 +102,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, count, total, DisplayName)));
 
                     // Get the non existing id and delete notes
-                    int.TryParse(objClass.AssignmentNoteIDExt, out var assignmentNoteId);
+                    int.TryParse(scNote.AssignmentNoteIDExt, out var assignmentNoteId);
                     // If the ID cannot be parsed, TryParse leaves it at 0. Such a note is skipped,
                     // and its row version does not count toward the mark.
                     if (assignmentNoteId != 0)
@@ -129,15 +129,15 @@ WHERE Id = @NoteId
                                 // advancing the row version or writing to the log, and the saved
                                 // mark stays below this note. The do/while condition still calls
                                 // MoveNext.
-                                failedRowVersion = Math.Min(failedRowVersion, objClass.RowVersion - 1);
+                                failedRowVersion = Math.Min(failedRowVersion, scNote.RowVersion - 1);
                                 continue;
                             }
                         }
 
                         // Set row version
-                        if (objClass.RowVersion > rowVersion)
+                        if (scNote.RowVersion > rowVersion)
                         {
-                            rowVersion = objClass.RowVersion;
+                            rowVersion = scNote.RowVersion;
                         }
 
                         // Log
@@ -146,7 +146,7 @@ WHERE Id = @NoteId
 
                         OnMessage($"Behandling av notat med ID {assignmentNoteId} - OK");
                     }
-                } while (objClass.MoveNext());
+                } while (scNote.MoveNext());
 
                 // Save row version
                 mgr.RowVersionService.SaveRowVersionForHandler(Type, Math.Min(rowVersion, failedRowVersion));
