@@ -123,10 +123,10 @@ namespace Fennotor.Sync.SpeedyCraft
                                     iProgress++;
                                     string RefNr = "";
                                     string ParentRefNr = "";
-                                    string strSupplierID = "";
+                                    string strCustomerID = "";
                                     string strDescription = "";
                                     string strSchemaDesc = "";
-                                    string strQualityControlID = "";
+                                    string strErrorDesc = "";
                                     
                                     // For an order attachment the owner is the order itself, so
                                     // the field-app order id is taken directly.
@@ -144,7 +144,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                         { 
                                             // Without the form row RefNr stays empty, so the order
                                             // open below matches no order and the error text builds up.
-                                            strQualityControlID += " Open AssignmentQualityControl failed! "; 
+                                            strErrorDesc += " Open AssignmentQualityControl failed! "; 
                                         }
                                         if (bRes) 
                                         { 
@@ -181,16 +181,16 @@ namespace Fennotor.Sync.SpeedyCraft
                                     }
                                     else
                                     {
-                                        strQualityControlID += "Failed open order!";
+                                        strErrorDesc += "Failed open order!";
                                         bRes = false;
                                         // Without its order the attachment is not queued; it keeps its flag.
-                                        this.OnMessage("Error syncronizing order " + RefNr + " vedlegg " + oAttachment.FileName + " ERROR: " + strQualityControlID);
-                                        mgr.log.Error("Error syncronizing order " + RefNr + " vedlegg " + oAttachment.FileName + " ERROR: " + strQualityControlID);
+                                        this.OnMessage("Error syncronizing order " + RefNr + " vedlegg " + oAttachment.FileName + " ERROR: " + strErrorDesc);
+                                        mgr.log.Error("Error syncronizing order " + RefNr + " vedlegg " + oAttachment.FileName + " ERROR: " + strErrorDesc);
                                         continue;
                                     }
 
                                     string strRefnr = oAssignment.AssignmentIDExt;
-                                    oAssignment.GetCustomerIDExt(ref strSupplierID);
+                                    oAssignment.GetCustomerIDExt(ref strCustomerID);
                                     // A top-level order has no parent, so its own accounting
                                     // number stands in as parent.
                                     oAssignment.GetParentAssignmentIDExt(ref ParentRefNr); ParentRefNr = ParentRefNr == "" ? strRefnr : ParentRefNr;
@@ -225,7 +225,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                         bRes = oAttachment.Save();
                                         if (!bRes) 
                                         { 
-                                            strQualityControlID += " Failed save oAttachment!"; 
+                                            strErrorDesc += " Failed save oAttachment!"; 
                                         }
                                     }
                                     else
@@ -235,8 +235,8 @@ namespace Fennotor.Sync.SpeedyCraft
 
                                     if (!bRes)
                                     {
-                                        this.OnMessage("Error syncronizing order " + strRefnr + " vedlegg " + strFilename + " ERROR: " + strQualityControlID);
-                                        mgr.log.Error("Error syncronizing order " + strRefnr + " vedlegg " + strFilename + " ERROR: " + strQualityControlID);
+                                        this.OnMessage("Error syncronizing order " + strRefnr + " vedlegg " + strFilename + " ERROR: " + strErrorDesc);
+                                        mgr.log.Error("Error syncronizing order " + strRefnr + " vedlegg " + strFilename + " ERROR: " + strErrorDesc);
                                     }
 
                                     OnProgress(new SyncProgressEventArgs(new Fennotor.Sync.SyncProgress(0, 0, iProgress, iMax, "Ordre vedlegg")));

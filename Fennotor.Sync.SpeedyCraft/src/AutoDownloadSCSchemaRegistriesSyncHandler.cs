@@ -114,7 +114,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 {
                                     iProgress++;
                                     string strParentRefnr = "";
-                                    string strSupplierID = "";
+                                    string strCustomerID = "";
                                     string strSchemaDesc = "";
                                     string strErrorDesc = "";
 
@@ -143,7 +143,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                     }
 
                                     string strRefnr = oAssignment.AssignmentIDExt;
-                                    oAssignment.GetCustomerIDExt(ref strSupplierID);
+                                    oAssignment.GetCustomerIDExt(ref strCustomerID);
                                     // A top-level order uses its own number as parent.
                                     oAssignment.GetParentAssignmentIDExt(ref strParentRefnr); strParentRefnr = strParentRefnr == "" ? strRefnr : strParentRefnr;
 
