@@ -200,10 +200,9 @@ namespace Fennotor.Sync.SpeedyCraft
 
                                     ImportDataItem data = new ImportDataItem();
 
-                                    var IntegrationImportAgent = mgr.SyncConnectionInfo.SpeedyCraftIntegrationImportAgent;
                                     data.Connection = mgr.Connection;
                                     data.Import_SourceRef = mgr.ImportSourceRef;
-                                    data.ImportAgentRef = IntegrationImportAgent;
+                                    data.ImportAgentRef = mgr.SyncConnectionInfo.SpeedyCraftIntegrationImportAgent;
                                     data.Import_HandlerRef = 5;
                                     SCAttachmentModel item = new SCAttachmentModel();
 

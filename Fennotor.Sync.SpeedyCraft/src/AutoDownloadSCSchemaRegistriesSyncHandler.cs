@@ -164,16 +164,15 @@ namespace Fennotor.Sync.SpeedyCraft
 
                                     ImportDataItem data = new ImportDataItem();
 
-                                    var IntegrationImportAgent = mgr.SyncConnectionInfo.SpeedyCraftIntegrationImportAgent;
                                     data.Connection = mgr.Connection;
                                     data.Import_SourceRef = mgr.ImportSourceRef;
-                                    data.ImportAgentRef = IntegrationImportAgent;
+                                    data.ImportAgentRef = mgr.SyncConnectionInfo.SpeedyCraftIntegrationImportAgent;
                                     data.Import_HandlerRef = 6;
                                     SCSchemaModel item = new SCSchemaModel();
 
                                     item.DocID = oAssignmentQualityControl.AssignmentQualityControlID;
                                     item.Description = strDescription;
-                                    item.FileName = strOrderDesc.ToString();
+                                    item.FileName = strOrderDesc;
                                     // The check above let only int order numbers through.
                                     item.OrderNr = int.Parse(strRefnr);
                                     data.Description = "SpeedyCraft -> Uni Schema download (auto).";

@@ -127,7 +127,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                     bResUpdate = oAssignService.SetAssignmentServiceIDExt(strRefNr);
                                     if (!bResUpdate) { strError = strError + "Feiled set TransMain ID " + strRefNr + " to AssignmentServiceIDExt!"; }
 
-                                    if (bResUpdate) { oAssignService.AssignmentServiceIDText = strRefNr.ToString(); }
+                                    if (bResUpdate) { oAssignService.AssignmentServiceIDText = strRefNr; }
 
                                     if (bResUpdate)
                                     {
