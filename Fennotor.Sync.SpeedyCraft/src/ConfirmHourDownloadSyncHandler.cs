@@ -89,10 +89,10 @@ namespace Fennotor.Sync.SpeedyCraft
                                 else
                                 {
                                     // check if import is set to Status=-3 = IGNORE
-                                    int sta = mgr.Connection.GetSQLDefault<int>($"select top 1 CAST(ISNULL(Status,0) as INTEGER) as it from t..Import_TransMain where ImportAgentRef=800 and ISNULL(ImportExternalID,0) = {UniHourRegID}", 0);
+                                    int importStatus = mgr.Connection.GetSQLDefault<int>($"select top 1 CAST(ISNULL(Status,0) as INTEGER) as it from t..Import_TransMain where ImportAgentRef=800 and ISNULL(ImportExternalID,0) = {UniHourRegID}", 0);
                                     // Status -3 marks an ignored import; this only matters when no
                                     // transaction reference was found above.
-                                    if(sta == -3)
+                                    if(importStatus == -3)
                                     {
                                         // Import was set to IGNORE, indicating the hour was not exported from UNI to Speedy and we have not information about export of the hour.
                                         //  - use IGN as reference to indicate the hour record was set to ignore

@@ -90,10 +90,10 @@ namespace Fennotor.Sync.SpeedyCraft
                             {
                                 strPosition = "2";
                                 // check if import is set to Status=-3 = IGNORE
-                                int sta = mgr.Connection.GetSQLDefault<int>($"select top 1 CAST(ISNULL(Status,0) as INTEGER) as it from t..Import_TransMain where ImportAgentRef=800 and ISNULL(ImportExternalID,0) = {UniHourRegID}", 0);
+                                int importStatus = mgr.Connection.GetSQLDefault<int>($"select top 1 CAST(ISNULL(Status,0) as INTEGER) as it from t..Import_TransMain where ImportAgentRef=800 and ISNULL(ImportExternalID,0) = {UniHourRegID}", 0);
                                 // -3 means the import was set to ignore; any other status,
                                 // including the default 0, leaves the hour for later.
-                                if (sta == -3)
+                                if (importStatus == -3)
                                 {
                                     // Import was set to IGNORE, indicating the hour was not exported from UNI to Speedy and we have not information about export of the hour.
                                     //  - use IGN as reference to indicate the hour record was set to ignore

@@ -146,7 +146,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 // Get Employees that must resyncronize PDA's
                 // check and set value in infotavle
 
-                String _sqlEmployeesResyncronizePD = @"
+                String _sqlEmployeesResynchronizePDA = @"
 select distinct em.Lastname as EmployeeName from tblEmployee em
 inner join tblAssignmentProduct ap on ap.RegEmployeeID = em.EmployeeID
 where ap.UpdateInfoExt in (51,52)
@@ -158,7 +158,7 @@ inner join tblAssignmentService ah on ah.RegEmployeeID = em.EmployeeID
 where ah.UpdateInfoExt in (51,52)
 ";
 
-                if (!myQueryObj.Open(_sqlEmployeesResyncronizePD))
+                if (!myQueryObj.Open(_sqlEmployeesResynchronizePDA))
                 {
                     OnMessage("Failed get what employees must resynchronize PDA's!");
                     _SyncManager.log.Error("Failed get what employees must resynchronize PDA's!");
