@@ -81,7 +81,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             if ((Category_SC.Count > 0))
                             {
                                 int response = Category_SC.Delete();
-                                var useNotUsed = false;
+                                var hideRecord = false;
                                 switch (response)
                                 {
                                     case -9:
@@ -99,7 +99,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                     // hidden rather than deleted.
                                     case -10:
                                         ErrStr = "Failed remove. Category used in a Product.";
-                                        useNotUsed = true; //Flag record as unused and do not Sync!
+                                        hideRecord = true; //Flag record as unused and do not Sync!
                                         break;
                                     default:
                                         ErrStr = "Failed remove. Unhandled exception!";
@@ -110,7 +110,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 // ShowRecord is set to false and OK takes the inverse of its new
                                 // value, so the run counts as a success and the history row is
                                 // cleared.
-                                if (useNotUsed)
+                                if (hideRecord)
                                 {
                                     Category_SC.ShowRecord = false; //Flag record as unused and do not Sync!
                                     OK = !Category_SC.ShowRecord;

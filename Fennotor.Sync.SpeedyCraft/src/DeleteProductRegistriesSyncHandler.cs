@@ -95,7 +95,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 if (OK)
                                 {
                                     int response = Product_SC.Delete();
-                                    var useNotUsed = false;
+                                    var hideRecord = false;
                                     switch (response)
                                     {
                                         case -9:
@@ -114,19 +114,19 @@ namespace Fennotor.Sync.SpeedyCraft
                                         // counts as handled.
                                         case -10:
                                             ErrStr = "Failed remove. Product used in an AssignmentProduct.";
-                                            useNotUsed = true; //Flag record as unused and do not Sync!
+                                            hideRecord = true; //Flag record as unused and do not Sync!
                                             break;
                                         case -11:
                                             ErrStr = "Failed remove. Product used in an OrderItem.";
-                                            useNotUsed = true; //Flag record as unused and do not Sync!
+                                            hideRecord = true; //Flag record as unused and do not Sync!
                                             break;
                                         case -12:
                                             ErrStr = "Failed remove. Product used in a StorageTransfer.";
-                                            useNotUsed = true; //Flag record as unused and do not Sync!
+                                            hideRecord = true; //Flag record as unused and do not Sync!
                                             break;
                                         case -13:
                                             ErrStr = "Failed remove. Product used in a Stock.";
-                                            useNotUsed = true; //Flag record as unused and do not Sync!
+                                            hideRecord = true; //Flag record as unused and do not Sync!
                                             break;
                                         default:
                                             ErrStr = "Failed remove. Unhandled exception!";
@@ -137,7 +137,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                     // OK takes the inverse of the new ShowRecord value, so a
                                     // product that is still referenced but hidden counts as a
                                     // success.
-                                    if (useNotUsed)
+                                    if (hideRecord)
                                     {
                                         Product_SC.ShowRecord = false; //Flag record as unused and do not Sync!
                                         OK = !Product_SC.ShowRecord;

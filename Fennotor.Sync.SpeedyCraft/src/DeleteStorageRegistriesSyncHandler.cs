@@ -91,12 +91,12 @@ namespace Fennotor.Sync.SpeedyCraft
                             scStorage.Save();
 
                             int deleteResult = scStorage.Delete();
-                            bool NotAUsable = false;
+                            bool hideRecord = false;
                             // A result of -10 means the storage is used in a StorageTransfer. It
-                            // leaves ret unchanged, and the NotAUsable branch below decides the
+                            // leaves ret unchanged, and the hideRecord branch below decides the
                             // outcome.
                             if (deleteResult == -9) { SyncMessage = "Failed remove. Unknown error occurred."; ret = false; } // Unknown error
-                            else if (deleteResult == -10) { SyncMessage = "Failed remove. Storage used in a StorageTransfer."; NotAUsable = true; }  // Storage in StorageTransfer
+                            else if (deleteResult == -10) { SyncMessage = "Failed remove. Storage used in a StorageTransfer."; hideRecord = true; }  // Storage in StorageTransfer
                             else if (deleteResult == -1)
                             {
                                 OnMessage($"INFO: The storage {recordID} is on a device. SpeedyCraft will try to delete the storage from all devices first.");
@@ -107,7 +107,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             // For -10, ret comes out true, so the history row is dropped even
                             // though the storage was not deleted. SyncMessage still holds the -10
                             // text, but it is not shown because ret is true.
-                            if (NotAUsable) { scStorage.ShowRecord = false; ret = !scStorage.ShowRecord; }
+                            if (hideRecord) { scStorage.ShowRecord = false; ret = !scStorage.ShowRecord; }
                         }
 
                         if (ret == true)

@@ -75,17 +75,17 @@ namespace Fennotor.Sync.SpeedyCraft
                             if (scSupplier.Count > 0)
                             {
                                 int deleteResult = scSupplier.Delete();
-                                bool NotAUsable = false;
+                                bool hideRecord = false;
                                 // -10 means the supplier is used in an AssignmentProduct and -11
                                 // means it is used in an Order. Both are resolved by the
-                                // NotAUsable branch below. -1 means it is on a device and counts
+                                // hideRecord branch below. -1 means it is on a device and counts
                                 // as a success. 0 is a success, while -9 and any other value are
                                 // failures.
                                 switch (deleteResult)
                                 {
                                     case -9: SyncMessage = "Failed remove. Unknown error occurred."; ret = false; break; // Unknown error
-                                    case -10: SyncMessage = "Failed remove. Supplier used in an AssignmentProduct."; NotAUsable = true; break; // Supplier not transfered to assow. but used in a product
-                                    case -11: SyncMessage = "Failed remove. Supplier used in Order."; NotAUsable = true; break;  // Supplier used in an Order
+                                    case -10: SyncMessage = "Failed remove. Supplier used in an AssignmentProduct."; hideRecord = true; break; // Supplier not transfered to assow. but used in a product
+                                    case -11: SyncMessage = "Failed remove. Supplier used in Order."; hideRecord = true; break;  // Supplier used in an Order
                                     case -1:
                                         OnMessage($"INFO: The supplier {recordID} is on a device. SpeedyCraft will try to delete the supplier from all devices first.");
                                         ret = true;
@@ -95,7 +95,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 }
                                 // For -10 and -11 the supplier is hidden and saved instead; the
                                 // history row is dropped only when that save succeeds.
-                                if (NotAUsable) { scSupplier.ShowRecord = false; ret = scSupplier.Save() && !scSupplier.ShowRecord; }
+                                if (hideRecord) { scSupplier.ShowRecord = false; ret = scSupplier.Save() && !scSupplier.ShowRecord; }
                             }
                         }
                         else
