@@ -114,7 +114,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 {
                                     iProgress++;
                                     string strParentRefnr = "";
-                                    string strSupplierID = "";
+                                    string strCustomerID = "";
                                     string strSchemaDesc = "";
                                     string strErrorDesc = "";
 
@@ -143,7 +143,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                     }
 
                                     string strRefnr = oAssignment.AssignmentIDExt;
-                                    oAssignment.GetCustomerIDExt(ref strSupplierID);
+                                    oAssignment.GetCustomerIDExt(ref strCustomerID);
                                     // A top-level order uses its own number as parent.
                                     oAssignment.GetParentAssignmentIDExt(ref strParentRefnr); strParentRefnr = strParentRefnr == "" ? strRefnr : strParentRefnr;
 
@@ -164,16 +164,15 @@ namespace Fennotor.Sync.SpeedyCraft
 
                                     ImportDataItem data = new ImportDataItem();
 
-                                    var IntegrationImportAgent = mgr.SyncConnectionInfo.SpeedyCraftIntegrationImportAgent;
                                     data.Connection = mgr.Connection;
                                     data.Import_SourceRef = mgr.ImportSourceRef;
-                                    data.ImportAgentRef = IntegrationImportAgent;
+                                    data.ImportAgentRef = mgr.SyncConnectionInfo.SpeedyCraftIntegrationImportAgent;
                                     data.Import_HandlerRef = 6;
                                     SCSchemaModel item = new SCSchemaModel();
 
                                     item.DocID = oAssignmentQualityControl.AssignmentQualityControlID;
                                     item.Description = strDescription;
-                                    item.FileName = strOrderDesc.ToString();
+                                    item.FileName = strOrderDesc;
                                     // The check above let only int order numbers through.
                                     item.OrderNr = int.Parse(strRefnr);
                                     data.Description = "SpeedyCraft -> Uni Schema download (auto).";

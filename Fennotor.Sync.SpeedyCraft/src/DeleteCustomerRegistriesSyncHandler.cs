@@ -83,13 +83,13 @@ namespace Fennotor.Sync.SpeedyCraft
 
                     myObjCustomer = _SyncManager.objSCImpExp.CreateCustomerObject();
                     RegistryHistoryHelpLib myRegistryHistoryLib = new RegistryHistoryHelpLib(_SyncManager.Connection);
-                    Int32 myMax = 0;
+                    Int32 myRecordIndex = 0;
                     Int32 myCount = myRegHistoryDataTable.Rows.Count;
 
                     Boolean _Result = false;
                     foreach (DataRow dr in myRegHistoryDataTable.Rows)
                     {
-                        myMax++;
+                        myRecordIndex++;
 
                         String _deleteResultMessage = "";
                         String _CustomerNr = dr["CustomerID"].ToString();
@@ -181,14 +181,14 @@ namespace Fennotor.Sync.SpeedyCraft
                             // holds whatever that conversion gives.
                             log.ExValue1 = HelpFunctions.StringToInt(_CustomerNr);
                             log.Description = "ExValue1=CustomerNr";
-                            _SyncManager.objMSLog.Write(MSLogType.Info, 12, (int)MSActionTypeEnum.Insert, "Customer deleted in SpeedyCraft", log, false);
+                            _SyncManager.objMSLog.Write(MSLogType.Info, (int)RegistryHistoryTypes.Customer, (int)MSActionTypeEnum.Insert, "Customer deleted in SpeedyCraft", log, false);
 
                             //Log to log file
                             OnMessage("Håndtering ID: " + _CustomerNr + " - OK");
                         }
 
-                        // Progress reports the 1-based position (myMax) out of the row count.
-                        this.OnProgress(new SyncProgressEventArgs(new SyncProgress((int)0, (int)0, myMax, myCount, "Kunde")));
+                        // Progress reports the 1-based position (myRecordIndex) out of the row count.
+                        this.OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, myRecordIndex, myCount, "Kunde")));
 
                     }
 

@@ -112,8 +112,8 @@ namespace Fennotor.Sync.SpeedyCraft
                 _sqlRegHistory += " where tm.ID is null and TypeRef=" + (int)RegistryHistoryTypes.Hour;
 
 
-                DataTable myQuery = _SyncManager.Connection.ExecuteDataTable(_sqlRegHistory);
-                if ((myQuery != null) && (myQuery.Rows.Count > 0))
+                DataTable myRegHistoryDataTable = _SyncManager.Connection.ExecuteDataTable(_sqlRegHistory);
+                if ((myRegHistoryDataTable != null) && (myRegHistoryDataTable.Rows.Count > 0))
                 {
 
                     //Write to Log if cellback exists
@@ -128,11 +128,11 @@ namespace Fennotor.Sync.SpeedyCraft
                     String myAssignmentIDExt = "";
                     String myServiceIDExt = "";
                     String myServiceDateString = "";
-                    Int32 myMax = 0;
-                    Int32 myCount = myQuery.Rows.Count;
-                    foreach (DataRow dr in myQuery.Rows)
+                    Int32 myRecordIndex = 0;
+                    Int32 myCount = myRegHistoryDataTable.Rows.Count;
+                    foreach (DataRow dr in myRegHistoryDataTable.Rows)
                     {
-                        myMax++;
+                        myRecordIndex++;
 
                         _deleteResultMessage = "";
                         // Per-row fields are reset so values from the previous hour never leak
@@ -205,7 +205,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             // The comment text goes straight into the Description, so commas in it
                             // blur the key=value layout.
                             log.Description = "ExValue1=EmployeeNr,ExValue2=OrderNr,ExValue3=Amount,ExValue4=TransMainID:ActivityID=" + myServiceIDExt + ",Date=" + myServiceDateString + ",Comment=" + myComment + ",Error=" + _deleteResultMessage;
-                            _SyncManager.objMSLog.Write(MSLogType.Info, 11, (int)MSActionTypeEnum.Insert, "Hour deleted in SpeedyCraft", log, false);
+                            _SyncManager.objMSLog.Write(MSLogType.Info, (int)RegistryHistoryTypes.Hour, (int)MSActionTypeEnum.Insert, "Hour deleted in SpeedyCraft", log, false);
 
                         }
 
@@ -233,7 +233,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             OnMessage("Håndtering ID: " + myAssignmentHoursID + " - OK");
                         }
 
-                        this.OnProgress(new SyncProgressEventArgs(new SyncProgress((int)0, (int)0, myMax, myCount, "Håndtering timer")));
+                        this.OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, myRecordIndex, myCount, "Håndtering timer")));
                         // Clear runs after each row so the object does not carry one row's record
                         // into the next Open.
                         myObjAssService.Clear();

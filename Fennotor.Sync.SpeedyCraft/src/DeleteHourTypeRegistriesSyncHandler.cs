@@ -85,11 +85,11 @@ namespace Fennotor.Sync.SpeedyCraft
                     Boolean _Result = false;
                     String _deleteResultMessage = "";
 
-                    Int32 myMax = 0;
+                    Int32 myRecordIndex = 0;
                     Int32 myCount = myRegHistoryDataTable.Rows.Count;
                     foreach (DataRow dr in myRegHistoryDataTable.Rows)
                     {
-                        myMax++;
+                        myRecordIndex++;
 
                         _deleteResultMessage = "";
                         String myActivityExternalID = dr["ActivityID"].ToString();
@@ -176,14 +176,14 @@ namespace Fennotor.Sync.SpeedyCraft
                             // Non-numeric activity IDs go through StringToInt.
                             log.ExValue1 = HelpFunctions.StringToInt(myActivityExternalID);
                             log.Description = "ExValue1=ActivityID";
-                            _SyncManager.objMSLog.Write(MSLogType.Info, 1, (int)MSActionTypeEnum.Insert, "Timeart deleted in SpeedyCraft", log, false);
+                            _SyncManager.objMSLog.Write(MSLogType.Info, (int)RegistryHistoryTypes.HourType, (int)MSActionTypeEnum.Insert, "Timeart deleted in SpeedyCraft", log, false);
 
                             //Log to log file
                             OnMessage("Håndtering ID: " + myActivityExternalID + " - OK");
                         }
 
                         // Progress reports the 1-based position out of the row count.
-                        this.OnProgress(new SyncProgressEventArgs(new SyncProgress((int)0, (int)0, myMax, myCount, "Timeart")));
+                        this.OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, myRecordIndex, myCount, "Timeart")));
 
                     }
 

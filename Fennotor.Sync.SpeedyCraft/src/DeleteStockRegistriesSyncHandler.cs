@@ -37,7 +37,7 @@ namespace Fennotor.Sync.SpeedyCraft
             DateTime lastChange = DateTime.Now;
 
             // Vi lagrer aldri noe og trenger derfor ikke LastChange.		
-            CSCStock ClassX = null;
+            CSCStock scStock = null;
             try
             {
                 // Vvelg ut alle registrene som er slettet opp mot Speedy fra tabellen vi skal slette
@@ -56,7 +56,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     OnMessage("Håndtering av ikke eksisterende VareLager registre startet.");
                     // One SpeedyCraft object is reused for every row and reopened on each pass,
                     // then closed once, in the finally below.
-                    ClassX = syncManager.objSCImpExp.CreateStockObject();
+                    scStock = syncManager.objSCImpExp.CreateStockObject();
 
                     RegistryHistoryHelpLib reglib = new RegistryHistoryHelpLib(syncManager.Connection);
 
@@ -69,14 +69,14 @@ namespace Fennotor.Sync.SpeedyCraft
                         // Utfører handling
                         string SyncMessage = "";
 
-                        string ExValue2 = ""; // Store
-                        string ExValue4 = ""; // product
-                        string ExValue3 = ""; // Quantity
+                        string storageNr = ""; // Store
+                        string productNr = ""; // product
+                        string quantity = ""; // Quantity
 
                         string recordID = dr["ID"].ToString();
                         // Single quotes are doubled because the ID is placed inside a quoted
                         // filter string.
-                        bool ret = ClassX.Open("StockIDExt='" + recordID.Replace("'", "''") + "'", "");
+                        bool ret = scStock.Open("StockIDExt='" + recordID.Replace("'", "''") + "'", "");
                         if (ret != true)
                         {
                             SyncMessage = "Failed open tblStock table!";
@@ -84,20 +84,20 @@ namespace Fennotor.Sync.SpeedyCraft
 
                         // If the open succeeds but matches nothing, ret stays true and only the
                         // history row is removed.
-                        if (ret == true && ClassX.Count > 0)
+                        if (ret == true && scStock.Count > 0)
                         {
                             // Storage, product and quantity are captured before Delete, because
                             // the log entry needs them once the record is gone.
-                            ClassX.GetProductIDExt(ref ExValue4);
-                            ClassX.GetStorageIDExt(ref ExValue2);
+                            scStock.GetProductIDExt(ref productNr);
+                            scStock.GetStorageIDExt(ref storageNr);
                             // Quantity is turned into text here and parsed back with
                             // StringToDecimal for ExValue3, so the log entry depends on that round
                             // trip.
-                            ExValue3 = ClassX.Quantity.ToString();
+                            quantity = scStock.Quantity.ToString();
 
                             // A result of -1 means the record is still on a device and counts as a
                             // success. 0 is a success, while -9 and any other value are failures.
-                            int deleteResult = ClassX.Delete();
+                            int deleteResult = scStock.Delete();
                             if (deleteResult == -9) { SyncMessage = "Failed remove. Unknown error occurred."; ret = false; }
                             else if (deleteResult == -1)
                             {
@@ -129,9 +129,9 @@ namespace Fennotor.Sync.SpeedyCraft
                         {
                             MSLogEntry entry = new MSLogEntry();
                             entry.ExValue1 = HelpFunctions.StringToInt(recordID);
-                            entry.ExValue2 = HelpFunctions.StringToInt(ExValue2);
-                            entry.ExValue4 = ExValue4;
-                            entry.ExValue3 = HelpFunctions.StringToDecimal(ExValue3);
+                            entry.ExValue2 = HelpFunctions.StringToInt(storageNr);
+                            entry.ExValue4 = productNr;
+                            entry.ExValue3 = HelpFunctions.StringToDecimal(quantity);
 
                             entry.Description = "ExValue1=StockID,ExValue2=StorageNr,ExValue4=ProductNr,ExValue3=Quantity";
                             syncManager.objMSLog.Write(MSLogType.Normal, (int)RegistryHistoryTypes.Stock, (int)MSLogOperation.Delete, "Stock deleted in SpeedyCraft", entry, false);
@@ -159,7 +159,7 @@ namespace Fennotor.Sync.SpeedyCraft
             finally
             {
                 // Closed after the loop or after an exception alike.
-                if (ClassX != null) ClassX.Close();
+                if (scStock != null) scStock.Close();
             }
 
             return new SyncRegisterResult
