@@ -159,19 +159,19 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void SetOrdreHeadEmployeeInChrage_replaces_the_participants_and_reports_the_database_error()
+        public void SetOrdreHeadEmployeeInCharge_replaces_the_participants_and_reports_the_database_error()
         {
             using (var host = new TestHost())
             {
                 var lib = new OrderHeadHelpLib(host.Uni);
 
-                Assert.True(lib.SetOrdreHeadEmployeeInChrage(1001, "O'Neil"));
+                Assert.True(lib.SetOrdreHeadEmployeeInCharge(1001, "O'Neil"));
                 string sql = Assert.Single(host.Uni.StatementLog);
                 Assert.Contains("set @uni_ordrenr = 1001 set @employeeincharge = 'O''Neil' delete from t..sc_Participants where uni_ordrenr = @uni_ordrenr", sql);
                 Assert.Contains(",MainParticipant = 1", sql);
 
                 host.Uni.AddAnswer("delete from t..sc_Participants", null, "Violation of PRIMARY KEY");
-                Assert.False(lib.SetOrdreHeadEmployeeInChrage(1001, null));
+                Assert.False(lib.SetOrdreHeadEmployeeInCharge(1001, null));
                 Assert.Equal("Failed save in t..sc_Participants SQL: Violation of PRIMARY KEY", lib.Error);
                 Assert.Contains("set @employeeincharge = '0'", host.Uni.StatementLog.Last());
             }

@@ -243,7 +243,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                             if (csa.GetEmployeeInChargeIDExt(ref empIdExt))
                             {
                                 //only update if all is ok (to utilize the SC logic)
-                                if (!helpClass.SetOrdreHeadEmployeeInChrage(conf_CurrentOrderId, empIdExt))
+                                if (!helpClass.SetOrdreHeadEmployeeInCharge(conf_CurrentOrderId, empIdExt))
                                 {
                                     MessageBox.Show(string.Format("Error saving OrdreHead table data: {0}", helpClass.Error));
                                 }

@@ -935,7 +935,7 @@ SELECT
                             // employee id for the person in charge.
                             if (oAssignment.GetEmployeeInChargeIDExt(ref inString))
                             {
-                                if (!LibOrderHeadHelpLib.SetOrdreHeadEmployeeInChrage(conf_CurrentOrderId, inString))
+                                if (!LibOrderHeadHelpLib.SetOrdreHeadEmployeeInCharge(conf_CurrentOrderId, inString))
                                 {
                                     _ = MessageBox.Show(string.Format("Error saving OrdreHead table data: {0}", LibOrderHeadHelpLib.Error));
                                 }

@@ -183,7 +183,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
         /// <summary>
         /// Replaces every participant row of the order with one main participant.
         /// </summary>
-        public bool SetOrdreHeadEmployeeInChrage(int OrderNr, string employeeNr)
+        public bool SetOrdreHeadEmployeeInCharge(int OrderNr, string employeeNr)
         {
             string sql = " Declare @ID int, @uni_ordrenr int,@employeeincharge varchar(10) ";
             sql += " set @uni_ordrenr = {0} ";
