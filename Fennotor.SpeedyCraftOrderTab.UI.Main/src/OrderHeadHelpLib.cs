@@ -109,26 +109,26 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                     // An order with no project, or project number 0, is skipped with success.
                     if (projectNr.HasValue && projectNr > 0)
                     {
-                        DateTime? llFinishDate = Connection.GetSQL<DateTime?>($"Select top 1 p.FinishDate as it from c..ordercontract p where p.ID = {projectNr} ");
+                        DateTime? latestFinishDate = Connection.GetSQL<DateTime?>($"Select top 1 p.FinishDate as it from c..ordercontract p where p.ID = {projectNr} ");
                         //only update if projectFinishDate is greater then latest finishdate
-                        if (llFinishDate.HasValue)
+                        if (latestFinishDate.HasValue)
                         {
                             // Example: project 10 May, order 3 May keeps 10 May; order 20 May
                             // moves it to 20 May.
-                            if (projectFinishDate.Value.Date > llFinishDate.Value.Date)
+                            if (projectFinishDate.Value.Date > latestFinishDate.Value.Date)
                             {
-                                llFinishDate = projectFinishDate.Value.Date;
+                                latestFinishDate = projectFinishDate.Value.Date;
                             }
                         }
                         else
                         {
                             // A project without a finish date takes the order's date.
-                            llFinishDate = projectFinishDate.Value.Date;
+                            latestFinishDate = projectFinishDate.Value.Date;
                         }
 
                         var updateValues = new Dictionary<string, object>()
                         {
-                            { "finishdate", llFinishDate.Value.Date }
+                            { "finishdate", latestFinishDate.Value.Date }
                         };
 
                         int saveResult =
