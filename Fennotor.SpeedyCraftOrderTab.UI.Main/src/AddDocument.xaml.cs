@@ -68,11 +68,9 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
             {
                 ImportDataItem importDataItem = new ImportDataItem();
 
-                int uSId = 800;
-
                 importDataItem.Connection = Connection;
                 importDataItem.Import_SourceRef = this.conf_ImportSourceRef;
-                importDataItem.ImportAgentRef = uSId;
+                importDataItem.ImportAgentRef = 800;
                 // The handler reference here differs from the one in SaveLocalDataToUni, and it
                 // tells the import which kind of item each entry is.
                 importDataItem.Import_HandlerRef = 4;
@@ -105,11 +103,9 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
             {
                 ImportDataItem importDataItem = new ImportDataItem();
 
-                int uSId = 800;
-
                 importDataItem.Connection = Connection;
                 importDataItem.Import_SourceRef = this.conf_ImportSourceRef;
-                importDataItem.ImportAgentRef = uSId;
+                importDataItem.ImportAgentRef = 800;
                 importDataItem.Import_HandlerRef = 7;
 
                 int count = 0;
@@ -166,7 +162,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                 // (type 7, @1) or with the order (type 20, @2). The arguments are passed
                 // positionally, so the project number must come before the order number. When the
                 // order has no project, @1 is -1.
-                string strSQlh = @"SELECT d.ID, ISNULL(d.doknavn,'') AS doknavn, ISNULL(d.Beskrivelse,'') AS Beskrivelse
+                string strSQL = @"SELECT d.ID, ISNULL(d.doknavn,'') AS doknavn, ISNULL(d.Beskrivelse,'') AS Beskrivelse
                 FROM c..Dok AS d
                 LEFT JOIN c..ArchiveCodeLink AS cl ON d.ID = cl.ForeignKey
                 WHERE cl.Type = 2 AND cl.ArchiveCode in
@@ -174,21 +170,21 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                     FROM c..ArchiveCodeLink AS cl1
                     WHERE (cl1.Type = 7 AND cl1.ForeignKey = @1) OR (cl1.Type = 20 AND cl1.ForeignKey = @2))";
 
-                DataTable dtOrders = null;
-                dtOrders = Connection.ExecuteDataTable(strSQlh, projectNumber, inOrderNr);
+                DataTable dtDocuments = null;
+                dtDocuments = Connection.ExecuteDataTable(strSQL, projectNumber, inOrderNr);
 
-                if (dtOrders != null)
+                if (dtDocuments != null)
                 {
-                    if (dtOrders.Rows.Count > 0)
+                    if (dtDocuments.Rows.Count > 0)
                     {
-                        foreach (DataRow row in dtOrders.Rows)
+                        foreach (DataRow row in dtDocuments.Rows)
                         {
                             object[] recData = row.ItemArray;
                             // The constructor takes ID, then Description (column 2), then FileName
                             // (column 1). ISNULL in the query already maps NULL to an empty
                             // string.
-                            UniDocumentItem uniDOc = new UniDocumentItem((int)recData[0], recData[2]?.ToString() ?? "", recData[1]?.ToString() ?? "");
-                            lstUniDocuments.Add(uniDOc);
+                            UniDocumentItem uniDoc = new UniDocumentItem((int)recData[0], recData[2]?.ToString() ?? "", recData[1]?.ToString() ?? "");
+                            lstUniDocuments.Add(uniDoc);
                         }
                     }
                 }
@@ -207,10 +203,10 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
         {
             int projectNumber = -1;
 
-            string strSQlh = "SELECT o.dim1 AS ProjectNr FROM c..ORDRE AS o WHERE o.Ordrenr = @1";
+            string strSQL = "SELECT o.dim1 AS ProjectNr FROM c..ORDRE AS o WHERE o.Ordrenr = @1";
 
             DataTable dtOrders = null;
-            dtOrders = Connection.ExecuteDataTable(strSQlh, inOrderNr);
+            dtOrders = Connection.ExecuteDataTable(strSQL, inOrderNr);
 
             if (dtOrders != null)
             {
@@ -499,7 +495,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                     docFileName = itemsCollection[currentIndex].Description;
                 }
 
-                this.openUniDocumentToView(docFileName, needDeleteFileAfterViewClose);
+                this.OpenUniDocumentToView(docFileName, needDeleteFileAfterViewClose);
             }
         }
         string ExportUniDocument(int DokID)
@@ -511,11 +507,11 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                 // through dynamic.
                 Type dType = System.Type.GetTypeFromProgID("uDokLib.uDok");
 
-                string strSQl = "select binHeader as FilePath from c..Dok where ID=@1 ";
+                string strSQL = "select binHeader as FilePath from c..Dok where ID=@1 ";
 
                 // Only the file-name part of the stored path is used, so the export always lands
                 // in the temp subfolder.
-                var tempPath = Path.GetFileName(Connection.GetSQL<string>(strSQl, DokID));
+                var fileName = Path.GetFileName(Connection.GetSQL<string>(strSQL, DokID));
 
                 dynEditObject = Activator.CreateInstance(dType);
                 dynEditObject.US = Connection.US;
@@ -528,22 +524,22 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                     Directory.CreateDirectory(subPath);
                 }
 
-                string strDirectory = subPath + "\\" + tempPath;
+                string filePath = subPath + "\\" + fileName;
 
                 // An earlier export with the same name is removed first. Otherwise the existence
                 // check below could succeed on the stale copy.
-                if (File.Exists(strDirectory))
+                if (File.Exists(filePath))
                 {
-                    File.Delete(strDirectory);
+                    File.Delete(filePath);
                 }
 
-                dynEditObject.ExportDoc(DokID, strDirectory);
+                dynEditObject.ExportDoc(DokID, filePath);
 
                 // The path is returned only when the export produced a file. Every other outcome
-                // yields "", which openUniDocumentToView ignores.
-                if (File.Exists(strDirectory))
+                // yields "", which OpenUniDocumentToView ignores.
+                if (File.Exists(filePath))
                 {
-                    return strDirectory;
+                    return filePath;
                 }
             }
             catch (Exception ex)
@@ -552,7 +548,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
             }
             return "";
         }
-        void openUniDocumentToView(string filePath, bool needDeleteFileAfterViewClose)
+        void OpenUniDocumentToView(string filePath, bool needDeleteFileAfterViewClose)
         {
             // An empty path means the export failed or nothing was chosen, and nothing is opened.
             if (string.IsNullOrEmpty(filePath))
