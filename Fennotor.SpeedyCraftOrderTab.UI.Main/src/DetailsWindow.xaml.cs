@@ -281,8 +281,8 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                             // FindIndex returns -1 when the stored id is not in the list, and
                             // setting SelectedIndex to -1 leaves the combo empty. A save then
                             // indexes the list with -1 and shows the resulting exception.
-                            int index = AssignmentStatusList.FindIndex((AssignmentStatusItem e) => e.AssignmentStatusID == varAssignmentStatus);
-                            cbxAssignmentStatus.SelectedIndex = index;
+                            int statusIndex = AssignmentStatusList.FindIndex((AssignmentStatusItem e) => e.AssignmentStatusID == varAssignmentStatus);
+                            cbxAssignmentStatus.SelectedIndex = statusIndex;
                         }
                         catch (Exception exception)
                         {
@@ -291,22 +291,22 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                         try
                         {
                             int varAssignmentPriority = cSCAssignment.AssignmentPriorityID;
-                            int index2 = AssignmentPriorityList.FindIndex((AssignmentPriorityItem e) => e.AssignmentPriorityID == varAssignmentPriority);
-                            cbxAssignmentPriority.SelectedIndex = index2;
+                            int priorityIndex = AssignmentPriorityList.FindIndex((AssignmentPriorityItem e) => e.AssignmentPriorityID == varAssignmentPriority);
+                            cbxAssignmentPriority.SelectedIndex = priorityIndex;
                         }
-                        catch (Exception exception2)
+                        catch (Exception exception)
                         {
-                            MessageBox.Show(exception2.ToString());
+                            MessageBox.Show(exception.ToString());
                         }
                         try
                         {
                             int varAssignmentType = cSCAssignment.AssignmentTypeID;
-                            int index3 = AssignmentTypeList.FindIndex((AssignmentTypeItem e) => e.AssignmentTypeID == varAssignmentType);
-                            cbxAssignmentType.SelectedIndex = index3;
+                            int typeIndex = AssignmentTypeList.FindIndex((AssignmentTypeItem e) => e.AssignmentTypeID == varAssignmentType);
+                            cbxAssignmentType.SelectedIndex = typeIndex;
                         }
-                        catch (Exception exception3)
+                        catch (Exception exception)
                         {
-                            MessageBox.Show(exception3.ToString());
+                            MessageBox.Show(exception.ToString());
                         }
                         // The customer fields are cleared before the lookup, so a customer that is
                         // missing or can't be read shows blank instead of keeping stale text.
@@ -334,33 +334,33 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                                 cSCCustomer.Close();
                             }
                         }
-                        catch (Exception exception4)
+                        catch (Exception exception)
                         {
-                            MessageBox.Show(exception4.ToString());
+                            MessageBox.Show(exception.ToString());
                         }
                         // Office Clerk init
                         int varOfficeClerkID = cSCAssignment.OfficeClerkID;
                         try
                         {
-                            var EmployeeList = cSCImpExpNET.CreateEmployeeObject();
+                            var officeClerks = cSCImpExpNET.CreateEmployeeObject();
                             // Only visible office clerks are listed. A clerk stored on the order
                             // who is hidden or no longer a clerk is not found, and the combo stays
                             // unselected.
-                            if (!EmployeeList.Open("ShowRecord=1 and IsOfficeClerk=1", ""))
+                            if (!officeClerks.Open("ShowRecord=1 and IsOfficeClerk=1", ""))
                             {
                                 MessageBox.Show("Error on open Employee table!");
                             }
                             else
                             {
                                 var newList = new List<EmployeeItem>();
-                                if (EmployeeList.Count > 0)
+                                if (officeClerks.Count > 0)
                                 {
-                                    if (EmployeeList.MoveFirst())
+                                    if (officeClerks.MoveFirst())
                                     {
                                         do
                                         {
-                                            newList.Add(new EmployeeItem(EmployeeList.EmployeeID, EmployeeList.Lastname));
-                                        } while (EmployeeList.MoveNext());
+                                            newList.Add(new EmployeeItem(officeClerks.EmployeeID, officeClerks.Lastname));
+                                        } while (officeClerks.MoveNext());
                                     }
                                     // Assigning and sorting list
                                     OfficeClerkList = newList.OrderBy(x => x.Fullname).ToList();
@@ -372,7 +372,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                                         cbxOfficeClerk.SelectedIndex = officeClerkIndex;
                                     }
                                 }
-                                EmployeeList.Close();
+                                officeClerks.Close();
                             }
                         }
                         catch (Exception OfficeClerkEx)
@@ -396,9 +396,9 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                                 cSCEmployee.Close();
                             }
                         }
-                        catch (Exception exception5)
+                        catch (Exception exception)
                         {
-                            MessageBox.Show(exception5.ToString());
+                            MessageBox.Show(exception.ToString());
                         }
                     }
                 }
@@ -432,33 +432,27 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
         /// <summary>
         /// These helpers set MonthDayPattern and then format with "m", so the custom pattern is
         /// used in place of month-day. For example, 14:30:05 gives "14:30" here and "14:30:05" from
-        /// DateTime2Time2String, and DateTime2DateString gives "05.03.2024".
+        /// DateTime2TimeWithSecondsString, and DateTime2DateString gives "05.03.2024".
         /// </summary>
         private string DateTime2TimeString(DateTime dt)
         {
-            string result = "";
             DateTimeFormatInfo dateTimeFormatInfo = new DateTimeFormatInfo();
             dateTimeFormatInfo.MonthDayPattern = "HH:mm";
-            result = dt.ToString("m", dateTimeFormatInfo);
-            return result;
+            return dt.ToString("m", dateTimeFormatInfo);
         }
 
-        private string DateTime2Time2String(DateTime dt)
+        private string DateTime2TimeWithSecondsString(DateTime dt)
         {
-            string result = "";
             DateTimeFormatInfo dateTimeFormatInfo = new DateTimeFormatInfo();
             dateTimeFormatInfo.MonthDayPattern = "HH:mm:ss";
-            result = dt.ToString("m", dateTimeFormatInfo);
-            return result;
+            return dt.ToString("m", dateTimeFormatInfo);
         }
 
         private string DateTime2DateString(DateTime dt)
         {
-            string result = "";
             DateTimeFormatInfo dateTimeFormatInfo = new DateTimeFormatInfo();
             dateTimeFormatInfo.MonthDayPattern = "dd.MM.yyyy";
-            result = dt.ToString("m", dateTimeFormatInfo);
-            return result;
+            return dt.ToString("m", dateTimeFormatInfo);
         }
 
         private void SaveDataToSC()
@@ -499,8 +493,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                             // Spaces are removed because the postal input filter blocks typed
                             // non-digits, but spaces from pasted text can still get in. For
                             // example, "0 150" is stored as "0150".
-                            string varPostalnumberStripped = tbPostalNumber.Text.ToString().Replace(" ", "");
-                            cSCAssignment.SitePostalNumber = varPostalnumberStripped;
+                            cSCAssignment.SitePostalNumber = tbPostalNumber.Text.ToString().Replace(" ", "");
                             cSCAssignment.SitePostalPlace = tbPostalPlace.Text;
                             cSCAssignment.Phone = tbPhone.Text;
                             cSCAssignment.Mobile = tbMobile.Text;
@@ -540,9 +533,9 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                                     }
                                 }
                             }
-                            catch (Exception exception2)
+                            catch (Exception exception)
                             {
-                                MessageBox.Show(exception2.ToString());
+                                MessageBox.Show(exception.ToString());
                             }
                             try
                             {
@@ -555,9 +548,9 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                                     }
                                 }
                             }
-                            catch (Exception exception3)
+                            catch (Exception exception)
                             {
-                                MessageBox.Show(exception3.ToString());
+                                MessageBox.Show(exception.ToString());
                             }
                             // Groupbox Esitmate
                             if (tbTimeEstimate.Value.HasValue)
@@ -570,7 +563,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                                 // A date and time together are saved as a full timestamp. For
                                 // example, 05.03.2024 and 14:30:00 become "05.03.2024 14:30:00". A
                                 // date with no time is saved with the date pattern alone.
-                                cSCAssignment.SetFromDateString(DateTime2DateString(tbStartDate.Value.Value) + " " + DateTime2Time2String(tbStartTime.Value.Value), "dd.MM.yyyy HH:mm:ss");
+                                cSCAssignment.SetFromDateString(DateTime2DateString(tbStartDate.Value.Value) + " " + DateTime2TimeWithSecondsString(tbStartTime.Value.Value), "dd.MM.yyyy HH:mm:ss");
                             }
                             else if (tbStartDate.Value.HasValue)
                             {
@@ -578,7 +571,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                             }
                             if (tbEndDate.Value.HasValue && tbEndTime.Value.HasValue)
                             {
-                                cSCAssignment.SetToDateString(DateTime2DateString(tbEndDate.Value.Value) + " " + DateTime2Time2String(tbEndTime.Value.Value), "dd.MM.yyyy HH:mm:ss");
+                                cSCAssignment.SetToDateString(DateTime2DateString(tbEndDate.Value.Value) + " " + DateTime2TimeWithSecondsString(tbEndTime.Value.Value), "dd.MM.yyyy HH:mm:ss");
                             }
                             else if (tbEndDate.Value.HasValue)
                             {
@@ -649,9 +642,9 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                     }
                     cSCAssignment.Close();
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    MessageBox.Show(ex2.Message.ToString());
+                    MessageBox.Show(ex.Message.ToString());
                 }
             }
         }
