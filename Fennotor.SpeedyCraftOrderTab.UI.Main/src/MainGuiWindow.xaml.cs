@@ -263,7 +263,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
             {
                 // With 30 runs and a 10 s delay between them, the loop waits up to about 300 s (5
                 // minutes) for the sync before it gives up.
-                const int siteSecondsInMilliseconds = 10 * 1000;
+                const int tenSecondsInMilliseconds = 10 * 1000;
 
                 int numberOfRuns = 30;
 
@@ -304,7 +304,7 @@ SELECT
                         }
                     }
 
-                    await Task.Delay(siteSecondsInMilliseconds);
+                    await Task.Delay(tenSecondsInMilliseconds);
                 }
             }
         }
@@ -368,7 +368,7 @@ SELECT
                 }
 
                 //Sjekk om tblAssignment finnes
-                int SCForgingNo = 0;
+                int SCAssignmentID = 0;
                 CSCAssignment oAssignment = SCImpExp.CreateAssignmentObject();
                 string AssignmentIDExt = conf_CurrentOrderId.ToString();
                 // The assignment is matched on AssignmentIDExt, which holds this system's order id
@@ -389,10 +389,10 @@ SELECT
 
                         if (oAssignment.MoveFirst() == true)
                         {
-                            SCForgingNo = oAssignment.AssignmentID;
+                            SCAssignmentID = oAssignment.AssignmentID;
                             // This is the only place conf_CurrentSCOrderId gets a SpeedyCraft id.
                             // The CurrentOrderId setter resets it to -1.
-                            conf_CurrentSCOrderId = SCForgingNo;
+                            conf_CurrentSCOrderId = SCAssignmentID;
 
                             //Hovedbeskrivelse
                             tbKommentar.Text = oAssignment.Description;
@@ -451,7 +451,7 @@ SELECT
                                                     from tblAssignmentParticipant
                                                     inner join tblEmployee on (tblEmployee.EmployeeID = tblAssignmentParticipant.EmployeeID)
                                                     where tblAssignmentParticipant.ShowRecord=1 and tblAssignmentParticipant.AssignmentID = {0}
-                                                    ORDER BY Autostatus,Employee ", SCForgingNo);
+                                                    ORDER BY Autostatus,Employee ", SCAssignmentID);
                             if (!oAssignmentParticipant.Open(SQLAssignmentParticipant))
                             {
                                 _ = MessageBox.Show("Generic failed");
@@ -459,7 +459,7 @@ SELECT
                             else
                             {
 
-                                int EnployeeInChargeID = oAssignment.EmployeeInChargeID;
+                                int EmployeeInChargeID = oAssignment.EmployeeInChargeID;
 
                                 AssignmentParticipantList = new List<AssignmentParticipantItem>();
 
@@ -482,7 +482,7 @@ SELECT
                                             bool inChargeChecked = false;
                                             // An in-charge id of 0 means nobody is in charge, so
                                             // only a positive id can match a participant.
-                                            if ((EnployeeInChargeID > 0) && (EnployeeInChargeID == EmployeeID))
+                                            if ((EmployeeInChargeID > 0) && (EmployeeInChargeID == EmployeeID))
                                             {
                                                 inChargeChecked = true;
                                             }
@@ -510,7 +510,7 @@ SELECT
                                                      FROM tblAssignmentQualityControl AQC
                                                      LEFT join tblQualityControl QC on QC.QualityControlID=AQC.QualityControlID
                                                      WHERE AQC.OwnerID={0} and AQC.SchemaType=0
-                                                     ORDER BY AQC.RegTime", SCForgingNo);
+                                                     ORDER BY AQC.RegTime", SCAssignmentID);
                             if (!oSchema.Open(SQLSchema))
                             {
                                 _ = MessageBox.Show("Generic failed");
@@ -566,7 +566,7 @@ SELECT
                                     FROM tblAttachment A1
                                     WHERE ((A1.OwnerID IN (select AQC1.AssignmentQualityControlID from tblAssignmentQualityControl AQC1 where AQC1.OwnerID={0}) AND A1.OwnerType = 3)
                                     OR (A1.OwnerID = {1} AND A1.OwnerType = 1)) AND A1.ShowRecord=1
-                                    ORDER BY A1.OwnerType, A1.RegTime", SCForgingNo, SCForgingNo);
+                                    ORDER BY A1.OwnerType, A1.RegTime", SCAssignmentID, SCAssignmentID);
                             if (!oAttachment.Open(SQLAttachment))
                             {
                                 _ = MessageBox.Show("Generic failed");
@@ -614,9 +614,9 @@ SELECT
                 // Close is skipped when an exception is thrown before it.
                 oAssignment.Close();
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                MessageBox.Show("Load data fatal error: " + e1.ToString());
+                MessageBox.Show("Load data fatal error: " + ex.ToString());
             }
         }
 
@@ -696,7 +696,7 @@ SELECT
         {
             if (OrderLoadedOkay)
             {
-                DetailsWindow d = new DetailsWindow
+                DetailsWindow detailsWindow = new DetailsWindow
                 {
                     Connection = Connection,
                     CurrentOrderId = conf_CurrentOrderId
@@ -704,9 +704,9 @@ SELECT
 
                 //..fix focus bug
                 tabMain.SelectedIndex = 0;
-                d.Setup();
+                detailsWindow.Setup();
                 tabMain.SelectedIndex = 0;
-                d.ShowDialog();
+                detailsWindow.ShowDialog();
                 //..fix focus bug
                 tabMain.SelectedIndex = 0;
                 LoadDataFromSC();
@@ -840,16 +840,16 @@ SELECT
         {
             if (OrderLoadedOkay)
             {
-                AddParticipant d = new AddParticipant
+                AddParticipant addParticipant = new AddParticipant
                 {
                     Owner = this,
                     Connection = Connection,
                     CurrentOrderId = conf_CurrentOrderId
                 };
-                d.Setup();
+                addParticipant.Setup();
                 //..Bug fix => focus on "Deltakere" instead of "Ordre"
                 tabMain.SelectedIndex = 1;
-                d.ShowDialog();
+                addParticipant.ShowDialog();
                 //..Bug fix => focus on "Deltakere" instead of "Ordre"
                 tabMain.SelectedIndex = 1;
                 LoadDataFromSC();
@@ -1232,18 +1232,18 @@ SELECT
                         {
                             List<DocumentItem> docList = datagridDocuments.ItemsSource as List<DocumentItem>;
 
-                            foreach (DocumentItem p in docList)
+                            foreach (DocumentItem doc in docList)
                             {
-                                if (p.Include)
+                                if (doc.Include)
                                 {
-                                    if (p.DocType == "Vedlegg")
+                                    if (doc.DocType == "Vedlegg")
                                     {
-                                        attUniDocSelected.Add(new UniDocSelected(p.DocumentID, p.Description, p.FileName));
+                                        attUniDocSelected.Add(new UniDocSelected(doc.DocumentID, doc.Description, doc.FileName));
                                     }
 
-                                    if (p.DocType == "Skjema")
+                                    if (doc.DocType == "Skjema")
                                     {
-                                        schUniDocSelected.Add(new UniDocSelected(p.DocumentID, p.Description, p.FileName));
+                                        schUniDocSelected.Add(new UniDocSelected(doc.DocumentID, doc.Description, doc.FileName));
                                     }
 
                                 }
