@@ -1280,13 +1280,12 @@ SELECT
         {
             if (inUniDocSelected.Count > 0)
             {
-                Fennotor.Import.SpeedyCraft.ImportDataItem objData = new Fennotor.Import.SpeedyCraft.ImportDataItem();
-                int ImportAgentRef = 800;
+                Fennotor.Import.SpeedyCraft.ImportDataItem importDataItem = new Fennotor.Import.SpeedyCraft.ImportDataItem();
 
-                objData.Connection = Connection;
-                objData.Import_SourceRef = conf_ImportSourceRef;
-                objData.ImportAgentRef = ImportAgentRef;
-                objData.Import_HandlerRef = 5;//Attachment
+                importDataItem.Connection = Connection;
+                importDataItem.Import_SourceRef = conf_ImportSourceRef;
+                importDataItem.ImportAgentRef = 800;
+                importDataItem.Import_HandlerRef = 5;//Attachment
 
                 foreach (UniDocSelected d in inUniDocSelected)
                 {
@@ -1298,12 +1297,12 @@ SELECT
                     // The same import item is reused for every document. Description and
                     // ExternalID are set before each add, so each queued row carries its own
                     // document id.
-                    objData.Description = "SpeedyCraft -> Uni Attachment download.";
-                    objData.ExternalID = d.UniDocID.ToString();
+                    importDataItem.Description = "SpeedyCraft -> Uni Attachment download.";
+                    importDataItem.ExternalID = d.UniDocID.ToString();
 
-                    if (!objData.AddToImportData(m))
+                    if (!importDataItem.AddToImportData(m))
                     {
-                        _ = MessageBox.Show(objData.m_error);
+                        _ = MessageBox.Show(importDataItem.m_error);
                     }
                 }
             }
@@ -1313,13 +1312,12 @@ SELECT
         {
             if (inUniDocSelected.Count > 0)
             {
-                Fennotor.Import.SpeedyCraft.ImportDataItem objData = new Fennotor.Import.SpeedyCraft.ImportDataItem();
-                int ImportAgentRef = 800;
+                Fennotor.Import.SpeedyCraft.ImportDataItem importDataItem = new Fennotor.Import.SpeedyCraft.ImportDataItem();
 
-                objData.Connection = Connection;
-                objData.Import_SourceRef = conf_ImportSourceRef;
-                objData.ImportAgentRef = ImportAgentRef;
-                objData.Import_HandlerRef = 6;//Schema
+                importDataItem.Connection = Connection;
+                importDataItem.Import_SourceRef = conf_ImportSourceRef;
+                importDataItem.ImportAgentRef = 800;
+                importDataItem.Import_HandlerRef = 6;//Schema
 
                 foreach (UniDocSelected d in inUniDocSelected)
                 {
@@ -1328,13 +1326,13 @@ SELECT
                     m.Description = d.Description;
                     m.FileName = d.FileName;
                     m.OrderNr = conf_CurrentOrderId;
-                    objData.Description = "SpeedyCraft -> Uni Schema download.";
-                    objData.ExternalID = d.UniDocID.ToString();
+                    importDataItem.Description = "SpeedyCraft -> Uni Schema download.";
+                    importDataItem.ExternalID = d.UniDocID.ToString();
 
 
-                    if (!objData.AddToImportData(m))
+                    if (!importDataItem.AddToImportData(m))
                     {
-                        _ = MessageBox.Show(objData.m_error);
+                        _ = MessageBox.Show(importDataItem.m_error);
                     }
                 }
             }
