@@ -112,8 +112,8 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                                                                 FROM tblAssignmentParticipant
                                                                 WHERE
                                                                     AssignmentID={0})", csa.AssignmentID);
-                            CSCGeneric impexp = impExpObj.CreateGenericObject();
-                            if (impexp.Open(sql) == false)
+                            CSCGeneric employeeQuery = impExpObj.CreateGenericObject();
+                            if (employeeQuery.Open(sql) == false)
                             {
                                 MessageBox.Show("Generic failed");
                             }
@@ -123,18 +123,18 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
 
                                 // When no employee qualifies, ItemsSource is left as it was;
                                 // callers clear it first, so the box then shows empty.
-                                if (impexp.Count > 0)
+                                if (employeeQuery.Count > 0)
                                 {
-                                    if (impexp.MoveFirst())
+                                    if (employeeQuery.MoveFirst())
                                     {
                                         do
                                         {
-                                            int EmployeeID = (int)impexp.GetField("EmployeeID");
-                                            string Fullname = (string)impexp.GetField("EmployeeName");
-                                            string EmployeeIDExt = (string)impexp.GetField("EmployeeIDExt");
+                                            int EmployeeID = (int)employeeQuery.GetField("EmployeeID");
+                                            string Fullname = (string)employeeQuery.GetField("EmployeeName");
+                                            string EmployeeIDExt = (string)employeeQuery.GetField("EmployeeIDExt");
 
                                             OfficeClerks.Add(new EmployeeItem(EmployeeID, Fullname, EmployeeIDExt));
-                                        } while (impexp.MoveNext());
+                                        } while (employeeQuery.MoveNext());
                                     }
 
                                     // Sorted by name, and SaveDataToSC picks the employee by

@@ -538,8 +538,8 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                 // gets only numeric values.
                 sql = string.Format("select tblEmployee.EmployeeIDExt from tblEmployee where tblEmployee.ShowRecord > 0 AND tblEmployee.PocketPCID > 0 AND ISNULL(tblEmployee.EmployeeIDExt,0)>0");
 
-                CSCGeneric impexp = impExpObj.CreateGenericObject();
-                if (impexp.Open(sql) == false)
+                CSCGeneric employeeQuery = impExpObj.CreateGenericObject();
+                if (employeeQuery.Open(sql) == false)
                 {
                     MessageBox.Show("Generic failed");
                     return null;
@@ -548,18 +548,18 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
                 TmpEmployeeList = new List<EmployeeItem>();
 
                 //Any data?
-                if (impexp.Count > 0)
+                if (employeeQuery.Count > 0)
                 {
-                    if (impexp.MoveFirst())
+                    if (employeeQuery.MoveFirst())
                     {
                         do
                         {
                             //USE EMPLOYEEIDEXT, to speed up lookup search, in SC the id are used for data control
-                            int EmployeeID = int.Parse((impexp.GetField("EmployeeIDExt")).ToString());
-                            string EmployeeIDExt = (string)impexp.GetField("EmployeeIDExt");
+                            int EmployeeID = int.Parse((employeeQuery.GetField("EmployeeIDExt")).ToString());
+                            string EmployeeIDExt = (string)employeeQuery.GetField("EmployeeIDExt");
 
                             TmpEmployeeList.Add(new EmployeeItem(EmployeeID, EmployeeIDExt));
-                        } while (impexp.MoveNext());
+                        } while (employeeQuery.MoveNext());
                     }
 
                     // An empty result returns null, not an empty list; the caller treats both the
