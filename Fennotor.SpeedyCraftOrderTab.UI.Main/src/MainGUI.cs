@@ -87,7 +87,7 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
 
                 Window.Show();
 
-                System.Windows.Interop.WindowInteropHelper help = new System.Windows.Interop.WindowInteropHelper((System.Windows.Window)Window);
+                System.Windows.Interop.WindowInteropHelper help = new System.Windows.Interop.WindowInteropHelper(Window);
 
                 // The handle is cut to int, so on 64-bit a large handle value could be cut short.
                 // 0 means failure.
