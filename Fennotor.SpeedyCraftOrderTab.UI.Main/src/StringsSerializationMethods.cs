@@ -11,11 +11,11 @@ namespace Fennotor.SpeedyCraftOrderTab.UI.Main
         /// </summary>
         public static string SerializeToString(object obj)
         {
-            var xsSubmit = new XmlSerializer(obj.GetType());
-            using (var sww = new StringWriter())
+            var serializer = new XmlSerializer(obj.GetType());
+            using (var writer = new StringWriter())
             {
-                xsSubmit.Serialize(sww, obj);
-                return sww.ToString();
+                serializer.Serialize(writer, obj);
+                return writer.ToString();
             }
         }
 
