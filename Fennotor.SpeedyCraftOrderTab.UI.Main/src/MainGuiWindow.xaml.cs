@@ -830,9 +830,9 @@ SELECT
                     }
                 }
             }
-            catch (Exception ev_e)
+            catch (Exception ex)
             {
-                _ = MessageBox.Show(ev_e.Message.ToString());
+                _ = MessageBox.Show(ex.Message.ToString());
             }
         }
 
@@ -948,9 +948,9 @@ SELECT
                     }
                 }
             }
-            catch (Exception ev_e)
+            catch (Exception ex)
             {
-                _ = MessageBox.Show(ev_e.Message);
+                _ = MessageBox.Show(ex.Message);
             }
         }
 
@@ -1086,9 +1086,9 @@ SELECT
                     oAttachment.Close();
                 }
             }
-            catch (Exception ev_e)
+            catch (Exception ex)
             {
-                _ = MessageBox.Show(ev_e.Message.ToString());
+                _ = MessageBox.Show(ex.Message.ToString());
             }
         }
 
@@ -1141,9 +1141,9 @@ SELECT
                     oAQC.Close();
                 }
             }
-            catch (Exception ev_e)
+            catch (Exception ex)
             {
-                _ = MessageBox.Show(ev_e.Message.ToString());
+                _ = MessageBox.Show(ex.Message.ToString());
             }
         }
 
@@ -1402,9 +1402,9 @@ SELECT
                     }
                     #endregion
                 }
-                catch (Exception ev_e)
+                catch (Exception ex)
                 {
-                    _ = MessageBox.Show(ev_e.Message.ToString());
+                    _ = MessageBox.Show(ex.Message.ToString());
                 }
             }
         }
