@@ -161,7 +161,7 @@ AND srh.TypeRef = {0}
                                 ExValue1 = orderNoteId,
                                 Description = "ExValue1=OrderNoteId"
                             };
-                            sm.objMSLog.Write(MSLogType.Delete, (int)RegistryHistoryTypes.OrderNotes, (int)MSLogOperation.Delete, "Order notes deleted in SpeedyCraft", entry);
+                            sm.objMSLog.Write(MSLogType.Delete, (int)RegistryHistoryTypes.OrderNotes, 3, "Order notes deleted in SpeedyCraft", entry);
 
                             OnMessage($"Håndtering ID: {orderNoteId} har blitt slettet fra SpeedyCraft");
                         }

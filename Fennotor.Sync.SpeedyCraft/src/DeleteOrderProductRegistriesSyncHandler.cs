@@ -166,7 +166,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 ExValue3 = HelpFunctions.StringToDecimal(Antall),
                                 Description = "ExValue1=TrackingID,ExValue2=OrdreNr,ExValue4=Varenr,ExValue3=Antall"
                             };
-                            sm.objMSLog.Write(MSLogType.Delete, (int)RegistryHistoryTypes.OrderProduct, (int)MSLogOperation.Delete, "Order product deleted in SpeedyCraft", entry);
+                            sm.objMSLog.Write(MSLogType.Delete, (int)RegistryHistoryTypes.OrderProduct, 3, "Order product deleted in SpeedyCraft", entry);
 
                             OnMessage("Håndtering ID: " + TrackingID + " - OK");
                         }

@@ -148,7 +148,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 ExValue1 = HelpFunctions.StringToInt(CategoryIDExt),
                                 Description = "ExValue1=GroupID"
                             };
-                            sm.objMSLog.Write(MSLogType.Delete, (int)RegistryHistoryTypes.ProductGroup, (int)MSLogOperation.Delete, "Product group deleted in SpeedyCraft", entry);
+                            sm.objMSLog.Write(MSLogType.Delete, (int)RegistryHistoryTypes.ProductGroup, 3, "Product group deleted in SpeedyCraft", entry);
 
                             OnMessage("Håndtering ID: " + CategoryIDExt + " - OK");
                         }

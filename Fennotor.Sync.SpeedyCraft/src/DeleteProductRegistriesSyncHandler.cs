@@ -176,7 +176,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 ExValue4 = ProductIDExt,
                                 Description = "ExValue4=ProductNr"
                             };
-                            sm.objMSLog.Write(MSLogType.Delete, (int)RegistryHistoryTypes.Product, (int)MSLogOperation.Delete, "Product deleted in SpeedyCraft", entry);
+                            sm.objMSLog.Write(MSLogType.Delete, (int)RegistryHistoryTypes.Product, 3, "Product deleted in SpeedyCraft", entry);
 
                             OnMessage("Håndtering ID: " + ProductIDExt + " - OK");
                         }
