@@ -182,7 +182,7 @@ namespace Fennotor.Import.SpeedyCraft
                                                 // the number goes into the SQL literal. A null or
                                                 // non-positive dim1 is stored as 0, so the import is
                                                 // handed "0".
-                                                DimForOrdre = Connection.GetSQL<int?>("select top 1 dim1 from c..ordre where ordrenr = '" + HelpMethods.RemoveSQLNotCompatableSymbols(RelatedToOrderNr ?? "") + "'");
+                                                DimForOrdre = Connection.GetSQL<int?>("select top 1 dim1 from c..ordre where ordrenr = '" + HelpMethods.RemoveSQLNotCompatibleSymbols(RelatedToOrderNr ?? "") + "'");
                                                 DimForOrdre = (DimForOrdre == null || DimForOrdre <= 0) ? 0 : DimForOrdre;
                                             }
                                         }

@@ -115,7 +115,7 @@ namespace Fennotor.Import.SpeedyCraft
                                     // The order number has its quotes escaped before it goes into
                                     // the filter. If no assignment matches (EOF), the row is
                                     // counted as failed.
-                                    oBFU.Open("AssignmentIDTExt = '" + HelpMethods.RemoveSQLNotCompatableSymbols(BFUNr) + "'");
+                                    oBFU.Open("AssignmentIDTExt = '" + HelpMethods.RemoveSQLNotCompatibleSymbols(BFUNr) + "'");
                                     if (!oBFU.EOF)
                                     {
                                         var RelatedToAssignmentID = oBFU.AssignmentID;

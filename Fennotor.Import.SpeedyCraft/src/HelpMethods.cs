@@ -29,11 +29,11 @@ namespace Fennotor.Import.SpeedyCraft
         /// <summary>
         /// A null value throws. The length must not be negative when truncation happens.
         /// </summary>
-        public static string TruncateString(string value, int lenght)
+        public static string TruncateString(string value, int length)
         {
-            if (value.Length > lenght)
+            if (value.Length > length)
             {
-                return value.Substring(0, lenght);
+                return value.Substring(0, length);
             }
 
             return value;
@@ -42,7 +42,7 @@ namespace Fennotor.Import.SpeedyCraft
         /// Doubles single quotes so the value can sit inside a T-SQL string literal, for example
         /// O'Neil becomes O''Neil.
         /// </summary>
-        public static string RemoveSQLNotCompatableSymbols(string value)
+        public static string RemoveSQLNotCompatibleSymbols(string value)
         {
             return value.Replace("'", "''");
         }

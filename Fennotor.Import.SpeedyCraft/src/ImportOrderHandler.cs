@@ -558,7 +558,7 @@ namespace Fennotor.Import.SpeedyCraft
                         " end " +
                         " update t..OrderLink set ID = @ID " +
                         " ,OrderRef = @OrdreNr " +
-                        " ,OrderName = '" + HelpMethods.RemoveSQLNotCompatableSymbols(HelpMethods.TruncateString(_m.kommentarer, 254)) + "' " +
+                        " ,OrderName = '" + HelpMethods.RemoveSQLNotCompatibleSymbols(HelpMethods.TruncateString(_m.kommentarer, 254)) + "' " +
                         " ,MS_PriceCollectionRef = @MS_PriceCollectionRef " +
 
                         " where ID = @ID ";
