@@ -27,8 +27,8 @@ namespace Fennotor.Import.SpeedyCraft
             {
                 // Sync type 10007 selects this integration's row; with several rows, top 1 picks
                 // an arbitrary one.
-                var temp= Connection.GetSQL<string>("select top 1 ConnectionInfo from t..SyncSettings where SyncTypeRef = 10007");
-                Setting= Fennotor.Import.Data.StringsSerializationMethods.DeserializeFromString<ConnectionInfo>(temp);
+                var settingsXML= Connection.GetSQL<string>("select top 1 ConnectionInfo from t..SyncSettings where SyncTypeRef = 10007");
+                Setting= Fennotor.Import.Data.StringsSerializationMethods.DeserializeFromString<ConnectionInfo>(settingsXML);
             }
             catch (Exception ex)
             {
