@@ -40,9 +40,9 @@ namespace Fennotor.Import.SpeedyCraft
 
         public void ShowDetails()
         {
-            var v = new DownloadSCSchemaDetailsWindow { Data = Data };
-            v.Setup();
-            v.Show();
+            var detailsWindow = new DownloadSCSchemaDetailsWindow { Data = Data };
+            detailsWindow.Setup();
+            detailsWindow.Show();
         }
 
         public bool DoImport()

@@ -45,9 +45,9 @@ namespace Fennotor.Import.SpeedyCraft
 
         public void ShowDetails()
         {
-            var v = new ExportUniDocumentDetailsWindow { Data = Data };
-            v.Setup();
-            v.Show();
+            var detailsWindow = new ExportUniDocumentDetailsWindow { Data = Data };
+            detailsWindow.Setup();
+            detailsWindow.Show();
         }
 
         public bool DoImport()

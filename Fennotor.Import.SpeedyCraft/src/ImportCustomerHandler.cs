@@ -81,8 +81,8 @@ namespace Fennotor.Import.SpeedyCraft
         }
         public void ShowDetails()
         {
-            var InvideveriLinesWindow = new ImportCustomerDetailsWindow { Data = Data };
-            InvideveriLinesWindow.ShowDialog();
+            var detailsWindow = new ImportCustomerDetailsWindow { Data = Data };
+            detailsWindow.ShowDialog();
         }
         /// <summary>
         /// Order of work: validate, save the customer header inside a transaction, then save

@@ -145,9 +145,9 @@ namespace Fennotor.Import.SpeedyCraft
 
         public void ShowDetails()
         {
-            var w = new ImportOrderProductDetailsWindow { Data = Data };
+            var detailsWindow = new ImportOrderProductDetailsWindow { Data = Data };
 
-            w.ShowDialog();
+            detailsWindow.ShowDialog();
         }
 
         /// <summary>

@@ -35,12 +35,12 @@ namespace Fennotor.Import.SpeedyCraft
         }
         public void ShowDetails()
         {
-            LocalFileUploadToSCDetailsWindow w = new LocalFileUploadToSCDetailsWindow()
+            LocalFileUploadToSCDetailsWindow detailsWindow = new LocalFileUploadToSCDetailsWindow()
             {
                 Data = Data
             };
-            w.Setup();
-            w.Show();
+            detailsWindow.Setup();
+            detailsWindow.Show();
         }
         /// <summary>
         /// Returns false only when settings, connection creation or deserialization fail;
