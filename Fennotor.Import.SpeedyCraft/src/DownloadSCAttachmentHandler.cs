@@ -127,10 +127,10 @@ namespace Fennotor.Import.SpeedyCraft
                                             int? iProduksjonsordre = 0;
                                             string strUniImportFilePath = "";
                                             string strUniImportFileName = "";
-                                            string strPDFPath = "";
-                                            string strFileName = "";
-                                            string strOrdreReferance = "";
-                                            string getCustomerID = "";
+                                            string strFileDescription = "";
+                                            string strDescriptionPrefix = "";
+                                            string strOrdreReference = "";
+                                            string strCustomerIDExt = "";
                                             strLogFeil = "";
                                             // OwnerType 1 means the attachment belongs to the
                                             // order itself. OwnerType 3 means it belongs to an
@@ -172,7 +172,7 @@ namespace Fennotor.Import.SpeedyCraft
                                                     // for example "Pressure test Valve check(05/03/2024
                                                     // 14:07:09)". Only quality-control attachments get
                                                     // this prefix.
-                                                    strFileName = strControlPoint + " " + oCSCAssignmentQualityControl.AssignmentQualityControlDescription + "(" + oCSCAssignmentQualityControl.RegTime.ToString("dd/MM/yyyy HH:mm:ss") + ")";
+                                                    strDescriptionPrefix = strControlPoint + " " + oCSCAssignmentQualityControl.AssignmentQualityControlDescription + "(" + oCSCAssignmentQualityControl.RegTime.ToString("dd/MM/yyyy HH:mm:ss") + ")";
                                                 }
                                             }
                                             bool bSkipAttachment = false;
@@ -201,8 +201,8 @@ namespace Fennotor.Import.SpeedyCraft
 
                                             if (!bSkipAttachment)
                                             {
-                                                strOrdreReferance = oCSCAssignment.AssignmentIDExt;                                                                                        
-                                                oCSCAssignment.GetCustomerIDExt(ref getCustomerID);                                            
+                                                strOrdreReference = oCSCAssignment.AssignmentIDExt;                                                                                        
+                                                oCSCAssignment.GetCustomerIDExt(ref strCustomerIDExt);                                            
 
                                                 // The same string variable first holds the parent
                                                 // order ID and is only later reused as the temp file
@@ -213,7 +213,7 @@ namespace Fennotor.Import.SpeedyCraft
                                                 {
                                                     // get production ordre
                                                     oCSCAssignment.GetParentAssignmentIDExt(ref strUniImportFilePath);
-                                                    strUniImportFilePath = (strUniImportFilePath == ""?strOrdreReferance:strUniImportFilePath);
+                                                    strUniImportFilePath = (strUniImportFilePath == ""?strOrdreReference:strUniImportFilePath);
                                                     long lParentOrdreNr;
                                                     if (strUniImportFilePath != "" && long.TryParse(strUniImportFilePath, out lParentOrdreNr))
                                                     {
@@ -244,7 +244,7 @@ namespace Fennotor.Import.SpeedyCraft
                                                 // import filename
                                                 strUniImportFileName = filDato + oCSCAttachment.FileName;
                                                 // description
-                                                strPDFPath = strFileName + " " + oCSCAttachment.Description;
+                                                strFileDescription = strDescriptionPrefix + " " + oCSCAttachment.Description;
                                                 
                                                 // export SC-attachment to local file
                                                 bRes = oCSCAttachment.ExportFile(strUniImportFilePath);
@@ -252,7 +252,7 @@ namespace Fennotor.Import.SpeedyCraft
                                                 if (bRes)
                                                 {
                                                     /// Import document to Uni
-                                                    bRes = uniImport.ImportFileToUni(strUniImportFilePath, strUniImportFileName, strPDFPath, strOrdreReferance, iProduksjonsordre.ToString(), getCustomerID, bLinkImportedFileToCustomer);
+                                                    bRes = uniImport.ImportFileToUni(strUniImportFilePath, strUniImportFileName, strFileDescription, strOrdreReference, iProduksjonsordre.ToString(), strCustomerIDExt, bLinkImportedFileToCustomer);
                                                     if (!bRes) { strLogFeil += " Failed import file to Uni! " + uniImport.ERROR; }
                                                     else
                                                     {
@@ -268,7 +268,7 @@ namespace Fennotor.Import.SpeedyCraft
                                                 
                                                 if (!bRes)
                                                 {
-                                                    Error = "Error syncronizing order " + strOrdreReferance + " vedlegg " + strUniImportFileName  + " ERROR: " + strLogFeil;
+                                                    Error = "Error syncronizing order " + strOrdreReference + " vedlegg " + strUniImportFileName  + " ERROR: " + strLogFeil;
                                                 }
                                             }
                                         }
