@@ -92,7 +92,7 @@ namespace Fennotor.Import.SpeedyCraft
                     string BetweenErrors = "";
                     var oAssignmentQualityControl = SCImpExp.CreateAssignmentQualityControlObject();
                     var oQualityControl = SCImpExp.CreateQualityControlObject();
-                    var oBFU = SCImpExp.CreateAssignmentObject();
+                    var oAssignment = SCImpExp.CreateAssignmentObject();
                     try
                     {
 
@@ -129,7 +129,7 @@ namespace Fennotor.Import.SpeedyCraft
                             // never used to loop over further rows.
                             if (oAssignmentQualityControl.Count > 0)
                             {
-                                long BSFrmKortNr;
+                                long ParsedOrdreNr;
                                 int i = 0;
                                 int j = oAssignmentQualityControl.Count;
                                 if (oAssignmentQualityControl.MoveFirst())
@@ -148,9 +148,9 @@ namespace Fennotor.Import.SpeedyCraft
                                     // The owning assignment's external ID must parse as a long. An
                                     // ID that does not parse means the order has not reached the
                                     // ERP yet, and the form is skipped with Error set.
-                                    if (oBFU.Open("AssignmentID ='" + (int)oAssignmentQualityControl.OwnerID + "'"))
+                                    if (oAssignment.Open("AssignmentID ='" + (int)oAssignmentQualityControl.OwnerID + "'"))
                                     {
-                                        if (!long.TryParse(oBFU.AssignmentIDExt, out BSFrmKortNr))
+                                        if (!long.TryParse(oAssignment.AssignmentIDExt, out ParsedOrdreNr))
                                         {
                                             Error = "Ordre " + oAssignmentQualityControl.OwnerID + " er ikke synkroniser ennå. Nedlasting Vare Ln Ordre: " + oAssignmentQualityControl.AssignmentQualityControlID + " for import hoppet";
                                             OrderSynchronized = false;
@@ -168,11 +168,11 @@ namespace Fennotor.Import.SpeedyCraft
 
                                     if (OrderSynchronized)
                                     {
-                                        OrdreNr = oBFU.AssignmentIDExt;
-                                        oBFU.GetCustomerIDExt(ref OrdreEierExt);
+                                        OrdreNr = oAssignment.AssignmentIDExt;
+                                        oAssignment.GetCustomerIDExt(ref OrdreEierExt);
                                         if (settings.Setting.ClientNotUseContractingModule == false)
                                         {
-                                            oBFU.GetParentAssignmentIDExt(ref RelatedToOrderNr);
+                                            oAssignment.GetParentAssignmentIDExt(ref RelatedToOrderNr);
                                             // Without a parent assignment, the order's own number
                                             // is used for the dimension lookup.
                                             RelatedToOrderNr = (RelatedToOrderNr == "") ? OrdreNr : RelatedToOrderNr;
@@ -321,7 +321,7 @@ namespace Fennotor.Import.SpeedyCraft
                         // Closed on every way out, the early returns and exceptions included.
                         oAssignmentQualityControl.Close();
                         oQualityControl.Close();
-                        oBFU.Close();
+                        oAssignment.Close();
                     }
                 }
                 return true;

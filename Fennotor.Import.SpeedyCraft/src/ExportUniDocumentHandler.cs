@@ -96,7 +96,7 @@ namespace Fennotor.Import.SpeedyCraft
                         {
                             try
                             {
-                                var oBFU = SCImpExp.CreateAssignmentObject();
+                                var oAssignment = SCImpExp.CreateAssignmentObject();
                                 var oFile = SCImpExp.CreateAttachmentObject();
                                 var _historyWriter = new RegistryHistoryHelpLib(Connection);
                                 bool DocumentAdded = false;
@@ -110,18 +110,18 @@ namespace Fennotor.Import.SpeedyCraft
                                     i++;
                                     string DokID = dr["ID"].ToString();
                                     string FilePath = dr["FilePath"].ToString();
-                                    string BFUNr = record.OrderNr.ToString();
+                                    string OrderNr = record.OrderNr.ToString();
                                     string Description = dr["Description"].ToString();
                                     // The order number has its quotes escaped before it goes into
                                     // the filter. If no assignment matches (EOF), the row is
                                     // counted as failed.
-                                    oBFU.Open("AssignmentIDTExt = '" + HelpMethods.RemoveSQLNotCompatibleSymbols(BFUNr) + "'");
-                                    if (!oBFU.EOF)
+                                    oAssignment.Open("AssignmentIDTExt = '" + HelpMethods.RemoveSQLNotCompatibleSymbols(OrderNr) + "'");
+                                    if (!oAssignment.EOF)
                                     {
-                                        var RelatedToAssignmentID = oBFU.AssignmentID;
+                                        var RelatedToAssignmentID = oAssignment.AssignmentID;
                                         // The assignment is closed once its ID has been read. Only
                                         // the numeric ID is needed for AddEx.
-                                        oBFU.Close();
+                                        oAssignment.Close();
 
                                         // Only the file name from binHeader is kept. The content
                                         // is re-exported through uDok into the local temp folder.
