@@ -148,7 +148,7 @@ namespace Fennotor.Import.SpeedyCraft
                                     // The owning assignment's external ID must parse as a long. An
                                     // ID that does not parse means the order has not reached the
                                     // ERP yet, and the form is skipped with Error set.
-                                    if (oAssignment.Open("AssignmentID ='" + (int)oAssignmentQualityControl.OwnerID + "'"))
+                                    if (oAssignment.Open("AssignmentID ='" + oAssignmentQualityControl.OwnerID + "'"))
                                     {
                                         if (!long.TryParse(oAssignment.AssignmentIDExt, out ParsedOrdreNr))
                                         {
@@ -208,7 +208,7 @@ namespace Fennotor.Import.SpeedyCraft
 
 
                                         // 'Hent dok navn (bg)....
-                                        if (oQualityControl.Open("QualityControlID = '" + (int)oAssignmentQualityControl.QualityControlID + "'"))
+                                        if (oQualityControl.Open("QualityControlID = '" + oAssignmentQualityControl.QualityControlID + "'"))
                                         {
                                             if (oQualityControl.Count > 0)
                                             {

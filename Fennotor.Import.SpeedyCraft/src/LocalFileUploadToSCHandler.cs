@@ -90,11 +90,10 @@ namespace Fennotor.Import.SpeedyCraft
 
                             bool success = false;
                             string errorMsg = "";
-                            UniDocumentModel myUniDocument = (UniDocumentModel)myDocument;
 
-                            string orderNumber = myUniDocument.OrderNr.ToString();
-                            string description = myUniDocument.Description;
-                            string fiName = myUniDocument.FileName;
+                            string orderNumber = myDocument.OrderNr.ToString();
+                            string description = myDocument.Description;
+                            string fileName = myDocument.FileName;
 
                             // Single quotes are doubled so an order number containing an
                             // apostrophe stays inside the SQL string literal, e.g. 12'3 becomes
@@ -147,7 +146,7 @@ namespace Fennotor.Import.SpeedyCraft
                             }
                             if (success == false)
                             {
-                                Error = string.Format("Error upload local file to SC Attachment {0} {1}", fiName, errorMsg);
+                                Error = string.Format("Error upload local file to SC Attachment {0} {1}", fileName, errorMsg);
                             }
 
                             objAttachment.Close();
