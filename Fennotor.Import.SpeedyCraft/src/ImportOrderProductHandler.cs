@@ -394,19 +394,19 @@ namespace Fennotor.Import.SpeedyCraft
             // with it, so the series is accepted as it stands.
             if (maxAssignmentProductIDExt == 0)
                 return true;
-            var TrackinIDRef = Connection.GetSQL<int?>("SELECT TOP 1 Neste FROM c..[NrSerie] where Navn = 'Ordre_Tracking'");
-            if (TrackinIDRef == null)
+            var TrackingIDRef = Connection.GetSQL<int?>("SELECT TOP 1 Neste FROM c..[NrSerie] where Navn = 'Ordre_Tracking'");
+            if (TrackingIDRef == null)
             {
                 Error = "CheckTrackingIdNumberSerie Failed get next tracking id!";
                 return false;
             }
             // The series must be strictly ahead. If the next value equals the external maximum,
             // the new order line would take a tracking number that is already linked there.
-            if (maxAssignmentProductIDExt >= TrackinIDRef)
+            if (maxAssignmentProductIDExt >= TrackingIDRef)
             {
-                dynamic objSCImpExpLib = Activator.CreateInstance(Type.GetTypeFromProgID("uniSyncLib.uniSync"));
+                dynamic objUniSyncLib = Activator.CreateInstance(Type.GetTypeFromProgID("uniSyncLib.uniSync"));
 
-                if (!objSCImpExpLib.Setup(Connection.US))
+                if (!objUniSyncLib.Setup(Connection.US))
                 {
                     Error = "CheckTrackingIdNumberSerie Failed create library uniSyncLib.uniSync";
                     return false;
@@ -414,13 +414,13 @@ namespace Fennotor.Import.SpeedyCraft
 
                 // Draws a value from the series and then releases it again. Each draw advances the
                 // counter, so drawing repeatedly moves the series forward.
-                int trackID = objSCImpExpLib.GetSerie("Ordre_Tracking");
+                int trackID = objUniSyncLib.GetSerie("Ordre_Tracking");
                 if (trackID <= 0)
                 {
                     Error = "CheckTrackingIdNumberSerie Failed get TrackingId";
                     return false;
                 }
-                objSCImpExpLib.Release(true, "Ordre_Tracking");
+                objUniSyncLib.Release(true, "Ordre_Tracking");
                 if (maxAssignmentProductIDExt >= trackID)
                 {
                     // Limits the gap that is closed automatically. With max 1200 and trackID 1140
@@ -439,8 +439,8 @@ namespace Fennotor.Import.SpeedyCraft
                     {
                         releaseCount = releaseCount + 1;
 
-                        trackID = objSCImpExpLib.GetSerie("Ordre_Tracking");
-                        objSCImpExpLib.Release(true, "Ordre_Tracking");
+                        trackID = objUniSyncLib.GetSerie("Ordre_Tracking");
+                        objUniSyncLib.Release(true, "Ordre_Tracking");
 
                         // Guards against a series that does not advance. The loop stops with an
                         // error when 51 draws (enough for the largest accepted gap, 50) have not
