@@ -144,7 +144,7 @@ namespace Fennotor.Import.SpeedyCraft
 
                         UniOrder _o = new UniOrder(Connection);
 
-                        bool iOrdrenrExist = false;
+                        bool ordrenrExist = false;
                         bool isProjectFoundTest = false;
                         bool hasProjectNumber = _m.dim1 > 0;
 
@@ -152,13 +152,13 @@ namespace Fennotor.Import.SpeedyCraft
                         {
                             _o.Header["ordrenr"] = _m.ordrenr;
                             this.InternalID = _m.ordrenr.ToString();
-                            iOrdrenrExist = true;
+                            ordrenrExist = true;
                             isProjectFoundTest = hasProjectNumber && _m.ordrenr == _m.dim1;
                         }
                         else if (!string.IsNullOrEmpty(this.InternalID))
                         {
                             _o.Header["ordrenr"] = this.InternalID;
-                            iOrdrenrExist = true;
+                            ordrenrExist = true;
                             isProjectFoundTest = hasProjectNumber && this.InternalID == _m.dim1.ToString();
                         }
                         //----------------------------------------
@@ -170,7 +170,7 @@ namespace Fennotor.Import.SpeedyCraft
                         if (
                                 Setting.Setting.DefineProjectNumberBeforeTransaction &&
                                 !Setting.Setting.ClientNotUseContractingModule &&
-                                _m.IsMainOrderInSpeedy && !hasProjectNumber && !iOrdrenrExist
+                                _m.IsMainOrderInSpeedy && !hasProjectNumber && !ordrenrExist
                         )
                         {
 
@@ -199,7 +199,7 @@ namespace Fennotor.Import.SpeedyCraft
                             if (_m.IsMainOrderInSpeedy)
                             {
                                 // new order without project number creates a new project
-                                if (!hasProjectNumber && !iOrdrenrExist)
+                                if (!hasProjectNumber && !ordrenrExist)
                                 {
                                     // dim 2
                                     if (_m.dim2 != null)
@@ -262,7 +262,7 @@ namespace Fennotor.Import.SpeedyCraft
                                 }
 
                                 // existing main order of the project
-                                if (isProjectFoundTest && iOrdrenrExist)
+                                if (isProjectFoundTest && ordrenrExist)
                                 {
                                     if (Setting.Setting.UpdateDimensionOnProjectFromMainOrder)
                                     {
@@ -675,9 +675,9 @@ SELECT TOP 1 ISNULL(ID, 0) FROM @OutputTable
                             {
                                 if (true == oSCOAssignment.MoveFirst())
                                 {
-                                    int itemp;
+                                    int syncedOrderNumber;
 
-                                    if (!int.TryParse(oSCOAssignment.AssignmentIDExt, out itemp))
+                                    if (!int.TryParse(oSCOAssignment.AssignmentIDExt, out syncedOrderNumber))
                                     {
                                         success = oSCOAssignment.SetAssignmentIDExt(InternalID);
 
