@@ -744,7 +744,7 @@ SELECT TOP 1 ISNULL(ID, 0) FROM @OutputTable
                 }
 
                 // write registry history item for the imported order
-                new RegistryHistoryHelpLib(Connection).UpdateOrInsertRegistryHistoryItem(InternalID, 8, "1", "", UpdateRegistryHistoryOptions.UpdateIfNotBlank);
+                new RegistryHistoryHelpLib(Connection).UpdateOrInsertRegistryHistoryItem(InternalID, (int)HistoryEntityType.Order, "1", "", UpdateRegistryHistoryOptions.UpdateIfNotBlank);
 
                 dbtransaction.Commit();
 
