@@ -494,7 +494,7 @@ namespace Fennotor.Import.SpeedyCraft
 
                             // There is no debitor with the number: {kontonr} so we call Fennotor.Import.SpeedyCraft.ImportCustomerHandler from a webstore import.
                             var order = StringsSerializationMethods.DeserializeFromString<WebStoreModel.OrderModel>(Data);
-                            ImportCustomerHandler Mhandler = new ImportCustomerHandler
+                            ImportCustomerHandler customerHandler = new ImportCustomerHandler
                             {
                                 Connection = Connection,
                                 ImportData = null,
@@ -512,13 +512,13 @@ namespace Fennotor.Import.SpeedyCraft
 
                             // The customer handler gets the order's customer fields as a
                             // CustomerModel. It runs inside the transaction already begun here.
-                            if (Mhandler.DoImport())
+                            if (customerHandler.DoImport())
                             {
-                                return int.Parse(Mhandler.InternalID);
+                                return int.Parse(customerHandler.InternalID);
                             }
                             else
                             {
-                                Error += Mhandler.Error;
+                                Error += customerHandler.Error;
                                 return null;
                             }
 
