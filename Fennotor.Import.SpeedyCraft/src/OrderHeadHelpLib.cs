@@ -51,18 +51,18 @@ namespace Fennotor.Import.SpeedyCraft
 
             string sql;
             // update or insert
-                dynamic dbh;
+                dynamic rowId;
                 
                 sql = string.Format("SELECT id as it FROM t..sc_OrdreHead WHERE uniOrdreNo = {0}", uniOrderRef.ToString());
-                dbh = Connection.US.db.GetSql(sql, "it", 0);
+                rowId = Connection.US.db.GetSql(sql, "it", 0);
 
                 // The lookup yields 0 when no row matches, so only a positive id counts as an
                 // existing record; an id of 0 or below falls through to the insert.
-                if (dbh > 0)
+                if (rowId > 0)
                 {
                     // Updates every column of the matched row, so scOrdreNo is overwritten with
                     // the value passed in.
-                    sql = string.Format("update t..sc_OrdreHead set Completed = {1},uniOrdreNo={2},scOrdreNo={3} WHERE id = {0}", dbh, parameters["Completed"].ToString(), parameters["uniOrdreNo"].ToString(), parameters["scOrdreNo"].ToString());
+                    sql = string.Format("update t..sc_OrdreHead set Completed = {1},uniOrdreNo={2},scOrdreNo={3} WHERE id = {0}", rowId, parameters["Completed"].ToString(), parameters["uniOrdreNo"].ToString(), parameters["scOrdreNo"].ToString());
                     if (!Connection.US.db.Execute(sql))
                     {
                         ReturnValue = -1;
@@ -79,12 +79,12 @@ namespace Fennotor.Import.SpeedyCraft
                     // turns the missing max into 0).
                     sql = "SELECT isnull(max(id),0)+1 as it FROM t..sc_OrdreHead";
                     // if 0 row's returned then do an insert
-                    dbh = Connection.US.db.GetSql(sql, "it", 0);
+                    rowId = Connection.US.db.GetSql(sql, "it", 0);
                     // A non-positive next id is reported as an insert failure without touching the
                     // table.
-                    if (dbh > 0)
+                    if (rowId > 0)
                     {
-                        sql = String.Format("insert into t..sc_OrdreHead(id,Completed,uniOrdreNo,scOrdreNo) values({0}, {1}, {2}, {3})", dbh, parameters["Completed"].ToString(), parameters["uniOrdreNo"].ToString(), parameters["scOrdreNo"].ToString());
+                        sql = String.Format("insert into t..sc_OrdreHead(id,Completed,uniOrdreNo,scOrdreNo) values({0}, {1}, {2}, {3})", rowId, parameters["Completed"].ToString(), parameters["uniOrdreNo"].ToString(), parameters["scOrdreNo"].ToString());
 
                         if (!Connection.US.db.Execute(sql))
                         {
