@@ -117,7 +117,7 @@ namespace Fennotor.Import.SpeedyCraft
                                     // are counted but never read.
                                     if (oCSCAttachment.Count > 0)
                                     {
-                                        long _ID;
+                                        long lOrdreNr;
                                         int Totalt = 0;
                                         int OrdrePos = oCSCAttachment.Count;
                                         if (oCSCAttachment.MoveFirst())
@@ -183,7 +183,7 @@ namespace Fennotor.Import.SpeedyCraft
                                             // later run.
                                             if (oCSCAssignment.Open("AssignmentID ='" + strOrdreNr + "'"))
                                             {
-                                                if (!long.TryParse(oCSCAssignment.AssignmentIDExt, out _ID))
+                                                if (!long.TryParse(oCSCAssignment.AssignmentIDExt, out lOrdreNr))
                                                 {
                                                     Error = "Ordre " + strOrdreNr + " er ikke synkroniser ennå. Nedlasting vedlegg: " + oCSCAttachment.AttachmentID.ToString() + " for import hoppet";
                                                     bSkipAttachment = true;
