@@ -186,6 +186,11 @@ namespace Fennotor.Import.SpeedyCraft
                         return false;
                     }
 
+                    try
+                    {
+                        var n = syncSettings.Setting.ImportOrderProductAsNotDelivered;
+                    }
+                    catch { }
                     // The series is checked before the order is built and outside the transaction.
                     // Numbers it draws stay used even if the import later fails.
                     if (!CheckTrackingIdNumberSerie(objSCImpExp))
