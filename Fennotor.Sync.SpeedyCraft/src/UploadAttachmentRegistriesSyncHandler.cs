@@ -149,7 +149,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
                             // Records in the registry history that this document has been sent,
                             // which is stored as value 1 with type 14.
-                            objRegistryHistory.UpdateOrInsertRegistryHistoryItem(ItemVal, 14, "1", "", UpdateRegistryHistoryOptions.SendTo_SCIsTrue);
+                            objRegistryHistory.UpdateOrInsertRegistryHistoryItem(ItemVal, (int)RegistryHistoryTypes.Attachment, "1", "", UpdateRegistryHistoryOptions.SendTo_SCIsTrue);
 
                         }
 

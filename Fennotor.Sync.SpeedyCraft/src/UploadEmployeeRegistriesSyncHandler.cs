@@ -259,7 +259,7 @@ AND DimType = 2
                             OnMessage("Ansatt " + sEmployeeNumber + " lastet opp ok");
 
                             //Write Item History
-                            syncHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(sEmployeeNumber, 3, "1", "", History.UpdateRegistryHistoryOptions.AddUpdateSpeedyOrderNr);
+                            syncHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(sEmployeeNumber, (int)RegistryHistoryTypes.Employee, "1", "", History.UpdateRegistryHistoryOptions.AddUpdateSpeedyOrderNr);
 
                         }
                         results.Add(result);

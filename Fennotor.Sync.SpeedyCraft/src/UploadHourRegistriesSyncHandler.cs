@@ -304,7 +304,7 @@ WHERE Ordrenr = @1
                                         logEntry.ExValue3 = HelpFunctions.StringToDecimal(dr["Amount"].ToString());
                                         logEntry.ExValue4 = dr["ID"].ToString();
                                         logEntry.Description = "ExValue1=EmployeeNr,ExValue2=OrderNr,ExValue3=Amount,ExValue4=TransMainID:" + "SpeedyOrderNr=" + sOrderNr.ToString() + ",ActivityID=" + dr["ActivitiesRef"].ToString() + ",Date=" + dr["Date"].ToString() + ",Comment=" + dr["Remarks"].ToString() + ",Error=" + sError;
-                                        syncManager.objMSLog.Write(Common.Utils.MSLog.MSLogType.ErrorOrAuditTrail, 11, 3, "Hour deleted in SpeedyCraft", logEntry, false);
+                                        syncManager.objMSLog.Write(Common.Utils.MSLog.MSLogType.ErrorOrAuditTrail, (int)RegistryHistoryTypes.Hour, 3, "Hour deleted in SpeedyCraft", logEntry, false);
 
                                     }
                                     //den er bare satt til aktiv igjen! skulle jo ikke være slettet (sikkert angret modul som sletta den som ønska å ikke slettet den.)
@@ -389,7 +389,7 @@ WHERE Ordrenr = @1
                             OnMessage("Timer registre " + dr["ID"].ToString() + " lastet opp ok");
 
                             //Write Item History
-                            syncHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(dr["ID"].ToString(), 11, "1", "", History.UpdateRegistryHistoryOptions.AddUpdateSpeedyOrderNr);
+                            syncHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(dr["ID"].ToString(), (int)RegistryHistoryTypes.Hour, "1", "", History.UpdateRegistryHistoryOptions.AddUpdateSpeedyOrderNr);
 
 
                         }

@@ -172,7 +172,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         OnMessage("Timeart " + sServiceID + " lastet opp ok");
 
                         //Write Item History
-                        syncHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(sServiceID, 1, "1", "", History.UpdateRegistryHistoryOptions.AddUpdateSpeedyOrderNr);
+                        syncHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(sServiceID, (int)RegistryHistoryTypes.HourType, "1", "", History.UpdateRegistryHistoryOptions.AddUpdateSpeedyOrderNr);
                         }
 
                         results.Add(result);

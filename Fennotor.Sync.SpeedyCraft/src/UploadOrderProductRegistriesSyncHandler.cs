@@ -86,8 +86,8 @@ namespace Fennotor.Sync.SpeedyCraft
 			sqlKmd += " left join t..sc_OrdreHead oh on oh.uniOrdreNo = vl.Ordrenr ";
 			// The inner join on type 8 restricts upload to lines whose order already has a history
 			// row of that type.
-			sqlKmd = sqlKmd + " inner join t..SpeedycraftRegistryHistory srh on srh.IDRef = vl.Ordrenr and srh.TypeRef=" + 8;
-			sqlKmd = sqlKmd + " LEFT JOIN t..SpeedycraftRegistryHistory AS rh ON rh.IDRef = vl.TrackingId AND rh.TypeRef=" + 10;
+			sqlKmd = sqlKmd + " inner join t..SpeedycraftRegistryHistory srh on srh.IDRef = vl.Ordrenr and srh.TypeRef=" + (int)RegistryHistoryTypes.Order;
+			sqlKmd = sqlKmd + " LEFT JOIN t..SpeedycraftRegistryHistory AS rh ON rh.IDRef = vl.TrackingId AND rh.TypeRef=" + (int)RegistryHistoryTypes.OrderProduct;
 			sqlKmd += " where vl.MS_GroupInvoiceRef = 0 ";
 			// TrackingID values 0 and -1 are excluded; any other negative or positive ID is
 			// uploaded.
@@ -265,7 +265,7 @@ namespace Fennotor.Sync.SpeedyCraft
 							OnMessage("Vare ln ordre " + text4 + " lastet opp ok");
 							// Records the upload time for this TrackingID so the DownloadedAt
 							// check skips it until LastEdit changes again.
-							registryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(text4, 10, "1", "");
+							registryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(text4, (int)RegistryHistoryTypes.OrderProduct, "1", "");
 						}
 						list.Add(syncRecordResult);
 						OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, num, count, "VareLnOrdre")));

@@ -923,7 +923,7 @@ AND DimType = 1
             string logMsg = ObjectPropertiesParser.GetObjectPropertiesInString(assignment);
             MSLogEntry logMsgEntry = new MSLogEntry { ExValue1 = orderNr, Description = logMsg };
 
-            sm.LogToMSLog(MSLogType.INFO, 8, "Order upload Uni -> Speedycraft", logMsgEntry);
+            sm.LogToMSLog(MSLogType.INFO, (int)RegistryHistoryTypes.Order, "Order upload Uni -> Speedycraft", logMsgEntry);
         }
     }
 }
