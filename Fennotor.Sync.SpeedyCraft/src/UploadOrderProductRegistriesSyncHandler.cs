@@ -47,25 +47,25 @@ namespace Fennotor.Sync.SpeedyCraft
 			}
 			bool exportAutofaktOrderProductsToSC = speedyCraftSyncManager.SyncConnectionInfo.ExportAutofaktOrderProductsToSC;
 			bool exportOrderProductsWithZeroAmount = speedyCraftSyncManager.SyncConnectionInfo.ExportOrderProductsWithZeroAmount;
-			string text = speedyCraftSyncManager.SyncConnectionInfo.DefaultExportedOrderProductsStorage;
+			string defaultStorage = speedyCraftSyncManager.SyncConnectionInfo.DefaultExportedOrderProductsStorage;
 			// An empty or null default storage becomes the SQL keyword NULL, so the final ISNULL
 			// yields no storage and the line is reported as missing a storage location.
-			text = ((text ?? "") == "") ? "NULL" : text;
-			List<SyncRecordResult> list = new List<SyncRecordResult>();
+			defaultStorage = ((defaultStorage ?? "") == "") ? "NULL" : defaultStorage;
+			List<SyncRecordResult> results = new List<SyncRecordResult>();
 			string statusDescription = "";
 			SyncHandlerStatus handlerStatus = SyncHandlerStatus.Success;
-			DateTime dateTime = DateTime.Now;
-			DateTime dateTime2 = new DateTime(1999, 1, 1, 0, 0, 0, 0);
-			bool flag = true;
+			DateTime newLastSyncDate = DateTime.Now;
+			DateTime minSyncDate = new DateTime(1999, 1, 1, 0, 0, 0, 0);
+			bool useSyncDate = true;
 			// Example: a missing LastChange gives MinValue, which is raised to 1999-01-01 and
 			// returned unchanged if no rows are found.
-			DateTime dateTime3 = (args.LastChange.HasValue ? args.LastChange.GetValueOrDefault() : DateTime.MinValue);
-			if (dateTime3 < dateTime2)
+			DateTime syncDate = (args.LastChange.HasValue ? args.LastChange.GetValueOrDefault() : DateTime.MinValue);
+			if (syncDate < minSyncDate)
 			{
-				flag = false;
-				dateTime3 = dateTime2;
+				useSyncDate = false;
+				syncDate = minSyncDate;
 			}
-			dateTime = dateTime3;
+			newLastSyncDate = syncDate;
 			string sqlKmd = "";
 			sqlKmd += "set dateformat dmy; ";
 			sqlKmd += " select vl.TrackingID, ";
@@ -76,7 +76,7 @@ namespace Fennotor.Sync.SpeedyCraft
 			// product, then to the configured default. The default is inserted as raw SQL text, so
 			// an empty setting becomes the literal NULL; a non-numeric default must be valid SQL
 			// here.
-			sqlKmd = sqlKmd + " ISNULL((SELECT TOP 1 vlg.lager FROM c..VareLager vlg WHERE vlg.ID IN (SELECT ll.VarelagerId FROM c..leveringslinje ll where ll.pickid = vl.plukkID)), ISNULL((SELECT TOP 1 vlg.lager FROM c..VareLager vlg WHERE vlg.Vareident = vl.Varenr)," + text + ") )) as StorageID, ";
+			sqlKmd = sqlKmd + " ISNULL((SELECT TOP 1 vlg.lager FROM c..VareLager vlg WHERE vlg.ID IN (SELECT ll.VarelagerId FROM c..leveringslinje ll where ll.pickid = vl.plukkID)), ISNULL((SELECT TOP 1 vlg.lager FROM c..VareLager vlg WHERE vlg.Vareident = vl.Varenr)," + defaultStorage + ") )) as StorageID, ";
 			sqlKmd += " isnull(vl.Antall,0) as Quantity, ";
 			sqlKmd += " isnull(vl.Pris,0.0) as ModPriceOut, ";
 			sqlKmd += " vl.Ordrenr as AssignmentIDExt, ";
@@ -94,26 +94,26 @@ namespace Fennotor.Sync.SpeedyCraft
 			sqlKmd += " and vl.varenr <> '***' and abs(isnull(oh.ExportOrderlinesToSC,0)) = 1 AND (isnull(vl.TrackingID,0) > 0 OR isnull(vl.TrackingID,0) < -1) ";
 			sqlKmd += (exportAutofaktOrderProductsToSC ? "" : " and (vl.ExternalInvoiceRowID IS NULL OR ExternalInvoiceRowID=0) ");
 			sqlKmd += (exportOrderProductsWithZeroAmount ? "" : " and vl.Antall <> 0 ");
-			if (flag)
+			if (useSyncDate)
 			{
-				sqlKmd = sqlKmd + " and " + ((args.IncludeIDs.Count > 0) ? "(" : "") + " (convert(datetime,vl.LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(dateTime3) + "',121)) ";
+				sqlKmd = sqlKmd + " and " + ((args.IncludeIDs.Count > 0) ? "(" : "") + " (convert(datetime,vl.LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(syncDate) + "',121)) ";
 			}
-			if (args.IncludeIDs.Count > 0 && flag)
+			if (args.IncludeIDs.Count > 0 && useSyncDate)
 			{
-				string text2 = "";
+				string includedIds = "";
 				foreach (SyncFailedRecord includeID in args.IncludeIDs)
 				{
-					if (text2 != "")
+					if (includedIds != "")
 					{
-						text2 += ",";
+						includedIds += ",";
 					}
-					text2 += includeID.ID.ToString();
+					includedIds += includeID.ID.ToString();
 				}
 				// Previously failed TrackingIDs are OR-ed in so they are retried even if
 				// unchanged; the closing parenthesis pairs with the one opened in the LastEdit
 				// clause, so they keep the other filters. A first run has no LastEdit clause
 				// and sends every line that passes the filters anyway.
-				sqlKmd = sqlKmd + " OR vl.TrackingID in (" + text2 + ") ) ";
+				sqlKmd = sqlKmd + " OR vl.TrackingID in (" + includedIds + ") ) ";
 			}
 			try
 			{
@@ -125,15 +125,15 @@ namespace Fennotor.Sync.SpeedyCraft
 					CSCAssignmentProduct cSCAssignmentProduct = speedyCraftSyncManager.objSCImpExp.CreateAssignmentProductObject();
 					CSCProduct cSCProduct = speedyCraftSyncManager.objSCImpExp.CreateProductObject();
 					RegistryHistoryHelpLib registryHistoryHelpLib = new RegistryHistoryHelpLib(speedyCraftSyncManager.Connection);
-					int num = 0;
+					int rowIndex = 0;
 					int count = dataTable.Rows.Count;
 					foreach (DataRow row in dataTable.Rows)
 					{
-						num++;
-						string text3 = "";
+						rowIndex++;
+						string errorMessage = "";
 						// Every 100th row the settings lock is renewed; a failure is only reported
 						// so the run keeps going.
-						if (num % 100 == 0)
+						if (rowIndex % 100 == 0)
 						{
 							try
 							{
@@ -144,111 +144,111 @@ namespace Fennotor.Sync.SpeedyCraft
 								OnMessage(ex.Message);
 							}
 						}
-						DateTimeOffset? dateTimeOffset = row.Field<DateTimeOffset?>("DownloadedAt");
-						DateTime? dateTime4 = row.Field<DateTime?>("LastEdit");
+						DateTimeOffset? downloadedAt = row.Field<DateTimeOffset?>("DownloadedAt");
+						DateTime? lastEdit = row.Field<DateTime?>("LastEdit");
 						// Skips lines whose last upload (DownloadedAt, typeref 10) is at or after
 						// LastEdit. A line with no history row, or no LastEdit, is always
 						// uploaded.
-						if (dateTimeOffset.HasValue && dateTime4.HasValue && !(dateTimeOffset.Value < (DateTimeOffset)dateTime4.Value))
+						if (downloadedAt.HasValue && lastEdit.HasValue && !(downloadedAt.Value < (DateTimeOffset)lastEdit.Value))
 						{
 							continue;
 						}
-						string text4 = row["TrackingID"].ToString();
-						string text5 = row["ModProductName"].ToString();
-						string text6 = row["ProductIDText"].ToString();
-						string text7 = row["StorageID"].ToString();
-						string text8 = row["Quantity"].ToString();
-						string text9 = row["ModPriceOut"].ToString();
-						string text10 = row["AssignmentIDExt"].ToString();
+						string trackingID = row["TrackingID"].ToString();
+						string productName = row["ModProductName"].ToString();
+						string productID = row["ProductIDText"].ToString();
+						string storageID = row["StorageID"].ToString();
+						string quantity = row["Quantity"].ToString();
+						string priceOut = row["ModPriceOut"].ToString();
+						string orderID = row["AssignmentIDExt"].ToString();
 						// Pushes the product's newer LastEdit onto its stock rows, so a later
 						// stock sync sees them as changed.
-						speedyCraftSyncManager.Connection.Execute("\r\n                        UPDATE vl\r\n                        SET LastEdit = v.LastEdit\r\n                        FROM c..VareLager AS vl\r\n                        INNER JOIN c..VARER AS v ON vl.Vareident = v.Varenr\r\n                        WHERE v.LastEdit > vl.LastEdit\r\n                        AND v.Varenr = @1 ", text6);
+						speedyCraftSyncManager.Connection.Execute("\r\n                        UPDATE vl\r\n                        SET LastEdit = v.LastEdit\r\n                        FROM c..VareLager AS vl\r\n                        INNER JOIN c..VARER AS v ON vl.Vareident = v.Varenr\r\n                        WHERE v.LastEdit > vl.LastEdit\r\n                        AND v.Varenr = @1 ", productID);
 						SyncRecordResult syncRecordResult = new SyncRecordResult();
-						syncRecordResult.PK = text4;
+						syncRecordResult.PK = trackingID;
 						syncRecordResult.Status = SyncHandlerStatus.Fail;
-						bool success = cSCAssignment.Open("AssignmentIDExt='" + text10.Replace("'", "''") + "'", "");
+						bool success = cSCAssignment.Open("AssignmentIDExt='" + orderID.Replace("'", "''") + "'", "");
 						if (!success || cSCAssignment.Count == 0)
 						{
 							// The order is touched in ORDRE so the next order upload sends it;
 							// this line stays failed and is retried through IncludeIDs.
-							text3 = "FEIL: Ordrenr: " + text10 + " finnes ikke SpeedyCraft men har blitt merket til oppdatering for neste synkronisering. Vennligst prøv å kjør synken på nytt.";
+							errorMessage = "FEIL: Ordrenr: " + orderID + " finnes ikke SpeedyCraft men har blitt merket til oppdatering for neste synkronisering. Vennligst prøv å kjør synken på nytt.";
 							string sql = "\r\nUPDATE c..ORDRE\r\nSET LastEdit = GETDATE()\r\nWHERE Ordrenr = @1\r\n;";
-							speedyCraftSyncManager.Connection.Execute(sql, text10);
+							speedyCraftSyncManager.Connection.Execute(sql, orderID);
 							success = false;
 						}
 						if (success)
 						{
-							success = cSCProduct.Open("ProductIDExt='" + text6.Replace("'", "''") + "'", "");
+							success = cSCProduct.Open("ProductIDExt='" + productID.Replace("'", "''") + "'", "");
 							if (!success || cSCProduct.Count == 0)
 							{
-								text3 = "FEIL: Varenr " + text6 + " finnes ikke SpeedyCraft men har blitt merket til oppdatering for neste synkronisering. Vennligst prøv å kjør synken på nytt.";
+								errorMessage = "FEIL: Varenr " + productID + " finnes ikke SpeedyCraft men har blitt merket til oppdatering for neste synkronisering. Vennligst prøv å kjør synken på nytt.";
 								// Same idea for a missing product: touching VARER makes the
 								// product upload pick it up before this line is tried again.
-								string sql2 = "\r\n                                            UPDATE c..VARER\r\n                                            SET LastEdit = GetDate()\r\n                                            WHERE Varenr = @1";
-								speedyCraftSyncManager.Connection.Execute(sql2, text6);
+								string sql = "\r\n                                            UPDATE c..VARER\r\n                                            SET LastEdit = GetDate()\r\n                                            WHERE Varenr = @1";
+								speedyCraftSyncManager.Connection.Execute(sql, productID);
 								success = false;
 							}
 						}
 						// Checked even after an earlier failure, so the storage message can
 						// replace the order or product message.
-						if (text7 == "")
+						if (storageID == "")
 						{
-							text3 = "FEIL: Varenr " + text6 + " hører ikke til noe lager! Vennligst definer et lager på varen, eller definer et standardlager i synk innstillingene.";
+							errorMessage = "FEIL: Varenr " + productID + " hører ikke til noe lager! Vennligst definer et lager på varen, eller definer et standardlager i synk innstillingene.";
 							success = false;
 						}
 						if (success)
 						{
-							success = cSCAssignmentProduct.Open("AssignmentProductIDExt='" + text4.Replace("'", "''") + "'", "");
+							success = cSCAssignmentProduct.Open("AssignmentProductIDExt='" + trackingID.Replace("'", "''") + "'", "");
 							if (!success)
 							{
-								text3 = "Failed open tblAssignmentProduct table?";
+								errorMessage = "Failed open tblAssignmentProduct table?";
 							}
 							// A new assignment product is created only when none exists for this
 							// TrackingID; existing ones are updated in place, and the order link
 							// is set only on creation.
 							if (success && cSCAssignmentProduct.Count == 0)
 							{
-								success = cSCAssignmentProduct.Add(text4);
+								success = cSCAssignmentProduct.Add(trackingID);
 								if (!success)
 								{
-									text3 = "Failed add order product!";
+									errorMessage = "Failed add order product!";
 								}
 								else
 								{
-									success = cSCAssignmentProduct.SetAssignmentIDExt(text10);
+									success = cSCAssignmentProduct.SetAssignmentIDExt(orderID);
 									if (!success)
 									{
-										text3 = "Failed set ordernr!";
+										errorMessage = "Failed set ordernr!";
 									}
 								}
 							}
 						}
 						if (success)
 						{
-							cSCAssignmentProduct.ModProductName = text5;
-							success = cSCAssignmentProduct.SetProductIDExt(text6);
+							cSCAssignmentProduct.ModProductName = productName;
+							success = cSCAssignmentProduct.SetProductIDExt(productID);
 							if (!success)
 							{
-								text3 = "Failed set product!";
+								errorMessage = "Failed set product!";
 							}
 							else
 							{
-								success = cSCAssignmentProduct.SetStorageIDExt(text7);
+								success = cSCAssignmentProduct.SetStorageIDExt(storageID);
 								if (!success)
 								{
-									text3 = "Failed set storage!";
+									errorMessage = "Failed set storage!";
 								}
 								else
 								{
 									// StringToFloat returns a nullable; .Value throws if the text
 									// cannot be parsed, which aborts the whole loop through the
 									// outer catch.
-									cSCAssignmentProduct.Quantity = (float)HelpFunctions.StringToFloat(text8).Value;
-									cSCAssignmentProduct.ModPriceOut = (float)HelpFunctions.StringToFloat(text9).Value;
+									cSCAssignmentProduct.Quantity = (float)HelpFunctions.StringToFloat(quantity).Value;
+									cSCAssignmentProduct.ModPriceOut = (float)HelpFunctions.StringToFloat(priceOut).Value;
 									success = cSCAssignmentProduct.Save();
 									if (!success)
 									{
-										text3 = "Failed save order product!";
+										errorMessage = "Failed save order product!";
 									}
 								}
 							}
@@ -256,53 +256,53 @@ namespace Fennotor.Sync.SpeedyCraft
 						if (!success)
 						{
 							syncRecordResult.StatusDescription = "Failed!";
-							speedyCraftSyncManager.log.Error((object)("Error upload order ID:" + text10 + " product ID:" + text6 + " Tracking ID:" + text4 + " " + text3));
-							OnMessage("Error upload order ID:" + text10 + " product ID:" + text6 + " Tracking ID:" + text4 + " " + text3);
+							speedyCraftSyncManager.log.Error((object)("Error upload order ID:" + orderID + " product ID:" + productID + " Tracking ID:" + trackingID + " " + errorMessage));
+							OnMessage("Error upload order ID:" + orderID + " product ID:" + productID + " Tracking ID:" + trackingID + " " + errorMessage);
 						}
 						else
 						{
 							syncRecordResult.Status = SyncHandlerStatus.Success;
-							OnMessage("Vare ln ordre " + text4 + " lastet opp ok");
+							OnMessage("Vare ln ordre " + trackingID + " lastet opp ok");
 							// Records the upload time for this TrackingID so the DownloadedAt
 							// check skips it until LastEdit changes again.
-							registryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(text4, (int)RegistryHistoryTypes.OrderProduct, "1", "");
+							registryHistoryHelpLib.UpdateOrInsertRegistryHistoryItem(trackingID, (int)RegistryHistoryTypes.OrderProduct, "1", "");
 						}
-						list.Add(syncRecordResult);
-						OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, num, count, "VareLnOrdre")));
+						results.Add(syncRecordResult);
+						OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, rowIndex, count, "VareLnOrdre")));
 					}
 					cSCAssignmentProduct.Close();
-					string text11 = "";
+					string maxLastEdit = "";
 					try
 					{
 						// The watermark is the newest LastEdit among the rows read, so a line
 						// edited while this run was working stays above it; it only ever moves
 						// forward, and a failed read keeps the previous value.
-						text11 = HelpFunctions.NewestDateString(dataTable, "LastEdit");
+						maxLastEdit = HelpFunctions.NewestDateString(dataTable, "LastEdit");
 					}
-					catch (Exception ex2)
+					catch (Exception ex)
 					{
-						text11 = "";
-						OnMessage("LastEditDateAndTime feilet: " + ex2.Message.ToString());
-						speedyCraftSyncManager.log.Fatal((object)("LastEditDateAndTime feilet: " + ex2.Message.ToString()));
+						maxLastEdit = "";
+						OnMessage("LastEditDateAndTime feilet: " + ex.Message.ToString());
+						speedyCraftSyncManager.log.Fatal((object)("LastEditDateAndTime feilet: " + ex.Message.ToString()));
 					}
-					if (text11 != null && text11 != "")
+					if (maxLastEdit != null && maxLastEdit != "")
 					{
-						DateTime dateTime5 = HelpFunctions.DTString2DateTime2(text11);
-						if (dateTime < dateTime5)
+						DateTime maxLastEditDate = HelpFunctions.DTString2DateTime2(maxLastEdit);
+						if (newLastSyncDate < maxLastEditDate)
 						{
-							dateTime = dateTime5;
+							newLastSyncDate = maxLastEditDate;
 						}
 					}
 					OnMessage("Opplasting av vare ln ordre ferdig.");
 				}
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
 				handlerStatus = SyncHandlerStatus.Fail;
-				statusDescription = ex3.Message;
-				OnMessage(ex3.ToString());
+				statusDescription = ex.Message;
+				OnMessage(ex.ToString());
 				OnMessage(sqlKmd);
-				speedyCraftSyncManager.log.Fatal((object)ex3.ToString());
+				speedyCraftSyncManager.log.Fatal((object)ex.ToString());
 				// Any unhandled error stops the other handlers for this session; the returned
 				// LastChange stays at the starting value so nothing is lost.
 				speedyCraftSyncManager.DisableAllHandlersinThisSession = true;
@@ -311,8 +311,8 @@ namespace Fennotor.Sync.SpeedyCraft
 			{
 				Status = handlerStatus,
 				StatusDescription = statusDescription,
-				RecordResults = list,
-				LastChange = dateTime
+				RecordResults = results,
+				LastChange = newLastSyncDate
 			};
 		}
 	}
