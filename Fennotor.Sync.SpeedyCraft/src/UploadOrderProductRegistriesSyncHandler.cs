@@ -256,7 +256,7 @@ namespace Fennotor.Sync.SpeedyCraft
 						if (!success)
 						{
 							syncRecordResult.StatusDescription = "Failed!";
-							speedyCraftSyncManager.log.Error((object)("Error upload order ID:" + orderID + " product ID:" + productID + " Tracking ID:" + trackingID + " " + errorMessage));
+							speedyCraftSyncManager.log.Error("Error upload order ID:" + orderID + " product ID:" + productID + " Tracking ID:" + trackingID + " " + errorMessage);
 							OnMessage("Error upload order ID:" + orderID + " product ID:" + productID + " Tracking ID:" + trackingID + " " + errorMessage);
 						}
 						else
@@ -283,7 +283,7 @@ namespace Fennotor.Sync.SpeedyCraft
 					{
 						maxLastEdit = "";
 						OnMessage("LastEditDateAndTime feilet: " + ex.Message.ToString());
-						speedyCraftSyncManager.log.Fatal((object)("LastEditDateAndTime feilet: " + ex.Message.ToString()));
+						speedyCraftSyncManager.log.Fatal("LastEditDateAndTime feilet: " + ex.Message.ToString());
 					}
 					if (maxLastEdit != null && maxLastEdit != "")
 					{
@@ -302,7 +302,7 @@ namespace Fennotor.Sync.SpeedyCraft
 				statusDescription = ex.Message;
 				OnMessage(ex.ToString());
 				OnMessage(sqlKmd);
-				speedyCraftSyncManager.log.Fatal((object)ex.ToString());
+				speedyCraftSyncManager.log.Fatal(ex.ToString());
 				// Any unhandled error stops the other handlers for this session; the returned
 				// LastChange stays at the starting value so nothing is lost.
 				speedyCraftSyncManager.DisableAllHandlersinThisSession = true;

@@ -97,7 +97,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
             try
             {
-                DataTable dtExport = ((IInstanceConnection)speedyCraftManager.Connection).ExecuteDataTable(sqlStatement, idParameters.ToArray());
+                DataTable dtExport = speedyCraftManager.Connection.ExecuteDataTable(sqlStatement, idParameters.ToArray());
                 if (dtExport != null)
                 {
                     if (dtExport.Rows.Count > 0)

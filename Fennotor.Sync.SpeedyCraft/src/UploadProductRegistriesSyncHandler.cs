@@ -67,20 +67,20 @@ namespace Fennotor.Sync.SpeedyCraft
             {
                 // A missing setting is read as "0", so the first run with either mode enabled
                 // always does a full dump.
-                var initProp = ((IInstanceConnection)speedyCraftManager.Connection).GetSQL<string>("select isnull((select SValue from t..MSSettings where SKey = 'Speedycraft_InitExportAllProducts'),'0')");
+                var initProp = speedyCraftManager.Connection.GetSQL<string>("select isnull((select SValue from t..MSSettings where SKey = 'Speedycraft_InitExportAllProducts'),'0')");
                 if (initProp == "0")
                 {
                     //Hvis vi har fått en ny grunn for å kjøre eksport på alle, sulter vi en dato med vilje for å få en full dump - dette vil da kun skje 1 gang on initial update for å ta høyde for tidligere falske forutsetninger om at det betyr alle vare med varelager.
                     useDateSearch = false;
                     //Bytt hakeverdi for å fjerne behovet for ny dato-syk med en gang neste iterasjon.
-                    ((IInstanceConnection)speedyCraftManager.Connection).Execute(" if(select count(0) from t..MSSettings where SKey = 'Speedycraft_InitExportAllProducts') = 0 insert into t..MSSettings (SKey,SValue,TimeStamp,Enabled) values ('Speedycraft_InitExportAllProducts','1',getdate(),1) ");
-                    ((IInstanceConnection)speedyCraftManager.Connection).Execute(" update t..MSSettings set SValue = '1' where SKey = 'Speedycraft_InitExportAllProducts' ");
+                    speedyCraftManager.Connection.Execute(" if(select count(0) from t..MSSettings where SKey = 'Speedycraft_InitExportAllProducts') = 0 insert into t..MSSettings (SKey,SValue,TimeStamp,Enabled) values ('Speedycraft_InitExportAllProducts','1',getdate(),1) ");
+                    speedyCraftManager.Connection.Execute(" update t..MSSettings set SValue = '1' where SKey = 'Speedycraft_InitExportAllProducts' ");
                 }
             }
             else
             {
-                ((IInstanceConnection)speedyCraftManager.Connection).Execute(" if(select count(0) from t..MSSettings where SKey = 'Speedycraft_InitExportAllProducts') = 0 insert into t..MSSettings (SKey,SValue,TimeStamp,Enabled) values ('Speedycraft_InitExportAllProducts','0',getdate(),1) ");
-                ((IInstanceConnection)speedyCraftManager.Connection).Execute(" update t..MSSettings set SValue = '0' where SKey = 'Speedycraft_InitExportAllProducts' ");
+                speedyCraftManager.Connection.Execute(" if(select count(0) from t..MSSettings where SKey = 'Speedycraft_InitExportAllProducts') = 0 insert into t..MSSettings (SKey,SValue,TimeStamp,Enabled) values ('Speedycraft_InitExportAllProducts','0',getdate(),1) ");
+                speedyCraftManager.Connection.Execute(" update t..MSSettings set SValue = '0' where SKey = 'Speedycraft_InitExportAllProducts' ");
             }
 
             String sqlStatement = string.Format(@"
@@ -134,7 +134,7 @@ where (1=1)
             
             try
             {
-                DataTable dtExport = ((IInstanceConnection)speedyCraftManager.Connection).ExecuteDataTable(sqlStatement, idParameters.ToArray());
+                DataTable dtExport = speedyCraftManager.Connection.ExecuteDataTable(sqlStatement, idParameters.ToArray());
                 if (dtExport != null)
                 {
                     if (dtExport.Rows.Count > 0)
@@ -181,7 +181,7 @@ where (1=1)
                                 String priceOut = row["PriceOut"].ToString();
                                 Boolean modifyPrice = (row["VariousFlag"].ToString() != "0");
 
-                                ((IInstanceConnection)speedyCraftManager.Connection).Execute(@"
+                                speedyCraftManager.Connection.Execute(@"
                         UPDATE vk
                         SET oppdatert_dato = v.LastEdit
                         FROM c..VareKreditor AS vk
@@ -189,7 +189,7 @@ where (1=1)
                         WHERE v.LastEdit > vk.oppdatert_dato
                         AND Vareident = @1", productID);
 
-                                ((IInstanceConnection)speedyCraftManager.Connection).Execute(@"
+                                speedyCraftManager.Connection.Execute(@"
                         UPDATE vl
                         SET LastEdit = v.LastEdit
                         FROM c..VareLager AS vl

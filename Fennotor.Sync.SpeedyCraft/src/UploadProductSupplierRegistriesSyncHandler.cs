@@ -101,7 +101,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
             try
             {
-                DataTable dtExport = ((IInstanceConnection)speedyCraftManager.Connection).ExecuteDataTable(sqlStatement, idParameters.ToArray());
+                DataTable dtExport = speedyCraftManager.Connection.ExecuteDataTable(sqlStatement, idParameters.ToArray());
                 if (dtExport != null)
                 {
                     if (dtExport.Rows.Count > 0)
@@ -191,7 +191,7 @@ UPDATE c..VARER
 SET LastEdit = GETDATE()
 WHERE Varenr = @1
 ";
-                                        ((IInstanceConnection)speedyCraftManager.Connection).Execute(executeUpdateVaremaster, new object[] { productID });
+                                        speedyCraftManager.Connection.Execute(executeUpdateVaremaster, new object[] { productID });
                                         returnValue = false;
                                         break;
                                     case -2:
@@ -203,7 +203,7 @@ UPDATE c..KREDITOR
 SET Sist_oppdatert = GETDATE()
 WHERE Kontonr = @1
 ";
-                                        ((IInstanceConnection)speedyCraftManager.Connection).Execute(executeUpdateProductSupplier, new object[] { supplierID });
+                                        speedyCraftManager.Connection.Execute(executeUpdateProductSupplier, new object[] { supplierID });
                                         returnValue = false;
                                         break;
                                     case -3:
