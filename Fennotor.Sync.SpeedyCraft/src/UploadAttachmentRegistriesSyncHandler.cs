@@ -53,24 +53,24 @@ namespace Fennotor.Sync.SpeedyCraft
 
             _UtrksDatoTid = maxLastChange;
 
-            var cmdString2 = "";
-            cmdString2 += "set dateformat dmy; ";
-            cmdString2 += " select ID,binHeader as FilePath, 165 OrderNr, doknavn as Description from c..Dok where ID=15 ";
+            var cmdString = "";
+            cmdString += "set dateformat dmy; ";
+            cmdString += " select ID,binHeader as FilePath, 165 OrderNr, doknavn as Description from c..Dok where ID=15 ";
 
             try
             {
-                var dt2 = sm.Connection.ExecuteDataTable(cmdString2);
-                if (dt2 != null && dt2.Rows.Count > 0)
+                var dt = sm.Connection.ExecuteDataTable(cmdString);
+                if (dt != null && dt.Rows.Count > 0)
                 {
                     OnMessage("Opplasting av Ansatt startet.");
                     CSCAssignment objAssignment = sm.objSCImpExp.CreateAssignmentObject();
                     var objAttachment = sm.objSCImpExp.CreateAttachmentObject();
                     RegistryHistoryHelpLib objRegistryHistory = new RegistryHistoryHelpLib(sm.Connection);
-                    var boolInsertCustomerContactPerson = false;
+                    var boolAttachmentAdded = false;
                     var InsertValidateError = "";
                     var intcount = 0;
-                    var intCount2 = dt2.Rows.Count;
-                    foreach (DataRow row in dt2.Rows)
+                    var intTotalCount = dt.Rows.Count;
+                    foreach (DataRow row in dt.Rows)
                     {
                         intcount += 1;
                         var ItemVal = row["ID"].ToString();
@@ -79,7 +79,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         var Description = row["Description"].ToString();
                         // Each row starts unsent, so a row without its order does not inherit the
                         // previous row's success (and its file is not deleted).
-                        boolInsertCustomerContactPerson = false;
+                        boolAttachmentAdded = false;
                         InsertValidateError = "Order " + OrderNr + " not found.";
                         // Matches the work order on its text ID. Single quotes are doubled so the
                         // order number stays a literal in the filter.
@@ -103,31 +103,31 @@ namespace Fennotor.Sync.SpeedyCraft
                             // A return value outside 0 to -4 leaves the row unsent, as it started.
                             if (AddReturnValue == 0)
                             {
-                                boolInsertCustomerContactPerson = true;
+                                boolAttachmentAdded = true;
                                 InsertValidateError = "";
                             }
                             else if (AddReturnValue == -1)
                             {
-                                boolInsertCustomerContactPerson = false;
+                                boolAttachmentAdded = false;
                                 InsertValidateError = "Some error";
                             }
                             else if (AddReturnValue == -2)
                             {
-                                boolInsertCustomerContactPerson = false;
+                                boolAttachmentAdded = false;
                                 InsertValidateError = "Owner does not exist.";
                             }
                             else if (AddReturnValue == -3)
                             {
-                                boolInsertCustomerContactPerson = false;
+                                boolAttachmentAdded = false;
                                 InsertValidateError = "File not found.";
                             }
                             else if (AddReturnValue == -4)
                             {
-                                boolInsertCustomerContactPerson = false;
+                                boolAttachmentAdded = false;
                                 InsertValidateError = "Invalid OwnerType.";
                             }
 
-                            if (boolInsertCustomerContactPerson)
+                            if (boolAttachmentAdded)
                             {
                                 objAttachment.Description = Description;
                                 objAttachment.Save();
@@ -136,7 +136,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         }
 
                         // A row with no matching work order is reported as an error.
-                        if (!boolInsertCustomerContactPerson)
+                        if (!boolAttachmentAdded)
                         {
                             OnMessage("Error syncronizing Attachment " + ItemVal + " " + InsertValidateError);
                         }
@@ -153,7 +153,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
                         }
 
-                        OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, intcount, intCount2, "Dok")));
+                        OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, intcount, intTotalCount, "Dok")));
 
                     }
                     objAttachment.Close();
