@@ -94,19 +94,19 @@ namespace Fennotor.Sync.SpeedyCraft
                         OnMessage("Opplasting av ordre deltagere startet.");
                         sm.log.Debug("Opplasting av ordre deltagere startet.");
                         CSCAssignment scOrderObj = sm.objSCImpExp.CreateAssignmentObject();
-                        CSCEmployee scEMployee = sm.objSCImpExp.CreateEmployeeObject();
+                        CSCEmployee scEmployee = sm.objSCImpExp.CreateEmployeeObject();
                         CSCAssignmentParticipant scOrderParticipant = sm.objSCImpExp.CreateAssignmentParticipantObject();
                         Fennotor.Sync.SpeedyCraft.History.RegistryHistoryHelpLib loghelper = new Fennotor.Sync.SpeedyCraft.History.RegistryHistoryHelpLib(sm.Connection);
 
-                        int cnt12 = 0;
-                        int total13 = userData.Rows.Count;
+                        int cnt = 0;
+                        int total = userData.Rows.Count;
 
                         foreach (DataRow r in userData.Rows)
                         {
-                            cnt12++;
+                            cnt++;
                             string subStatus = "";
                             string exstID = "";
-                            bool isThereMainParticipantAllready = false;
+                            bool isThereMainParticipantAlready = false;
 
                             SyncRecordResult res = new SyncRecordResult();
                             res.PK = r["ID"].ToString();
@@ -119,8 +119,8 @@ namespace Fennotor.Sync.SpeedyCraft
                                 isOk = false;
                             }
 
-                            bool employeeOk = scEMployee.Open("EmployeeIDExt='" + r["EmployeeNo"].ToString() + "'", "");
-                            if (!employeeOk || scEMployee.Count == 0)
+                            bool employeeOk = scEmployee.Open("EmployeeIDExt='" + r["EmployeeNo"].ToString() + "'", "");
+                            if (!employeeOk || scEmployee.Count == 0)
                             {
                                 subStatus += employeeOk ? "Employee not found in SpeedyCraft!" : "Crash on open employee!";
                                 isOk = false;
@@ -128,7 +128,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
                             // The participant is looked up only for an order and employee found
                             // above, so no ids of the previous row are used.
-                            if (isOk) isOk = scOrderParticipant.Open("EmployeeID = " + scEMployee.EmployeeID.ToString() + " and AssignmentID = " + scOrderObj.AssignmentID.ToString(), "");
+                            if (isOk) isOk = scOrderParticipant.Open("EmployeeID = " + scEmployee.EmployeeID.ToString() + " and AssignmentID = " + scOrderObj.AssignmentID.ToString(), "");
 
                             if (!isOk && subStatus == "")
                             {
@@ -204,12 +204,12 @@ namespace Fennotor.Sync.SpeedyCraft
                                     if (scOrderObj.GetEmployeeInChargeIDExt(ref exstID) &&
                                         exstID != "" && exstID != "0")
                                     {
-                                        isThereMainParticipantAllready = true;
+                                        isThereMainParticipantAlready = true;
                                     }
 
                                     if (r["finished"].ToString() != "1")
                                     {
-                                        if (!isThereMainParticipantAllready || r["MainParticipant"].ToString() == "1")
+                                        if (!isThereMainParticipantAlready || r["MainParticipant"].ToString() == "1")
                                         {
                                             if (!scOrderObj.SetEmployeeInChargeIDExt(r["EmployeeNo"].ToString()))
                                             {
@@ -252,12 +252,12 @@ namespace Fennotor.Sync.SpeedyCraft
 
                             results.Add(res);
 
-                            OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, cnt12, total13, "Ordre deltagere")));
+                            OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, cnt, total, "Ordre deltagere")));
 
                         }
                         scOrderObj.Close();
                         scOrderParticipant.Close();
-                        scEMployee.Close();
+                        scEmployee.Close();
 
                         string dt = "";
                         try
@@ -274,10 +274,10 @@ namespace Fennotor.Sync.SpeedyCraft
                         }
                         if (dt != null && dt != "")
                         {
-                            DateTime date1 = HelpFunctions.DTString2DateTime2(dt);
-                            if (lastChange < date1)
+                            DateTime newestEdit = HelpFunctions.DTString2DateTime2(dt);
+                            if (lastChange < newestEdit)
                             {
-                                lastChange = date1;
+                                lastChange = newestEdit;
                             }
                         }
 
