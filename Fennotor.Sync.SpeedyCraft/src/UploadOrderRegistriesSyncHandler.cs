@@ -75,7 +75,7 @@ namespace Fennotor.Sync.SpeedyCraft
             lastModifiedDate = lastUpdatedDate;
 
             // Unsynchronized orders should be included in the registries
-            List<object> idstoFetch = args.IncludeIDs.Cast<SyncFailedRecord>().Select(x => (object)x.ID).DefaultIfEmpty(-1).ToList();
+            List<object> idsToFetch = args.IncludeIDs.Cast<SyncFailedRecord>().Select(x => (object)x.ID).DefaultIfEmpty(-1).ToList();
 
             var lastChangesSqlAppend = string.Empty;
 
@@ -167,7 +167,7 @@ order by o.ordrenr";
 
                 using (var conn = syncManager.UniConnectionInfo.OpenConnection())
                 {
-                    ordreRows = conn.Query<UniOrderModel>(syncOrderSql, new { LastRegisterCompleted = HelpFunctions.DateTime2CustomStringFormat(lastUpdatedDate), FailedIds = idstoFetch }).ToList();
+                    ordreRows = conn.Query<UniOrderModel>(syncOrderSql, new { LastRegisterCompleted = HelpFunctions.DateTime2CustomStringFormat(lastUpdatedDate), FailedIds = idsToFetch }).ToList();
                 }
 
                 if (ordreRows.Count > 0)
@@ -178,7 +178,7 @@ order by o.ordrenr";
 
                     // The registry history records the upload time per order, which later runs
                     // compare against LastEdit to skip unchanged orders.
-                    RegistryHistoryHelpLib registyHelper = new RegistryHistoryHelpLib(syncManager.Connection);
+                    RegistryHistoryHelpLib registryHelper = new RegistryHistoryHelpLib(syncManager.Connection);
 
                     int numProcessed = 0;
 
@@ -194,7 +194,7 @@ order by o.ordrenr";
 
                         string tmpLastErrorMsg = "";
 
-                        bool newAssigment = false;
+                        bool newAssignment = false;
 
                         // Every 100 orders the settings lock is taken again so a long run keeps
                         // holding it; a failure is only reported and the loop goes on.
@@ -259,7 +259,7 @@ order by o.ordrenr";
                                 tmpLastErrorMsg += "Crash on add order!";
                             }
 
-                            newAssigment = true;
+                            newAssignment = true;
                         }
                         else
                         {
@@ -308,7 +308,7 @@ order by o.ordrenr";
                                             // row gets a fresh LastEdit so the department export
                                             // picks it up next run; this order fails now and is
                                             // retried once that is done.
-                                            string updateUNiDepartmentByIdSql = @"
+                                            string updateUniDepartmentByIdSql = @"
 UPDATE y..Dimensjon
 SET LastEdit = GETDATE()
 WHERE DimTall = @DepartmentRef
@@ -316,7 +316,7 @@ AND DimType = 2
 ;";
                                             using (var conn = syncManager.UniConnectionInfo.OpenConnection())
                                             {
-                                                conn.Execute(updateUNiDepartmentByIdSql, new { DepartmentRef = departmentValue });
+                                                conn.Execute(updateUniDepartmentByIdSql, new { DepartmentRef = departmentValue });
                                                 results.Add(result);
                                                 OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, numProcessed, numOrders, "Ordre")));
                                                 continue;
@@ -529,7 +529,7 @@ AND DimType = 2
                                 // Dates are written on a new assignment or when other-info updates
                                 // are enabled. The start date comes from the order date or from
                                 // the contract start, depending on the setting.
-                                if (newAssigment || syncManager.SyncConnectionInfo.UpdateOrdreAnnetInfoInSC)
+                                if (newAssignment || syncManager.SyncConnectionInfo.UpdateOrdreAnnetInfoInSC)
                                 {
                                     if (projectOrderDatoVal.HasValue)
                                         tblAssignment.AssignmentDate = projectOrderDatoVal.Value;
@@ -563,7 +563,7 @@ AND DimType = 2
                                 {
                                     // A new assignment for an open order is explicitly opened with
                                     // status id 1; existing assignments keep their status.
-                                    if (newAssigment)
+                                    if (newAssignment)
                                     {
                                         tblAssignment.AssignmentComplete = false;
                                         tblAssignment.SetAssignmentStatusID(1);
@@ -667,23 +667,23 @@ AND DimType = 2
                                 string updateProjectMessage = string.Empty;
                                 if (dataRow.ProjectExported == null)
                                 {
-                                    string updateUNiProjectByIdSql = @"
+                                    string updateUniProjectByIdSql = @"
 UPDATE y..Dimensjon
 SET LastEdit = GETDATE()
 WHERE DimTall = @DimTall
 AND DimType = 1
 ";
-                                    string updateProjectMesage;
+                                    string projectErrorMessage;
                                     using (var conn = syncManager.UniConnectionInfo.OpenConnection())
                                     {
-                                        updateProjectMessage = conn.Execute(updateUNiProjectByIdSql, new { DimTall = dataRow.dim1 }) > 0 ? "Prosjektet er merket for opplasting for neste synk. Vennligst kjør synken igjen." : "Kunne ikke flagge Prosjekt til oppdatering. Verifiser at prosjektet valgt er gyldig eller bytt prosjekt.";
+                                        updateProjectMessage = conn.Execute(updateUniProjectByIdSql, new { DimTall = dataRow.dim1 }) > 0 ? "Prosjektet er merket for opplasting for neste synk. Vennligst kjør synken igjen." : "Kunne ikke flagge Prosjekt til oppdatering. Verifiser at prosjektet valgt er gyldig eller bytt prosjekt.";
                                     }
 
-                                    updateProjectMesage =
+                                    projectErrorMessage =
                                         $"FEIL: Ordre {tblAssignment.AssignmentIDExt} lastet opp men Prosjektnummer {dataRow.dim1} feilet å bli lagt til Dimensjon på orderen da den ikke er eksportert til SpeedyCraft enda. {updateProjectMessage}";
 
                                     result.Status = SyncHandlerStatus.FAILURE;
-                                    result.StatusDescription = updateProjectMesage;
+                                    result.StatusDescription = projectErrorMessage;
                                     results.Add(result);
                                     continue;
                                 }
@@ -792,7 +792,7 @@ AND DimType = 1
 
                                 // The upload time is written only on success, so failed orders
                                 // keep their older history and are fetched again.
-                                registyHelper.UpdateOrInsertRegistryHistoryItem(dataRow.Ordrenr.ToString(), (int)RegistryHistoryTypes.Order, "1", "", UpdateRegistryHistoryOptions.FORCE_UPDATE_UPLOADED_AT);
+                                registryHelper.UpdateOrInsertRegistryHistoryItem(dataRow.Ordrenr.ToString(), (int)RegistryHistoryTypes.Order, "1", "", UpdateRegistryHistoryOptions.FORCE_UPDATE_UPLOADED_AT);
 
                                 int extOrdreNo = 0;
 
