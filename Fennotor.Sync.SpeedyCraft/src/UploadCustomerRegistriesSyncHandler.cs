@@ -144,9 +144,9 @@ namespace Fennotor.Sync.SpeedyCraft
                                 int showRecord = (considerAsInactive > 0) ? 0 : 1;
 
                                 //Create sync record result object
-                                var ok = new SyncRecordResult();
-                                ok.PK = customerNo;
-                                ok.Status = SyncHandlerStatus.FAILED;
+                                var result = new SyncRecordResult();
+                                result.PK = customerNo;
+                                result.Status = SyncHandlerStatus.FAILED;
 
                                 //Open customer database table
                                 bool retval = objSCCustomer.Open("CustomerIDExt='" + customerNo.Replace("'", "''") + "'", "");
@@ -186,13 +186,13 @@ namespace Fennotor.Sync.SpeedyCraft
                                 if (!retval)
                                 {
                                     //Handle error
-                                    ok.StatusDescription = "Failed!";
+                                    result.StatusDescription = "Failed!";
                                     syncManager.log.Error("Error syncronizing customer ID:" + customerNo + " " + errorDescription);
                                     OnMessage("Error syncronizing customer ID:" + customerNo + " " + errorDescription);
                                 }
                                 else
                                 {
-                                    ok.Status = SyncHandlerStatus.SUCCESS;
+                                    result.Status = SyncHandlerStatus.SUCCESS;
                                     OnMessage("Kunde " + customerNo + " lastet opp ok");
 
                                     //Update downloadedAt - change for row
@@ -204,7 +204,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 }
 
                                 //Add result 
-                                recordResults.Add(ok);
+                                recordResults.Add(result);
 
                                 OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, counter, totalCounter, "Kunde")));
                             } //!(DownloadedAt == null || ChangeTime == null || DownloadedAt < ChangeTime) 
