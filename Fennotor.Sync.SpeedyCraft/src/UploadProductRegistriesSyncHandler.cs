@@ -176,7 +176,7 @@ where (1=1)
                                 String productID = row["ProductID"].ToString();
                                 String productName = row["ProductName"].ToString();
                                 String unit = row["Unit"].ToString();
-                                String eANCode = row["EANCode"].ToString();
+                                String eanCode = row["EANCode"].ToString();
                                 String categoryID = row["CategoryID"].ToString();
                                 String priceOut = row["PriceOut"].ToString();
                                 Boolean modifyPrice = (row["VariousFlag"].ToString() != "0");
@@ -225,7 +225,7 @@ where (1=1)
 
                                 if (returnValue)
                                 {
-                                    objProduct.EANCode = eANCode;
+                                    objProduct.EANCode = eanCode;
                                     objProduct.ProductName = productName;
                                     objProduct.Unit = unit;
                                     objProduct.PriceOut = (float)HelpFunctions.StringToFloat(priceOut);
