@@ -32,11 +32,11 @@ namespace Fennotor.Sync.SpeedyCraft
 
             // The client number is an int, so concatenating it into the SQL text cannot inject
             // quotes.
-            var _CommandSQLGetPublisher = @"SELECT MAX(ac.year) maxyear" +
+            var _CommandSQLGetMaxYear = @"SELECT MAX(ac.year) maxyear" +
                                             " FROM uniadmin..adm_Client ac" +
                                             " WHERE ac.number = " + inClientRef.ToString() + ";";
 
-            DataTable aDataTable = Connection.ExecuteDataTable(_CommandSQLGetPublisher);
+            DataTable aDataTable = Connection.ExecuteDataTable(_CommandSQLGetMaxYear);
             if (aDataTable != null && aDataTable.Rows.Count > 0)
             {
                 outMaxYear = aDataTable.Rows[0]["maxyear"].ToString();
@@ -50,10 +50,10 @@ namespace Fennotor.Sync.SpeedyCraft
         /// </summary>
         public string CheckYearEndingAndCompleting()
         {
-            var outRetrnMessage = "";
-            var _CheckClientLastYearted = false;
+            var outReturnMessage = "";
+            var _CheckCurrentYearIsLast = false;
 
-            outRetrnMessage = "";
+            outReturnMessage = "";
             // This query text is built only so it can go into the failure message. The real lookup
             // runs in GetMaxYearOfCustomer.
             var _TransForQuery = @"SELECT MAX(ac.year) maxyear" +
@@ -65,26 +65,26 @@ namespace Fennotor.Sync.SpeedyCraft
                 var MaxClientYear = GetMaxYearOfCustomer(Connection.ClientNo);
                 if (MaxClientYear == CurrentClientYear)
                 {
-                    _CheckClientLastYearted = true;
+                    _CheckCurrentYearIsLast = true;
                 }
             }
             catch (Exception e1)
             {
                 // On a lookup failure, the message carries the query, the current year and the
                 // exception, separated by "|".
-                outRetrnMessage = _TransForQuery + "|" + CurrentClientYear.ToString() + "|" + e1.ToString();
-                _CheckClientLastYearted = false;
+                outReturnMessage = _TransForQuery + "|" + CurrentClientYear.ToString() + "|" + e1.ToString();
+                _CheckCurrentYearIsLast = false;
             }
 
-            if (!_CheckClientLastYearted)
+            if (!_CheckCurrentYearIsLast)
             {
-                return "Item deaktivert fordi inneværende års tilkobling er annerledes, enn maks året av klienten. " + outRetrnMessage;
+                return "Item deaktivert fordi inneværende års tilkobling er annerledes, enn maks året av klienten. " + outReturnMessage;
             }
 
 
             var _CheckCurrentYearIsEnded = false;
 
-            outRetrnMessage = "";
+            outReturnMessage = "";
             try
             {
                 // ABS turns a stored -1 into 1, so both -1 and 1 count as ended. A failed query is
@@ -96,19 +96,19 @@ namespace Fennotor.Sync.SpeedyCraft
             }
             catch (Exception e2)
             {
-                outRetrnMessage = e2.ToString();
+                outReturnMessage = e2.ToString();
                 _CheckCurrentYearIsEnded = false;
             }
 
             if (_CheckCurrentYearIsEnded)
             {
-                return "Item deaktivert fordi inneværende år er avsluttet. " + outRetrnMessage;
+                return "Item deaktivert fordi inneværende år er avsluttet. " + outReturnMessage;
             }
 
 
             var _CheckCurrentYearIsSetup = false;
 
-            outRetrnMessage = "";
+            outReturnMessage = "";
             try
             {
                 // Same ABS handling as above. Here a failed query counts as not set up and blocks
@@ -120,13 +120,13 @@ namespace Fennotor.Sync.SpeedyCraft
             }
             catch (Exception e2)
             {
-                outRetrnMessage = e2.ToString();
+                outReturnMessage = e2.ToString();
                 _CheckCurrentYearIsSetup = false;
             }
 
             if (!_CheckCurrentYearIsSetup)
             {
-                return "Item deaktivert fordi inneværende år ikke er satt opp og har ikke importert data. Trenger for å fullføre Timereg Oppsett. " + outRetrnMessage;
+                return "Item deaktivert fordi inneværende år ikke er satt opp og har ikke importert data. Trenger for å fullføre Timereg Oppsett. " + outReturnMessage;
             }
 
 
