@@ -42,8 +42,8 @@ namespace Fennotor.Sync.SpeedyCraft
                 // UpdateOrInsert insert a new one.
                 _ID = Connection.GetSQLDefault<int>("SELECT id FROM t..sc_OrdreHead WHERE uniOrdreNo = @1", -1, uniOrderRef);
 
-                int _LocalHourOrderID = Connection.UpdateOrInsert("t..sc_OrdreHead", "id", _ID, ColumnValues);
-                if (_LocalHourOrderID == -1)
+                int _OrdreHeadID = Connection.UpdateOrInsert("t..sc_OrdreHead", "id", _ID, ColumnValues);
+                if (_OrdreHeadID == -1)
                 {
                     Error = "Data was not saved!";
                     return false;
