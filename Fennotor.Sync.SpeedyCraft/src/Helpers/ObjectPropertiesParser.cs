@@ -40,12 +40,12 @@ namespace Fennotor.Sync.SpeedyCraft.Helpers
             return properties.ToString();
         }
 
-        private static bool IsSafeTypeForLog(PropertyInfo obj)
+        private static bool IsSafeTypeForLog(PropertyInfo property)
         {
             // Types must match exactly, except that every enum type matches through System.Enum.
             // Nullable types such as DateTime? are left out, so OrdreDato on UniOrderModel would
             // not be listed.
-            return new[] { typeof(Enum), typeof(string), typeof(char), typeof(Guid), typeof(bool), typeof(byte), typeof(short), typeof(int), typeof(long), typeof(float), typeof(double), typeof(decimal), typeof(sbyte), typeof(ushort), typeof(uint), typeof(ulong), typeof(DateTime), typeof(DateTimeOffset), typeof(TimeSpan) }.Any(oo => oo.IsAssignableFrom(obj.PropertyType));
+            return new[] { typeof(Enum), typeof(string), typeof(char), typeof(Guid), typeof(bool), typeof(byte), typeof(short), typeof(int), typeof(long), typeof(float), typeof(double), typeof(decimal), typeof(sbyte), typeof(ushort), typeof(uint), typeof(ulong), typeof(DateTime), typeof(DateTimeOffset), typeof(TimeSpan) }.Any(type => type.IsAssignableFrom(property.PropertyType));
         }
 
     }
