@@ -18,9 +18,7 @@ namespace Fennotor.Sync.SpeedyCraft.Utils
         public static DateTime MakeSqlDateValid(DateTime? sqlDate)
         {
             // Invalid input is replaced by the floor, so the result is never earlier than it.
-            var result = (!IsDateSqlValid(sqlDate) ? MinSqlDateTime : sqlDate.Value);
-
-            return result;
+            return (!IsDateSqlValid(sqlDate) ? MinSqlDateTime : sqlDate.Value);
         }
     }
 }
