@@ -38,7 +38,7 @@ namespace Fennotor.Sync.SpeedyCraft
         /// </summary>
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
-            SpeedyCraftSyncManager supp = this.SyncManager as SpeedyCraftSyncManager;
+            SpeedyCraftSyncManager syncManager = this.SyncManager as SpeedyCraftSyncManager;
             List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
             string statusDescription = "";
             SyncHandlerStatus status = SyncHandlerStatus.Success;
@@ -106,17 +106,17 @@ namespace Fennotor.Sync.SpeedyCraft
             {
                 // A query error goes to the outer catch. That fails the whole handler and disables
                 // the remaining handlers in this session.
-                DataTable dt = supp.Connection.ExecuteDataTable(sqlsupp);
+                DataTable dt = syncManager.Connection.ExecuteDataTable(sqlsupp);
 
                 // With no rows, nothing is sent and LastChange stays at the cut-off date.
                 if (dt != null && dt.Rows.Count > 0)
                 {
                     OnMessage("Opplasting av VareLager startet.");
                     // Bruker 2 objekter slik at vi kan ha åpen stock og product i samtidig i neste for-løkken
-                    SCImpExpNET.CSCStock objInsert = supp.objSCImpExp.CreateStockObject();
-                    SCImpExpNET.CSCProduct objProductInsert = supp.objSCImpExp.CreateProductObject();
-                    SCImpExpNET.CSCStorage objStorageInsert = supp.objSCImpExp.CreateStorageObject();
-                    RegistryHistoryHelpLib objRegHistHelpUni = new RegistryHistoryHelpLib(supp.Connection);
+                    SCImpExpNET.CSCStock objInsert = syncManager.objSCImpExp.CreateStockObject();
+                    SCImpExpNET.CSCProduct objProductInsert = syncManager.objSCImpExp.CreateProductObject();
+                    SCImpExpNET.CSCStorage objStorageInsert = syncManager.objSCImpExp.CreateStorageObject();
+                    RegistryHistoryHelpLib objRegHistHelpUni = new RegistryHistoryHelpLib(syncManager.Connection);
                     int cc = 0; int maxCount = dt.Rows.Count;
                     foreach (DataRow row in dt.Rows)
                     {
@@ -127,7 +127,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         {
                             try
                             {
-                                supp.SettingProvider.GetLock();
+                                syncManager.SettingProvider.GetLock();
                             }
                             catch (Exception ex)
                             {
@@ -190,7 +190,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                     touchProductSQL.Append("UPDATE c..VARER\r\n");
                                     touchProductSQL.Append("SET LastEdit = GETDATE()\r\n");
                                     touchProductSQL.Append("WHERE Varenr = @1\r\n");
-                                    supp.Connection.Execute(touchProductSQL.ToString(), productIdCol);
+                                    syncManager.Connection.Execute(touchProductSQL.ToString(), productIdCol);
 
                                     saveResult = false;
                                     break;
@@ -205,7 +205,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                     touchStorageSQL.Append("UPDATE c..Lager\r\n");
                                     touchStorageSQL.Append("SET LastEdit = GETDATE()\r\n");
                                     touchStorageSQL.Append("WHERE ID = @1\r\n");
-                                    supp.Connection.Execute(touchStorageSQL.ToString(), storageIdCol);
+                                    syncManager.Connection.Execute(touchStorageSQL.ToString(), storageIdCol);
 
                                     saveResult = false;
                                     break;
@@ -338,7 +338,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             if (!saveResult)
                             {
                                 RecordResult.StatusDescription = "Failed!";
-                                supp.log.Error("Error syncronizing Stock ID:" + stockId + " Product ID:" + productIdCol + " Storage ID:" + storageIdCol + " " + statusMessage);
+                                syncManager.log.Error("Error syncronizing Stock ID:" + stockId + " Product ID:" + productIdCol + " Storage ID:" + storageIdCol + " " + statusMessage);
                                 OnMessage("Error syncronizing Stock ID:" + stockId + " Product ID:" + productIdCol + " Storage ID:" + storageIdCol + " " + statusMessage);
                             }
                             else
@@ -375,7 +375,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     {
                         dtMaxStock = "";
                         OnMessage("LastEditDateAndTime feilet: " + ex.Message);
-                        supp.log.Fatal("LastEditDateAndTime feilet: " + ex.Message);
+                        syncManager.log.Fatal("LastEditDateAndTime feilet: " + ex.Message);
                     }
 
                     if (dtMaxStock != null && dtMaxStock != "")
@@ -394,8 +394,8 @@ namespace Fennotor.Sync.SpeedyCraft
                 status = SyncHandlerStatus.Failed;
                 statusDescription = ex.Message;
                 OnMessage(ex.ToString());
-                supp.log.Fatal(ex.ToString());
-                supp.DisableAllHandlersinThisSession = true;
+                syncManager.log.Fatal(ex.ToString());
+                syncManager.DisableAllHandlersinThisSession = true;
             }
 
             return new SyncRegisterResult { Status = status, StatusDescription = statusDescription, RecordResults = recordResults, LastChange = registerResultLastChange };

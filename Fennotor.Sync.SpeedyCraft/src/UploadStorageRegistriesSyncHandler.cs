@@ -36,7 +36,7 @@ namespace Fennotor.Sync.SpeedyCraft
         /// </summary>
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
-            SpeedyCraftSyncManager supp = this.SyncManager as SpeedyCraftSyncManager;
+            SpeedyCraftSyncManager syncManager = this.SyncManager as SpeedyCraftSyncManager;
             List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
             string statusDescription = "";
             SyncHandlerStatus status = SyncHandlerStatus.Success;
@@ -86,13 +86,13 @@ namespace Fennotor.Sync.SpeedyCraft
 
             try
             {
-                DataTable dt = supp.Connection.ExecuteDataTable(sqlsupp);
+                DataTable dt = syncManager.Connection.ExecuteDataTable(sqlsupp);
 
                 if (dt != null && dt.Rows.Count > 0)
                 {
                     OnMessage("Opplasting av Lager startet.");
-                    SCImpExpNET.CSCStorage objInsert = supp.objSCImpExp.CreateStorageObject();
-                    RegistryHistoryHelpLib objRegHistHelpUni = new RegistryHistoryHelpLib(supp.Connection);
+                    SCImpExpNET.CSCStorage objInsert = syncManager.objSCImpExp.CreateStorageObject();
+                    RegistryHistoryHelpLib objRegHistHelpUni = new RegistryHistoryHelpLib(syncManager.Connection);
                     int cc = 0; int maxCount = dt.Rows.Count;
                     foreach (DataRow row in dt.Rows)
                     {
@@ -127,7 +127,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         if (!saveResult)
                         {
                             RecordResult.StatusDescription = "Failed!";
-                            supp.log.Error("Error syncronizing storage ID:" + storageID + " " + statusMessage);
+                            syncManager.log.Error("Error syncronizing storage ID:" + storageID + " " + statusMessage);
                             OnMessage("Error syncronizing storage ID:" + storageID + " " + statusMessage);
                         }
                         else
@@ -156,7 +156,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     {
                         dtMaxStorage = "";
                         OnMessage("LastEditDateAndTime feilet: " + ex.Message.ToString());
-                        supp.log.Fatal("LastEditDateAndTime feilet: " + ex.Message.ToString());
+                        syncManager.log.Fatal("LastEditDateAndTime feilet: " + ex.Message.ToString());
                     }
 
                     if (dtMaxStorage != null && dtMaxStorage != "")
@@ -174,8 +174,8 @@ namespace Fennotor.Sync.SpeedyCraft
                 status = SyncHandlerStatus.Failed;
                 statusDescription = ex.Message;
                 OnMessage(ex.ToString());
-                supp.log.Fatal(ex.ToString());
-                supp.DisableAllHandlersinThisSession = true;
+                syncManager.log.Fatal(ex.ToString());
+                syncManager.DisableAllHandlersinThisSession = true;
             }
 
             return new SyncRegisterResult { Status = status, StatusDescription = statusDescription, RecordResults = recordResults, LastChange = registerResultLastChange };

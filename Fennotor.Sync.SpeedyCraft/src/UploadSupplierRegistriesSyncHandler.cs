@@ -36,7 +36,7 @@ namespace Fennotor.Sync.SpeedyCraft
         /// </summary>
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
-            SpeedyCraftSyncManager supp = this.SyncManager as SpeedyCraftSyncManager;
+            SpeedyCraftSyncManager syncManager = this.SyncManager as SpeedyCraftSyncManager;
             List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
             string statusDescription = "";
             SyncHandlerStatus status = SyncHandlerStatus.Success;
@@ -91,13 +91,13 @@ namespace Fennotor.Sync.SpeedyCraft
 
             try
             {
-                DataTable dt = supp.Connection.ExecuteDataTable(sqlsupp);
+                DataTable dt = syncManager.Connection.ExecuteDataTable(sqlsupp);
 
                 if (dt != null && dt.Rows.Count > 0)
                 {
                     OnMessage("Opplasting av Leverandør startet.");
-                    SCImpExpNET.CSCSupplier objInsert = supp.objSCImpExp.CreateSupplierObject();
-                    RegistryHistoryHelpLib objRegHistHelpUni = new RegistryHistoryHelpLib(supp.Connection);
+                    SCImpExpNET.CSCSupplier objInsert = syncManager.objSCImpExp.CreateSupplierObject();
+                    RegistryHistoryHelpLib objRegHistHelpUni = new RegistryHistoryHelpLib(syncManager.Connection);
                     int cc = 0; int maxCount = dt.Rows.Count;
                     foreach (DataRow row in dt.Rows)
                     {
@@ -135,7 +135,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         if (!saveResult)
                         {
                             OnMessage("Error syncronizing supplier ID: " + supplierID + " " + statusMessage);
-                            supp.log.Error("Error syncronizing supplier ID: " + supplierID + " " + statusMessage);
+                            syncManager.log.Error("Error syncronizing supplier ID: " + supplierID + " " + statusMessage);
                             RecordResult.StatusDescription = "Failed!";
                         }
                         else
@@ -164,7 +164,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     {
                         dtMaxSupplier = "";
                         OnMessage("LastEditDateAndTime feilet: " + ex.Message);
-                        supp.log.Fatal("LastEditDateAndTime feilet: " + ex.Message);
+                        syncManager.log.Fatal("LastEditDateAndTime feilet: " + ex.Message);
                     }
 
                     if (dtMaxSupplier != null && dtMaxSupplier != "")
@@ -182,8 +182,8 @@ namespace Fennotor.Sync.SpeedyCraft
                 status = SyncHandlerStatus.Failed;
                 statusDescription = ex.Message;
                 OnMessage(ex.ToString());
-                supp.log.Fatal(ex.ToString());
-                supp.DisableAllHandlersinThisSession = true;
+                syncManager.log.Fatal(ex.ToString());
+                syncManager.DisableAllHandlersinThisSession = true;
             }
 
             return new SyncRegisterResult { Status = status, StatusDescription = statusDescription, RecordResults = recordResults, LastChange = registerResultLastChange };
