@@ -166,29 +166,29 @@ namespace Fennotor.Sync.SpeedyCraft
 
                         //Update employee
 
-                        bool b = employeeObject.Open("EmployeeIDExt='" + sEmployeeNumber + "'");
-                        if (!b)
+                        bool success = employeeObject.Open("EmployeeIDExt='" + sEmployeeNumber + "'");
+                        if (!success)
                         {
                             sError = "Failed open tblEmployee table!";
                         }
 
 
-                        // Each step runs only while b is still true, so sError holds the message
+                        // Each step runs only while success is still true, so sError holds the message
                         // of the first step that failed.
-                        if (b)
+                        if (success)
                         {
                             //finnes den ansatte?
                             if (employeeObject.Count == 0)
                             {
-                                b = employeeObject.Add(sEmployeeNumber);
-                                if (!b)
+                                success = employeeObject.Add(sEmployeeNumber);
+                                if (!success)
                                 {
                                     sError = "Failed add employee!";
                                 }
                             }
                         }
 
-                        if (b)
+                        if (success)
                         {
                             employeeObject.Lastname = sEmployeeName;
                             // EmpStatus 1 hides the employee; any other value, including 0, shows
@@ -237,14 +237,14 @@ AND DimType = 2
 
 
 
-                            b = employeeObject.Save();
-                            if (!b)
+                            success = employeeObject.Save();
+                            if (!success)
                             {
                                 sError = "Failed save employee!";
                             }
                         }
 
-                        if (!b)
+                        if (!success)
                         {
                             result.StatusDescription = "Failed!";
 

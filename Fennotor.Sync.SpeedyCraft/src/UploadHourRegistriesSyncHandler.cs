@@ -55,7 +55,7 @@ namespace Fennotor.Sync.SpeedyCraft
             }
 
 
-            bool b = true;
+            bool success = true;
             var results = new List<SyncRecordResult>();
             var status = SyncHandlerStatus.Completed;
             var statusDescription = "";
@@ -201,11 +201,11 @@ namespace Fennotor.Sync.SpeedyCraft
                         // succeeds.
                         result.Status = SyncHandlerStatus.Failed;///antar feil. Altså ikke nullstilt opp med kommentarobjektet.
 
-                        b = objAssignment.Open("AssignmentIDExt='" + dr["OrderRef"].ToString() + "'");
+                        success = objAssignment.Open("AssignmentIDExt='" + dr["OrderRef"].ToString() + "'");
                         // A missing order fails this hour and touches ORDRE.LastEdit, so an order
                         // sync with a LastEdit filter sends the order again before the hour is
                         // retried.
-                        if(!b || objAssignment.Count==0)
+                        if(!success || objAssignment.Count==0)
                         {
                             sError = $"FEIL: Ordrenr: {dr["OrderRef"]} finnes ikke SpeedyCraft men har blitt merket til oppdatering for neste synkronisering. Vennligst prøv å kjør synken på nytt.";
                             const string sqlUpdate = @"
@@ -215,38 +215,38 @@ WHERE Ordrenr = @1
 ;";
 
                             syncManager.Connection.Execute(sqlUpdate, new object[] { dr["OrderRef"].ToString() });
-                            b = false;
+                            success = false;
                         }
 
                         #region Update/Create timer
-                        // From here every step runs only while b is true; sError collects the
+                        // From here every step runs only while success is true; sError collects the
                         // messages.
-                        if (b) //-> update timer
+                        if (success) //-> update timer
                         {
                             //Open table with that timer id
-                            b = objAssignmentService.Open("AssignmentServiceIDExt='" + dr["ID"].ToString() + "'");
-                            if (!b)
+                            success = objAssignmentService.Open("AssignmentServiceIDExt='" + dr["ID"].ToString() + "'");
+                            if (!success)
                             {
                                 sError += "Failed open tblAssignmentService table!";
                             }
 
-                            if (b)
+                            if (success)
                             {
                                 var sOrderNr = "";
                                 //finnes denne timer linjen? hvis ikke opprettes den.
                                 if (objAssignmentService.Count == 0)
                                 {
-                                    b = objAssignmentService.Add(dr["ID"].ToString());
-                                    if (!b)
+                                    success = objAssignmentService.Add(dr["ID"].ToString());
+                                    if (!success)
                                     {
                                         sError += "Failed add hours!";
                                     }
-                                    if (b)
+                                    if (success)
                                     {
                                         // A new hour row is tied to its order right after it is
                                         // added, before the other fields are set.
-                                        b = objAssignmentService.SetAssignmentIDExt(dr["OrderRef"].ToString());
-                                        if (!b)
+                                        success = objAssignmentService.SetAssignmentIDExt(dr["OrderRef"].ToString());
+                                        if (!success)
                                         {
                                             sError += "Failed set order " + dr["OrderRef"].ToString() + " !";
                                         }
@@ -256,8 +256,8 @@ WHERE Ordrenr = @1
                                 }
                                 else
                                 {
-                                    b = objAssignmentService.GetAssignmentIDExt(ref sOrderNr);
-                                    if (!b)
+                                    success = objAssignmentService.GetAssignmentIDExt(ref sOrderNr);
+                                    if (!success)
                                     {
                                         sError += "Failed get order nr";
                                     }
@@ -271,7 +271,7 @@ WHERE Ordrenr = @1
                                             case -9:
                                                 {
                                                     sError += "Failed remove. Unknown error occurred!";
-                                                    b = false;
+                                                    success = false;
                                                     break;
                                                 }
 
@@ -279,19 +279,19 @@ WHERE Ordrenr = @1
                                             case -1:
                                                 {
                                                     sError += "Hour record is set towards other order, it will be deleted and readed. The hour is on a device. SpeedyCraft will try to delete the AssignmentService from all devices first.";
-                                                    b = false;
+                                                    success = false;
                                                     break;
                                                 }
                                             case 0:
                                                 {
                                                     sError += "Hour record is set towards other order, it will be readed on next synchronization.";
-                                                    b = false;
+                                                    success = false;
                                                     break;
                                                 }
                                             default:
                                                 {
                                                     sError += "Failed remove. Unknown error occurred!";
-                                                    b = false;
+                                                    success = false;
                                                     break;
                                                 }
                                         }
@@ -315,8 +315,8 @@ WHERE Ordrenr = @1
                                         // row shows again before the update.
                                         if (!objAssignmentService.ShowRecord)
                                         {
-                                            b = objAssignmentService.DeleteCancel();
-                                            if (!b)
+                                            success = objAssignmentService.DeleteCancel();
+                                            if (!success)
                                             {
                                                 sError = "Failed cancel deletion of hour record!";
                                             }
@@ -329,24 +329,24 @@ WHERE Ordrenr = @1
                                 }
                             }
                             //legg til endringene på timen her ...
-                            if (b)
+                            if (success)
                             {
-                                b = objAssignmentService.SetServiceIDExt(dr["ActivitiesRef"].ToString());
-                                if (!b)
+                                success = objAssignmentService.SetServiceIDExt(dr["ActivitiesRef"].ToString());
+                                if (!success)
                                 { sError = sError + "Failed set timeart " + dr["ActivitiesRef"].ToString() + " !"; }
                                 else
                                 {
-                                    b = objAssignmentService.SetEmployeeIDExt(dr["tl_EmployeeRef"].ToString());
-                                    if (!b)
+                                    success = objAssignmentService.SetEmployeeIDExt(dr["tl_EmployeeRef"].ToString());
+                                    if (!success)
                                     { sError = sError + "Failed set employee " + dr["tl_EmployeeRef"].ToString() + " !"; }
                                     else
                                     {
                                         DateTime dtDate;
-                                        // If Date does not parse, the date setter is skipped and b
+                                        // If Date does not parse, the date setter is skipped and success
                                         // stays true, so the row is saved without a new date.
                                         if (DateTime.TryParse(dr["Date"].ToString(), out dtDate))
-                                            b = objAssignmentService.SetServiceDateString(dtDate.ToString("dd.MM.yyyy HH:mm:ss"), "dd.MM.yyyy HH:mm:ss");
-                                        if (!b)
+                                            success = objAssignmentService.SetServiceDateString(dtDate.ToString("dd.MM.yyyy HH:mm:ss"), "dd.MM.yyyy HH:mm:ss");
+                                        if (!success)
                                         { sError = sError + "Failed set date " + dr["Date"].ToString() + " !"; }
                                         else
                                         {
@@ -361,8 +361,8 @@ WHERE Ordrenr = @1
                                                 objAssignmentService.ServiceEndTime = dr.Field<DateTime?>("ToTime").Value.ToString("HH:mm");
                                             objAssignmentService.ShowRecord = true;
 
-                                            b = objAssignmentService.Save();
-                                            if (!b)
+                                            success = objAssignmentService.Save();
+                                            if (!success)
                                             {
                                                 sError += "Failed save hours!";
                                             }
@@ -376,7 +376,7 @@ WHERE Ordrenr = @1
                         }
 
                         #endregion
-                        if (!b)
+                        if (!success)
                         {
                             result.StatusDescription = "Failed!";
 

@@ -120,18 +120,18 @@ namespace Fennotor.Sync.SpeedyCraft
                         result.Status = SyncHandlerStatus.Failed;///antar feil. Altså ikke nullstilt opp med kommentarobjektet.
 
                         //Update services ...
-                        bool b = objService.Open("ServiceIDExt='" + sServiceID + "'");
-                        if (b)
+                        bool success = objService.Open("ServiceIDExt='" + sServiceID + "'");
+                        if (success)
                         {
                             //finnes den allerede?
                             if (objService.Count == 0)
                             {
                                 //if doesnt exist add.
-                                b = objService.Add(sServiceID);
+                                success = objService.Add(sServiceID);
                             }
 
                             //if exists or are added
-                            if (b)
+                            if (success)
                             {
                                 // ServiceType is always set to 0 for uploaded activities.
                                 objService.ServiceType = 0; 
@@ -141,8 +141,8 @@ namespace Fennotor.Sync.SpeedyCraft
                                 else
                                     objService.ShowRecord = true;
 
-                                b = objService.Save();
-                                if (!b)
+                                success = objService.Save();
+                                if (!success)
                                 {
                                     sError = "Failed save service!";
                                 }
@@ -157,7 +157,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             sError = "Failed open tblService table!";
                         }
 
-                        if (!b)
+                        if (!success)
                         {
                             result.StatusDescription = "Failed!";
                             OnMessage("Error syncronizing service " + sServiceID + " " + sError);
@@ -166,7 +166,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
                         // Only a saved service is marked Completed and written to history; a failed
                         // one stays Failed and is retried through IncludeIDs.
-                        if (b)
+                        if (success)
                         {
                         result.Status = SyncHandlerStatus.Completed;
                         OnMessage("Timeart " + sServiceID + " lastet opp ok");
