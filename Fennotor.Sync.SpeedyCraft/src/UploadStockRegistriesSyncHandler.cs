@@ -61,26 +61,26 @@ namespace Fennotor.Sync.SpeedyCraft
 
             registerResultLastChange = lastDate;
 
-            string sqlsupp;
-            sqlsupp = "";
+            string sql;
+            sql = "";
             // Makes SQL Server read ambiguous date strings day-first for the rest of this batch.
-            sqlsupp += "set dateformat dmy; ";
-            sqlsupp += " select VL.ID as StockID, VL.lager as StorageID, VL.Vareident as Product, VL.cnt as Quantity, VL.LastEdit ";
+            sql += "set dateformat dmy; ";
+            sql += " select VL.ID as StockID, VL.lager as StorageID, VL.Vareident as Product, VL.cnt as Quantity, VL.LastEdit ";
             // Quantity is net stock, with NULL counted as 0. For example, inn 10, ut 3 and
             // reservert 2 give 5. ID is in the GROUP BY, so each output row keeps a single ID.
             // Rows with a negative lager or an empty vareident are left out.
-            sqlsupp += " FROM (SELECT ID,Vareident,lager, sum(ISNULL(inn,0) - ISNULL(ut,0) - ISNULL(reservert,0)) as cnt, LastEdit ";
-            sqlsupp += " FROM c..varelager WHERE lager >= 0 and isnull(vareident,'') <> '' GROUP BY ID,vareident, lager, LastEdit ";
-            sqlsupp += " ) as VL ";
-            sqlsupp += " where ";
+            sql += " FROM (SELECT ID,Vareident,lager, sum(ISNULL(inn,0) - ISNULL(ut,0) - ISNULL(reservert,0)) as cnt, LastEdit ";
+            sql += " FROM c..varelager WHERE lager >= 0 and isnull(vareident,'') <> '' GROUP BY ID,vareident, lager, LastEdit ";
+            sql += " ) as VL ";
+            sql += " where ";
             // Both sides are forced to the database default collation so the IN comparison across
             // the two databases does not fail on a collation conflict.
-            sqlsupp += " VL.Vareident Collate Database_Default in (select IDRef Collate Database_Default from t..SpeedycraftRegistryHistory srh where srh.TypeRef=" + ((int)RegistryHistoryTypes.Product).ToString() + " ) ";
+            sql += " VL.Vareident Collate Database_Default in (select IDRef Collate Database_Default from t..SpeedycraftRegistryHistory srh where srh.TypeRef=" + ((int)RegistryHistoryTypes.Product).ToString() + " ) ";
 
             // Strictly greater than, so a row whose LastEdit equals the stored cut-off is not sent
             // again.
             if (exactMatch)
-                sqlsupp += " and ((convert(datetime,VL.LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(lastDate) + "',121)) "; //Bruk denne for å jobbe mot UniADO som er norsk eller har custom date format
+                sql += " and ((convert(datetime,VL.LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(lastDate) + "',121)) "; //Bruk denne for å jobbe mot UniADO som er norsk eller har custom date format
 
             // Earlier failed record IDs are appended as an OR on the stock ID inside the
             // parentheses of the date filter, so they keep the product check. For example, IDs
@@ -97,16 +97,16 @@ namespace Fennotor.Sync.SpeedyCraft
                     strInclIDs += row.ID.ToString();
                 }
 
-                sqlsupp += " OR VL.ID in (" + strInclIDs + ") ";
+                sql += " OR VL.ID in (" + strInclIDs + ") ";
             }
             if (exactMatch)
-                sqlsupp += ") ";
+                sql += ") ";
 
             try
             {
                 // A query error goes to the outer catch. That fails the whole handler and disables
                 // the remaining handlers in this session.
-                DataTable dt = syncManager.Connection.ExecuteDataTable(sqlsupp);
+                DataTable dt = syncManager.Connection.ExecuteDataTable(sql);
 
                 // With no rows, nothing is sent and LastChange stays at the cut-off date.
                 if (dt != null && dt.Rows.Count > 0)

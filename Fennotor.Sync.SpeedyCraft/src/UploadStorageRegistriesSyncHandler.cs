@@ -55,17 +55,17 @@ namespace Fennotor.Sync.SpeedyCraft
 
             registerResultLastChange = lastDate;
 
-            string sqlsupp;
-            sqlsupp = "";
-            sqlsupp += "set dateformat dmy; ";
+            string sql;
+            sql = "";
+            sql += "set dateformat dmy; ";
             // Only on a first run, a row with ID 0 is unioned in so that storage 0 also exists in
             // SpeedyCraft.
-            sqlsupp += (!exactMatch) ? " select 0 as ID, 'Uspesifisert lager' as Navn, NULL as LastEdit union " : ""; // Første gang det lastes opp slettes koblingen manuelt
-            sqlsupp += "select ID,Navn,LastEdit from c..Lager ";
+            sql += (!exactMatch) ? " select 0 as ID, 'Uspesifisert lager' as Navn, NULL as LastEdit union " : ""; // Første gang det lastes opp slettes koblingen manuelt
+            sql += "select ID,Navn,LastEdit from c..Lager ";
 
             // Strictly later LastEdit only. An equal timestamp is not sent again.
             if (exactMatch)
-                sqlsupp += " where (convert(datetime,LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(lastDate) + "',121)) "; //Bruk denne for å jobbe mot UniADO som er norsk eller har custom date format
+                sql += " where (convert(datetime,LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(lastDate) + "',121)) "; //Bruk denne for å jobbe mot UniADO som er norsk eller har custom date format
 
             // Earlier failed storage IDs are appended as an OR on ID, as a comma-separated list.
             // A first run has no WHERE to append to and sends every storage anyway.
@@ -80,13 +80,13 @@ namespace Fennotor.Sync.SpeedyCraft
                     strInclIDs += row.ID.ToString();
                 }
 
-                sqlsupp += " OR ID in (" + strInclIDs + ") ";
+                sql += " OR ID in (" + strInclIDs + ") ";
 
             }
 
             try
             {
-                DataTable dt = syncManager.Connection.ExecuteDataTable(sqlsupp);
+                DataTable dt = syncManager.Connection.ExecuteDataTable(sql);
 
                 if (dt != null && dt.Rows.Count > 0)
                 {
