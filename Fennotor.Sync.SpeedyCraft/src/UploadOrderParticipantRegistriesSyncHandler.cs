@@ -86,10 +86,10 @@ namespace Fennotor.Sync.SpeedyCraft
                 }
                 sql += " order by p.uni_ordrenr ";
 
-                DataTable userData = sm.Connection.ExecuteDataTable(sql);
-                if (userData != null)
+                DataTable participantData = sm.Connection.ExecuteDataTable(sql);
+                if (participantData != null)
                 {
-                    if (userData.Rows.Count > 0) // Vi har data
+                    if (participantData.Rows.Count > 0) // Vi har data
                     {
                         OnMessage("Opplasting av ordre deltagere startet.");
                         sm.log.Debug("Opplasting av ordre deltagere startet.");
@@ -99,9 +99,9 @@ namespace Fennotor.Sync.SpeedyCraft
                         Fennotor.Sync.SpeedyCraft.History.RegistryHistoryHelpLib loghelper = new Fennotor.Sync.SpeedyCraft.History.RegistryHistoryHelpLib(sm.Connection);
 
                         int cnt = 0;
-                        int total = userData.Rows.Count;
+                        int total = participantData.Rows.Count;
 
-                        foreach (DataRow r in userData.Rows)
+                        foreach (DataRow r in participantData.Rows)
                         {
                             cnt++;
                             string subStatus = "";
@@ -264,7 +264,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         {
                             // The newest LastEdit among the rows read above, so a participant
                             // edited during the run is selected again.
-                            dt = HelpFunctions.NewestDateString(userData, "LastEdit");
+                            dt = HelpFunctions.NewestDateString(participantData, "LastEdit");
                         }
                         catch (Exception ex)
                         {
