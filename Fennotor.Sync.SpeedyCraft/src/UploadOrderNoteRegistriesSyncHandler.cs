@@ -159,13 +159,13 @@ namespace Fennotor.Sync.SpeedyCraft
                                     };
                                     OnMessage($"FEIL: Ordre til notaten eksisterer ikke i SpeedyCraft. Ordre har blitt flagget til synkronisering for neste synk. NotatId {item.NoteId}, OrdreId {item.OrderRef}");
 
-                                    var sqlQuery1 = @"
+                                    var sqlUpdateOrder = @"
 UPDATE c..ORDRE
 SET LastEdit = GETDATE()
 WHERE Ordrenr = @OrderRef
 ;";
                                     using (var dbConnection = uniConnectionInfo.OpenConnection())
-                                        dbConnection.Execute(sqlQuery1, new { OrderRef = item.OrderRef });
+                                        dbConnection.Execute(sqlUpdateOrder, new { OrderRef = item.OrderRef });
                                     continue;
                                 }
                             }

@@ -198,12 +198,12 @@ WHERE Varenr = @1
                                         errormessage = "FEIL: Leverandøren " + supplierID + " finnes ikke SpeedyCraft men har blitt merket til oppdatering for neste synkronisering. Vennligst prøv å kjør synken på nytt.";
                                         // Touching the supplier's Sist_oppdatert lets the supplier
                                         // be sent before this link is retried.
-                                        string executeUpdateProductSupplier = @"
+                                        string executeUpdateSupplier = @"
 UPDATE c..KREDITOR
 SET Sist_oppdatert = GETDATE()
 WHERE Kontonr = @1
 ";
-                                        speedyCraftManager.Connection.Execute(executeUpdateProductSupplier, new object[] { supplierID });
+                                        speedyCraftManager.Connection.Execute(executeUpdateSupplier, new object[] { supplierID });
                                         returnValue = false;
                                         break;
                                     case -3:
