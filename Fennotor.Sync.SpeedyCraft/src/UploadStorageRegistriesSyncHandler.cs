@@ -36,7 +36,7 @@ namespace Fennotor.Sync.SpeedyCraft
         /// </summary>
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
-            SpeedyCraftSyncManager supp = this.SyncManager as SpeedyCraftSyncManager;
+            SpeedyCraftSyncManager syncManager = this.SyncManager as SpeedyCraftSyncManager;
             List<SyncRecordResult> recordResults = new List<SyncRecordResult>();
             string statusDescription = "";
             SyncHandlerStatus status = SyncHandlerStatus.Success;
@@ -55,17 +55,17 @@ namespace Fennotor.Sync.SpeedyCraft
 
             registerResultLastChange = lastDate;
 
-            string sqlsupp;
-            sqlsupp = "";
-            sqlsupp += "set dateformat dmy; ";
+            string sql;
+            sql = "";
+            sql += "set dateformat dmy; ";
             // Only on a first run, a row with ID 0 is unioned in so that storage 0 also exists in
             // SpeedyCraft.
-            sqlsupp += (!exactMatch) ? " select 0 as ID, 'Uspesifisert lager' as Navn, NULL as LastEdit union " : ""; // Første gang det lastes opp slettes koblingen manuelt
-            sqlsupp += "select ID,Navn,LastEdit from c..Lager ";
+            sql += (!exactMatch) ? " select 0 as ID, 'Uspesifisert lager' as Navn, NULL as LastEdit union " : ""; // Første gang det lastes opp slettes koblingen manuelt
+            sql += "select ID,Navn,LastEdit from c..Lager ";
 
             // Strictly later LastEdit only. An equal timestamp is not sent again.
             if (exactMatch)
-                sqlsupp += " where (convert(datetime,LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(lastDate) + "',121)) "; //Bruk denne for å jobbe mot UniADO som er norsk eller har custom date format
+                sql += " where (convert(datetime,LastEdit,121)>convert(datetime,'" + HelpFunctions.DateTime2CustomStringFormat(lastDate) + "',121)) "; //Bruk denne for å jobbe mot UniADO som er norsk eller har custom date format
 
             // Earlier failed storage IDs are appended as an OR on ID, as a comma-separated list.
             // A first run has no WHERE to append to and sends every storage anyway.
@@ -80,19 +80,19 @@ namespace Fennotor.Sync.SpeedyCraft
                     strInclIDs += row.ID.ToString();
                 }
 
-                sqlsupp += " OR ID in (" + strInclIDs + ") ";
+                sql += " OR ID in (" + strInclIDs + ") ";
 
             }
 
             try
             {
-                DataTable dt = supp.Connection.ExecuteDataTable(sqlsupp);
+                DataTable dt = syncManager.Connection.ExecuteDataTable(sql);
 
                 if (dt != null && dt.Rows.Count > 0)
                 {
                     OnMessage("Opplasting av Lager startet.");
-                    SCImpExpNET.CSCStorage objInsert = supp.objSCImpExp.CreateStorageObject();
-                    RegistryHistoryHelpLib objRegHistHelpUni = new RegistryHistoryHelpLib(supp.Connection);
+                    SCImpExpNET.CSCStorage objInsert = syncManager.objSCImpExp.CreateStorageObject();
+                    RegistryHistoryHelpLib objRegHistHelpUni = new RegistryHistoryHelpLib(syncManager.Connection);
                     int cc = 0; int maxCount = dt.Rows.Count;
                     foreach (DataRow row in dt.Rows)
                     {
@@ -127,7 +127,7 @@ namespace Fennotor.Sync.SpeedyCraft
                         if (!saveResult)
                         {
                             RecordResult.StatusDescription = "Failed!";
-                            supp.log.Error("Error syncronizing storage ID:" + storageID + " " + statusMessage);
+                            syncManager.log.Error("Error syncronizing storage ID:" + storageID + " " + statusMessage);
                             OnMessage("Error syncronizing storage ID:" + storageID + " " + statusMessage);
                         }
                         else
@@ -156,7 +156,7 @@ namespace Fennotor.Sync.SpeedyCraft
                     {
                         dtMaxStorage = "";
                         OnMessage("LastEditDateAndTime feilet: " + ex.Message.ToString());
-                        supp.log.Fatal("LastEditDateAndTime feilet: " + ex.Message.ToString());
+                        syncManager.log.Fatal("LastEditDateAndTime feilet: " + ex.Message.ToString());
                     }
 
                     if (dtMaxStorage != null && dtMaxStorage != "")
@@ -174,8 +174,8 @@ namespace Fennotor.Sync.SpeedyCraft
                 status = SyncHandlerStatus.Failed;
                 statusDescription = ex.Message;
                 OnMessage(ex.ToString());
-                supp.log.Fatal(ex.ToString());
-                supp.DisableAllHandlersinThisSession = true;
+                syncManager.log.Fatal(ex.ToString());
+                syncManager.DisableAllHandlersinThisSession = true;
             }
 
             return new SyncRegisterResult { Status = status, StatusDescription = statusDescription, RecordResults = recordResults, LastChange = registerResultLastChange };
