@@ -35,12 +35,12 @@ namespace Fennotor.Sync.SpeedyCraft
         /// </summary>
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
-            var h = SyncManager as SpeedyCraftSyncManager;
+            var sm = SyncManager as SpeedyCraftSyncManager;
             List<SyncRecordResult> list = new List<SyncRecordResult>();
 
             // When note sync is switched off, the handler returns Ok with the caller's LastChange.
             // The next run therefore picks up from the same point.
-            if (!h.SyncConnectionInfo.SyncOrderNotes)
+            if (!sm.SyncConnectionInfo.SyncOrderNotes)
             {
                 OnMessage("Handler ikke aktivert!");
                 return new SyncRegisterResult()
@@ -55,13 +55,13 @@ namespace Fennotor.Sync.SpeedyCraft
             CSCAssignmentNote _SpeedyCraftAssignmentNote = null;
             try
             {
-                _SpeedyCraftAssignmentNote = (CSCAssignmentNote)h.objSCImpExp.CreateAssignmentNoteObject();
+                _SpeedyCraftAssignmentNote = (CSCAssignmentNote)sm.objSCImpExp.CreateAssignmentNoteObject();
                 // Only rows flagged 1 or 2 are read. Resetting the flag to 0 below is what keeps a
                 // row from being read again on the next run.
                 if (!_SpeedyCraftAssignmentNote.Open("UpdateInfoExt='1' or UpdateInfoExt='2'", ""))
                 {
                     OnMessage("FEIL: Kunne ikke koble til tblAssignmentNote tabellen i SC databasen");
-                    h.log.Error("FEIL: Kunne ikke koble til tblAssignmentNote tabellen i SC databasen");
+                    sm.log.Error("FEIL: Kunne ikke koble til tblAssignmentNote tabellen i SC databasen");
                     return new SyncRegisterResult()
                     {
                         Status = SyncHandlerStatus.Error,
@@ -110,7 +110,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                     _SpeedyCraftAssignmentNote.AssignmentID.ToString(),
                                     _SpeedyCraftAssignmentNote.AssignmentNoteID));
                                 //rapporter feilen
-                                h.log.Debug(string.Format("FEIL: SC Ordreid {0} er ikke synkronisert ennå. Nedlasting av SC Ordrenotatid {1} hoppet over",
+                                sm.log.Debug(string.Format("FEIL: SC Ordreid {0} er ikke synkronisert ennå. Nedlasting av SC Ordrenotatid {1} hoppet over",
                                     _SpeedyCraftAssignmentNote.AssignmentID.ToString(),
                                     _SpeedyCraftAssignmentNote.AssignmentNoteID));
                                 //Neste ordrenotat
@@ -125,9 +125,9 @@ namespace Fennotor.Sync.SpeedyCraft
 
                             //Data kobling mot importobjekt
                             var ii = new ImportDataItem();
-                            ii.Connection = h.Connection;
-                            ii.Import_SourceRef = h.ImportSourceRef;
-                            ii.ImportAgentRef = h.SyncConnectionInfo.SpeedyCraftIntegrationImportAgent;
+                            ii.Connection = sm.Connection;
+                            ii.Import_SourceRef = sm.ImportSourceRef;
+                            ii.ImportAgentRef = sm.SyncConnectionInfo.SpeedyCraftIntegrationImportAgent;
                             // Import handler 8 is used for notes; the product handler uses 2.
                             ii.Import_HandlerRef = 8;
                             ii.Description = "Speedycraft -> Uni order note import.";
@@ -139,7 +139,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             if (!ii.AddToImportData((object)_UniOrderNote))
                             {
                                 OnMessage(string.Format("FEIL: SpeedyCraft ordrenotat kunne ikke lagres til import data. SC ID {0}, uni Ordre {1}.\n{2}", _ExtId, _UniOrderNote.FK_ID, ii.m_error));
-                                h.log.Debug(string.Format("FEIL: SpeedyCraft ordrenotat kunne ikke lagres til import data. SC ID {0}, uni Ordre {1}.\n{2}", _ExtId, _UniOrderNote.FK_ID, ii.m_error));
+                                sm.log.Debug(string.Format("FEIL: SpeedyCraft ordrenotat kunne ikke lagres til import data. SC ID {0}, uni Ordre {1}.\n{2}", _ExtId, _UniOrderNote.FK_ID, ii.m_error));
                                 continue;
                             }
 
@@ -150,7 +150,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             if (!_SpeedyCraftAssignmentNote.Save())
                             {
                                 OnMessage(string.Format("FEIL: SpeedyCraft ordrenotat kunne ikke flagges som eksportert i SC. SC ID {0}, uni Ordre {1}.", _ExtId, _UniOrderNote.FK_ID));
-                                h.log.Debug(string.Format("FEIL: SpeedyCraft ordrenotat kunne ikke flagges som eksportert i SC. SC ID {0}, uni Ordre {1}.", _ExtId, _UniOrderNote.FK_ID));
+                                sm.log.Debug(string.Format("FEIL: SpeedyCraft ordrenotat kunne ikke flagges som eksportert i SC. SC ID {0}, uni Ordre {1}.", _ExtId, _UniOrderNote.FK_ID));
                                 continue;
                             }
 

@@ -37,7 +37,7 @@ namespace Fennotor.Sync.SpeedyCraft
             string sRecordDescription;
             bool bFlag=false;
 
-            SpeedyCraftSyncManager h = this.SyncManager as SpeedyCraftSyncManager;
+            SpeedyCraftSyncManager sm = this.SyncManager as SpeedyCraftSyncManager;
             List<SyncRecordResult> list = new List<SyncRecordResult>();
 
             /* sync status vals for return */
@@ -45,7 +45,7 @@ namespace Fennotor.Sync.SpeedyCraft
             SyncHandlerStatus status = SyncHandlerStatus.Ok;
 
             /* from when changes should be counted */
-            DateTime value = DateTime.Now;
+            DateTime lastChange = DateTime.Now;
             CSCAssignmentParticipant _SpeedyCraftAssignmentParticipant = null;
             CSCAssignment _SpeedyCraftAssignment = null;
 
@@ -57,8 +57,8 @@ namespace Fennotor.Sync.SpeedyCraft
                 //mark exported order table
 
                 /* Get objects */
-                _SpeedyCraftAssignmentParticipant = (CSCAssignmentParticipant)h.objSCImpExp.CreateAssignmentParticipantObject();
-                _SpeedyCraftAssignment = (CSCAssignment)h.objSCImpExp.CreateAssignmentObject();
+                _SpeedyCraftAssignmentParticipant = (CSCAssignmentParticipant)sm.objSCImpExp.CreateAssignmentParticipantObject();
+                _SpeedyCraftAssignment = (CSCAssignment)sm.objSCImpExp.CreateAssignmentObject();
 
                 /* Open Registry*/
                 bFlag = _SpeedyCraftAssignmentParticipant.Open("UpdateInfoExt='1' or UpdateInfoExt='2'", "");
@@ -68,13 +68,13 @@ namespace Fennotor.Sync.SpeedyCraft
                 if (!bFlag)
                 {
                     this.OnMessage("Error on open order participant table!");
-                    h.log.Error("Error on open order participant table!");
+                    sm.log.Error("Error on open order participant table!");
                 }
 
                 if (bFlag && _SpeedyCraftAssignmentParticipant.Count > 0)
                 {
                     this.OnMessage("Nedlasting ordre deltagere registre startet.");
-                    h.log.Debug("Nedlasting ordre deltagere registre startet.");
+                    sm.log.Debug("Nedlasting ordre deltagere registre startet.");
                     string strSQLInsert;
 
                     /* growing index for messaging */
@@ -170,7 +170,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 strSQLInsert += " select @ID as ID ";
 
                                 /* Execute sql */
-                                DataTable dt = h.Connection.ExecuteDataTable(strSQLInsert);
+                                DataTable dt = sm.Connection.ExecuteDataTable(strSQLInsert);
                                 if (dt != null)
                                 {
                                     if (dt.Rows.Count > 0)
@@ -217,12 +217,12 @@ namespace Fennotor.Sync.SpeedyCraft
                             if (!bFlag)
                             {
                               OnMessage("Error syncronizing order " + strSpeedyCraftAssignmentIdext + " deltagere " + strSpeedyCraftEmployeeNoIdext + " ERROR: " + sRecordDescription);
-                              h.log.Error("Error syncronizing order " + strSpeedyCraftAssignmentIdext + " deltagere " + strSpeedyCraftEmployeeNoIdext + " ERROR: " + sRecordDescription);
+                              sm.log.Error("Error syncronizing order " + strSpeedyCraftAssignmentIdext + " deltagere " + strSpeedyCraftEmployeeNoIdext + " ERROR: " + sRecordDescription);
                             }
                             else
                             {
                                 OnMessage("Ordre " + strSpeedyCraftAssignmentIdext + " deltagere " + strSpeedyCraftEmployeeNoIdext + " nedlastet opp ok");
-                                h.log.Debug("Ordre " + strSpeedyCraftAssignmentIdext + " deltagere " + strSpeedyCraftEmployeeNoIdext + " nedlastet opp ok");
+                                sm.log.Debug("Ordre " + strSpeedyCraftAssignmentIdext + " deltagere " + strSpeedyCraftEmployeeNoIdext + " nedlastet opp ok");
                             }
 
                             OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, iCounter, iTotal, "Ordre deltagere")));
@@ -232,7 +232,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 }
 
                 OnMessage("Nedlasting ordre deltagere registre ferdig.");
-                h.log.Debug("Nedlasting ordre deltagere registre ferdig.");
+                sm.log.Debug("Nedlasting ordre deltagere registre ferdig.");
             }
             catch (System.Exception ex)
             {
@@ -240,11 +240,11 @@ namespace Fennotor.Sync.SpeedyCraft
                 sDescription = ex.Message;
 
                 OnMessage(ex.ToString());
-                h.log.Fatal(ex.ToString());
+                sm.log.Fatal(ex.ToString());
 
                 // Any unhandled exception here disables every other handler for the rest of this
                 // session, not just this one.
-                h.DisableAllHandlersinThisSession = true;
+                sm.DisableAllHandlersinThisSession = true;
             }
             finally
             {
@@ -258,7 +258,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 Status = status,
                 StatusDescription = sDescription,
                 RecordResults = list,
-                LastChange = value
+                LastChange = lastChange
             };
         }
 

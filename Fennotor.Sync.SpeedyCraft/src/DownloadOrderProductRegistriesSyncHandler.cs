@@ -37,7 +37,7 @@ namespace Fennotor.Sync.SpeedyCraft
         {
             /* Defaults */
             bool bFlag = false;
-            SpeedyCraftSyncManager h = this.SyncManager as SpeedyCraftSyncManager;
+            SpeedyCraftSyncManager sm = this.SyncManager as SpeedyCraftSyncManager;
             List<SyncRecordResult> list = new List<SyncRecordResult>();
 
             /* sync status vals for return */
@@ -45,7 +45,7 @@ namespace Fennotor.Sync.SpeedyCraft
             SyncHandlerStatus status = SyncHandlerStatus.Ok;
 
             /* from when changes should be counted */
-            DateTime value = DateTime.Now;
+            DateTime lastChange = DateTime.Now;
             CSCAssignmentProduct _SpeedyCraftAssignmentProduct = null;
             CSCProduct _SpeedyCraftProduct = null;
             CSCOrderItem _SpeedyCraftOrderItem = null;
@@ -55,13 +55,13 @@ namespace Fennotor.Sync.SpeedyCraft
             {
 
                 /* Get objects */
-                _SpeedyCraftAssignmentProduct = (CSCAssignmentProduct)h.objSCImpExp.CreateAssignmentProductObject();
-                _SpeedyCraftProduct = (CSCProduct)h.objSCImpExp.CreateProductObject();
-                _SpeedyCraftOrderItem = (CSCOrderItem)h.objSCImpExp.CreateOrderItemObject();
+                _SpeedyCraftAssignmentProduct = (CSCAssignmentProduct)sm.objSCImpExp.CreateAssignmentProductObject();
+                _SpeedyCraftProduct = (CSCProduct)sm.objSCImpExp.CreateProductObject();
+                _SpeedyCraftOrderItem = (CSCOrderItem)sm.objSCImpExp.CreateOrderItemObject();
 
                 /* Open registry */
-                bool addProductsFromPurchaseOrders = h.SyncConnectionInfo.ImportPurchaseOrderProducts;
-                string fromDate = h.SyncConnectionInfo.ImportPurchaseOrderProductFromDate ?? "";
+                bool addProductsFromPurchaseOrders = sm.SyncConnectionInfo.ImportPurchaseOrderProducts;
+                string fromDate = sm.SyncConnectionInfo.ImportPurchaseOrderProductFromDate ?? "";
 
                 // Only lines flagged 2 are read. Lines created from a purchase order (OrderItemID
                 // > 0) are included only when that import is enabled, and then only if they were
@@ -85,21 +85,21 @@ namespace Fennotor.Sync.SpeedyCraft
                 {
 
                     this.OnMessage("Error on open order product table!");
-                    h.log.Error("Error on open order product table!");
+                    sm.log.Error("Error on open order product table!");
                 }
                 else
                 {
                     if (_SpeedyCraftAssignmentProduct.Count > 0)
                     {
                         this.OnMessage("Nedlasting Vare Ln Ordre registre startet.");
-                        h.log.Debug("Nedlasting Vare Ln Ordre registre startet.");
+                        sm.log.Debug("Nedlasting Vare Ln Ordre registre startet.");
 
                         // One import object is shared by all lines. Description and ExternalID are
                         // set again for each line before it is staged.
                         var importService = new ImportDataItem();
-                        importService.Connection = h.Connection;
-                        importService.Import_SourceRef = h.ImportSourceRef;
-                        importService.ImportAgentRef = h.SyncConnectionInfo.SpeedyCraftIntegrationImportAgent;
+                        importService.Connection = sm.Connection;
+                        importService.Import_SourceRef = sm.ImportSourceRef;
+                        importService.ImportAgentRef = sm.SyncConnectionInfo.SpeedyCraftIntegrationImportAgent;
                         // Import handler 2 is used for order products; the note handler uses 8.
                         importService.Import_HandlerRef = 2;
 
@@ -135,7 +135,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 if (!int.TryParse(strSpeedyCraftUniOrdreId, out iUniOrderId))
                                 {
                                     OnMessage("Ordre " + _SpeedyCraftAssignmentProduct.AssignmentID.ToString() + " er ikke synkroniser ennå. Nedlasting Vare Ln Ordre: " + strSpeedyCraftAssignmentProductId + " for import hoppet");
-                                    h.log.Debug("Ordre " + _SpeedyCraftAssignmentProduct.AssignmentID.ToString() + " er ikke synkroniser ennå. Nedlasting Vare Ln Ordre: " + strSpeedyCraftAssignmentProductId + " for import hoppet");
+                                    sm.log.Debug("Ordre " + _SpeedyCraftAssignmentProduct.AssignmentID.ToString() + " er ikke synkroniser ennå. Nedlasting Vare Ln Ordre: " + strSpeedyCraftAssignmentProductId + " for import hoppet");
                                 }
                                 else
                                 {
@@ -151,7 +151,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                         if (strSpeedyCraftProductId == "")
                                         {
                                             //Find 'Diverse' product from UNI
-                                            strSpeedyCraftProductId = h.Connection.GetSQL<string>(" Select top 1 Varenr as it from c..VARER where varenavn1 = 'Diverse' order by varenr desc ");
+                                            strSpeedyCraftProductId = sm.Connection.GetSQL<string>(" Select top 1 Varenr as it from c..VARER where varenavn1 = 'Diverse' order by varenr desc ");
                                             if (!string.IsNullOrEmpty(strSpeedyCraftProductId))
                                             {
                                                 //Remove any existing data
@@ -251,7 +251,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                             // The modified purchase price is sent only when the
                                             // setting allows it, the product permits price edits,
                                             // and the value is non-zero.
-                                            if (h.SyncConnectionInfo.ExportVarietyProductImportModifiedPriceIn &&
+                                            if (sm.SyncConnectionInfo.ExportVarietyProductImportModifiedPriceIn &&
                                                 _SpeedyCraftProduct.Count > 0 && _SpeedyCraftProduct.ModifyPriceInNet &&
                                                 Math.Abs(_SpeedyCraftAssignmentProduct.ModPriceInNet) > 0 )
                                             {
@@ -274,18 +274,18 @@ namespace Fennotor.Sync.SpeedyCraft
                                             }
                                         }
 
-                                        if (h.SyncConnectionInfo.LinkImportedOrderProductToFirstItem)
+                                        if (sm.SyncConnectionInfo.LinkImportedOrderProductToFirstItem)
                                         {
                                             // The line is linked to the first item of the order
                                             // that has a tender type above 0.
-                                            string strUniFirstFreeFoundItemId = h.Connection.GetSQL<string>(string.Format(" select top 1 itemnr as it from c..VARELNORDRE where itemnr is not null and isnull(anbudtype,0) > 0 and OrdreNr = {0} ", iUniOrderId));
+                                            string strUniFirstFreeFoundItemId = sm.Connection.GetSQL<string>(string.Format(" select top 1 itemnr as it from c..VARELNORDRE where itemnr is not null and isnull(anbudtype,0) > 0 and OrdreNr = {0} ", iUniOrderId));
                                             if (strUniFirstFreeFoundItemId != null &&
                                                 strUniFirstFreeFoundItemId != "")
                                             {
                                                 orderProduct.itemnr = strUniFirstFreeFoundItemId;
 
                                                 //Set discount for item product, to avoid bad price in relation to item
-                                                if (h.SyncConnectionInfo.EnableSet100PercentDisccountOnImportOrderProductItem)
+                                                if (sm.SyncConnectionInfo.EnableSet100PercentDisccountOnImportOrderProductItem)
                                                 {
                                                     // When the line is linked to an item, a 100 percent
                                                     // discount can be set, so that the line adds no
@@ -295,7 +295,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                             }
                                         }
 
-                                        if (h.SyncConnectionInfo.EnableOnImportSetOrderProductDeliveryDate)
+                                        if (sm.SyncConnectionInfo.EnableOnImportSetOrderProductDeliveryDate)
                                         {
                                             // Only the date part of the registration time is used
                                             // as the delivery date.
@@ -341,12 +341,12 @@ namespace Fennotor.Sync.SpeedyCraft
                                     {
 
                                         OnMessage("Error download order product " + strSpeedyCraftAssignmentProductId + " ERROR: " + strErrorDescription);
-                                        h.log.Error("Error download order product " + strSpeedyCraftAssignmentProductId + " ERROR: " + strErrorDescription);
+                                        sm.log.Error("Error download order product " + strSpeedyCraftAssignmentProductId + " ERROR: " + strErrorDescription);
                                     }
                                     else
                                     {
                                         OnMessage("Vare Ln Ordre " + strSpeedyCraftAssignmentProductId + " nedlastet for import ok");
-                                        h.log.Debug("Vare Ln Ordre " + strSpeedyCraftAssignmentProductId + " nedlastet for import ok");
+                                        sm.log.Debug("Vare Ln Ordre " + strSpeedyCraftAssignmentProductId + " nedlastet for import ok");
                                     }
                                 }
 
@@ -358,7 +358,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
 
                     OnMessage("Nedlasting Vare Ln Ordre registre ferdig.");
-                    h.log.Debug("Nedlasting Vare Ln Ordre registre ferdig.");
+                    sm.log.Debug("Nedlasting Vare Ln Ordre registre ferdig.");
                 }
             }
             catch (System.Exception ex)
@@ -367,11 +367,11 @@ namespace Fennotor.Sync.SpeedyCraft
                 sDescription = ex.Message;
 
                 OnMessage(ex.ToString());
-                h.log.Fatal(ex.ToString());
+                sm.log.Fatal(ex.ToString());
 
                 // Any unhandled exception here disables every other handler for the rest of this
                 // session.
-                h.DisableAllHandlersinThisSession = true;
+                sm.DisableAllHandlersinThisSession = true;
             }
             finally
             {
@@ -386,7 +386,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 Status = status,
                 StatusDescription = sDescription,
                 RecordResults = list,
-                LastChange = value
+                LastChange = lastChange
             };
 
         }
