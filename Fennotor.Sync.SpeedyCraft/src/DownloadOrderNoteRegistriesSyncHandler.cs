@@ -55,7 +55,7 @@ namespace Fennotor.Sync.SpeedyCraft
             CSCAssignmentNote _SpeedyCraftAssignmentNote = null;
             try
             {
-                _SpeedyCraftAssignmentNote = (CSCAssignmentNote)sm.objSCImpExp.CreateAssignmentNoteObject();
+                _SpeedyCraftAssignmentNote = sm.objSCImpExp.CreateAssignmentNoteObject();
                 // Only rows flagged 1 or 2 are read. Resetting the flag to 0 below is what keeps a
                 // row from being read again on the next run.
                 if (!_SpeedyCraftAssignmentNote.Open("UpdateInfoExt='1' or UpdateInfoExt='2'", ""))
@@ -136,7 +136,7 @@ namespace Fennotor.Sync.SpeedyCraft
                             ii.ExternalID = _ExtId;
 
                             //Legg til import, med forsøk på oppdatering av SC objekt til ordreflagget eller hopp over
-                            if (!ii.AddToImportData((object)_UniOrderNote))
+                            if (!ii.AddToImportData(_UniOrderNote))
                             {
                                 OnMessage(string.Format("FEIL: SpeedyCraft ordrenotat kunne ikke lagres til import data. SC ID {0}, uni Ordre {1}.\n{2}", _ExtId, _UniOrderNote.FK_ID, ii.m_error));
                                 sm.log.Debug(string.Format("FEIL: SpeedyCraft ordrenotat kunne ikke lagres til import data. SC ID {0}, uni Ordre {1}.\n{2}", _ExtId, _UniOrderNote.FK_ID, ii.m_error));

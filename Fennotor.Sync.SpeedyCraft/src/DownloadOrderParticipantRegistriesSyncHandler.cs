@@ -57,8 +57,8 @@ namespace Fennotor.Sync.SpeedyCraft
                 //mark exported order table
 
                 /* Get objects */
-                _SpeedyCraftAssignmentParticipant = (CSCAssignmentParticipant)sm.objSCImpExp.CreateAssignmentParticipantObject();
-                _SpeedyCraftAssignment = (CSCAssignment)sm.objSCImpExp.CreateAssignmentObject();
+                _SpeedyCraftAssignmentParticipant = sm.objSCImpExp.CreateAssignmentParticipantObject();
+                _SpeedyCraftAssignment = sm.objSCImpExp.CreateAssignmentObject();
 
                 /* Open Registry*/
                 bFlag = _SpeedyCraftAssignmentParticipant.Open("UpdateInfoExt='1' or UpdateInfoExt='2'", "");

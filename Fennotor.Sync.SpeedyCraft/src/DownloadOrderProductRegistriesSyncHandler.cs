@@ -55,9 +55,9 @@ namespace Fennotor.Sync.SpeedyCraft
             {
 
                 /* Get objects */
-                _SpeedyCraftAssignmentProduct = (CSCAssignmentProduct)sm.objSCImpExp.CreateAssignmentProductObject();
-                _SpeedyCraftProduct = (CSCProduct)sm.objSCImpExp.CreateProductObject();
-                _SpeedyCraftOrderItem = (CSCOrderItem)sm.objSCImpExp.CreateOrderItemObject();
+                _SpeedyCraftAssignmentProduct = sm.objSCImpExp.CreateAssignmentProductObject();
+                _SpeedyCraftProduct = sm.objSCImpExp.CreateProductObject();
+                _SpeedyCraftOrderItem = sm.objSCImpExp.CreateOrderItemObject();
 
                 /* Open registry */
                 bool addProductsFromPurchaseOrders = sm.SyncConnectionInfo.ImportPurchaseOrderProducts;
@@ -316,7 +316,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                         // The flag is cleared only after staging succeeds. If Save
                                         // fails, the line is already staged but stays flagged, so
                                         // it is staged again on the next run.
-                                        if (importService.AddToImportData((object)orderProduct))
+                                        if (importService.AddToImportData(orderProduct))
                                         {
                                             /* Flag order product as exported */
                                             _SpeedyCraftAssignmentProduct.UpdateInfoExt = 0;
