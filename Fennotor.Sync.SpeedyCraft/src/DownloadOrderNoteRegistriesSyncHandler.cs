@@ -124,22 +124,22 @@ namespace Fennotor.Sync.SpeedyCraft
                             _UniOrderNote.Dato = _SpeedyCraftAssignmentNote.RegTime;
 
                             //Data kobling mot importobjekt
-                            var ii = new ImportDataItem();
-                            ii.Connection = sm.Connection;
-                            ii.Import_SourceRef = sm.ImportSourceRef;
-                            ii.ImportAgentRef = sm.SyncConnectionInfo.SpeedyCraftIntegrationImportAgent;
+                            var dataItem = new ImportDataItem();
+                            dataItem.Connection = sm.Connection;
+                            dataItem.Import_SourceRef = sm.ImportSourceRef;
+                            dataItem.ImportAgentRef = sm.SyncConnectionInfo.SpeedyCraftIntegrationImportAgent;
                             // Import handler 8 is used for notes; the product handler uses 2.
-                            ii.Import_HandlerRef = 8;
-                            ii.Description = "Speedycraft -> Uni order note import.";
+                            dataItem.Import_HandlerRef = 8;
+                            dataItem.Description = "Speedycraft -> Uni order note import.";
                             // The SpeedyCraft note id is the external id for the import row, so
                             // the row can be traced back to the source note.
-                            ii.ExternalID = _ExtId;
+                            dataItem.ExternalID = _ExtId;
 
                             //Legg til import, med forsøk på oppdatering av SC objekt til ordreflagget eller hopp over
-                            if (!ii.AddToImportData(_UniOrderNote))
+                            if (!dataItem.AddToImportData(_UniOrderNote))
                             {
-                                OnMessage(string.Format("FEIL: SpeedyCraft ordrenotat kunne ikke lagres til import data. SC ID {0}, uni Ordre {1}.\n{2}", _ExtId, _UniOrderNote.FK_ID, ii.m_error));
-                                sm.log.Debug(string.Format("FEIL: SpeedyCraft ordrenotat kunne ikke lagres til import data. SC ID {0}, uni Ordre {1}.\n{2}", _ExtId, _UniOrderNote.FK_ID, ii.m_error));
+                                OnMessage(string.Format("FEIL: SpeedyCraft ordrenotat kunne ikke lagres til import data. SC ID {0}, uni Ordre {1}.\n{2}", _ExtId, _UniOrderNote.FK_ID, dataItem.m_error));
+                                sm.log.Debug(string.Format("FEIL: SpeedyCraft ordrenotat kunne ikke lagres til import data. SC ID {0}, uni Ordre {1}.\n{2}", _ExtId, _UniOrderNote.FK_ID, dataItem.m_error));
                                 continue;
                             }
 
@@ -166,10 +166,10 @@ namespace Fennotor.Sync.SpeedyCraft
                         }
                         catch (Exception ex)
                         {
-                            var _i = new SyncRecordResult();
-                            _i.Status = SyncHandlerStatus.Error;
-                            _i.StatusDescription = ex.ToString();
-                            list.Add(_i);
+                            var recordResult = new SyncRecordResult();
+                            recordResult.Status = SyncHandlerStatus.Error;
+                            recordResult.StatusDescription = ex.ToString();
+                            list.Add(recordResult);
                             OnMessage(String.Format("FEIL: Et problem oppstod ved nedlastning av ordrenotater fra SpeedyCraft.\n{0}", ex));
                         }
                     } while (_SpeedyCraftAssignmentNote.MoveNext());

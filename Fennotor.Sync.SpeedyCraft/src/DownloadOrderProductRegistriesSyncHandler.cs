@@ -96,12 +96,12 @@ namespace Fennotor.Sync.SpeedyCraft
 
                         // One import object is shared by all lines. Description and ExternalID are
                         // set again for each line before it is staged.
-                        var importService = new ImportDataItem();
-                        importService.Connection = sm.Connection;
-                        importService.Import_SourceRef = sm.ImportSourceRef;
-                        importService.ImportAgentRef = sm.SyncConnectionInfo.SpeedyCraftIntegrationImportAgent;
+                        var dataItem = new ImportDataItem();
+                        dataItem.Connection = sm.Connection;
+                        dataItem.Import_SourceRef = sm.ImportSourceRef;
+                        dataItem.ImportAgentRef = sm.SyncConnectionInfo.SpeedyCraftIntegrationImportAgent;
                         // Import handler 2 is used for order products; the note handler uses 8.
-                        importService.Import_HandlerRef = 2;
+                        dataItem.Import_HandlerRef = 2;
 
 
                         /* growing index for messaging */
@@ -120,7 +120,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
                                 string strSpeedyCraftUniOrdreId = "";
                                 string strSpeedyCraftProductId = "";
-                                string strSpeedyCraftStoreageId = "";
+                                string strSpeedyCraftStorageId = "";
                                 string strErrorDescription = "";
 
                                 /* External id */
@@ -264,11 +264,11 @@ namespace Fennotor.Sync.SpeedyCraft
                                         //Defines orderproduct as assignmentproduct, so it can be flagged as exported in import speedycraft
                                         orderProduct.SC_JobNrRef = _SpeedyCraftAssignmentProduct.AssignmentProductID;
 
-                                        if (_SpeedyCraftAssignmentProduct.GetStorageIDExt(ref strSpeedyCraftStoreageId))
+                                        if (_SpeedyCraftAssignmentProduct.GetStorageIDExt(ref strSpeedyCraftStorageId))
                                         {
                                             // A storage external id that is not numeric leaves
                                             // lager unset instead of failing the line.
-                                            if (int.TryParse(strSpeedyCraftStoreageId, out iSpeedyCraftStorageId))
+                                            if (int.TryParse(strSpeedyCraftStorageId, out iSpeedyCraftStorageId))
                                             {
                                                 orderProduct.lager = iSpeedyCraftStorageId;
                                             }
@@ -310,13 +310,13 @@ namespace Fennotor.Sync.SpeedyCraft
                                         orderProduct.header_totalsum = 0;
                                         orderProduct.header_valutasum = 0;
 
-                                        importService.Description = "Speedycraft -> Uni order product import.";
-                                        importService.ExternalID = strSpeedyCraftAssignmentProductId;
+                                        dataItem.Description = "Speedycraft -> Uni order product import.";
+                                        dataItem.ExternalID = strSpeedyCraftAssignmentProductId;
                                         
                                         // The flag is cleared only after staging succeeds. If Save
                                         // fails, the line is already staged but stays flagged, so
                                         // it is staged again on the next run.
-                                        if (importService.AddToImportData(orderProduct))
+                                        if (dataItem.AddToImportData(orderProduct))
                                         {
                                             /* Flag order product as exported */
                                             _SpeedyCraftAssignmentProduct.UpdateInfoExt = 0;
@@ -332,7 +332,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                             bFlag = false;
                                             // The import object's own error text becomes the
                                             // logged reason for this line.
-                                            strErrorDescription = importService.m_error;
+                                            strErrorDescription = dataItem.m_error;
                                         }
                                     }
 
