@@ -84,18 +84,18 @@ namespace Fennotor.Sync.SpeedyCraft
                         {
                             iRecordNumber++;
                             string exKode = "";
-                            int exKunder;
+                            int exKontonr;
                             string exFejlAdgang = "";
 
                             #region Importer customer
                             // CustomerIDExt holds the Uni account number; a non-numeric value
                             // leaves Kontonr null, which makes every lookup below return null.
-                            string nameid = oSCImpExpCustomer.CustomerIDExt;
+                            string customerIDExt = oSCImpExpCustomer.CustomerIDExt;
                             exKode = oSCImpExpCustomer.CustomerID.ToString();
                             CustomerModel itemData = new CustomerModel();
-                            if (int.TryParse(nameid, out exKunder))
+                            if (int.TryParse(customerIDExt, out exKontonr))
                             {
-                                itemData.Kontonr = exKunder;
+                                itemData.Kontonr = exKontonr;
                             }
                             itemData.Name = oSCImpExpCustomer.CompanyLastname;
                             // Empty source fields are left unset, so existing values in Uni are
