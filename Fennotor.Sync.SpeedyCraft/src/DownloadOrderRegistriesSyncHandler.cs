@@ -43,7 +43,7 @@ namespace Fennotor.Sync.SpeedyCraft
         /// <summary>
         /// Shared and read-only, so the array is not allocated again for every requisition split.
         /// </summary>
-        private static readonly char[] ColonSeperator = new char[] { ':' };
+        private static readonly char[] ColonSeparator = new char[] { ':' };
 
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
@@ -373,11 +373,10 @@ WHERE EXISTS (SELECT *
                                             // Limit 2 splits only at the first colon, so later
                                             // colons stay in the second part. Text with no colon
                                             // leaves the requisition unset.
-                                            string[] parts = assignmentDescSubstr.Split(ColonSeperator, 2);
+                                            string[] parts = assignmentDescSubstr.Split(ColonSeparator, 2);
                                             if (parts.Length > 1)
                                             {
-                                                string rekvisisjon = parts[0];
-                                                order.rekvisisjon = rekvisisjon.Trim();
+                                                order.rekvisisjon = parts[0].Trim();
                                             }
                                         }
                                     }
@@ -575,11 +574,11 @@ WHERE EXISTS (SELECT *
                     if (!string.IsNullOrWhiteSpace(externalReferenceCode))
                     {
                         //Extract prefix and suffix from string
-                        const char seperatorSign = ';';
-                        if (externalReferenceCode.Contains(seperatorSign))
+                        const char separatorSign = ';';
+                        if (externalReferenceCode.Contains(separatorSign))
                         {
                             // Only the first two fields are used, so "1;4711;x" still gives 4711.
-                            var parts = externalReferenceCode.Split(seperatorSign);
+                            var parts = externalReferenceCode.Split(separatorSign);
                             var prefix = parts[0];
                             var suffix = parts[1];
 
@@ -643,9 +642,9 @@ WHERE EXISTS (SELECT *
                 );
             objMSLogEntry.Description = strDescription;
 
-            // The arguments 8 and 3 and the trailing false are passed as they stand to the log
+            // The operation argument 3 and the trailing false are passed as they stand to the log
             // writer.
-            sm.objMSLog.Write(MSLogType.Information, 8, 3, "Order synchronization Speedycraft -> Uni", objMSLogEntry, false);
+            sm.objMSLog.Write(MSLogType.Information, (int)RegistryHistoryTypes.Order, 3, "Order synchronization Speedycraft -> Uni", objMSLogEntry, false);
         }
 
         #endregion
