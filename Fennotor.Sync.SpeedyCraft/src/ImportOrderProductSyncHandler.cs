@@ -124,13 +124,13 @@ namespace Fennotor.Sync.SpeedyCraft
             string status = "";
             switch (e.Status)
             {
-                case -1:
+                case (short)ImportStatus.Failed:
                     status = "failed. Error: " + e.Error.TrimEnd();
                     break;
-                case 1:
+                case (short)ImportStatus.Imported:
                     status = "OK.";
                     break;
-                case -4:
+                case (short)ImportStatus.Skipped:
                     status = "skipped.";
                     break;
             }
