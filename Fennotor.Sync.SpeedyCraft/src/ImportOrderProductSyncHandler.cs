@@ -158,7 +158,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 entry.Description = EventFieldsDesc;
                 // The Description must keep the ExValue field order given in EventFieldsDesc,
                 // since that string is the only key to what the three numbers mean.
-                objsm.objMSLog.Write(MSLogType.Information, 10, 3, "Order product import Speedycraft -> Uni", entry, false);
+                objsm.objMSLog.Write(MSLogType.Information, (int)RegistryHistoryTypes.OrderProduct, 3, "Order product import Speedycraft -> Uni", entry, false);
             }
             OnMessage(e.Description + " ID: " + e.InternalID + " import status - " + status);
         }

@@ -144,7 +144,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
                 //tilordner EventFieldsDesc label med veridiene til feltene som skal skrive til loggen
                 entry.Description = EventFieldsDesc;
-                objsm.objMSLog.Write(MSLogType.Information, 8, 3, "Order import Speedycraft -> Uni", entry, false);
+                objsm.objMSLog.Write(MSLogType.Information, (int)RegistryHistoryTypes.Order, 3, "Order import Speedycraft -> Uni", entry, false);
             }
             // An empty internal ID means the order does not exist yet in the accounting system, so
             // the external ID is the only useful reference.

@@ -179,7 +179,7 @@ namespace Fennotor.Sync.SpeedyCraft
 
                 //tilordner EventFieldsDesc label med veridiene til feltene som skal skrive til loggen
                 entry.Description = EventFieldsDesc;
-                objsm.objMSLog.Write(MSLogType.Information, 14, 3, "Attachment import Speedycraft -> Uni", entry, false);
+                objsm.objMSLog.Write(MSLogType.Information, (int)RegistryHistoryTypes.Attachment, 3, "Attachment import Speedycraft -> Uni", entry, false);
             }
             // The external attachment ID is shown here, while the debug log text uses the internal
             // ID.
@@ -209,7 +209,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 {
                     Description = description
                 };
-                objsm.objMSLog.Write(MSLogType.Information, 14, 3, "Attachment invoke import Speedycraft -> Uni", entry, false);
+                objsm.objMSLog.Write(MSLogType.Information, (int)RegistryHistoryTypes.Attachment, 3, "Attachment invoke import Speedycraft -> Uni", entry, false);
             }
         }
     }
