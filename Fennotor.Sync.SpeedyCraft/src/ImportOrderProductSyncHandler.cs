@@ -76,7 +76,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 // handler's rows are reset.
                 sqlliststore += string.Format(" and Import_SourceRef = {0}", sm.ImportSourceRef);
                 sqlliststore += " END ";
-                ((IInstanceConnection)sm.Connection).Execute(sqlliststore);
+                sm.Connection.Execute(sqlliststore);
 
                 DataImporter importer = new DataImporter();
                 importer.Connection = sm.Connection;
