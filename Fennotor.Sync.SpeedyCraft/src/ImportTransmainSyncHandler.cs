@@ -45,19 +45,18 @@ namespace Fennotor.Sync.SpeedyCraft
 
             //=================================
             // Check if year is ending or completed
-            SystemHelpLib sb = new SystemHelpLib(this.SyncManager.Connection);
+            SystemHelpLib syslib = new SystemHelpLib(this.SyncManager.Connection);
             // Any text other than "OK" (after trimming) is the reason for stopping and becomes the
             // status description.
-            string check = sb.CheckYearEndingAndCompleting();
+            string check = syslib.CheckYearEndingAndCompleting();
             if (check.Trim() != "OK")
             {
                 this.OnMessage("Handler har stoppet! Grunnet: " + check);
-                List<SyncRecordResult> results_0 = new List<SyncRecordResult>();
                 return new SyncRegisterResult()
                 {
                     Status = SyncHandlerStatus.Failed,
                     StatusDescription = check,
-                    RecordResults = results_0,
+                    RecordResults = new List<SyncRecordResult>(),
                     LastChange = DateTime.Now
                 };
 
@@ -71,26 +70,26 @@ namespace Fennotor.Sync.SpeedyCraft
 
             try
             {
-                List<string> importIds = new List<string>();
+                List<string> filter = new List<string>();
                 // Only rows with Status 0 or -1 are fetched, so rows already finished are not
                 // imported again.
-                importIds.Add("Status IN (0,-1)");
+                filter.Add("Status IN (0,-1)");
 
                 var trans = new TransImport(new USUniConnectionInfo(this.SyncManager.Connection.US));
 
                 // Subscribe before FetchData and Import so every progress event updates the
                 // counters.
                 trans.ImportProgress += ti_ImportProgress;
-                trans.Where = importIds;
+                trans.Where = filter;
                 trans.FetchData();
 
-                int i = trans.Rows.Count;
+                int rowCount = trans.Rows.Count;
 
                 // With nothing pending, no messages are written and the result stays Success.
-                if(i > 0)
+                if(rowCount > 0)
                 {
 
-                    this.OnMessage("Timer ikke importert: " + i.ToString());
+                    this.OnMessage("Timer ikke importert: " + rowCount.ToString());
                     this.OnMessage("Transaksjonsimport startet.");
 
                     bool importFailed = false;

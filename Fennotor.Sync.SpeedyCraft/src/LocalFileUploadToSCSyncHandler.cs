@@ -36,18 +36,17 @@ namespace Fennotor.Sync.SpeedyCraft
 
             //=================================
             // Check if year is ending or completed
-            SystemHelpLib sb = new SystemHelpLib(this.SyncManager.Connection);
-            string check = sb.CheckYearEndingAndCompleting();
+            SystemHelpLib syslib = new SystemHelpLib(this.SyncManager.Connection);
+            string check = syslib.CheckYearEndingAndCompleting();
             // Same year-end guard as the time import; any text but "OK" stops the run as Failed.
             if (check.Trim() != "OK")
             {
                 this.OnMessage("Handler har stoppet! Grunnet: " + check);
-                List<SyncRecordResult> results_0 = new List<SyncRecordResult>();
                 return new SyncRegisterResult()
                 {
                     Status = SyncHandlerStatus.Failed,
                     StatusDescription = check,
-                    RecordResults = results_0,
+                    RecordResults = new List<SyncRecordResult>(),
                     LastChange = DateTime.Now
                 };
 
