@@ -140,8 +140,7 @@ namespace Fennotor.Sync.SpeedyCraft
         private void di_ImportProgress(object sender, ImportProgressEventArgs e)
         {
 
-            // Row counts are cast to int for SyncProgress, so totals above int range would wrap.
-            this.OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, (int)e.RowsProcessed, (int)e.RowsTotal, "local file uploading record")));
+            this.OnProgress(new SyncProgressEventArgs(new SyncProgress(0, 0, e.RowsProcessed, e.RowsTotal, "local file uploading record")));
 
         }
      
