@@ -48,9 +48,9 @@ namespace Fennotor.Sync.SpeedyCraft
 
             if (!sm.CreateSCImpExpLib())
             {
-                string sTemp0 = "LanleRex ImpExp library object creation failed: " + sm.m_error;
-                sm.log.Error(sTemp0);
-                this.OnMessage(sTemp0);
+                string errorMessage = "LanleRex ImpExp library object creation failed: " + sm.m_error;
+                sm.log.Error(errorMessage);
+                this.OnMessage(errorMessage);
                 
                 // Without the library no other handler can work, so the whole session is switched
                 // off.
@@ -59,7 +59,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 return new SyncRegisterResult()
                 {
                     Status = SyncHandlerStatus.Failed,
-                    StatusDescription = sTemp0,
+                    StatusDescription = errorMessage,
                     RecordResults = empty,
                     LastChange = DateTime.Now
                 };
@@ -104,10 +104,10 @@ namespace Fennotor.Sync.SpeedyCraft
 
                 // For each workstation seen with agent 800, takes the newest version entry, so
                 // every machine running the sync is listed.
-                string sqlAllVersoins = " select (SELECT top 1 Description FROM t..[MSLog] where Message = 'Lanlerex integration library versions' and Workstation = servers.Workstation and agentid = 800 order by id desc) SyncVersion ";
-                       sqlAllVersoins +=" from (SELECT distinct [Workstation] FROM t..[MSLog] where agentid = 800 ) as servers ";
+                string sqlAllVersions = " select (SELECT top 1 Description FROM t..[MSLog] where Message = 'Lanlerex integration library versions' and Workstation = servers.Workstation and agentid = 800 order by id desc) SyncVersion ";
+                       sqlAllVersions +=" from (SELECT distinct [Workstation] FROM t..[MSLog] where agentid = 800 ) as servers ";
 
-                foreach (string installedSyncVersion in sm.Connection.GetList<string>(sqlAllVersoins))
+                foreach (string installedSyncVersion in sm.Connection.GetList<string>(sqlAllVersions))
                 {
                     this.OnMessage(installedSyncVersion);
                 }
