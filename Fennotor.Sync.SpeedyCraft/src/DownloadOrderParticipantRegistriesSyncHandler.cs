@@ -138,7 +138,7 @@ namespace Fennotor.Sync.SpeedyCraft
                                 strMainParticipant = (strSpeedyCraftEmployeeNoIdext == strSpeedyCraftEmployeeInChargeId ? "1" : "0");
 
                                 /* If modification from, participant is the finisher */
-                                strFinished = (_SpeedyCraftAssignmentParticipant.AutoStatus != 9 ? "0" : "1");
+                                strFinished = (_SpeedyCraftAssignmentParticipant.AutoStatus != (int)Emp_AutoValue.DONE ? "0" : "1");
 
                                 /* Create insert statement, and value mapping to publish deal */
                                 strSQLInsert = " Declare @ID int,@uni_ordrenr int,@EmployeeNo int,@MainParticipant int,@finished int, @ExternalID int  ";
