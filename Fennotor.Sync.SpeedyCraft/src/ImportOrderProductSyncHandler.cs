@@ -76,7 +76,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 // handler's rows are reset.
                 sqlliststore += string.Format(" and Import_SourceRef = {0}", sm.ImportSourceRef);
                 sqlliststore += " END ";
-                ((IInstanceConnection)sm.Connection).Execute(sqlliststore);
+                sm.Connection.Execute(sqlliststore);
 
                 DataImporter importer = new DataImporter();
                 importer.Connection = sm.Connection;
@@ -124,13 +124,13 @@ namespace Fennotor.Sync.SpeedyCraft
             string status = "";
             switch (e.Status)
             {
-                case -1:
+                case (short)ImportStatus.Failed:
                     status = "failed. Error: " + e.Error.TrimEnd();
                     break;
-                case 1:
+                case (short)ImportStatus.Imported:
                     status = "OK.";
                     break;
-                case -4:
+                case (short)ImportStatus.Skipped:
                     status = "skipped.";
                     break;
             }
@@ -158,7 +158,7 @@ namespace Fennotor.Sync.SpeedyCraft
                 entry.Description = EventFieldsDesc;
                 // The Description must keep the ExValue field order given in EventFieldsDesc,
                 // since that string is the only key to what the three numbers mean.
-                objsm.objMSLog.Write(MSLogType.Information, 10, 3, "Order product import Speedycraft -> Uni", entry, false);
+                objsm.objMSLog.Write(MSLogType.Information, (int)RegistryHistoryTypes.OrderProduct, 3, "Order product import Speedycraft -> Uni", entry, false);
             }
             OnMessage(e.Description + " ID: " + e.InternalID + " import status - " + status);
         }
